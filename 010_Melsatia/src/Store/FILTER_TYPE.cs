@@ -1,0 +1,16 @@
+namespace Melsatia.Store
+{
+	/// <summary>
+	/// The comments show the filter pattern form for each type.
+	/// </summary>
+	public enum FILTER_TYPE
+	{
+		NO_FILTER 			= 0,  
+		TOP_LEVEL_DOMAIN 	= 1,	//.com   
+		NEG_TOP_LEVEL_DOMAIN = 2,	//!.com  
+		EXACT_DOMAIN		= 3,	//site.com/content/ 
+		NEG_EXACT_DOMAIN	= 4,	//!site.com/content/
+		SUB_DOMAIN			= 5,	//*site.com/content/
+		NEG_SUB_DOMAIN		= 6		//!*site.com/content/
+	}
+}

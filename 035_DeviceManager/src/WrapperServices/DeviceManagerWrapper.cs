@@ -1,0 +1,5 @@
+namespace WrapperServices
+{
+    // Declare a delegate for wrapping ActionDelegates
+    internal delegate string ActionDelegate();
+}

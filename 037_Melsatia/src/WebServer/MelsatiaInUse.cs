@@ -1,0 +1,7 @@
+using System;
+
+namespace Melsatia.WebServer
+{
+    //Delegate
+    public delegate void MelsatiaInUse();
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace Melsatia.Update
+{
+	/// <summary>
+	/// provide information about the site update status
+	/// </summary>
+	public class SiteStatusEventArgs : EventArgs
+	{
+		public enum SiteStateEnum
+		{
+			/// <summary>
+			/// Values are implicit, so CANCELLING is 0, the default value.
+			/// </summary>
+			CANCELLING, //cancelling the download
+			CANCELLED, //download cancelled ready to go
+            LOWSTORAGE, //Low Storage
+			DONE,       
+			ERROR
+		}
+
+		public readonly SiteStateEnum	State;
+		public readonly string		SiteName;
+        public readonly UpdateType  Type;
+
+		public SiteStatusEventArgs(SiteStateEnum state)
+		{
+			// The short form gives an empty SiteName and the NEWSITE type.
+			this.State=state;
+			this.SiteName=string.Empty;
+            this.Type = UpdateType.NEWSITE;
+		}
+        public SiteStatusEventArgs(SiteStateEnum state, string siteName, UpdateType type)
+        {
+            this.State = state;
+            this.SiteName = siteName;
+            this.Type = type;
+        }
+	}
+}
