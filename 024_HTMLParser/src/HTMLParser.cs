@@ -26,7 +26,13 @@ namespace _HTMLParser
   FORM_ACTION= 4,    //buttons, input 
   META_REFRESH=5,
   FRAME_PAGE=6,
-  UNKNOWN	=	7
+  UNKNOWN	=	7,
+  NotLink	=	8,    //a link not to be fetched (robots nofollow)
+  IFRAME	=	9,
+  FEED_LINK	=	10,   //rss or atom feed
+  Base	=	11,
+  HREFEXTERN	=	12,
+  LOCALFILE_LINK	=	13
  };
 
  public enum TWErrorCode
