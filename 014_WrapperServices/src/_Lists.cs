@@ -67,5 +67,14 @@ namespace WrapperServices
     public class UpdateInfo
     {
         public Package[] packages;
+
+        public UpdateInfo()
+        {
+        }
+
+        public UpdateInfo(Package[] packages)
+        {
+            this.packages = packages;
+        }
     }
 }

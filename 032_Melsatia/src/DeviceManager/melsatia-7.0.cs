@@ -519,7 +519,7 @@ namespace Melsatia.Subscriptions
 				return string.Empty ;
 			}
 
-			public UpdateInfo GetPackageInfo(Hashtable htable)
+			public WrapperServices.UpdateInfo GetPackageInfo(Hashtable htable)
 			{
 				// The table must hold "failures", "metadata" and "packages" lists. A single
 				// failure equal to this Id means no update and returns null. Otherwise the first
@@ -550,7 +550,7 @@ namespace Melsatia.Subscriptions
 				this.AutoUpdateFrequency = infos[0].updatefreq ;
   
 				results = htable["packages"] as ArrayList  ;
-				return new SylaRio.UpdateInfo((Package[])results.ToArray(typeof(Package))) ;
+				return new WrapperServices.UpdateInfo((WrapperServices.Package[])results.ToArray(typeof(WrapperServices.Package))) ;
 			}
 		}
 	}
