@@ -42,8 +42,12 @@ namespace OpenNETCF
 			}
 		}
 
+		/// <summary>On a device folder (DeviceRoot.cs) the device's own folders, else the system's.</summary>
 		public static string GetFolderPath(SpecialFolder folder)
 		{
+			string devicePath = DeviceRoot.FolderPath(folder);
+			if (devicePath != null)
+				return devicePath;
 			return Environment.GetFolderPath((Environment.SpecialFolder)(int)folder);
 		}
 	}
