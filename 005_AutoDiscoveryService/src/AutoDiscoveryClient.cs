@@ -49,6 +49,18 @@ public class AutoDiscoveryClient{
 	    set
 	    {
 	        _daemonPort = value;
+	        ipBroadcastEndpoint.Port = value;
+	    }
+	}
+
+	/// <summary>
+	/// Where the request is sent: the broadcast address unless a setting points it at one host.
+	/// </summary>
+	public IPAddress BroadcastAddress
+	{
+	    set
+	    {
+	        ipBroadcastEndpoint.Address = value;
 	    }
 	}
 
@@ -78,8 +90,7 @@ public class AutoDiscoveryClient{
             // WaitTime is in milliseconds; the default waits 10 seconds for replies.
             waitTime = 10*1000;
 	    _FoundMelsatiaCallback = null;
-            // The broadcast endpoint is built here from the default port, so a later change to
-            // DaemonPort does not change where Broadcast sends.
+            // The broadcast endpoint starts from the default port; DaemonPort moves it.
             ipBroadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, _daemonPort);
             stopRecv = false;
             buffer = new byte[MaxBufferSize];

@@ -666,10 +666,13 @@ namespace Melsatia.PackageStore
 		/// <returns>True on success and false on failure.</returns>
 		public virtual bool close()
 		{
+			bool result = true;
 			
 			//- close file handlers based on current file mode
 			if (filemode == MODE.OPEN_WRITE || filemode == MODE.OPEN_APPEND || filemode == MODE.OPEN_READWRITE)
 			{
+				//- the header is what a later READ checks, so it is written with the final counts
+				result = writeHeader();
 				writer.Close();
 				writer = null;
 				metaFP.Flush();
@@ -706,7 +709,41 @@ namespace Melsatia.PackageStore
             compressionType = PackageStore.COMPRESSIONTYPE.None;
 						
 			//- return true for sucess
-			return true;
+			return result;
+		}
+
+		/// <summary>
+		/// This procedure writes the package header in the order readHeader reads it, in native
+		/// order with MAGIC first.
+		/// </summary>
+		/// <returns>True on success and false on failure.</returns>
+		protected virtual bool writeHeader()
+		{
+            StringBuilder _buffer = new StringBuilder(packageName);
+            string lFilename = _buffer.Append(Path.DirectorySeparatorChar).Append(PACKAGE_HEADER_FILE_NAME).Append(suffix).ToString();
+            try
+            {
+                BinaryWriter _tmpWriter = new BinaryWriter(new FileStream(lFilename, FileMode.Create, FileAccess.Write));
+                _tmpWriter.Write(MAGIC);
+                _tmpWriter.Write(PACKAGE_VERSION);
+                _tmpWriter.Write(packageSize);
+                _tmpWriter.Write(numFiles);
+                _tmpWriter.Write(fragCount);
+                if (PACKAGE_VERSION >= CONTENT_TYPE_LENGTH)
+                {
+                    _tmpWriter.Write((short)packageType);
+                }
+                if (PACKAGE_VERSION >= 20)
+                {
+                    _tmpWriter.Write((short)compressionType);
+                }
+                _tmpWriter.Close();
+            }
+            catch (System.IO.IOException e)
+            {
+                return false;
+            }
+            return true;
 		}
 
         //----------------------------------------------------------------------------

@@ -37,12 +37,12 @@ namespace IEBookmarkReader
 
             directories = Directory.GetDirectories(dirName);
             files = Directory.GetFiles(dirName);
-            dirSplit = dirName.Split('\\');
+            dirSplit = dirName.Split(Path.DirectorySeparatorChar);
             currentDir = dirSplit[dirSplit.Length-1];
 
             // Only the root Favorites folder is matched by name, so it gets no heading; a
             // subfolder with the same name would lose its heading too.
-            localDir = Path.GetFileName(Environment.GetFolderPath(Environment.SpecialFolder.Favorites));
+            localDir = Path.GetFileName(FavoritesFolder());
             if (currentDir != localDir)
             {
                 writeToConsole("<DT></DT><H3>"+currentDir+"</H3>");
@@ -101,7 +101,7 @@ namespace IEBookmarkReader
                 }
             }
 
-            paths = filename.Split('\\');
+            paths = filename.Split(Path.DirectorySeparatorChar);
             file = paths[paths.Length - 1];
             index = file.LastIndexOf('.');
             // Drops the last four characters, e.g. "News.url" becomes "News".
@@ -115,11 +115,25 @@ namespace IEBookmarkReader
             }
         }
 
+        /// <summary>
+        /// The shell's Favorites folder; where the system has none (Mono off Windows), the
+        /// Favorites folder in the user's profile, where Windows keeps it by default.
+        /// </summary>
+        private static string FavoritesFolder()
+        {
+            string favorites = Environment.GetFolderPath(Environment.SpecialFolder.Favorites);
+            if (favorites.Length == 0)
+            {
+                favorites = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Favorites");
+            }
+            return favorites;
+        }
+
         public void readBookmark()
         {
             string dirName;
 
-            dirName = Environment.GetFolderPath(Environment.SpecialFolder.Favorites);
+            dirName = FavoritesFolder();
 
             writeToConsole("<META HTTP-EQUIV=\"Content-Type\" CONTENT=\"text/html; charset=UTF-8\">");
             writeToConsole("<TITLE>Bookmarks</TITLE>");

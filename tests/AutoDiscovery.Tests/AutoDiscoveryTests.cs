@@ -1,0 +1,51 @@
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using AutoDiscoveryService;
+using Xunit;
+
+namespace AutoDiscovery.Tests
+{
+    public class AutoDiscoveryTests
+    {
+        static int FreeUdpPort()
+        {
+            using (var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                return ((IPEndPoint)s.LocalEndPoint).Port;
+            }
+        }
+
+        // A1: the daemon answers the client's request with its two ports; the client's setting
+        // points it at this machine instead of the broadcast address.
+        [Fact]
+        public void DaemonAnswersClientWithItsPorts()
+        {
+            var daemon = new AutoDiscoveryDaemon();
+            daemon.ListenToPort = FreeUdpPort();
+            daemon.MUSPort = 20611;
+            daemon.DeviceInfoPort = 20322;
+            var thread = new Thread(daemon.StartDaemon) { IsBackground = true };
+            thread.Start();
+
+            var client = new AutoDiscoveryClient();
+            client.DaemonPort = daemon.ListenToPort;
+            client.BroadcastAddress = IPAddress.Loopback;
+            client.WaitTime = 500;
+            ArrayList found = null;
+            // The daemon may still be starting when the first request goes out.
+            for (int i = 0; i < 10 && (found == null || found.Count == 0); i++)
+                found = client.Discover();
+            daemon.StopDaemon();
+            Assert.True(thread.Join(5000));
+
+            Assert.Single(found);
+            var mus = (MUSObject)found[0];
+            Assert.Equal(20611, mus.MUSport);
+            Assert.Equal(20322, mus.DeviceInfoPort);
+            Assert.Equal("127.0.0.1", mus.ipAddress);
+        }
+    }
+}
