@@ -75,8 +75,8 @@ function topicList(doc, sid) {
 function pickList(doc, searcherid) {
     var html = "<ul>", r = doc.getElementsByTagName("result");
     for (var i = 0; i < r.length; i++) {
-        html += "<li><a href=\"" + MELSATIA + "/page?name=" + encodeURIComponent(textOf(r[i], "packagename")) + "&chunkid=" +
-            encodeURIComponent(textOf(r[i], "url")) + "&searcherid=" + searcherid + "&url=" +
+        html += "<li><a href=\"" + MELSATIA + "/page?name=" + textOf(r[i], "packagename") + "&chunkid=" +
+            textOf(r[i], "url") + "&searcherid=" + searcherid + "&url=" +
             encodeURIComponent(encodeURIComponent(textOf(r[i], "originalurl"))) + "\">" + esc(textOf(r[i], "title")) + "</a> " +
             esc(textOf(r[i], "excerpt")) + "</li>";
     }
