@@ -40,7 +40,7 @@ namespace SylaRio
 
 			// General searches drop the searcher id, so the same text searched in any scope falls
 			// under one key and is reported as "All".
-			if (this.type == Querytype.Search )
+			if (this.type == Querytype.All )
 				searcherId = string.Empty;
 
 
@@ -74,7 +74,7 @@ namespace SylaRio
 
 			if(type != Querytype.Topic)
 			{
-				if(type == Querytype.Search)
+				if(type == Querytype.All)
 					searcherId = String.Empty;
 
 
