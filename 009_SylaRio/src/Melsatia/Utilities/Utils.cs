@@ -22,7 +22,7 @@ namespace Melsatia.Utilities {
 	/// <summary>
 	/// Methods for CalroNix and MelsatiaSearcher
 	/// </summary>
-	public class Utils {
+	public partial class Utils {
 
         #region Constant Strings
 		public enum DevicePlatform { PocketPC, SmartPhone };
