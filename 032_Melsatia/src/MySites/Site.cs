@@ -43,7 +43,7 @@ namespace Melsatia.MySites
 		string _displayUrl;
 		string _sitefiletype = "0";
 		int _sitepagelimit = -1;
-		long _sitesizelimit = 500 * Utils.MB;
+		long _sitesizelimit = (long)(500 * Utils.MB);
 		string _tags;
 		string _source = "USER";
 		DateTime _lastEditTime = DateTime.MinValue;

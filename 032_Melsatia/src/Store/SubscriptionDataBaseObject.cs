@@ -17,7 +17,7 @@ namespace Melsatia.Store
 		#region private members
 
 		/// <summary>
-		/// The subscription being flattened; for anything other than an ALIST subscription GetRow
+		/// The subscription being flattened; for anything other than a pack (type Subscription) GetRow
 		/// treats it as a Site.
 		/// </summary>
 		private Subscription m_objSubscriptions;
@@ -82,7 +82,7 @@ namespace Melsatia.Store
                 storeRow.SetParentRow ( row ,  storeRow.Table.ParentRelations[0] );
             }
 
-            if ( m_objSubscriptions.Type == SubscriptionType.ALIST )
+            if ( m_objSubscriptions.Type == Subscription.SubscriptionType.Subscription )
             {
                 row["Size"]                                 = m_objSubscriptions.Size.ToString();
                 row["id"]									= m_objSubscriptions.Id;
