@@ -287,7 +287,7 @@ namespace Melsatia.Installer
 
         private string GetInstallDir()
         {
-            installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Melsatia");
+            installDir = Path.Combine(SpecialFolderMappings.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Melsatia");
             return installDir;
 
         }

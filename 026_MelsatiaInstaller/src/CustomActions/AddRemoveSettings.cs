@@ -61,7 +61,7 @@ namespace Melsatia.Installer.CustomActions
                     ARPkey = ARPkey.CreateSubKey("Melsatia");
 
                     ARPkey.SetValue("DisplayName", "Melsatia");
-                    ARPkey.SetValue("Uninstallstring", Path.Combine(Status.Instance.InstallDirectory, "Install.exe uninstall"));
+                    ARPkey.SetValue("UninstallString", Path.Combine(Status.Instance.InstallDirectory, "Install.exe uninstall"));
                     ARPkey.SetValue("NoModify", DWParam);
                     ARPkey.SetValue("NoRepair", DWParam);
                     ARPkey.SetValue("DisplayIcon", Path.Combine(Status.Instance.InstallDirectory, "melsatia.ico"));
@@ -96,7 +96,7 @@ namespace Melsatia.Installer.CustomActions
                     trackerInfo.SetValue("BuildTracker", ConsistencyManager.Instance.Tracker);
                     trackerInfo.SetValue("TargetDir", Status.Instance.InstallDirectory);
                     trackerInfo.SetValue("Version", Status.Instance.Version);
-                    if (Status.Instance.CurrentStatus == InstallStatus.NEW)
+                    if (Status.Instance.CurrentStatus == InstallStatus.INSTALL)
                     {
                         trackerInfo.SetValue("ShowWelcomePage", "1");
                     }
@@ -219,7 +219,7 @@ namespace Melsatia.Installer.CustomActions
                 {
                     Status.Instance.Log.ErrorLog("Could not update registry information :" + ex.Message);
                 }
-                if (Status.Instance.Type == UpgradeType.HIGH)
+                if (Status.Instance.Type == InstallerVersion.MELSATIA)
                 {
                     RegistryKey upgradeOnKey = Registry.CurrentUser.OpenSubKey("Software\\MelsatiaInstall\\UpgradeOn");
                     if (upgradeOnKey != null)

@@ -26,9 +26,9 @@ namespace Melsatia.Installer.CustomActions
         }
         public bool UndoProcessAction()
         {
-            // The first three characters of the system directory give the drive root, e.g.
-            // "C:\Windows\system32" gives "C:\".
-            string targetDir = Environment.SystemDirectory.Substring(0,3);
+            // The root of the system directory gives the drive, e.g. "C:\Windows\system32" gives
+            // "C:\".
+            string targetDir = Path.GetPathRoot(SpecialFolderMappings.GetFolderPath(Environment.SpecialFolder.System));
             targetDir = Path.Combine(targetDir, "Melsatia_e29f1fe6_Content");
             try
             {
@@ -73,7 +73,7 @@ namespace Melsatia.Installer.CustomActions
                 string packsrc = Path.Combine(srcDir, "Packs");
                 if (File.Exists(xmlsrc))
                 {
-                    string targetDir = Environment.SystemDirectory.Substring(0,3);
+                    string targetDir = Path.GetPathRoot(SpecialFolderMappings.GetFolderPath(Environment.SpecialFolder.System));
                     targetDir = Path.Combine(targetDir, "Melsatia_e29f1fe6_Content");
                     if (Directory.Exists(targetDir))
                     {

@@ -108,13 +108,14 @@ namespace Melsatia.Installer.CustomActions
             mshtmlAssemblyPath = Path.Combine(mshtmlAssemblyPath, "Microsoft.mshtml.dll");
 
             string path = Path.Combine(Environment.SystemDirectory, "regsvr32.exe");
-            Publish RegTlb = new Publish();
 
             if (File.Exists(toolbarAssemblyPath))
             {
                 try
                 {
                     Status.Instance.Log.InfoLog("Installing IE toolbar");
+                    // Made here, in the try: Mono's Publish throws from its constructor.
+                    Publish RegTlb = new Publish();
                     Process proc = new Process();
                     proc.StartInfo.FileName = path;
                     if (install)
