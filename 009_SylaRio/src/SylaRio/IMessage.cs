@@ -213,7 +213,8 @@ namespace SylaRio
 		UpdateSettingsMsg = 1033,
 		DeviceStatusMsg = 1034,
 		SubsDeleteMsg = 1035,
-		AddSubscriptionMsg = 1036
+		AddSubscriptionMsg = 1036,
+		Automatic_Backup_Done = 1037
 	}
 
 	/// <summary>
@@ -253,7 +254,13 @@ namespace SylaRio
 		All = 0,
 		Action = 1,
 		Tracking = 2,
-		Status=3
+		Status=3,
+		Common = 4,
+		Notification = 5,
+		Synchronization = 6,
+		Send = 7,
+		Receive = 8,
+		ERROR = 9
 	}
 	#endregion Messages
 }

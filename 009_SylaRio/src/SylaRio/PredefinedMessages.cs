@@ -1,7 +1,8 @@
 namespace SylaRio
 {
 	/// <summary>
-	/// Ids 0 to 6; MiscMessageType starts at 1024 so the two do not collide.
+	/// Ids below 1024 (Utils.PredefinedMessageLimit); MiscMessageType starts at 1024 so the two do not
+	/// collide.
 	/// </summary>
 	public enum PredefinedMessages
 	{
@@ -11,6 +12,9 @@ namespace SylaRio
 		ActionException = 3,
 		ActionStatus = 4,
 		LogAction=5,
-		CancelAction = 6
+		CancelAction = 6,
+		UpdateList = 7,
+		INSTR_SHOW_TRAYPOPUP2 = 8,
+		INSTR_SHOW_TRAYPOPUP3 = 9
 	}
 }
