@@ -190,7 +190,7 @@ namespace AccessLucene
                     // Removing site packages rebuilds both tables. It keeps "0" and every non-site
                     // id, such as user and library subscriptions, and it drops "-1" and every site
                     // id, so those combinations are built again on the next add.
-                    case Utils.SearcherIdType.SITE:
+                    case Utils.SearcherIdType.AllSites:
                         System.Collections.Hashtable htSearchers = new Hashtable();
                         System.Collections.Hashtable htLanguageStr = new Hashtable();
                         foreach (string sid_ in mSearchers.Keys)
@@ -230,7 +230,7 @@ namespace AccessLucene
                         break;
                     // The reverse of the SITE case. It keeps "-1" and the site ids, and it drops
                     // "0" and every other id.
-                    case Utils.SearcherIdType.LIBRARY_MANAGER:
+                    case Utils.SearcherIdType.AllPacks:
 
                         //dont touch site searches for remvoval of libary packages
                         System.Collections.Hashtable htSearchers1 = new Hashtable();
@@ -273,7 +273,7 @@ namespace AccessLucene
 
                     // Dropping a library subscription also removes the "-1" combination, because
                     // that combination may have included it.
-                    case Utils.SearcherIdType.LIBRARY_SUBSCRIPTION:
+                    case Utils.SearcherIdType.Site:
                         if (mSearchers.Contains(id))
                         {
                             mSearchers.Remove(id);
@@ -293,7 +293,7 @@ namespace AccessLucene
                         break;
                     // Dropping a package subscription also removes the "0" combination, for the
                     // same reason.
-                    case Utils.SearcherIdType.PACKAGE_SUBSCRIPTION:
+                    case Utils.SearcherIdType.Pack:
                         if (mSearchers.Contains(id))
                         {
                             mSearchers.Remove(id);
@@ -399,8 +399,8 @@ namespace AccessLucene
                     // Adding is idempotent. A subscription id that already has a searcher is left
                     // as is, and the package-manager searcher is rebuilt only after
                     // DelSearcherHash has cleared it.
-                    if ((sid != Utils.SearcherIdType.PACKAGE_MANAGER && mSearchers.ContainsKey(Id)) ||
-                        (sid == Utils.SearcherIdType.PACKAGE_MANAGER && null != multisearcher)
+                    if ((sid != Utils.SearcherIdType.All && mSearchers.ContainsKey(Id)) ||
+                        (sid == Utils.SearcherIdType.All && null != multisearcher)
                        )
                         return;
 
@@ -508,7 +508,7 @@ namespace AccessLucene
                         MultiSearcher ms = new MultiSearcher(s);
                         ms.SetSimilarity(m_MelsatiaSimilarity);
 
-                        if (sid == Utils.SearcherIdType.PACKAGE_MANAGER)
+                        if (sid == Utils.SearcherIdType.All)
                         {
                             multisearcher = ms;
                         }
@@ -949,7 +949,7 @@ namespace AccessLucene
                 sid = Utils.GetIdType(subId);
                 // Subscription searchers use their packages' language. The package-manager
                 // searcher always uses the client language.
-                if (sid != Utils.SearcherIdType.PACKAGE_MANAGER)
+                if (sid != Utils.SearcherIdType.All)
                 {
                     searcher = mSearchers[subId] as MultiSearcher;
                     string langs = mLanguageStrs[subId] as string;
@@ -976,7 +976,7 @@ namespace AccessLucene
                 }
 
                 // Site subscriptions search without stemming.
-                if (sid != Utils.SearcherIdType.PACKAGE_MANAGER && sid == Utils.SearcherIdType.SITE)
+                if (sid != Utils.SearcherIdType.All && sid == Utils.SearcherIdType.AllSites)
                     stemmingFlag = false;
                 // The default operator is always AND. That default matters for the text query and
                 // also decides the stem on/off query's clauses.
@@ -1007,7 +1007,7 @@ namespace AccessLucene
             try
             { 
                 sid = Utils.GetIdType(subId);
-                if (sid != Utils.SearcherIdType.PACKAGE_MANAGER)
+                if (sid != Utils.SearcherIdType.All)
                 {
                     searcher = mSearchers[subId] as MultiSearcher;
                     string langs = mLanguageStrs[subId] as string;
@@ -1029,7 +1029,7 @@ namespace AccessLucene
                     analyzer = analyzer_manager.getAnalyzer(LanguageOptions.GetLanguage());
                 }
 
-                if (sid != Utils.SearcherIdType.PACKAGE_MANAGER && sid == Utils.SearcherIdType.SITE)
+                if (sid != Utils.SearcherIdType.All && sid == Utils.SearcherIdType.AllSites)
                     stemmingFlag = false;
                
                 BooleanQuery query = GetCombinedQuery(searchquery, analyzer, (int)QueryParser.Operator.AND, stemmingFlag, searchAlgo,subId,searcher.GetIndexMultiReader(), isBUIreq);
@@ -1172,7 +1172,7 @@ namespace AccessLucene
             try
             {
                 sid = Utils.GetIdType(subId);
-                if (sid != Utils.SearcherIdType.PACKAGE_MANAGER)
+                if (sid != Utils.SearcherIdType.All)
                 {
                     searcher = mSearchers[subId] as MultiSearcher;
                 }
@@ -1218,7 +1218,7 @@ namespace AccessLucene
                 if (null == multisearcher)
                 {
                     Utils.SearcherIdType sid = Utils.GetIdType(searcherId);
-                    if (sid != Utils.SearcherIdType.PACKAGE_MANAGER)
+                    if (sid != Utils.SearcherIdType.All)
                     {
                         
                         searcher = mSearchers[searcherId] as MultiSearcher;
@@ -1255,7 +1255,7 @@ namespace AccessLucene
         {
             MultiSearcher searcher;
             Utils.SearcherIdType sid = Utils.GetIdType(subId);
-            if (sid != Utils.SearcherIdType.PACKAGE_MANAGER)
+            if (sid != Utils.SearcherIdType.All)
             {
                 searcher = mSearchers[subId] as MultiSearcher;
             }

@@ -9,6 +9,7 @@ using System.Collections;
 
 namespace QuaraNix
 {
+    using Package = Melsatia.Store.Package;
     /// <summary>
     /// this class will have all the miscellaneous code that goes into implmenting various device calls.
     /// </summary>
@@ -180,7 +181,7 @@ namespace QuaraNix
             if (siteType)
             {
                 //Site
-                mySite.Type = Subscription.SubscriptionType.SITE;
+                mySite.Type = Subscription.SubscriptionType.MySites;
 
                 string siteURL = "";
                 OwnMarshaller.getAction(buffer, bytesRead, ref start, ref bufferLen, ref siteURL);
@@ -211,7 +212,7 @@ namespace QuaraNix
             else
             {
                 //Feed
-                mySite.Type = Subscription.SubscriptionType.FEED;
+                mySite.Type = Subscription.SubscriptionType.Subscription;
 
                 string categories = string.Empty;
                 OwnMarshaller.getAction(buffer, bytesRead, ref start, ref bufferLen, ref categories);

@@ -4,6 +4,7 @@ using System.Text;
 
 namespace QuaraNix
 {
+    using Package = Melsatia.Store.Package;
     /// <summary>
     /// This class will be responsible for computing the size of the physical storage eaten by given subscription.
     /// </summary>

@@ -16,7 +16,7 @@ namespace Melsatia.WebServer
 		/// Initialised once when the type first loads, so the label in searchOptionString uses the
 		/// culture current at that moment.
 		/// </summary>
-		private static ResourceManager rm = Resource.Instance.GetResource();
+		private static Resource rm = Resource.Instance.GetResource();
 
 		/// <summary>
 		/// Loads the whole file as UTF-8 into the shared strHtml, replacing any earlier content;

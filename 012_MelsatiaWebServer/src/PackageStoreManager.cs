@@ -7,6 +7,7 @@ using MelsatiaData;
 
 namespace Melsatia.WebServer
 {
+	using PackageStore = Melsatia.PackageStore.PackageStore;
 	/// <summary>
 	/// Summary description for PackageStoreManager.
 	/// </summary>
@@ -310,7 +311,7 @@ namespace Melsatia.WebServer
 						Close(p);
 					}
 
-					PackageStore ps = PackageStore.CreatePackageStore(p.DataPath, PackageStore.TYPE.MAIN, PackageStore.ACCESS.READ);
+					PackageStore ps = PackageStore.CreatePackageStore(p.DataPath, PackageStore.TYPE.HTML, PackageStore.ACCESS.READ);
 					_packages.Add(packageId,ps);
 					// A freshly loaded package starts out deletable until LockPackage clears the
 					// flag.

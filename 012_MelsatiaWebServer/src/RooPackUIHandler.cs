@@ -412,7 +412,7 @@ namespace Melsatia.WebServer
             foreach (string typename in m_OrderedTopics)
             {                
                 NameValueCollection eachCate = m_Topics[typename] as NameValueCollection;
-                string encodedSubsId = HttpUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
+                string encodedSubsId = UrlUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
 
                 strHtml.Append("<div class=\"cascade\">");
                 if (eachCate.Count > 1 )
@@ -465,7 +465,7 @@ namespace Melsatia.WebServer
                 int hashcode = typename.GetHashCode();
                 if (hashcode.ToString() != flt)
                 {
-                    string encodedSubsId = HttpUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
+                    string encodedSubsId = UrlUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
                     sb.Append("<a href='" + MELSATIA_TOKEN + "/topics?searcherid=" + encodedSubsId + "&flt=" + flt + "&slt=" + typename.GetHashCode() + "'>" + typename + "</a> ");
                 }
                 sb.Append("</div>");
@@ -558,7 +558,7 @@ namespace Melsatia.WebServer
                     if (hashcode.ToString() != flt)
                     {
                         sb.Append("<div class=\"cascade\">");
-                        string encodedSubsId = HttpUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
+                        string encodedSubsId = UrlUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
                         hashcode = key.GetHashCode();
                         if (hashcode.ToString() == slt)
                         {
@@ -578,7 +578,7 @@ namespace Melsatia.WebServer
                 foreach (string key in m_OrderedTopics)
                 {
                     NameValueCollection eachCate = m_Topics[key] as NameValueCollection;
-                    string encodedSubsId = HttpUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
+                    string encodedSubsId = UrlUtility.UrlEncode( UrlUtility.UrlEncode( subsId ) );
 
                     sb.Append("<div class=\"cascade\">");
                     if (eachCate.Count > 1)

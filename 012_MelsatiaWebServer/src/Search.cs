@@ -748,7 +748,7 @@ namespace Melsatia.WebServer
 		{
 			Utils.DevicePlatform pf = Utils.GetPlatformType();
 
-			if (pf == Utils.DevicePlatform.WINMOBILE)
+			if (pf == Utils.DevicePlatform.SmartPhone)
 			{
 				// This overwrites the instance field, so every later excerpt from this object also
 				// uses 65.

@@ -93,7 +93,7 @@ namespace Melsatia.WebServer
                     Utils.SearcherIdType idType = Utils.GetIdType(id);
                     switch (idType)
                     {
-                        case Utils.SearcherIdType.AA:
+                        case Utils.SearcherIdType.AllSites:
                             {
                                 //set all ALL and webpacks subscriptions the rebuild 
                                 rebuildInfo["-1"] = true;
@@ -111,7 +111,7 @@ namespace Melsatia.WebServer
                                 }
                             }
                             break;
-                        case Utils.SearcherIdType.WP:
+                        case Utils.SearcherIdType.AllPacks:
                             {
                                 //set all WEB sites subscriptions the rebuild 
                                 rebuildInfo["0"] = true;
@@ -129,13 +129,13 @@ namespace Melsatia.WebServer
                                 }
                             }
                             break;
-                        case Utils.SearcherIdType.ALL:
+                        case Utils.SearcherIdType.All:
                         default:
                             {
                                 rebuildInfo.Clear();
                             }
                             break;
-                        case Utils.SearcherIdType.WS:
+                        case Utils.SearcherIdType.Pack:
                             {
                                 //only particular subscription is updated              
                                 //set whole site
@@ -144,7 +144,7 @@ namespace Melsatia.WebServer
                                 rebuildInfo[id] = true;
                             }
                             break;
-                        case Utils.SearcherIdType.GZ:
+                        case Utils.SearcherIdType.Site:
                             {
                                 //only particular subscription is updated              
                                 //set all whole                
@@ -220,7 +220,7 @@ namespace Melsatia.WebServer
                 }
 
                 Utils.DevicePlatform curPlatform = Utils.GetPlatformType();
-                if (curPlatform == Utils.DevicePlatform.NETCF)
+                if (curPlatform == Utils.DevicePlatform.SmartPhone)
                 {
                     ///CF device can not have too many IndexSearchers therefore
                     ///need to clean up before creating more
@@ -286,9 +286,9 @@ namespace Melsatia.WebServer
 
             switch (idType)
             {
-                case Utils.SearcherIdType.AA: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(Subscription.SubscriptionType.Season); break;
-                case Utils.SearcherIdType.WP: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(Subscription.SubscriptionType.Regular); break;
-                case Utils.SearcherIdType.ALL: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(); break;
+                case Utils.SearcherIdType.AllSites: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(Subscription.SubscriptionType.MySites); break;
+                case Utils.SearcherIdType.AllPacks: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(Subscription.SubscriptionType.Subscription); break;
+                case Utils.SearcherIdType.All: arrSub = DeviceStoreManager.Instance.GetAllSubscriptions(); break;
                 default:
                     Subscription sub = DeviceStoreManager.Instance.GetSubscriptionById(subId);
                     arrSub = new Subscription[1] { sub }; break;
@@ -400,7 +400,7 @@ namespace Melsatia.WebServer
 
         private void FillCategoryInfo(Subscription sub)
         {
-            if (sub.Type == Subscription.SubscriptionType.Season)
+            if (sub.Type == Subscription.SubscriptionType.MySites)
             {
                 //ideally it should be -1, hardcoded for time being
                 string key = "-1";
@@ -915,7 +915,7 @@ namespace Melsatia.WebServer
             String searcherIdText = "";
             Utils.DevicePlatform platformType = Utils.GetPlatformType();
 
-            if (platformType == Utils.DevicePlatform.NETCF)
+            if (platformType == Utils.DevicePlatform.SmartPhone)
             {
                 searcherIdText = searcherId;
 

@@ -154,7 +154,7 @@ namespace Melsatia.WebServer
 				_path = _url;
 			}
 			if(_path.IndexOf('%') >= 0)
-				_path = HttpUtility.UrlDecode(_path);
+				_path = UrlUtility.UrlDecode(_path);
 			if(_path.Length > MELSATIA_TOKEN.Length + 1)
 			{
 				int j = _path.IndexOf('/', MELSATIA_TOKEN.Length + 1);

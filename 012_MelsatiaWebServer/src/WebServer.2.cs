@@ -260,7 +260,7 @@ namespace Melsatia.WebServer
 
 			try
 			{
-				int epChoice = MelsatiaSettings.Instance.SearchIndexType;
+				int epChoice = (int)MelsatiaSettings.Instance.SearchIndexType;
 
 				ArrayList lst = new ArrayList();
 

@@ -169,30 +169,30 @@ namespace Melsatia.WebServer.Requests.Handler
 						}
 						sr.HtmlResult = sr.HtmlResult.Replace("JAVASCRIPT_URL_HERE", MakeJavascriptUrl(off));
 
-                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.DISPLAY_QUERY);
-                        Querytype qt = Querytype.QT_GENERAL;
+                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.QueryMsg);
+                        Querytype qt = Querytype.All;
                         // An empty searcher with all=true counts as a general query. "0" and "-1"
                         // with all=false mark pack and site searches, and everything else is
                         // recorded as a topic search.
                         if ((searcherid == null || searcherid.Trim() == string.Empty) && strAll == "true")
                         {
                             msg.Description = "Tracking device all search query message";
-                            qt = Querytype.QT_GENERAL;
+                            qt = Querytype.All;
                         }
                         else if (searcherid == "0" && strAll == "false")
                         {
                             msg.Description = "Tracking device pack search query message";
-                            qt = Querytype.QT_PACK;
+                            qt = Querytype.Web;
                         }
                         else if (searcherid == "-1" && strAll == "false")
                         {
                             msg.Description = "Tracking device site search query message";
-                            qt = Querytype.QT_SITE;
+                            qt = Querytype.Site;
                         }
                         else
                         {
                             msg.Description = "Tracking device topic search query message";
-                            qt = Querytype.QT_TOPIC;
+                            qt = Querytype.Topic;
                         }
                         msg.State = new QueryMsgState(DateTime.UtcNow.Ticks.ToString(), qt, url, sr.TotalResults);
                         MiscTrackerEventService.Instance.Send(msg);
@@ -251,7 +251,7 @@ namespace Melsatia.WebServer.Requests.Handler
 						Subscription sub = DeviceStoreManager.Instance.GetSubscriptionById(searcherid);
 						//track point
 						string topicQuery = UrlUtility.DoubleDecode(this.GetTopicQuery(uiHandler ,qs));
-                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TOPIC_RESULT);
+                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TopicResultMsg);
 						msg.Description = "Topic result message";
 						msg.State = new TopicResultMsgState(DateTime.UtcNow.Ticks.ToString(), searcherid, sub.Name, this.GetTopicString(uiHandler ,qs), sr.TotalResults.ToString(), qs["flt"], qs["slt"], this.GetParentTopic(uiHandler ,qs), topicQuery);
 						MiscTrackerEventService.Instance.Send(msg);
@@ -284,7 +284,7 @@ namespace Melsatia.WebServer.Requests.Handler
 					if(flt != null)
 					{
 						//track point
-                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TOPIC_RESULT);
+                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TopicResultMsg);
 						msg.Description = "Topic result message";
 						msg.State = new TopicResultMsgState(DateTime.UtcNow.Ticks.ToString(), searcherid, sub.Name, this.GetTopicString(uiHandler ,qs), sr.TotalResults.ToString(), flt, slt, this.GetParentTopic(uiHandler ,qs), this.GetTopicQuery(uiHandler ,qs));
 						MiscTrackerEventService.Instance.Send(msg);
@@ -292,7 +292,7 @@ namespace Melsatia.WebServer.Requests.Handler
 					else
 					{
 						//track point
-                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TOPIC);
+                        MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.TopicMsg);
 						msg.Description = "Topic message";
 						msg.State = new TopicMsgState(DateTime.UtcNow.Ticks.ToString(), searcherid, sub.Name, this.GetTopicString(uiHandler ,qs), this.GetParentTopic(uiHandler ,qs));
 						MiscTrackerEventService.Instance.Send(msg);

@@ -197,7 +197,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
 					// create the searchers
                     Utils.DevicePlatform devPlatform = Utils.GetPlatformType();
-                    if (devPlatform != Utils.DevicePlatform.Smartphone)
+                    if (devPlatform != Utils.DevicePlatform.SmartPhone)
                     {
                         SubscriptionBUI.Instance.CreateSearchers(null, true);
                     }
@@ -369,7 +369,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 if (searcherid == "0" && allStr == "true")
                     searcherid = null;
 
-                MessageImpl pageMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.Page);
+                MessageImpl pageMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.PageMsg);
                 pageMessage.Description = "Page message";
                 pageMessage.CheckStateEquality = true;
 
@@ -435,7 +435,7 @@ namespace Melsatia.WebServer.Requests.Handler
 						messageWillNotBePosted = string.Empty;
 					}
 
-                    MessageImpl rwMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.Rewrite); ;
+                    MessageImpl rwMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.RewriteMsg); ;
                     rwMessage.Description = "Rewrite message";
 
 
@@ -656,7 +656,7 @@ namespace Melsatia.WebServer.Requests.Handler
             case "/cssfordevice":
                 Utils.DevicePlatform platform = Utils.GetPlatformType();
                 
-                if (platform == Utils.DevicePlatform.Smartphone)
+                if (platform == Utils.DevicePlatform.SmartPhone)
                 {
                    cssPath = "smartphone.css";
                 }
@@ -966,7 +966,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 {
                     if (addHeader)
                     {
-                        MessageImpl rwMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.Rewrite); ;
+                        MessageImpl rwMessage = new MessageImpl("Melsatia.MiscTrackerEvent", (int)MiscMessageType.RewriteMsg); ;
                         rwMessage.Description = "Rewrite message";
 
                         if (url != null)

@@ -1,0 +1,59 @@
+using System;
+using System.Collections;
+using Melsatia.IPC;
+using OpenNETCF.Win32;
+
+namespace Melsatia.Update
+{
+	/// <summary>
+	/// The device's update manager: takes the desktop's sync jobs ("type,storeId,value") and tells the
+	/// web server to reload its packs after a change. Pulling a job's files from the desktop is the
+	/// link's part (issue [11]); until then jobs wait in the queue.
+	/// </summary>
+	public class UpdateManager
+	{
+		private static UpdateManager _self = null;
+		private static object syncRoot = new object();
+		private Queue jobs = Queue.Synchronized(new Queue());
+		private string updatingSubscriptionId = null;
+
+		public static UpdateManager Instance
+		{
+			get
+			{
+				lock (syncRoot)
+				{
+					if (_self == null)
+						_self = new UpdateManager();
+					return _self;
+				}
+			}
+		}
+
+		/// <summary>The subscription being downloaded now, or null.</summary>
+		public string UpdatingSubscriptionId
+		{
+			get { return updatingSubscriptionId; }
+		}
+
+		public void EnqueueJob(string job)
+		{
+			jobs.Enqueue(job);
+		}
+
+		/// <summary>
+		/// Records what changed ("d,store,sub" or "a,store,sub") under the reload key and signals the
+		/// reload event the web server waits on.
+		/// </summary>
+		public void reloadPackagesOnWebServer(string reloadData)
+		{
+			RegistryKey rk = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Melsatia");
+			rk.SetValue(Constants.MELSATIA_RELOAD_DATA_KEY, reloadData);
+			rk.Close();
+
+			IntPtr eventHandle = Core.CreateEvent(false, false, Constants.MELSATIA_RELOAD_EVENT);
+			Core.SetEvent(eventHandle);
+			Core.CloseHandle(eventHandle);
+		}
+	}
+}
