@@ -92,9 +92,9 @@ namespace AccessGPS
             StreamReader sr = null;
             try
             {
-                // CodeBase gives the folder the assembly was loaded from, so the list must sit
+                // Location gives the folder the assembly was loaded from, so the list must sit
                 // beside the library.
-                string applicationpath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                string applicationpath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 sr = new StreamReader(applicationpath + "\\capitals.txt");
                 float
                     lat2, lon2,

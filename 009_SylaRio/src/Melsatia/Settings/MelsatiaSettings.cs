@@ -97,7 +97,7 @@ namespace Melsatia.Settings
 		/// </summary>
 		internal void Read()
 		{
-			CWD = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+			CWD = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			WebRoot = CWD + "\\Home\\";
 			// Calling Read again would prepend the folder a second time, because the field already
 			// holds the full path.
