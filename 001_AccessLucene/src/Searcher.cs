@@ -146,11 +146,11 @@ namespace AccessLucene
                 Melsatia.Utilities.Utils.SearcherIdType idType = Melsatia.Utilities.Utils.GetIdType(id);
                 switch(idType)
                 {
-                    case Melsatia.Utilities.Utils.SearcherIdType.ALL:
+                    case Melsatia.Utilities.Utils.SearcherIdType.All:
                         mSearchers.Clear();
                         mLanguageStrs.Clear();
                         break;
-                    case Melsatia.Utilities.Utils.SearcherIdType.VENDOR:
+                    case Melsatia.Utilities.Utils.SearcherIdType.AllSites:
                         // The kept entries are copied into new tables because removing keys from a
                         // Hashtable while enumerating its Keys throws. This branch drops "-1" and
                         // every site id, and keeps "0" and all other ids.
@@ -173,7 +173,7 @@ namespace AccessLucene
                         mSearchers = tempmSearchers;
                         mLanguageStrs = tempmLanguage;
                         break;
-                    case Melsatia.Utilities.Utils.SearcherIdType.NONVENDOR:
+                    case Melsatia.Utilities.Utils.SearcherIdType.AllPacks:
                         // This branch keeps "-1" and site ids, and drops "0" and every other id.
                         Hashtable tempmS = new Hashtable();
                         Hashtable tempmLS = new Hashtable();
@@ -194,8 +194,8 @@ namespace AccessLucene
                         mSearchers = tempmS;
                         mLanguageStrs = tempmLS;
                         break;
-                    case Melsatia.Utilities.Utils.SearcherIdType.SITE:
-                        // Removing a site id also drops the shared "0" entry, so it is rebuilt on
+                    case Melsatia.Utilities.Utils.SearcherIdType.Pack:
+                        // Removing a pack id also drops the shared "0" entry, so it is rebuilt on
                         // the next add.
                         if (mSearchers.Contains(id))
                             mSearchers.Remove(id);
@@ -206,8 +206,8 @@ namespace AccessLucene
                         if (mLanguageStrs.Contains("0"))
                             mLanguageStrs.Remove("0");
                         break;
-                    case Melsatia.Utilities.Utils.SearcherIdType.ITEM:
-                        // Removing an item id also drops the shared "-1" entry.
+                    case Melsatia.Utilities.Utils.SearcherIdType.Site:
+                        // Removing a site id also drops the shared "-1" entry.
                         if (mSearchers.Contains(id))
                             mSearchers.Remove(id);
                         if (mLanguageStrs.Contains(id))
@@ -311,7 +311,7 @@ namespace AccessLucene
                 if (packages != null && packages.Length > 0)
                 {
                     Melsatia.Utilities.Utils.SearcherIdType idType = Melsatia.Utilities.Utils.GetIdType(Id);
-                    if (idType != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                    if (idType != Melsatia.Utilities.Utils.SearcherIdType.All)
                     {
                         if (mSearchers.ContainsKey(Id))
                             return;
@@ -395,7 +395,7 @@ namespace AccessLucene
                         MultiSearcher multiSearcher = new MultiSearcher(isararray);
                         multiSearcher.SetSimilarity(m_MelsatiaSimilarity);
 
-                        if (idType == Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                        if (idType == Melsatia.Utilities.Utils.SearcherIdType.All)
                         {
                             multisearcher = multiSearcher;
                         }
@@ -821,7 +821,7 @@ namespace AccessLucene
                 // must be built. Otherwise msearcher is null.
                 MultiSearcher msearcher;
                 Melsatia.Utilities.Utils.SearcherIdType type = Melsatia.Utilities.Utils.GetIdType(subId);
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                 {
                     msearcher = mSearchers[subId] as MultiSearcher;
                     string langStr = mLanguageStrs[subId] as string;
@@ -842,8 +842,8 @@ namespace AccessLucene
                     msearcher = multisearcher;
                     analyzer = analyzer_manager.getAnalyzer(LanguageOptions.GetLanguage());
                 }
-                // Vendor ids are searched with stemming off.
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL && type == Melsatia.Utilities.Utils.SearcherIdType.VENDOR)
+                // The all-sites id ("-1") is searched with stemming off.
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All && type == Melsatia.Utilities.Utils.SearcherIdType.AllSites)
                 {
                     stemflag = false;
                 }
@@ -870,7 +870,7 @@ namespace AccessLucene
 
                 Analyzer analyzer = null;
 
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                 {
                     msearcher = mSearchers[subId] as MultiSearcher;
                     string langStr = mLanguageStrs[subId] as string;
@@ -891,9 +891,9 @@ namespace AccessLucene
                     analyzer = analyzer_manager.getAnalyzer(LanguageOptions.GetLanguage());
                 }
 
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                 {
-                    if (type == Melsatia.Utilities.Utils.SearcherIdType.VENDOR)
+                    if (type == Melsatia.Utilities.Utils.SearcherIdType.AllSites)
                     {
                         stemflag = false;
                     }
@@ -1038,7 +1038,7 @@ namespace AccessLucene
             {
                 MultiSearcher msearcher;
                 Melsatia.Utilities.Utils.SearcherIdType type = Melsatia.Utilities.Utils.GetIdType(subId);
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                 {
                     msearcher = mSearchers[subId] as MultiSearcher;
                 }
@@ -1083,7 +1083,7 @@ namespace AccessLucene
                 {
 
                     Melsatia.Utilities.Utils.SearcherIdType type = Melsatia.Utilities.Utils.GetIdType(searcherId);
-                    if (type != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+                    if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                     {
                         msearcher = mSearchers[searcherId] as MultiSearcher;
                     }
@@ -1125,7 +1125,7 @@ namespace AccessLucene
             MultiSearcher multiSearcher;
 
             Melsatia.Utilities.Utils.SearcherIdType idType = Melsatia.Utilities.Utils.GetIdType(subId);
-            if (idType != Melsatia.Utilities.Utils.SearcherIdType.ALL)
+            if (idType != Melsatia.Utilities.Utils.SearcherIdType.All)
             {
                 multiSearcher = mSearchers[subId] as MultiSearcher;
             }
@@ -1216,7 +1216,7 @@ namespace AccessLucene
                 string indexpath = string.Empty;
                 // Outside the host location, the new package's index path is relative to the data
                 // path. Existing packages' paths are always used as given.
-                if (MelsatiaLocation.Instance.LocationForMelsatia != Location.HOST)
+                if (MelsatiaLocation.Instance.LocationForMelsatia != Location.FIXED)
                 {
                     indexpath = Path.Combine(DataPath.Instance.GetDataPath(), newpackage.IndexPath);
                 }

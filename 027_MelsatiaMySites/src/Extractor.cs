@@ -6,7 +6,7 @@ namespace Melsatia.MySites
 	using System.Collections;
 	using _HTMLParser;
 
-	using LANG = LanguageIdentifier.LanguageIdentifier;
+	using LANG = LangIdentifier.LanguageIdentifier;
 	using log4net;
 	using Melsatia.ObjectCreator;
 	using Melsatia.Utilities;
@@ -158,7 +158,7 @@ namespace Melsatia.MySites
 						dObj.FetchObj.GetImages);
 				}
 
-				if (result != TWErrorCode.SUCCESS)
+				if (result != TWErrorCode.TW_NO_ERROR)
 					return;
 			}
 			catch (Exception e)
@@ -176,7 +176,7 @@ namespace Melsatia.MySites
 			extractedObj.ExtractedText = extractedObj.ExtractedText.Replace("\0", " ");
 
 			if (parser.isFrame())
-				extractedObj.DownloadedObj.FetchObj.OutlinkObj.Type = OutlinkType.Frame;
+				extractedObj.DownloadedObj.FetchObj.OutlinkObj.Type = OutlinkType.FRAME_PAGE;
 
 			bool isLocalBuildWithMyStaggeredPage = true;
 			if (dObj.FetchObj.Url.AbsoluteUri.StartsWith("file://"))
@@ -205,7 +205,7 @@ namespace Melsatia.MySites
 					fObj.Url = new System.Uri(outlink.FullUrl);
 
 					// try to limit the crawl by moving deeper in the following cases
-					if (outlink.Type == OutlinkType.Internal && extractedObj.DownloadedObj.FetchObj.OutlinkObj.Type != OutlinkType.Frame)
+					if (outlink.Type == OutlinkType.HTML && extractedObj.DownloadedObj.FetchObj.OutlinkObj.Type != OutlinkType.FRAME_PAGE)
 					{
 						fObj.CurDepth = dObj.FetchObj.CurDepth + 1;
 					}
@@ -216,10 +216,10 @@ namespace Melsatia.MySites
 
 					// Checked after the depth step, so a converted link keeps the parent's depth
 					// but is queued as internal below.
-					if (fObj.OutlinkObj.Type == OutlinkType.Link_maintain)
+					if (fObj.OutlinkObj.Type == OutlinkType.META_REFRESH)
 					{
 						// convert the link to a usable form
-						fObj.OutlinkObj.Type = OutlinkType.Internal;
+						fObj.OutlinkObj.Type = OutlinkType.HTML;
 					}
 					// passing data into the depth limitation
 					fObj.MaxDepth = dObj.FetchObj.MaxDepth;
@@ -236,7 +236,7 @@ namespace Melsatia.MySites
 
 					// Internal links go to the page fetch queue, all other link types except
 					// NotLink to the dependency queue.
-					if (fObj.OutlinkObj.Type == OutlinkType.Internal)
+					if (fObj.OutlinkObj.Type == OutlinkType.HTML)
 					{
 						if (isLocalBuildWithMyStaggeredPage)
 						{

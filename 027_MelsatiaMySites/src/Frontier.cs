@@ -48,7 +48,7 @@ namespace Melsatia.MySites
           LOG.Error(e);
           continue;
         }
-        // When there are several sites, the last valid one wins. SERVERS_IN_DOMAIN compares every
+        // When there are several sites, the last valid one wins. SUB_DOMAIN compares every
         // URL against this host.
         m_siteUrl = fObj.Url;
         fObj.CurDepth = 0;
@@ -56,7 +56,7 @@ namespace Melsatia.MySites
         // For example, link level 2 gives MaxDepth 3, which allows depths 0, 1 and 2.
         fObj.MaxDepth = site.SiteLinkLevel + 1;
         fObj.FilterType = site.SiteFilterType;
-        fObj.OutlinkObj.Type = HTMLParser.OutlinkType.MAIN;
+        fObj.OutlinkObj.Type = HTMLParser.OutlinkType.HTML;
         fObj.GetImages = ((Melsatia.Subscriptions.Subscription)site).ImageCopyFlag;
         fObj.SizeLimit = site.SiteSizeLimit;
         fObj.FileType = site.FileTypes;
@@ -89,7 +89,7 @@ namespace Melsatia.MySites
 
       if (doctypes == 0) // do not download any docs or audio videos
       {
-        // These checks also change the outlink type to OTHER, so the Indexer later skips these
+        // These checks also change the outlink type to UNKNOWN, so the Indexer later skips these
         // URLs.
         if (IsDoc(fo.Url.AbsoluteUri, fo.OutlinkObj))
         {
@@ -143,7 +143,7 @@ namespace Melsatia.MySites
 
       switch (fo.FilterType)
       {
-        case FILTER_TYPE.BY_DOMAIN:
+        case FILTER_TYPE.TOP_LEVEL_DOMAIN:
         {
           // Both the second-level and top-level labels must differ before the URL is rejected.
           if (!parentDomains[parentDomains.Length - 2].Equals(childDomains[childDomains.Length - 2]) &&
@@ -153,7 +153,7 @@ namespace Melsatia.MySites
           }
           break;
         }
-        case FILTER_TYPE.NOT_BY_DOMAIN:
+        case FILTER_TYPE.NEG_TOP_LEVEL_DOMAIN:
         {
           if (parentDomains[parentDomains.Length - 2].Equals(childDomains[childDomains.Length - 2]) &&
             parentDomains[parentDomains.Length - 1].Equals(childDomains[childDomains.Length - 1]))
@@ -162,7 +162,7 @@ namespace Melsatia.MySites
           }
           break;
         }
-        case FILTER_TYPE.SERVERS_IN_DOMAIN:
+        case FILTER_TYPE.SUB_DOMAIN:
         {
           string domain = m_siteUrl.Host;
           string server = fo.Url.Host;
@@ -196,7 +196,7 @@ namespace Melsatia.MySites
           }
           break;
         }
-        case FILTER_TYPE.URLS_IN_SUBSITES:
+        case FILTER_TYPE.NEG_EXACT_DOMAIN:
         {
           if (parentDomainName.Equals(childDomainName))
           {
@@ -204,11 +204,11 @@ namespace Melsatia.MySites
           }
           break;
         }
-        case FILTER_TYPE.ALL_URLS:
+        case FILTER_TYPE.NO_FILTER:
         {
           break;
         }
-        case FILTER_TYPE.URLS_IN_DOMAIN:
+        case FILTER_TYPE.EXACT_DOMAIN:
         {
           break;
         }
@@ -355,7 +355,7 @@ namespace Melsatia.MySites
       bool isDoc = false;
       if (Utils.IsDoc(url))
       {
-        obj.Type = HTMLParser.OutlinkType.OTHER;
+        obj.Type = HTMLParser.OutlinkType.UNKNOWN;
         isDoc = true;
       }
       return isDoc;
@@ -366,7 +366,7 @@ namespace Melsatia.MySites
       bool isAVM = false;
       if (Utils.IsAudioVideo(url))
       {
-        obj.Type = HTMLParser.OutlinkType.OTHER;
+        obj.Type = HTMLParser.OutlinkType.UNKNOWN;
         isAVM = true;
       }
       return isAVM;
@@ -377,7 +377,7 @@ namespace Melsatia.MySites
       bool isAny = false;
       if (Utils.IsAnyOther(url))
       {
-        obj.Type = HTMLParser.OutlinkType.OTHER;
+        obj.Type = HTMLParser.OutlinkType.UNKNOWN;
         isAny = true;
       }
       return isAny;

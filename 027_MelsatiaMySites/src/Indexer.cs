@@ -64,7 +64,7 @@ namespace Melsatia.MySites
       try
       {
         psHtml = Melsatia.PackageStore.PackageStore.CreatePackageStore(mysiteLocalPkg.path + "\\PackageStore", 
-          Melsatia.PackageStore.PackageStore.TYPE.LOCAL, Melsatia.PackageStore.PackageStore.PACKAGETYPE.SEARCH, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.CGZIP, Melsatia.PackageStore.PackageStore.ACCESS.WRITEONLY);
+          Melsatia.PackageStore.PackageStore.TYPE.HTML, Melsatia.PackageStore.PackageStore.PACKAGETYPE.Compressed, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.GZip, Melsatia.PackageStore.PackageStore.ACCESS.APPEND);
       }
       catch (Exception e)
       {
@@ -77,8 +77,8 @@ namespace Melsatia.MySites
       try
       {
         psExtText = Melsatia.PackageStore.PackageStore.CreatePackageStore(mysiteLocalPkg.path +
-          "\\PackageStore", Melsatia.PackageStore.PackageStore.TYPE.GLOBAL, Melsatia.PackageStore.PackageStore.PACKAGETYPE.SEARCH, 
-          Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.CGZIP, Melsatia.PackageStore.PackageStore.ACCESS.READONLY);
+          "\\PackageStore", Melsatia.PackageStore.PackageStore.TYPE.TEXT, Melsatia.PackageStore.PackageStore.PACKAGETYPE.Compressed, 
+          Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.GZip, Melsatia.PackageStore.PackageStore.ACCESS.APPEND);
       }
       catch (Exception e)
       {
@@ -117,10 +117,7 @@ namespace Melsatia.MySites
           break;
         try
         {
-          // The stores are passed in the order (extracted-text store, page store), but the callee
-          // takes them as (page store, extracted-text store). So page bytes go into psExtText and
-          // extracted text into psHtml.
-          processRewrittenObject(extObj, psExtText, psHtml, writer, m, ref docAnalyzer, lang);
+          processRewrittenObject(extObj, psHtml, psExtText, writer, m, ref docAnalyzer, lang);
         }
         catch (Exception e)
         {
@@ -168,8 +165,8 @@ namespace Melsatia.MySites
       ref Analyzer docAnalyzer, 
       Melsatia.MySites.WriteLanguages.WriteLanguage lang)
     {
-      if (eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.MAIN &&
-        eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.FRAME &&
+      if (eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.HTML &&
+        eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.FRAME_PAGE &&
         eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.IMAGE)
       {
         return;
@@ -236,7 +233,7 @@ namespace Melsatia.MySites
       }
       contentType = contentType + "<url>" + eObj.DownloadedObj.FetchObj.DisplayUrl + "</url>";
 
-      if (eObj.DownloadedObj.FetchObj.OutlinkObj.Type == HTMLParser.OutlinkType.FRAME)
+      if (eObj.DownloadedObj.FetchObj.OutlinkObj.Type == HTMLParser.OutlinkType.FRAME_PAGE)
       {
         contentType += "<frames>yes</frames>";
       }

@@ -85,7 +85,7 @@ namespace Melsatia.MySites
 				{
 					this.ReadGlobalHBV();
 					m_psImagesGlobal = PackageStore.PackageStore.CreatePackageStore(m_strMySitesCachePackagesDir, PackageStore.PackageStore.TYPE.IMAGES, PackageStore.PackageStore.ACCESS.READWRITE);
-					m_psHTMLGlobal = PackageStore.PackageStore.CreatePackageStore(m_strMySitesCachePackagesDir, PackageStore.PackageStore.TYPE.CONTENT, PackageStore.PackageStore.PACKAGETYPE.INDEXED, PackageStore.PackageStore.COMPRESSIONTYPE.GZIP, PackageStore.PackageStore.ACCESS.READWRITE);
+					m_psHTMLGlobal = PackageStore.PackageStore.CreatePackageStore(m_strMySitesCachePackagesDir, PackageStore.PackageStore.TYPE.HTML, PackageStore.PackageStore.PACKAGETYPE.Compressed, PackageStore.PackageStore.COMPRESSIONTYPE.GZip, PackageStore.PackageStore.ACCESS.READWRITE);
 				}
 			}
 		}
@@ -329,7 +329,7 @@ namespace Melsatia.MySites
 
 				string strUrl = fObj.Url.AbsoluteUri;
 
-				if (fObj.OutlinkObj.Type == OutlinkType.IMG)
+				if (fObj.OutlinkObj.Type == OutlinkType.IMAGE)
 				{
 					if (this.containsValidGlobalHBV(strUrl))
 					{
@@ -396,7 +396,7 @@ namespace Melsatia.MySites
 					String srcPath = this.m_strMySitesCachePackagesDir;
 
 					// Copy Packages
-					cleanPS(srcPath, tmpPath, PackageStore.PackageStore.TYPE.CONTENT);
+					cleanPS(srcPath, tmpPath, PackageStore.PackageStore.TYPE.HTML);
 					cleanPS(srcPath, tmpPath, PackageStore.PackageStore.TYPE.IMAGES);
 
 					// The old package directory is replaced only after both stores have been
@@ -434,8 +434,8 @@ namespace Melsatia.MySites
 				else
 				{
 					destPackageStore = PackageStore.PackageStore.CreatePackageStore(destPkgName, sourcePackageType, 
-						PackageStore.PackageStore.PACKAGETYPE.INDEXED, 
-						PackageStore.PackageStore.COMPRESSIONTYPE.GZIP, PackageStore.PackageStore.ACCESS.WRITE);
+						PackageStore.PackageStore.PACKAGETYPE.Compressed, 
+						PackageStore.PackageStore.COMPRESSIONTYPE.GZip, PackageStore.PackageStore.ACCESS.WRITE);
 				}
 			}
 			catch

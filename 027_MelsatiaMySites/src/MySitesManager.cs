@@ -106,7 +106,7 @@ namespace Melsatia.MySites
                     msgState.type = m_updateType;
                     msgState.sitesInQueue = SitesInQueue;
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_STARTED_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionStarted);
                     m.Description = "My site update started message";
                     m.State = msgState;
 
@@ -134,7 +134,7 @@ namespace Melsatia.MySites
                     msgState.type = m_updateType;
                     msgState.sitesInQueue = SitesInQueue;
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_DONE_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionCompleted);
                     m.Description = "My site update completed message";
                     m.State = msgState;
 
@@ -172,7 +172,7 @@ namespace Melsatia.MySites
                     msgState.sitesInQueue = SitesInQueue;
                     msgState.site = m_sites[0];
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_PROGRESS_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionProgress);
                     m.Description = "My site update progress message";
                     m.State = msgState;
 
@@ -196,7 +196,7 @@ namespace Melsatia.MySites
                     MySiteMessageState msgState = new MySiteMessageState();
                     msgState.siteName = m_currentSite;
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_PROCESSING_STARTED_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionStatus);
                     m.Description = "MySites Processing started";
                     m.State = msgState;
 
@@ -241,7 +241,7 @@ namespace Melsatia.MySites
                     msgState.sitesInQueue = SitesInQueue;
                     msgState.site = m_sites[0];
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_PROGRESS_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionProgress);
                     m.Description = "My site deps update progress message";
                     m.State = msgState;
 
@@ -267,7 +267,7 @@ namespace Melsatia.MySites
                     msgState.site = site;
                     msgState.type = m_updateType;
 
-                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.MYSITE_UPDATE_EXCEPTION_MESSAGE);
+                    MessageImpl m = new MessageImpl("Melsatia.MySiteManager", (int)PredefinedMessages.ActionException);
                     m.Description = "My site update exception message";
                     m.State = msgState;
 
@@ -287,24 +287,24 @@ namespace Melsatia.MySites
 		public static void RegisterService()
 		{
 			ArrayList sourceMessages = new ArrayList();
-			sourceMessages.Add( (int) PredefinedMessages.MYSITE_UPDATE_STARTED_MESSAGE );
-			sourceMessages.Add( (int) PredefinedMessages.MYSITE_UPDATE_DONE_MESSAGE );
-			sourceMessages.Add( (int) PredefinedMessages.MYSITE_UPDATE_PROGRESS_MESSAGE );
-			sourceMessages.Add( (int) PredefinedMessages.MYSITE_UPDATE_PROCESSING_STARTED_MESSAGE );
-			sourceMessages.Add( (int) PredefinedMessages.MYSITE_UPDATE_EXCEPTION_MESSAGE );
+			sourceMessages.Add( (int) PredefinedMessages.ActionStarted );
+			sourceMessages.Add( (int) PredefinedMessages.ActionCompleted );
+			sourceMessages.Add( (int) PredefinedMessages.ActionProgress );
+			sourceMessages.Add( (int) PredefinedMessages.ActionStatus );
+			sourceMessages.Add( (int) PredefinedMessages.ActionException );
 
 			ArrayList statusMessages = new ArrayList();
 			statusMessages.AddRange( sourceMessages );
 			
             lock (msgServiceLock)
             {
-                mySiteMsgService.AddMessageMapping(MessageCategory.STATUS, (int[])statusMessages.ToArray(typeof(int)));
+                mySiteMsgService.AddMessageMapping(MessageCategory.Status, (int[])statusMessages.ToArray(typeof(int)));
                 mySiteMsgService.AddMessageMapping(MessageCategory.ERROR, (int[])sourceMessages.ToArray(typeof(int)));
                 mySiteMsgService.RegisterService();
             }
 		}
 
-		static MessageServiceImpl mySiteMsgService = new MessageServiceImpl( "Melsatia.MySiteManager", MessageServiceType.Asynchronous );
+		static MessageServiceImpl mySiteMsgService = new MessageServiceImpl( "Melsatia.MySiteManager", MessageServiceType.Publisher );
 		
 		/// <summary>
 		/// Each instance takes a unique ID under m_lock. It is read outside the lock, so two
@@ -431,7 +431,7 @@ namespace Melsatia.MySites
 
                     if (fi.Length > (long)Utils.MB)
                     {
-                        if (dObj.FetchObj.OutlinkObj.Type == _HTMLParser.OutlinkType.LINK)
+                        if (dObj.FetchObj.OutlinkObj.Type == _HTMLParser.OutlinkType.HTML)
                             LOG.Info(dObj.FetchObj.Url.ToString() + " exceeded 1mb. Dropping");
                     }
                     else
@@ -467,7 +467,7 @@ namespace Melsatia.MySites
 
 				switch (dObj.FetchObj.OutlinkObj.Type)
 				{
-					case _HTMLParser.OutlinkType.LINK:
+					case _HTMLParser.OutlinkType.HTML:
 					case _HTMLParser.OutlinkType.FEED_LINK:
 					{
 						// A non-text response to a page link is kept as a raw file only when the
@@ -561,7 +561,7 @@ namespace Melsatia.MySites
 						LOG.Info("CSS/IMG: " + dObj.FetchObj.Url);
 						break;
 					}
-					case _HTMLParser.OutlinkType.IMG:
+					case _HTMLParser.OutlinkType.IMAGE:
 					{
 						if (ct.IndexOf("mage") == -1)
 						{
@@ -585,12 +585,12 @@ namespace Melsatia.MySites
 
 						if (updateCache)
 						{
-							MySitesCacheManager.Instance.UpdateGlobalHBV(dObj, PackageStore.PackageStore.TYPE.IMAGE);
+							MySitesCacheManager.Instance.UpdateGlobalHBV(dObj, PackageStore.PackageStore.TYPE.IMAGES);
 						}
 						LOG.Debug("Img: " + dObj.FetchObj.Url.AbsoluteUri);
 						break;
 					}
-					case _HTMLParser.OutlinkType.JS:
+					case _HTMLParser.OutlinkType.JAVASCRIPT:
 					{
 						if (ct.IndexOf("avascript") == -1)
 						{
@@ -860,7 +860,7 @@ namespace Melsatia.MySites
 
             m_extractor = new Extractor(queueManager);
 
-			m_extractor.extractionQEmptyEvent += new ExtractionQEmpty(ExtractorQEmptyHandler);
+			m_extractor.extractionQEmptyEvent += new Extractor.ExtractionQEmpty(ExtractorQEmptyHandler);
 
 			m_fetchListEmpty				= false;
 			m_extractor.Done				= false;
@@ -1067,7 +1067,7 @@ namespace Melsatia.MySites
 
                     foreach (FetchObject fObj in fetchList)
                     {
-                        if (type == FetchObjectReturnType.PAGE)
+                        if (type == FetchObjectReturnType.HTML)
                         {
                             m_PagesTotal++;
                         }
@@ -1665,7 +1665,7 @@ namespace Melsatia.MySites
 						FetchObject fo = Object as FetchObject;
 						if (fo != null)
 						{
-							if (fo.OutlinkObj.Type == _HTMLParser.OutlinkType.LINK || fo.OutlinkObj.Type == _HTMLParser.OutlinkType.FEED_LINK || fo.OutlinkObj.Type == _HTMLParser.OutlinkType.LOCALFILE_LINK)
+							if (fo.OutlinkObj.Type == _HTMLParser.OutlinkType.HTML || fo.OutlinkObj.Type == _HTMLParser.OutlinkType.FEED_LINK || fo.OutlinkObj.Type == _HTMLParser.OutlinkType.LOCALFILE_LINK)
 							{
 								m_droppedPages++;
 							}

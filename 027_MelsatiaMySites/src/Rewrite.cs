@@ -153,7 +153,7 @@ namespace Melsatia.MySites
 
             try
             {
-                imagesPackageStore = Melsatia.PackageStore.PackageStore.CreatePackageStore(imagesPackagePath, Melsatia.PackageStore.PackageStore.TYPE.CONSTDAT,
+                imagesPackageStore = Melsatia.PackageStore.PackageStore.CreatePackageStore(imagesPackagePath, Melsatia.PackageStore.PackageStore.TYPE.IMAGES,
                     Melsatia.PackageStore.PackageStore.ACCESS.READWRITE); 
             }
             catch (Exception)
@@ -240,7 +240,7 @@ namespace Melsatia.MySites
 
                         // Files over Utils.MB are streamed in chunks of up to Utils.MB. For
                         // example, a 2.5 MB file takes three appends: 1 MB, 1 MB and 0.5 MB.
-                        if (fiImage.Length > Utils.MB)
+                        if (fiImage.Length > (long)Utils.MB)
                         {
                             BinaryReader br = null;
                             try
@@ -332,8 +332,8 @@ namespace Melsatia.MySites
             {
                 // This store uses the same directory as the image store, but with a compressed
                 // package type.
-                htmlPackageStore = Melsatia.PackageStore.PackageStore.CreatePackageStore(mysiteLocalPkg.path + "\\PackageStore", Melsatia.PackageStore.PackageStore.TYPE.PACKAGE,
-                    Melsatia.PackageStore.PackageStore.PACKAGETYPE.COMPRESSED, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.ZIP, Melsatia.PackageStore.PackageStore.ACCESS.READWRITE); 
+                htmlPackageStore = Melsatia.PackageStore.PackageStore.CreatePackageStore(mysiteLocalPkg.path + "\\PackageStore", Melsatia.PackageStore.PackageStore.TYPE.HTML,
+                    Melsatia.PackageStore.PackageStore.PACKAGETYPE.Compressed, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.GZip, Melsatia.PackageStore.PackageStore.ACCESS.READWRITE); 
             }
             catch (Exception)
             {
@@ -1378,7 +1378,7 @@ namespace Melsatia.MySites
                     string chunkId = (string)m_htUrlChunkID[fobjitem.OutlinkObj.FullUrl];
                     if (chunkId != null)
                     {
-                        if (fobjitem.OutlinkObj.Type == OutlinkType.IMG)
+                        if (fobjitem.OutlinkObj.Type == OutlinkType.IMAGE)
                         {
                             retVal = string.Format("{0}" + MELSATIA_TOKEN + "/rewrite?type=img&id={1}{2}",
                                                    beforetoken, chunkId, aftertoken);
@@ -1511,7 +1511,7 @@ namespace Melsatia.MySites
             // Page links are served from the store only when the frontier table holds true for
             // their URL. Otherwise they go to the rewrite handler by URL without the highlight
             // style.
-            if (fobjitem.OutlinkObj.Type == OutlinkType.HREF || fobjitem.OutlinkObj.Type == OutlinkType.IFRAME)
+            if (fobjitem.OutlinkObj.Type == OutlinkType.HTML || fobjitem.OutlinkObj.Type == OutlinkType.IFRAME)
             {
                 if (m_frontierHBV.ContainsKey(fobjitem.Url) && (bool)m_frontierHBV[fobjitem.Url])
                 {
@@ -1563,7 +1563,7 @@ namespace Melsatia.MySites
                 string chunkId = (string)m_htUrlChunkID[fobjitem.OutlinkObj.FullUrl];
                 if (chunkId != null)
                 {
-                    if(fobjitem.OutlinkObj.Type == OutlinkType.IMG)
+                    if(fobjitem.OutlinkObj.Type == OutlinkType.IMAGE)
                     {
                         sReturnUrl = string.Format(MELSATIA_TOKEN + "/rewrite?type=img&id={0}", chunkId);
                     }
@@ -1572,7 +1572,7 @@ namespace Melsatia.MySites
                         sReturnUrl = string.Format(MELSATIA_TOKEN + "/rewrite?type=html&id={0}", chunkId);
                     }
                 }
-                else if (fobjitem.OutlinkObj.Type == OutlinkType.ACTION)
+                else if (fobjitem.OutlinkObj.Type == OutlinkType.FORM_ACTION)
                 {
                     sReturnUrl = string.Format(MELSATIA_TOKEN + "/rewrite?type=action&url={0}", sAbsoluteUrl);
                 }
