@@ -8,6 +8,7 @@ namespace SylaRio
 	/// <summary>
 	/// Summary description for EditorPickMsgState.
 	/// </summary>
+	[System.Serializable]
 	public class EditorPickMsgState : IMessageState
 	{
 		ArrayList		time;

@@ -7,6 +7,7 @@ using Melsatia.Utilities;
 namespace SylaRio
 {
 	//The Opening message for MelsatiaStart
+	[System.Serializable]
 	public class MelsatiaStartMsgState : IMessageState
 	{
 		private string time;
@@ -52,6 +53,7 @@ namespace SylaRio
 		#endregion
 	}
 	
+	[System.Serializable]
 	public class MelsatiaStopMsgState : IMessageState
 	{
    
@@ -91,6 +93,7 @@ namespace SylaRio
 
 namespace SylaRio
 {
+	[System.Serializable]
 	public class TopicResultMsgState : IMessageState
 	{
 		/**

@@ -8,6 +8,7 @@ namespace SylaRio
 	/// <summary>
 	/// The state of a Page Request
 	/// </summary>
+	[System.Serializable]
 	public class PageMsgState : IMessageState
 	{
 		ArrayList time;

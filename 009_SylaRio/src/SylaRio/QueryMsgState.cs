@@ -8,6 +8,7 @@ namespace SylaRio
 	/// <summary>
 	/// The state of a QueryMs Request
 	/// </summary>
+	[System.Serializable]
 	public class QueryMsgState : IMessageState
 	{
 		Querytype type;

@@ -8,6 +8,7 @@ namespace SylaRio
 	/// <summary>
 	/// The state of a Rewrite Request
 	/// </summary>
+	[System.Serializable]
 	public class RewriteMsgState : IMessageState
 	{
 		ArrayList time;

@@ -23,6 +23,7 @@ namespace SylaRio
 		#endregion
 	}
 
+	[System.Serializable]
 	public class MessageImpl : IMessage
 	{
 		protected string _originatorId;
@@ -155,6 +156,7 @@ namespace SylaRio
 		}
 	}
 
+	[System.Serializable]
 	public class MessageStateImpl : IMessageState
 	{
 		protected string _key = null;

@@ -8,6 +8,7 @@ namespace SylaRio
 	/// <summary>
 	/// The state of a Topic Request
 	/// </summary>
+	[System.Serializable]
 	public class TopicMsgState : IMessageState
 	{
 		string subId;

@@ -6,6 +6,7 @@ namespace SylaRio
     /// <summary>
     /// The state of a TrayMsg Request
     /// </summary>
+    [System.Serializable]
     public class TrayMsgState : MessageStateImpl
     {
         /// <summary>

@@ -11,6 +11,7 @@ namespace SylaRio
 	/// Process, which appends the other's times. ToString gives the usage log record:
 	/// fields joined by controla, the times joined by controlb.
 	/// </summary>
+	[Serializable]
 	public abstract class TimedMsgState : MessageStateImpl
 	{
 		protected ArrayList time = new ArrayList();
@@ -46,6 +47,7 @@ namespace SylaRio
 	/// <summary>
 	/// The device was connected to or disconnected from the desktop.
 	/// </summary>
+	[Serializable]
 	public class DeviceStatusMsgState : TimedMsgState
 	{
 		public readonly Devicestatus Status;
@@ -64,6 +66,7 @@ namespace SylaRio
 	/// <summary>
 	/// A tab of the desktop pages was clicked.
 	/// </summary>
+	[Serializable]
 	public class TabClickedMsgState : TimedMsgState
 	{
 		public readonly Tabtype Tab;
@@ -82,6 +85,7 @@ namespace SylaRio
 	/// <summary>
 	/// The automatic update settings were changed.
 	/// </summary>
+	[Serializable]
 	public class UpdateSettingsMsgState : TimedMsgState
 	{
 		public readonly bool WebPackAutoUpdate;
@@ -104,6 +108,7 @@ namespace SylaRio
 	/// A pack or site subscription was deleted from the desktop ("Client") or a device. Each
 	/// deletion is its own record: the key holds the time.
 	/// </summary>
+	[Serializable]
 	public class SubsDeleteMsgState : MessageStateImpl
 	{
 		public readonly string SubsId;
@@ -141,6 +146,7 @@ namespace SylaRio
 	/// <summary>
 	/// The state of a site update, sent by the site update manager to the status windows.
 	/// </summary>
+	[Serializable]
 	public class SiteStatusMsgState : MessageStateImpl
 	{
 		public enum SiteStateEnum
