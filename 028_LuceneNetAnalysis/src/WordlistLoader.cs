@@ -110,11 +110,10 @@ namespace Lucene.Net.Analysis
             // The returned table is wrapped for synchronized access, unlike the set from
             // GetWordSet.
             System.Collections.Hashtable stopTable = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable());
-            System.Collections.IEnumerator enumerator = wordSet.GetEnumerator();
+            System.Collections.IEnumerator enumerator = wordSet.Keys.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                // The cast works because GetWordSet only stores strings, but enumerating a
-                // Hashtable directly yields DictionaryEntry items, not the keys.
+                // The cast works because GetWordSet only stores strings.
                 System.String stopWord = (System.String)enumerator.Current;
                 stopTable[stopWord] = stopWord;
             }

@@ -9,11 +9,6 @@ namespace Lucene.Net.Search
     public abstract class Query
     {
         internal abstract L48Search.Query To48();
-
-        public override string ToString()
-        {
-            return To48().ToString();
-        }
     }
 
     /// <summary>A query the 4.8 query parser made.</summary>
