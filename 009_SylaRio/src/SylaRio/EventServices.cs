@@ -241,6 +241,10 @@ namespace SylaRio
 				mtarrayList.Add(Convert.ToInt32(MiscMessageType.TopicResultMsg));
 				mtarrayList.Add(Convert.ToInt32(MiscMessageType.MelsatiaStartMsg));
 				mtarrayList.Add(Convert.ToInt32(MiscMessageType.MelsatiaStopMsg));
+				mtarrayList.Add(Convert.ToInt32(MiscMessageType.TabClickedMsg));
+				mtarrayList.Add(Convert.ToInt32(MiscMessageType.UpdateSettingsMsg));
+				mtarrayList.Add(Convert.ToInt32(MiscMessageType.DeviceStatusMsg));
+				mtarrayList.Add(Convert.ToInt32(MiscMessageType.SubsDeleteMsg));
 
 				msgArrayList.AddRange(mtarrayList);
 				// The All and Tracking categories get the same set of message types.
