@@ -87,6 +87,7 @@ namespace Melsatia.Util
 	/// <summary>
 	/// Field order must match the native structure, because it is marshalled by position.
 	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
 	class SHELLEXECUTEEX
 	{
 		public uint cbSize;
