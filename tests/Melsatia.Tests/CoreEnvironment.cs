@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+
+namespace Melsatia.Tests
+{
+	/// <summary>
+	/// The data folder is a fresh temp folder (MELSATIA_DATA_PATH); each test runs in the output
+	/// folder (Config.xml, db.xsd, LanguageResources are opened relative to it) and restores the
+	/// working directory afterwards, as the other test assemblies share the process.
+	/// </summary>
+	public abstract class CoreEnvironment : IDisposable
+	{
+		public static readonly string DataFolder;
+		public static readonly string BinFolder = Path.GetDirectoryName(typeof(CoreEnvironment).Assembly.Location);
+		private readonly string savedDirectory;
+
+		static CoreEnvironment()
+		{
+			DataFolder = Path.Combine(Path.GetTempPath(), "melsatia-core-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(DataFolder);
+			Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
+		}
+
+		protected CoreEnvironment()
+		{
+			savedDirectory = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(BinFolder);
+		}
+
+		public static string TempFolder()
+		{
+			string path = Path.Combine(DataFolder, Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(path);
+			return path;
+		}
+
+		public void Dispose()
+		{
+			Directory.SetCurrentDirectory(savedDirectory);
+		}
+	}
+}
