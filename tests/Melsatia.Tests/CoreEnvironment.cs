@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 
+// The tests share the process-wide data store, settings and language state: one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Melsatia.Tests
 {
 	/// <summary>
