@@ -114,17 +114,28 @@ namespace Melsatia.XMLStore
 			return rows.Length > 0 ? rows[0] : null;
 		}
 
+		private static T[] Map<T>(Converter<DataRow, T> convert, DataRow[] rows)
+		{
+			return Array.ConvertAll(rows, convert);
+		}
+
+		/// <summary>
+		/// Marks the row and the rows nested in it (a subscription's stores) deleted.
+		/// </summary>
+		private static void DeleteWithChildren(DataRow row)
+		{
+			foreach (DataRelation rel in row.Table.ChildRelations)
+				foreach (DataRow child in row.GetChildRows(rel))
+					child.Delete();
+			row.Delete();
+		}
+
 		private bool Delete(DataRow[] rows)
 		{
 			if (rows.Length == 0)
 				return false;
 			foreach (DataRow row in rows)
-			{
-				foreach (DataRelation rel in row.Table.ChildRelations)
-					foreach (DataRow child in row.GetChildRows(rel))
-						child.Delete();
-				row.Delete();
-			}
+				DeleteWithChildren(row);
 			rows[0].Table.DataSet.AcceptChanges();
 			db.Commit();
 			return true;
@@ -229,13 +240,6 @@ namespace Melsatia.XMLStore
 			return user;
 		}
 
-		private static User[] ToUsers(DataRow[] rows)
-		{
-			User[] users = new User[rows.Length];
-			for (int i = 0; i < rows.Length; i++)
-				users[i] = ToUser(rows[i]);
-			return users;
-		}
 
 		/// <summary>
 		/// The active user, else the first one; null when there is none.
@@ -264,7 +268,7 @@ namespace Melsatia.XMLStore
 		{
 			lock (_syncRoot)
 			{
-				return ToUsers(Rows(MelsatiaEntity.user, null, null));
+				return Map<User>(ToUser, Rows(MelsatiaEntity.user, null, null));
 			}
 		}
 
@@ -316,13 +320,6 @@ namespace Melsatia.XMLStore
 			return store;
 		}
 
-		private static IStore[] ToStores(DataRow[] rows)
-		{
-			IStore[] stores = new IStore[rows.Length];
-			for (int i = 0; i < rows.Length; i++)
-				stores[i] = ToStore(rows[i]);
-			return stores;
-		}
 
 		public IStore GetStore(Guid storeId)
 		{
@@ -349,7 +346,7 @@ namespace Melsatia.XMLStore
 		{
 			lock (_syncRoot)
 			{
-				return ToStores(Rows(MelsatiaEntity.store, null, null));
+				return Map<IStore>(ToStore, Rows(MelsatiaEntity.store, null, null));
 			}
 		}
 
@@ -357,7 +354,7 @@ namespace Melsatia.XMLStore
 		{
 			lock (_syncRoot)
 			{
-				return ToStores(Rows(MelsatiaEntity.store, "UserName", userName));
+				return Map<IStore>(ToStore, Rows(MelsatiaEntity.store, "UserName", userName));
 			}
 		}
 
@@ -572,12 +569,7 @@ namespace Melsatia.XMLStore
 				if (old.Length > 0 && !replace)
 					return false;
 				foreach (DataRow r in old)
-				{
-					foreach (DataRelation rel in r.Table.ChildRelations)
-						foreach (DataRow child in r.GetChildRows(rel))
-							child.Delete();
-					r.Delete();
-				}
+					DeleteWithChildren(r);
 				DataRow row = new SubscriptionDataBaseObject(subscription).GetRow();
 				return db.AddRow(row, MelsatiaEntity.subscription);
 			}
@@ -721,13 +713,6 @@ namespace Melsatia.XMLStore
 			return package;
 		}
 
-		private static Package[] ToPackages(DataRow[] rows)
-		{
-			Package[] packages = new Package[rows.Length];
-			for (int i = 0; i < rows.Length; i++)
-				packages[i] = ToPackage(rows[i]);
-			return packages;
-		}
 
 		public Package GetPackage(string packageNumber)
 		{
@@ -742,7 +727,7 @@ namespace Melsatia.XMLStore
 		{
 			lock (_syncRoot)
 			{
-				return ToPackages(Rows(MelsatiaEntity.package, "packagesubscription", subscriptionId));
+				return Map<Package>(ToPackage, Rows(MelsatiaEntity.package, "packagesubscription", subscriptionId));
 			}
 		}
 
