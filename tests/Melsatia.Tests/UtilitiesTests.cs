@@ -46,6 +46,24 @@ namespace Melsatia.Tests
 		}
 
 		[Fact]
+		public void PersistentQKeepsItsItemsAcrossCloseAndReopen()
+		{
+			string folder = TempFolder();
+			PersistentQ queue = new PersistentQ(folder);
+			queue.Enqueue("first");
+			queue.Enqueue("second");
+			queue.Enqueue("third");
+			Assert.Equal("first", queue.Dequeue());
+			queue.Close();
+
+			PersistentQ reopened = new PersistentQ(folder);
+			Assert.Equal(2, reopened.Count);
+			Assert.Equal("second", reopened.Dequeue());
+			Assert.Equal("third", reopened.Dequeue());
+			Assert.Null(reopened.Dequeue());
+		}
+
+		[Fact]
 		public void MelsatiaSettingsReadsConfigXml()
 		{
 			Assert.Equal(9766, MelsatiaSettings.Instance.Port);
