@@ -282,7 +282,7 @@ namespace P2P
 			System.Net.WebProxy	proxy = null;
 			try
 			{
-				Melsatia.Settings.MelsatiaAppSettings	appsettings = Melsatia.XMLStore.MetaDataStore.Instance.GetMelsatiaAppSettings();
+				Melsatia.Settings.MelsatiaAppSettings	appsettings = Melsatia.Settings.MelsatiaAppSettings.Instance;
 				if (appsettings != null)
 				{
 					proxy = appsettings.Proxy;

@@ -13,7 +13,8 @@ using Melsatia.HelpAbout;
 using Melsatia.Config;
 using Melsatia.Utilities;
 using Melsatia.Exceptions;
-using LanguageSetting;
+using Melsatia.LanguageSetting;
+using WrapperServices;
 
 namespace SylaRio
 {
@@ -165,7 +166,7 @@ namespace SylaRio
 				for (int i=0; i<subs.Length; i++)
 				{
 					// Null entries and non-PACK subscriptions are skipped and sent as they are.
-					if ((subs[i] != null) && (subs[i].Type == Subscription.SubscriptionType.PACK))
+					if ((subs[i] != null) && (subs[i].Type == Subscription.SubscriptionType.Subscription))
 					{
 						// Only ids containing '^' or ':' are rewritten. The new id is stored back
 						// into the caller's array, so the caller sees the change after this
@@ -205,7 +206,7 @@ namespace SylaRio
 			{
 				// Any entry that is null or not a PACK is set to null in the caller's array and
 				// logged. doGetUpdate then passes over it.
-				if ((subscriptions[i] != null) && (subscriptions[i].Type == Subscription.SubscriptionType.PACK))
+				if ((subscriptions[i] != null) && (subscriptions[i].Type == Subscription.SubscriptionType.Subscription))
 				{
 					// Subscription info is fetched only when no update server URL is known. Packs
 					// that already have one are sent as they are.

@@ -129,7 +129,7 @@ namespace SylaRio
         private bool InstallPacks()
         {
             System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Package>> subscriptionMap = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Package>>();
-            System.Collections.Generic.List<Subscriptions.Subscription> subscriptions = new System.Collections.Generic.List<Subscriptions.Subscription>();
+            System.Collections.Generic.List<Melsatia.Subscriptions.Subscription> subscriptions = new System.Collections.Generic.List<Melsatia.Subscriptions.Subscription>();
             bool status = true;
             try
             {
@@ -144,7 +144,7 @@ namespace SylaRio
                     return false;
                 }
 
-                foreach (Subscriptions.Subscription subscription in GetSubscriptions(doc1.SelectNodes("/DataStore/subscription")))
+                foreach (Melsatia.Subscriptions.Subscription subscription in GetSubscriptions(doc1.SelectNodes("/DataStore/subscription")))
                 {
                     subscriptions.Add(subscription);
                     // Dictionary.Add throws on a duplicate subscription id, so two entries with
@@ -172,7 +172,7 @@ namespace SylaRio
 
                 foreach (var subscription in subscriptions)
                 {
-                    if (Store.StoreManager.Instance.AddSubscription(subscription))
+                    if (Melsatia.Store.StoreManager.Instance.AddSubscription(subscription))
                     {
                         LOG.Info("Added subscription :" + subscription.Id);
                         // Status is reset for each subscription, so the value returned reflects
@@ -188,7 +188,7 @@ namespace SylaRio
                     {
                         foreach (var package in subscriptionMap[subscription.Id])
                         {
-                            if (XMLStore.MetaDataStore.Instance.AddPackage(package))
+                            if (Melsatia.XMLStore.MetaDataStore.Instance.AddPackage(package))
                             {
                                 LOG.Info("Added Package :" + package.Number + " for " + subscription.Id);
                             }
@@ -212,7 +212,7 @@ namespace SylaRio
                                 subscription.NextUpdateDueTime = System.DateTime.MaxValue;
                             else if (subscription.AutoUpdateFrequency > 0)
                                 subscription.NextUpdateDueTime = System.DateTime.Now.AddHours(subscription.AutoUpdateFrequency);
-                            if (Store.StoreManager.Instance.UpdateSubscription(subscription))
+                            if (Melsatia.Store.StoreManager.Instance.UpdateSubscription(subscription))
                             {
                                 LOG.Info("Updated subscription :" + subscription.Id);
                             }
@@ -245,7 +245,7 @@ namespace SylaRio
                 {
                     // The type is set inside the child loop, so a subscription element without
                     // child nodes keeps its default type.
-                    subscriptions[i].Type = Melsatia.Subscriptions.Subscription.SubscriptionType.Web;
+                    subscriptions[i].Type = Melsatia.Subscriptions.Subscription.SubscriptionType.Subscription;
                     switch (node1.Name)
                     {
                         case "SubscriptionID":

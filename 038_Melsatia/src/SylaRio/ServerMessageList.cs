@@ -13,6 +13,7 @@ using Melsatia.Utilities;
 using Melsatia.Settings;
 using Melsatia.XMLStore;
 using Melsatia.SessionManager;
+using WrapperServices;
 
 namespace SylaRio
 {
@@ -68,7 +69,7 @@ namespace SylaRio
             try
             {
                     ServerMsg[] msgs = null;
-                    msgs = ServiceManager.W2G.doGetServerMsg(SessionService.Instance.Cookie, UpdateManager.Instance.GetCurrentVersion(), GetLastMessageId(), LanguageSetting.LanguageOptions.GetLanguageCountryCode());
+                    msgs = ServiceManager.W2G.doGetServerMsg(SessionService.Instance.Cookie, UpdateManager.Instance.GetCurrentVersion(), GetLastMessageId(), Melsatia.LanguageSetting.LanguageOptions.GetLanguageCountryCode());
                     lock (m_MessageTable)
                     {
                         foreach (ServerMsg msg in msgs)

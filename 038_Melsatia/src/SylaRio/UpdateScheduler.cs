@@ -48,9 +48,9 @@ namespace SylaRio
         private bool m_siteTimerOn = false;
 
         private Subscription.SubscriptionType m_packType = 
-                                      Subscription.SubscriptionType.UPDATE_PACK;
+                                      Subscription.SubscriptionType.Subscription;
         private Subscription.SubscriptionType m_siteType = 
-                                      Subscription.SubscriptionType.UPDATE_SITE;
+                                      Subscription.SubscriptionType.MySites;
 
         #region Singleton
 

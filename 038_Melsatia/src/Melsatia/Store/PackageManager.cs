@@ -308,7 +308,7 @@ namespace Melsatia.Store
         /// local folders.
         /// </summary>
         public static Package PackageFromRemotePackage(
-            SylaRio.Package remotePackage)
+            WrapperServices.Package remotePackage)
         {
             Package package = new Package();
             package.Number = remotePackage.id;

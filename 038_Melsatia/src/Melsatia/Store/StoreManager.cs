@@ -168,7 +168,7 @@ namespace Melsatia.Store
                         // subscriptions, and below zero searches Site subscriptions.
                         Subscription[] subs = GetSubscriptions(
                                                 store.Id,
-                                                (id >= 0) ? Subscription.SubscriptionType.RSS : Subscription.SubscriptionType.Site
+                                                (id >= 0) ? Subscription.SubscriptionType.Subscription : Subscription.SubscriptionType.MySites
                                                );
                         for (int i = 0; i < subs.Length; ++i)
                         {
@@ -210,7 +210,7 @@ namespace Melsatia.Store
         public Subscription[] GetSiteSubscriptionByTag(Guid storeID, String tagName)
         {
             ArrayList subscriptionList = new ArrayList();
-            Subscription[] subscriptions = GetSubscriptions(storeID, Subscription.SubscriptionType.Site);
+            Subscription[] subscriptions = GetSubscriptions(storeID, Subscription.SubscriptionType.MySites);
 
             for (int i = 0; i < subscriptions.Length; ++i)
             {
@@ -241,7 +241,7 @@ namespace Melsatia.Store
             ArrayList subscriptionList = new ArrayList();
             Subscription[] subs = GetSubscriptions(
                                     store.Id,
-                                    (category >= 0) ? Subscription.SubscriptionType.RSS : Subscription.SubscriptionType.Site
+                                    (category >= 0) ? Subscription.SubscriptionType.Subscription : Subscription.SubscriptionType.MySites
                                 );
 
             // Zero and negative categories mean "all of that type": 0 returns every RSS
@@ -287,7 +287,7 @@ namespace Melsatia.Store
         /// <returns>All my sites</returns>
         public MySites.Site[] GetMySite()
         {
-            return MetaDataStore.Instance.GetSubscriptions(Subscription.SubscriptionType.Site) as Site[];
+            return MetaDataStore.Instance.GetSubscriptions(Subscription.SubscriptionType.MySites) as Site[];
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace Melsatia.Store
         /// <returns>Sites containing the store.</returns>
         public Site[] GetMySitesByStore(Guid storeId)
         {
-            return MetaDataStore.Instance.GetStoreSubscriptions(storeId, Subscription.SubscriptionType.Site) as Site[];
+            return MetaDataStore.Instance.GetStoreSubscriptions(storeId, Subscription.SubscriptionType.MySites) as Site[];
         }
 
         /// <summary>

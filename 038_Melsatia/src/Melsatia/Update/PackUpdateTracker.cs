@@ -105,7 +105,7 @@ namespace Melsatia.Update
 				time.ToString(), this.starttime.ToString(), 
 				this.success, this.message, this.totalbytes,this.packages, this.packAdded);
 			SylaRio.MessageImpl msgImpl =	new SylaRio.MessageImpl("Melsatia.PackUpdateManager",
-				System.Convert.ToInt32(SylaRio.PredefinedMessages.PackUpdateDone)
+				System.Convert.ToInt32(SylaRio.PredefinedMessages.LogAction)
 				);
 			msgImpl.Description="Tracking pack update message";
 			msgImpl.State=msg;

@@ -9,7 +9,7 @@ namespace Melsatia.Update
 	/// <summary>
 	/// Class that holds a package's download urls and fetch state
 	/// </summary>
-	internal class RemotePackage  : SylaRio.Package 
+	internal class RemotePackage  : WrapperServices.Package 
 	{
 		//Marker class for each package's fetch state
 		internal PackFetchInfo packageFetchState;
@@ -50,7 +50,7 @@ namespace Melsatia.Update
 		/// RemotePackage constructor.  Copies the package's fields and splits its comma separated urls into queues.
 		/// </summary>
 		/// <param name="package"></param>
-		internal RemotePackage(SylaRio.Package package)
+		internal RemotePackage(WrapperServices.Package package)
 		{
 			// Copies the inherited package fields one by one, so a field added to the base package
 			// type is not carried over unless it is added here.

@@ -76,10 +76,10 @@ namespace Melsatia.Update
         private void InitializeMessages()
         {
             ArrayList syncMessages = new ArrayList();
-            syncMessages.Add(Convert.ToInt32(PredefinedMessages.SUCCESS_SITE_UPD));
+            syncMessages.Add(Convert.ToInt32(PredefinedMessages.ActionCompleted));
 
             ArrayList statusMessages = new ArrayList();
-            statusMessages.Add(Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING));
+            statusMessages.Add(Convert.ToInt32(PredefinedMessages.ActionStatus));
 
             ArrayList commonMessages = new ArrayList();
             commonMessages.AddRange(syncMessages);
@@ -94,7 +94,7 @@ namespace Melsatia.Update
         /// Initializes a new instance of the <see cref="SiteUpdateManager"/> class.
         /// </summary>
         public SiteUpdateManager()
-            : base("Melsatia.SiteUpdateManager", MessageServiceType.Internal)
+            : base("Melsatia.SiteUpdateManager", MessageServiceType.Both)
         {
             this.InitializeMessages();
         }
@@ -178,7 +178,7 @@ namespace Melsatia.Update
                 while (this.updateSites.Count < 1)
                 {
                     SiteStatusMsgState msgState1 = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.DONE);
-                    SendStatusMessage(msgState1, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                    SendStatusMessage(msgState1, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
                     // Blocks until Enqueue pulses queueLock. A DONE status is sent on each wakeup
                     // with an empty queue so the status window shows idle.
                     Monitor.Wait(queueLock);
@@ -266,7 +266,7 @@ namespace Melsatia.Update
                         LOG.Error("Site with id: " + siteID + " not present in db");
                         this.Dequeue();
                         SiteStatusMsgState msgState = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.DONE);
-                        SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                        SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
                         continue;
                     }
 
@@ -286,21 +286,21 @@ namespace Melsatia.Update
                             mySitesManager = new MySitesManager(ss.type);
                         }
 
-                        currentSite.status = Utils.UIStatus.starting;
+                        currentSite.status = Utils.UIStatus.AVAILABLE;
                         mySitesManager.OnSiteUpdateStarted(ss.site.Name);
                         LOG.Info("Starting update for: " + ss.site.Name + ", UpdType: " + ss.type);
 
                         int noOfPages = 0;
                         long noOfBytes = 0;
                         string chunkId = string.Empty;
-                        UpdateStatusDetails updateStatus = new UpdateStatusDetails(UpdateStatus.NotStarted, UpdateErrorType.NoError);
+                        UpdateStatusDetails updateStatus = new UpdateStatusDetails(UpdateStatus.UNINITIALIZED, UpdateErrorType.NONE);
 
                         if (!this.safeCancel.StopRequested)
                         {
                             // Initialize frontier with seed urls set for the site
                             SiteUpdateStarted(ss.site);
 
-                            this.currentSite.status = Utils.UIStatus.downloading;
+                            this.currentSite.status = Utils.UIStatus.INPROGRESS;
                             this.mySitesManager.SitesInQueue = this.TotalSites;
                             // Downloads only the one site. The result is in updateStatus, and the
                             // chunk id, page count and byte count come back through the out
@@ -312,18 +312,18 @@ namespace Melsatia.Update
                         // saving the package and the sync signal.
                         if (!this.safeCancel.StopRequested)
                         {
-                            if (updateStatus.status == UpdateStatus.Completed || updateStatus.status == UpdateStatus.MostlyCompleted)
+                            if (updateStatus.status == UpdateStatus.DONE || updateStatus.status == UpdateStatus.MOSTLYDONE)
                             {
                                 // StoreSiteInfo must run before CloseSiteManager, because it reads
                                 // PackagePath and calls CreateBrowseUI on mySitesManager.
                                 this.StoreSiteInfo(ss.site.Id, chunkId);
-                                currentSite.status = Utils.UIStatus.saving;
+                                currentSite.status = Utils.UIStatus.INPROGRESS;
 
-                                if (updateStatus.status == UpdateStatus.Completed)
+                                if (updateStatus.status == UpdateStatus.DONE)
                                 {
                                     mySitesManager.OnSiteUpdateDone(ss.site, "UpdateDone");
                                 }
-                                else if (updateStatus.status == UpdateStatus.MostlyCompleted)
+                                else if (updateStatus.status == UpdateStatus.MOSTLYDONE)
                                 {
                                     mySitesManager.OnSiteUpdateDone(ss.site, "UpdateMostlyDone");
                                 }
@@ -339,20 +339,20 @@ namespace Melsatia.Update
                                 }
 
                                 SiteUpdateDone(ss.site,
-                                    ((updateStatus.status == UpdateStatus.Completed) ? "Site update done" : "Site update mostly done"),
+                                    ((updateStatus.status == UpdateStatus.DONE) ? "Site update done" : "Site update mostly done"),
                                     noOfPages,
                                     noOfBytes);
                             }
                             else
                             {
-                                currentSite.status = Utils.UIStatus.error;
+                                currentSite.status = Utils.UIStatus.ERROR;
                                 CloseSiteManager();
                                 SiteUpdateError(ss.site, "Site update didn't complete");
 
                                 // try again later if network is off
-                                if (updateStatus.status == UpdateStatus.Aborted && updateStatus.error == UpdateErrorType.NetDisconnected)
+                                if (updateStatus.status == UpdateStatus.EXCEPTION && updateStatus.error == UpdateErrorType.NONET)
                                 {
-                                    Services.UpdateScheduler.Instance.UpdateWhenNetIsBack(siteID);
+                                    SylaRio.UpdateScheduler.Instance.UpdateWhenNetIsBack(siteID);
                                 }
                             }
                         }
@@ -364,12 +364,12 @@ namespace Melsatia.Update
                         if (!this.safeCancel.StopRequested)
                         {
                             SiteStatusMsgState lowStorageMsg = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.LOWSTORAGE, currentSite.name, ss.type);
-                            SendStatusMessage(lowStorageMsg, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                            SendStatusMessage(lowStorageMsg, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
                         }
 
                         if (!this.safeCancel.StopRequested)
                         {
-                            currentSite.status = Utils.UIStatus.error;
+                            currentSite.status = Utils.UIStatus.ERROR;
                             SiteUpdateError(ss.site, "Not enough space to update site");
                         }
                     }
@@ -418,7 +418,7 @@ namespace Melsatia.Update
                 }
                 catch (Exception e)
                 {
-                    currentSite.status = Utils.UIStatus.error;
+                    currentSite.status = Utils.UIStatus.ERROR;
                     CloseSiteManager();
                     LOG.Error(e);
 
@@ -445,14 +445,14 @@ namespace Melsatia.Update
                         if (!this.safeCancel.StopRequested)
                         {
                             SiteStatusMsgState lowStorageMsg = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.LOWSTORAGE, currentSite.name, (ss != null ? ss.type : UpdateType.INDEX));
-                            SendStatusMessage(lowStorageMsg, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                            SendStatusMessage(lowStorageMsg, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
                         }
                     }
                     // Got an unknown exception.
                     else if (!this.safeCancel.StopRequested)
                     {
                         SiteStatusMsgState errMsg = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.ERROR, currentSite.name, (ss != null ? ss.type : UpdateType.INDEX));
-                        SendStatusMessage(errMsg, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                        SendStatusMessage(errMsg, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
                     }
 
                     // The failed site is always removed, so a site that keeps failing cannot hold
@@ -594,7 +594,7 @@ namespace Melsatia.Update
         {
             IStore myStore = StoreManager.Instance.GetLocalStore();
             ArrayList mySubsList = new ArrayList(StoreManager.Instance.GetSiteSubscriptionByTag(myStore.Id, filterSite));
-            Subscription[] mySubs = this.GetSortedSuscriptions(mySubsList, SubscriptionCompareField.CREATIONTIME, startSiteNo, noOfSites);
+            Subscription[] mySubs = this.GetSortedSuscriptions(mySubsList, SubscriptionCompareField.CreatedOn, startSiteNo, noOfSites);
             ArrayList retVal = new ArrayList();
             for (int i = 0; i < mySubs.Length; i++)
             {
@@ -642,7 +642,7 @@ namespace Melsatia.Update
             try
             {
                 Subscription[] retSubs = (Subscription[]) subsList.ToArray(typeof(Subscription));
-                SubscriptionCompareClass subsCompare = new SubscriptionCompareClass(sortBy, SubscriptionCompareOrder.DESCENDING);
+                SubscriptionCompareClass subsCompare = new SubscriptionCompareClass(sortBy, SubscriptionCompareOrder.Descending);
                 // Sorted newest first by creation time before the page is taken, so the page
                 // boundaries stay stable.
                 Array.Sort(retSubs, subsCompare);
@@ -688,7 +688,7 @@ namespace Melsatia.Update
             ArrayList retVal = new ArrayList();
             try
             {
-                int uiStatusInt = Convert.ToInt32(Utils.UIStatus.pending);
+                int uiStatusInt = Convert.ToInt32(Utils.UIStatus.NORMAL);
                 ArrayList siteIdList = new ArrayList();
                 lock (queueLock)
                 {
@@ -725,7 +725,7 @@ namespace Melsatia.Update
                         }
                         else
                         {
-                            msg = SiteDetails.GetUIStatus(Utils.UIStatus.queued, ref uiStatusInt);
+                            msg = SiteDetails.GetUIStatus(Utils.UIStatus.INQUEUE, ref uiStatusInt);
                         }
 
                         retVal.Add(new Utils.UIStatusDetails((string) siteIdList[i], "local", uiStatusInt, msg, lastUpdatedTime));
@@ -935,7 +935,7 @@ namespace Melsatia.Update
             if (isCancel)
             {
                 SiteStatusMsgState msgState = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.CANCELLING, currentSite.name, UpdateType.INDEX);
-                SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
             }
 
             // Set before the manager is cancelled, so the worker's StopRequested checks skip
@@ -976,7 +976,7 @@ namespace Melsatia.Update
             if (isCancel)
             {
                 SiteStatusMsgState msgState = new SiteStatusMsgState(SiteStatusMsgState.SiteStateEnum.CANCELLED, currentSite.name, UpdateType.INDEX);
-                SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.SITE_UPDATE_RUNNING), "Site update status message");
+                SendStatusMessage(msgState, Convert.ToInt32(PredefinedMessages.ActionStatus), "Site update status message");
             }
         }
 
@@ -1161,7 +1161,7 @@ namespace Melsatia.Update
             //Using thread so that Cancel() returns immediately.
             if (saveData)
             {
-                SafeThread safeCancelThread = new SafeThread("SaveCancelSiteUpdatesThread", this.SaveAndCancelUpdates);
+                SafeThread safeCancelThread = new SafeThread("SaveCancelSiteUpdatesThread", new WaitCallback(this.SaveAndCancelUpdates));
                 // Cancelling runs on a pool thread so the caller, such as the status-window
                 // message handler, returns at once; the true state is what CancelAllUpdates reads
                 // as a user cancel.
@@ -1169,7 +1169,7 @@ namespace Melsatia.Update
             }
             else
             {
-                SafeThread safeCancelThread = new SafeThread("CancelSiteUpdatesThread", this.CancelAllUpdates);
+                SafeThread safeCancelThread = new SafeThread("CancelSiteUpdatesThread", new WaitCallback(this.CancelAllUpdates));
                 ThreadPool.QueueUserWorkItem(safeCancelThread.WrapPoolThread, true);
             }
         }

@@ -17,7 +17,7 @@ using Melsatia.Utilities;
 using SylaRio;
 using Melsatia.Exceptions;
 using WelraRio.XMLStore;
-using Melsatia.Registry;
+using Microsoft.Win32;
 using Melsatia.Store;
 
 namespace Melsatia.Update
@@ -95,7 +95,7 @@ namespace Melsatia.Update
         {
             //Build the packageInfo object
             Subscription[] subscriptions = new Subscription[] { subscription };
-            UpdateInfo packageInfo = null;
+            WrapperServices.UpdateInfo packageInfo = null;
             try
             {
                 Hashtable replies = ServiceManager.W2G.GetPackUpdateInfo(m_session.Cookie, subscriptions);
@@ -118,11 +118,11 @@ namespace Melsatia.Update
             }
 
             //Step 0: find the subscripitons that have updates available.
-            Services.Package[] tempPacks = packageInfo.packages;
+            WrapperServices.Package[] tempPacks = packageInfo.packages;
 
             PackageSet availablePacks = new PackageSet();
 
-            foreach(Services.Package p in tempPacks)
+            foreach(WrapperServices.Package p in tempPacks)
             {
                 RemotePackage av = new RemotePackage(p);
                 PackageKey key = av.Key;
@@ -343,10 +343,10 @@ namespace Melsatia.Update
 
             switch (sub.Type)
             {
-                case Subscription.SubscriptionType.SITE:
+                case Subscription.SubscriptionType.MySites:
                     m_siteManager.StartUpdate(subscriptionID, type);
                     break;
-                case Subscription.SubscriptionType.PACKAGE:
+                case Subscription.SubscriptionType.Subscription:
                     m_packManager.StartUpdate(subscriptionID, type);
                     break;
             }
@@ -478,7 +478,7 @@ namespace Melsatia.Update
             m_packManager.Start();
             m_siteManager.Start();
 
-		    Services.ServiceManager.Scheduler.Reset();			
+		    SylaRio.ServiceManager.Scheduler.Reset();			
 			
 			return true;
 		}

@@ -16,8 +16,9 @@ using Melsatia.XMLStore;
 using Melsatia.Database;
 using Melsatia.Subscriptions;
 using Melsatia.Env.PocketPc.Dialog;
-using Melsatia.Registry;
+using Microsoft.Win32;
 using Melsatia.Utilities;
+using SylaRio;
 
 namespace Melsatia.Users
 {
@@ -110,7 +111,7 @@ namespace Melsatia.Users
         {
             try
             {
-                bool deleted = MetaDataStore.Instance.DeleteEntity(MelsatiaEntity.USER, "id", userID.ToString());
+                bool deleted = MetaDataStore.Instance.DeleteEntity(MelsatiaEntity.user, "id", userID.ToString());
                 return deleted;
             }
             catch (Exception e)

@@ -18,7 +18,13 @@ namespace Melsatia.Utilities
 		/// <summary>A laptop install whose data path is kept relative to the data folder.</summary>
 		LaptopLocalMachine,
 		/// <summary>A laptop install sharing its data with the device over the network.</summary>
-		LaptopMyDeviceNetwork
+		LaptopMyDeviceNetwork,
+		/// <summary>Device locations (a memory card, the device's memory, the Pocket PC and Windows
+		/// CE programs) the shared code asks about; the desktop is never in them.</summary>
+		MEMORY_CARD,
+		INTERNAL_MEMORY,
+		MELSATIA_PPC_APP,
+		MELSATIA_WINCE
 	}
 
 	/// <summary>
