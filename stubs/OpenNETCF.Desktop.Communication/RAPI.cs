@@ -9,7 +9,7 @@ using System.IO;
 
 namespace OpenNETCF.Desktop.Communication
 {
-	public class RAPI : IDisposable
+	public partial class RAPI : IDisposable
 	{
 		public const string StorageCardMarker = ".storagecard";
 		private const int FILE_ATTRIBUTE_DIRECTORY = 16;
@@ -47,6 +47,8 @@ namespace OpenNETCF.Desktop.Communication
 			connected = DevicePresent;
 			if (connected && ActiveSyncConnect != null)
 				ActiveSyncConnect(this, EventArgs.Empty);
+			if (connected && RAPIConnected != null)
+				RAPIConnected();
 		}
 
 		public void Disconnect()
@@ -103,7 +105,7 @@ namespace OpenNETCF.Desktop.Communication
 			}
 			foreach (string f in Directory.GetFiles(dir, pattern))
 			{
-				if (Path.GetFileName(f) == StorageCardMarker)
+				if (Path.GetFileName(f) == StorageCardMarker || Path.GetFileName(f) == CERegistry.RegistryFileName)
 					continue;
 				list.Add(new FileInformation(Path.GetFileName(f), (int)File.GetAttributes(f) & ~FILE_ATTRIBUTE_DIRECTORY, new FileInfo(f).Length));
 			}

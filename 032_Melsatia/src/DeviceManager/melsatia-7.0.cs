@@ -78,7 +78,13 @@ namespace DeviceManager
 		{
 			NOTINSTALLED, 
 			INSTALLED,
-			NEVERINSTALL			
+			NEVERINSTALL,
+			/// <summary>
+			/// MelsatiaRegistry reads a stored 1 as OUTDATED: installed, maybe older than the
+			/// bundled build, so it is the same state as INSTALLED. A stored 2 reads as CURRENT.
+			/// </summary>
+			OUTDATED = INSTALLED,
+			CURRENT
 		};
 		
 		public abstract IDeviceSetting.INSTALLSTATUS readDeviceInstallKey();

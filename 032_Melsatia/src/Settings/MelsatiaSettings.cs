@@ -141,6 +141,11 @@ namespace Melsatia.Settings
 
                             m_nvlSettings.Add("collapsetype", node.Attributes["value"].Value);
                             break;
+
+                        case "memorycardroot":
+
+                            m_nvlSettings.Add("memorycardroot", node.Attributes["value"].Value);
+                            break;
                     }
                 }
             }
@@ -281,6 +286,23 @@ namespace Melsatia.Settings
             {
                 // For example, a data path of C:\Data gives C:\Data\Melsatia.
                 return Path.Combine(m_nvlSettings.Get(MELSATIAPATH), "Melsatia");
+            }
+        }
+
+        /// <summary>
+        /// The folder whose subfolders stand for the memory cards in the machine's card slots
+        /// (empty when Config.xml names none).
+        /// </summary>
+        public string MemoryCardRoot
+        {
+            get
+            {
+                string root = m_nvlSettings.Get("memorycardroot");
+                return root == null ? string.Empty : root;
+            }
+            set
+            {
+                m_nvlSettings.Set("memorycardroot", value);
             }
         }
 

@@ -6,6 +6,10 @@ namespace Melsatia.Store
         /// Tells whether a sync reports on a card in a connected device or on local storage.
         /// </summary>
         DeviceCard,
-        LocalCard
+        LocalCard,
+        /// <summary>
+        /// A sync reported by a device over its link, which names no card.
+        /// </summary>
+        None
     }
 }

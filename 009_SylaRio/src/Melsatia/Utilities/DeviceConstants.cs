@@ -55,6 +55,10 @@ namespace Melsatia.Utilities
 
 		public static readonly string DEVICEINSTALLATION="DeviceInstaller";
 		public static string DeviceCalroNixExe = "DeviceCalroNix.exe";
+		/// <summary>
+		/// The device's starter program beside DeviceCalroNix.exe; neither can be deleted while it runs.
+		/// </summary>
+		public static readonly string DEVICE_MELSATIA_INFO_FILE = "DeviceMelsatiaStart.exe";
 		public static readonly string DEFAULT_PROGRAM_FILES = "\\Program Files";
 
 		public DeviceConstants()

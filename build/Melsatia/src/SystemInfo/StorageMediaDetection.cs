@@ -42,7 +42,7 @@ namespace Melsatia.SystemInfo
 	/// Finds the machine's drives: the removable ones are memory cards, the fixed ones local
 	/// drives.
 	/// </summary>
-	public class StorageMediaDetection
+	public partial class StorageMediaDetection
 	{
 		private static StorageMediaDetection _self = null;
 		private static object _syncRoot = new object();
@@ -79,6 +79,7 @@ namespace Melsatia.SystemInfo
 				if (d.DriveType == DriveType.Removable && d.IsReady)
 					cards.Add(ToInfo(d));
 			}
+			cards.AddRange(ListCardFolders());
 			return cards;
 		}
 
