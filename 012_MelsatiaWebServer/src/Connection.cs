@@ -291,6 +291,11 @@ namespace Melsatia.WebServer
             WriteEntireResponseFromString(statusCode, contentType, string.Empty, body, keepAlive);
         }
 
+        public void WriteEntireResponseFromString(int statusCode, string contentType, string body)
+        {
+            WriteEntireResponseFromString(statusCode, contentType, body, false);
+        }
+
         public void WriteRedirect(string path)
         {
             string headers = "Location: " + path + "\r\n";

@@ -270,7 +270,11 @@ namespace Melsatia.WebServer
 		{
 			if (subsId != null)
 			{
+#if DEVICE
 				Subscription mySubs = DeviceStoreManager.Instance.GetSubscriptionById(subsId);
+#else
+				Melsatia.Subscriptions.Subscription mySubs = StoreManager.Instance.GetSubscription(subsId);
+#endif
 				if (mySubs != null)
 				{
 					// The search algorithm is read from the subscription's "sa" parameter. It is

@@ -366,7 +366,9 @@ namespace Melsatia.WebServer
                 {
                     // On out of memory the store cache and searchers are cleared and a collection
                     // is forced before the error page is built.
+#if DEVICE
                     DeviceStoreManager.Instance.ClearCache();
+#endif
                     GC.Collect();
                     SubscriptionBUI.Instance.ClearSearchers();
                     LOG.Error("OUT OF MEMORY in WebRequest: CLEANUP DONE");

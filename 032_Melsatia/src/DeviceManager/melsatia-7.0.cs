@@ -84,7 +84,7 @@ namespace DeviceManager
 			/// bundled build, so it is the same state as INSTALLED. A stored 2 reads as CURRENT.
 			/// </summary>
 			OUTDATED = INSTALLED,
-			CURRENT
+			CURRENT = 3
 		};
 		
 		public abstract IDeviceSetting.INSTALLSTATUS readDeviceInstallKey();
@@ -126,7 +126,8 @@ namespace Melsatia.Subscriptions
 			{
 				Subscription,
 				MySites, 
-				Any
+				Any,
+				EditorPicks
 			}; 
 
 			protected bool _imagecopyflag = true ;

@@ -36,7 +36,8 @@ namespace Melsatia.Settings
     {
         ON,
         THROTTLE,
-        OFF
+        OFF,
+        ASK_NEXT_TIME
     }
     #endregion
 	/// <summary>

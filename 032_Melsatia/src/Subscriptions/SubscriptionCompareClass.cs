@@ -11,6 +11,7 @@ namespace Melsatia.Subscriptions
         Id = 0,
             LastUpdatedTime,
             CreatedOn,
+            Name,
     } ;
 
     /// <summary>
@@ -100,6 +101,10 @@ namespace Melsatia.Subscriptions
                             {
                                 return DateTime.Compare(subscription1.CreatedOn, subscription2.CreatedOn);
                             }
+                        case SubscriptionCompareField.Name:
+                            {
+                                return String.Compare(subscription1.Name, subscription2.Name);
+                            }
                         default:
                             {
                                 // Id and any field value not listed compare as strings.
@@ -117,6 +122,10 @@ namespace Melsatia.Subscriptions
                         case SubscriptionCompareField.CreatedOn:
                             {
                                 return DateTime.Compare(subscription2.CreatedOn, subscription1.CreatedOn);
+                            }
+                        case SubscriptionCompareField.Name:
+                            {
+                                return String.Compare(subscription2.Name, subscription1.Name);
                             }
                         default:
                             {

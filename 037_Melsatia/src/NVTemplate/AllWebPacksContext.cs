@@ -33,7 +33,7 @@ namespace Melsatia.NVTemplate
             this.numWebpacks = UIHelper.GetNumber(noOfPacksToDisplay, Utils.NO_OF_PACKS_TO_DISPLAY_ALLWEBPACKS);
             this.packColumns = UIHelper.GetNumber(noOfPackColumns, Utils.NO_OF_PACK_COLUMNS_TO_DISPLAY_ALLWEBPACKS);
             this.filterByChannel = UIHelper.GetNumber(filterByChannel, 0);
-            this.sortPacksBy = UIHelper.GetFieldToSortBy(sortPacksBy, SubscriptionCompareField.NAME);
+            this.sortPacksBy = UIHelper.GetFieldToSortBy(sortPacksBy, SubscriptionCompareField.Name);
         }
 
         public override bool LoadContextState()
@@ -45,7 +45,7 @@ namespace Melsatia.NVTemplate
 
             ArrayList pcl = this.content.GetWebpackCollection(this.filterByChannel, this.sortPacksBy, this.webpackStartIndex, this.numWebpacks);
             int packStartNo = 1;
-            int totalPacks = this.content.GetTotalSubs(Subscription.SubscriptionType.ALL_PACKS_LIBRARY);
+            int totalPacks = this.content.GetTotalSubs(Subscription.SubscriptionType.Subscription);
 
             if (pcl.Count > 0)
             {
@@ -70,7 +70,7 @@ namespace Melsatia.NVTemplate
                 {
                     channelName = this.rm.GetString("AllChannel", Resource.Instance.CurrentCulture);
                 }
-                ArrayList pageCollection = this.content.GetPageCollection(this.webpackStartIndex, this.numWebpacks, totalMatches, 3, format, out currentPage);
+                ArrayList pageCollection = this.content.GetPageCollection(this.webpackStartIndex, this.numWebpacks, totalMatches, 3, format, ref currentPage);
                 packStartNo = (currentPage * this.numWebpacks) + 1;
                 int packEndNo = packStartNo + pcl.Count - 1;
 

@@ -264,7 +264,7 @@ namespace Melsatia.NVTemplate
                 // Get an object for comparisons on subscriptions based on the 
                 // comparison parameters
                 SubscriptionCompareClass subsComparer =
-                    new SubscriptionCompareClass(sortBy, SubscriptionCompareOrder.ASC);
+                    new SubscriptionCompareClass(sortBy, SubscriptionCompareOrder.Ascending);
 
                 // Sort the Subscriptions array
                 Array.Sort(subscriptions, subsComparer);
@@ -302,7 +302,7 @@ namespace Melsatia.NVTemplate
 		/// and providing the desired behaviour.
 		/// </summary>
 		/// <returns>ArrayList containing the list of tags</returns>
-        internal ArrayList GetAllSiteTags(string currentTag,ref int currentTagRefCount)
+        internal ArrayList GetAllSiteTags(string currentTag,out int currentTagRefCount)
         {
             ArrayList tagColl = new ArrayList();
             // Reset first so callers see 0 if an exception is thrown.
@@ -316,7 +316,7 @@ namespace Melsatia.NVTemplate
                 Hashtable tags = new Hashtable();
                 int tagCount = 0;
                 Subscription[] subscriptions = StoreManager.Instance.GetSubscriptions(deviceInfo.Id,
-                    Subscription.SubscriptionType.Site);
+                    Subscription.SubscriptionType.MySites);
                 for (int i = 0; i < subscriptions.Length; i++)
                 {
                     Site site = subscriptions[i] as Site;
@@ -652,7 +652,7 @@ namespace Melsatia.NVTemplate
 			}
 			Melsatia.Subscriptions.Subscription subscription =
 				Melsatia.Store.StoreManager.Instance.GetSubscription(searcherID);
-			if(subscription!=null && subscription.Type==Melsatia.Subscriptions.Subscription.SubscriptionType.Webpack)
+			if(subscription!=null && subscription.Type==Melsatia.Subscriptions.Subscription.SubscriptionType.Subscription)
 			{
 				return true;
 			}

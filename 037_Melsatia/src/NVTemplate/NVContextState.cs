@@ -61,7 +61,7 @@ namespace Melsatia.NVTemplate
 			this.siteStartIndex = UIHelper.GetStartIndex(siteStartIndex, 0);
 			this.noOfSitesToDisplay = UIHelper.GetNumber(noOfSitesToDisplay, Utils.NO_OF_SITES_TO_DISPLAY_ALLWEBSITES);
 			this.filterByTag = (filterByTag != null) ? UrlUtility.Decode(filterByTag) : string.Empty;
-			this.sortSitesBy = UIHelper.GetFieldToSortBy(sortSitesBy, SubscriptionCompareField.LastUpdated);
+			this.sortSitesBy = UIHelper.GetFieldToSortBy(sortSitesBy, SubscriptionCompareField.LastUpdatedTime);
 		}
 
 		public override bool LoadContextState()
@@ -75,7 +75,7 @@ namespace Melsatia.NVTemplate
 			ArrayList siteCollection = content.GetWebsiteCollection(filterByTag, sortSitesBy, siteStartIndex, noOfSitesToDisplay);
 
 			int startSiteNo = 1;
-			int totalSites = content.GetTotalSubs(Subscription.SubscriptionType.FromLibrary);
+			int totalSites = content.GetTotalSubs(Subscription.SubscriptionType.MySites);
 
 			//Site collection
 			if (siteCollection.Count > 0)
@@ -89,7 +89,7 @@ namespace Melsatia.NVTemplate
 				{
 					pagePath += "&tag=" + UrlUtility.Encode(filterByTag);
 				}
-				ArrayList pageCollection = content.GetPageCollection(siteStartIndex, noOfSitesToDisplay, totalSitesWithfilter, 3, pagePath, out totalPageNo);
+				ArrayList pageCollection = content.GetPageCollection(siteStartIndex, noOfSitesToDisplay, totalSitesWithfilter, 3, pagePath, ref totalPageNo);
 
 				startSiteNo = totalPageNo * noOfSitesToDisplay + 1;
 				int endSiteNo = startSiteNo + siteCollection.Count - 1;
@@ -138,7 +138,7 @@ namespace Melsatia.NVTemplate
 			nvContext.Put("NVNoSitesMessage1", rm.GetString("NVNoSitesMessage1", Resource.Instance.CurrentCulture));
 			nvContext.Put("NVNoSitesMessage2", rm.GetString("NVNoSitesMessage2", Resource.Instance.CurrentCulture));
 			nvContext.Put("NVNoSitesMessage3", rm.GetString("NVNoSitesMessage3", Resource.Instance.CurrentCulture));
-			if (MelsatiaLocation.Instance.LocationForMelsatia == Location.DESKTOP)
+			if (MelsatiaLocation.Instance.LocationForMelsatia == Location.FIXED)
 			{
 				nvContext.Put("RunningLocation", "desktop");
 			}

@@ -38,12 +38,12 @@ namespace Melsatia.NVTemplate
             numWebpacks = UIHelper.GetNumber (noOfPacksToDisplay, Utils.NO_OF_PACKS_TO_DISPLAY_SEARCHHOME);
             packColumns = UIHelper.GetNumber(noOfPackColumns, Utils.NO_OF_PACK_COLUMNS_TO_DISPLAY_SEARCHHOME); 
             this.filterByChannel = UIHelper.GetNumber (filterByChannel, 0); 
-            this.sortPacksBy = UIHelper.GetFieldToSortBy (sortPacksBy, Melsatia.Subscriptions.SubscriptionCompareField.Last_Updated);    
+            this.sortPacksBy = UIHelper.GetFieldToSortBy (sortPacksBy, Melsatia.Subscriptions.SubscriptionCompareField.LastUpdatedTime);    
             websiteStartIndex = UIHelper.GetStartIndex (siteStartIndex, 0); 
             numWebsites = UIHelper.GetNumber (noOfSitesToDisplay, Utils.NO_OF_SITES_TO_DISPLAY_SEARCHHOME); 
             // A missing tag becomes the empty string, which the template receives as FilterByTag.
             this.filterByTag = (filterByTag != null) ? UrlUtility.Decode(filterByTag) : string.Empty; 
-            this.sortSitesBy = UIHelper.GetFieldToSortBy (sortSitesBy, Melsatia.Subscriptions.SubscriptionCompareField.Last_Updated);
+            this.sortSitesBy = UIHelper.GetFieldToSortBy (sortSitesBy, Melsatia.Subscriptions.SubscriptionCompareField.LastUpdatedTime);
             Melsatia.Settings.MelsatiaAppSettingArgs melsatiaSetting = Melsatia.XMLStore.MetaDataStore.Instance.GetMelsatiaAppSettings();
             this.showNewFeatures = melsatiaSetting.ShowNewFeaturePopup;
             // Each popup flag is read once and cleared in the stored settings at once, so the
@@ -86,9 +86,9 @@ namespace Melsatia.NVTemplate
             nvContext.Put("WebpackCollection", webpackCollection);
             nvContext.Put("WebsiteCollection", websiteCollection);
             nvContext.Put("PackColumns", packColumns); 
-            int totalPacks = content.GetTotalSubs (Melsatia.Subscriptions.Subscription.SubscriptionType.Webpack);
+            int totalPacks = content.GetTotalSubs (Melsatia.Subscriptions.Subscription.SubscriptionType.Subscription);
             nvContext.Put("TotalNumPacks", totalPacks);
-            int totalSites = content.GetTotalSubs (Melsatia.Subscriptions.Subscription.SubscriptionType.Website); 
+            int totalSites = content.GetTotalSubs (Melsatia.Subscriptions.Subscription.SubscriptionType.MySites); 
             nvContext.Put("TotalNumSites", totalSites);
             // The pack message key differs from its context name, unlike the site messages.
             nvContext.Put("NVNoPacksMessage1", this.rm.GetString("NoPacksMessage1", Resource.Instance.CurrentCulture));
@@ -96,7 +96,7 @@ namespace Melsatia.NVTemplate
             nvContext.Put("NVNoSitesMessage2", this.rm.GetString("NVNoSitesMessage2", Resource.Instance.CurrentCulture));
             nvContext.Put("NVNoSitesMessage3", this.rm.GetString("NVNoSitesMessage3", Resource.Instance.CurrentCulture));
             // Any location other than Desktop is reported to the template as removable.
-            if (MelsatiaLocation.Instance.LocationForMelsatia == Location.Desktop)
+            if (MelsatiaLocation.Instance.LocationForMelsatia == Location.FIXED)
             {
                 nvContext.Put("RunningLocation", "desktop");
             }

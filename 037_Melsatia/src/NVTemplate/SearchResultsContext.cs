@@ -12,6 +12,9 @@ using log4net;
 
 namespace Melsatia.NVTemplate
 {
+	// The class, not the namespace Melsatia.SessionManager of the update-server session.
+	using SessionManager = Melsatia.WebServer.SessionManager;
+
 	/// <summary>
 	/// Fills the NVelocity context for the search results page, using the query, paging, session
 	/// and searcher scope.
@@ -111,13 +114,13 @@ namespace Melsatia.NVTemplate
 			}
 
 			int resultsRetrieved = 0;
-			ArrayList searchResults = resPg.GetSearchResults(queryText,this.searcherId,offset,noOfResults,out resultsRetrieved);
+			ArrayList searchResults = resPg.GetSearchResults(queryText,this.searcherId,offset,noOfResults,ref resultsRetrieved);
 			nvContext.Put("SearchResults",searchResults);
 
 			
 
-			MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent",(int)MiscMessageType.QUERY);
-			Querytype qType = Querytype.ALLQUERY;
+			MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent",(int)MiscMessageType.QueryMsg);
+			Querytype qType = Querytype.All;
 			string qInSubscription = string.Empty;
 			string contextSearcherId = string.Empty;
 
@@ -128,28 +131,28 @@ namespace Melsatia.NVTemplate
 			if (searcherId == null) //In all content search
 			{
 				msg.Description = "Tracking all search query message";
-				qType = Querytype.ALLQUERY;
+				qType = Querytype.All;
 				qInSubscription = rm.GetString("InAllContent", Resource.Instance.CurrentCulture);
 			}
 			else if(searcherId.Equals("0")) //In Web Packs search
 			{
 				msg.Description = "Tracking pack search query message";
                                 
-				qType = Querytype.ROOPACK;
+				qType = Querytype.Web;
 				qInSubscription = rm.GetString("InWebPacks", Resource.Instance.CurrentCulture);
 				contextSearcherId = searcherId;
 			}
 			else if(searcherId.Equals("-1")) //In Web Sites search
 			{
 				msg.Description = "Tracking site search query message";
-				qType = Querytype.SITE;
+				qType = Querytype.Site;
 				qInSubscription = rm.GetString("InWebSites", Resource.Instance.CurrentCulture);
 				contextSearcherId = searcherId;
 			}
 			else //In one of the web pack search
 			{
 				msg.Description = "Tracking topic search query message";
-				qType = Querytype.TOPIC;
+				qType = Querytype.Topic;
 				contextSearcherId = searcherId;
 
 				Subscription subscription = Melsatia.Store.StoreManager.Instance.GetSubscription(searcherId);
@@ -180,7 +183,7 @@ namespace Melsatia.NVTemplate
 
 			// The helper receives a zero-based offset, hence offset - 1, along with a window of 3
 			// page links. The {0} in the back link is left for it to fill with each page's offset.
-			ArrayList pageCollection =  content.GetPageCollection(offset-1,noOfResults,resultsRetrieved,3,strBackLink,out pageNum);
+			ArrayList pageCollection =  content.GetPageCollection(offset-1,noOfResults,resultsRetrieved,3,strBackLink,ref pageNum);
 
 			// The displayed range is derived from the page number. For example, page 2 with 10 per
 			// page starts at 21, and 4 hits end it at 24.

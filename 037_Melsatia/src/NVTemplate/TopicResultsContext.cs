@@ -94,7 +94,7 @@ namespace Melsatia.NVTemplate
                 string selectedTopic = UrlUtility.DoubleDecode(helper.GetTopicQuery(packUIHandler, this.qs));
 
                 // Track this event.
-                MessageImpl message = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TOPIC_RESULT_MESSAGE));
+                MessageImpl message = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TopicResultMsg));
                 message.Description = "Topic result message";
                 message.State = new TopicResultMsgState(DateTime.UtcNow.Ticks.ToString(),
                     this.queryTerm, sub.Name, title, searchResult.TotalResults.ToString(), this.flt, this.slt,
@@ -132,7 +132,7 @@ namespace Melsatia.NVTemplate
                     "&" + Utils.LUCENE_OFFSET + "={0}&flt=" + Uri.EscapeDataString(this.flt) + "&slt=" + Uri.EscapeDataString(this.slt) + "&" +
                     Utils.LUCENE_SEARCHERID + "=" + this.qs[Utils.LUCENE_SEARCHERID];
                     
-                    ArrayList pcl = this.content.GetPageCollection(this.offset - 1, this.len, searchResult.TotalResults, 3, fmt, out pageNo);
+                    ArrayList pcl = this.content.GetPageCollection(this.offset - 1, this.len, searchResult.TotalResults, 3, fmt, ref pageNo);
                     int currentResultNo = (pageNo * this.len) + 1;
                     int endResultNo = currentResultNo + searchResults.Count - 1;
 
@@ -264,7 +264,7 @@ namespace Melsatia.NVTemplate
                 {
                     //get the top topics
                     ArrayList topTopics = packHandler.GetOrderedTopics(encodedId);
-                    ArrayList tlist = packHandler.GetTopics(encodedId);
+                    Hashtable tlist = packHandler.GetTopics(encodedId);
 
                     foreach (string topicText in topTopics)
                     {

@@ -39,7 +39,7 @@ namespace SylaRio
         {
             // The range is start to start + numMessages - 1, which is entries 1 to 5. totalHits
             // receives the hit count.
-            return objSearch.GetSearchResultsForEP(start, start + numMessages - 1, out totalHits, searcherid, true);
+            return objSearch.GetSearchResultsForEP(start, start + numMessages - 1, ref totalHits, searcherid, true);
         }    
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace SylaRio
             // double-encoded because it is placed inside the fragment query.
             message.PackUrl = "http://"
                    + Melsatia.Utilities.Utils.GetLocalhost() + ":" +  9766 +
-                   Melsatia.Utilities.Utils.MELSATIA_TOKEN + "/search#" + WebServer.WebServer.MELSATIA_TOKEN +
+                   Melsatia.Utilities.Utils.MELSATIA_TOKEN + "/search#" + Melsatia.WebServer.WebServer.MELSATIA_TOKEN +
                    "/topics?searcherid=" + UrlUtility.DoubleEncode(searcherid) +
                    "&channelid=" + channelid;
              

@@ -12,6 +12,7 @@ using SylaRio;
 using Melsatia.Settings;
 using Melsatia.UpdateService;
 using Melsatia.Users;
+using Melsatia.Store;
 using Melsatia.Utilities;
 
 namespace Melsatia.WebServer

@@ -112,11 +112,11 @@ namespace Melsatia.WebServer
 				// This asks for a fixed page of ten hits, e.g. offset 1 gives the range 1 to 11.
 				int results = offset + 10;
 				
-				IndexType indexType = MelsatiaSettings.Instance.SearchIndexType;
+				SearchIndexTypes indexType = MelsatiaSettings.Instance.SearchIndexType;
 
 				//Do normal search
 				ArrayList searchResults = 
-					objSearch.GetSearchResults(checkQuery(strSearchText), start, results, out resultCount, searcherId);
+					objSearch.GetSearchResults(checkQuery(strSearchText), start, results, ref resultCount, searcherId);
 
 				int prevOffset = 0;
 				// Prev is only set from offset 11 upward, and it steps back by ten, e.g. offset 21
@@ -256,12 +256,12 @@ namespace Melsatia.WebServer
 				// the range is inclusive, e.g. offset 1 and len 10 gives 1 to 10.
 				int results = offset + len;
 				
-				IndexType indexType = MelsatiaSettings.Instance.SearchIndexType; 
+				SearchIndexTypes indexType = MelsatiaSettings.Instance.SearchIndexType; 
 
 				//Do normal search
 				ArrayList searchResults = new ArrayList();
 
-				searchResults = objSearch.GetTopicResults(searcherId, query, start, results - 1, out resultCount);
+				searchResults = objSearch.GetTopicResults(searcherId, query, start, results - 1, ref resultCount);
 
 				int prevOffset = 0;
 				if (offset >= 11)
@@ -389,7 +389,7 @@ namespace Melsatia.WebServer
 				// The bound is inclusive, e.g. offset 1 and results 10 gives an upper limit of 10.
 				int upperLimit = offset + results - 1;
 				
-				ArrayList searchList = objSearch.GetTopicResults(searcherId, query, offset, upperLimit, out totalHits);    
+				ArrayList searchList = objSearch.GetTopicResults(searcherId, query, offset, upperLimit, ref totalHits);    
 					
 				// Only if we got a non-null result set do we overwrite the default.
 				if (searchList != null)
@@ -470,7 +470,7 @@ namespace Melsatia.WebServer
             int resultsRetrieved = 0;
             try
             {
-                IndexType indexType = MelsatiaSettings.Instance.SearchIndexType; 
+                SearchIndexTypes indexType = MelsatiaSettings.Instance.SearchIndexType; 
 
 
                 ArrayList searchResults = new ArrayList();
@@ -487,7 +487,7 @@ namespace Melsatia.WebServer
                 }
 
                 //Do normal search
-                searchResults = objSearch.GetSearchResultsForEP(offset,offset + 4, out resultsRetrieved ,searcherId, ep_random);
+                searchResults = objSearch.GetSearchResultsForEP(offset,offset + 4, ref resultsRetrieved ,searcherId, ep_random);
 
                 // On an index error or zero hits, no editorpics element is added, and the empty
                 // xmldata document is still written to the cache file.

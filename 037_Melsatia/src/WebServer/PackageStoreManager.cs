@@ -323,14 +323,14 @@ namespace Melsatia.WebServer
                     }
                     // If the main store fails to open, Load returns false. Image and text failures
                     // are only logged, so a package can be served without them.
-                    Melsatia.PackageStore.PackageStore pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.PACKAGESTORE, Melsatia.PackageStore.PackageStore.ACCESS.READ_ONLY);
+                    Melsatia.PackageStore.PackageStore pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.HTML, Melsatia.PackageStore.PackageStore.ACCESS.READ);
                     _packages.Add(package_name, pk);
                     // A newly loaded package starts unlocked.
                     _deletable[package_name] = true;
 
                     try
                     {
-                        Melsatia.PackageStore.PackageStore image_pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.BIG_PACKAGESTORE, Melsatia.PackageStore.PackageStore.ACCESS.READ_ONLY);
+                        Melsatia.PackageStore.PackageStore image_pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.IMAGES, Melsatia.PackageStore.PackageStore.ACCESS.READ);
                         _packages.Add(package_name + "_image", image_pk);
                     }
                     catch (Exception ei)
@@ -339,7 +339,7 @@ namespace Melsatia.WebServer
                     }
                     try
                     {
-                        Melsatia.PackageStore.PackageStore text_pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.SMALL_PACKAGESTORE, Melsatia.PackageStore.PackageStore.ACCESS.READ_ONLY);
+                        Melsatia.PackageStore.PackageStore text_pk = Melsatia.PackageStore.PackageStore.CreatePackageStore(p.DataPath, Melsatia.PackageStore.PackageStore.TYPE.TEXT, Melsatia.PackageStore.PackageStore.ACCESS.READ);
                         _packages.Add(package_name + "_text", text_pk);
                     }
                     catch (Exception et)

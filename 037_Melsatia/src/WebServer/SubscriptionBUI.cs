@@ -141,7 +141,7 @@ namespace Melsatia.WebServer
                     Utils.SearcherIdType type = Utils.GetIdType(id);
 
                     switch(type) {
-                        case Utils.SearcherIdType.AllIds:
+                        case Utils.SearcherIdType.All:
                         default:
                             // Clearing also drops the empty-string entry set just above. Every id
                             // then reads as needing a rebuild, because GetRebuildSearchers treats
@@ -149,7 +149,7 @@ namespace Melsatia.WebServer
                             rebuildInfo.Clear();
                             break;
 
-                        case Utils.SearcherIdType.AllSites:
+                        case Utils.SearcherIdType.AllPacks:
                             rebuildInfo["0"] = true;
 
                             ArrayList sites = new ArrayList();
@@ -166,7 +166,7 @@ namespace Melsatia.WebServer
 
                             break;
 
-                        case Utils.SearcherIdType.AllChannels:
+                        case Utils.SearcherIdType.AllSites:
                             rebuildInfo["-1"] = true;
 
                             ArrayList channels = new ArrayList();
@@ -181,12 +181,12 @@ namespace Melsatia.WebServer
 
                             break;
 
-                        case Utils.SearcherIdType.SpecificChannel:
+                        case Utils.SearcherIdType.Site:
                             rebuildInfo["-1"] = true;
                             rebuildInfo[id] = true;
                             break;
 
-                        case Utils.SearcherIdType.SpecificSite:
+                        case Utils.SearcherIdType.Pack:
                             rebuildInfo["0"] = true;
                             rebuildInfo[id] = true;
                             break;
@@ -267,7 +267,7 @@ namespace Melsatia.WebServer
 
         private void HandlePackStatusMessage(IMessage message) 
         {
-            MessageImpl MyUpdateStatusMessage = new MessageImpl("Melsatia.PackUpdateManager", Convert.ToInt32(PredefinedMessages.UpdateStatusChanged));
+            MessageImpl MyUpdateStatusMessage = new MessageImpl("Melsatia.PackUpdateManager", Convert.ToInt32(PredefinedMessages.ActionStatus));
 
             // We are interested in the UpdateStatusChanged events only.
             if(MyUpdateStatusMessage.Equals(message))
@@ -281,7 +281,7 @@ namespace Melsatia.WebServer
 
         private void HandleMySiteStatusMessage(IMessage message) 
         {
-            MessageImpl MyUpdateStatusMessage = new MessageImpl("Melsatia.MySiteManager", Convert.ToInt32(PredefinedMessages.MySiteUpdateDone));
+            MessageImpl MyUpdateStatusMessage = new MessageImpl("Melsatia.MySiteManager", Convert.ToInt32(PredefinedMessages.ActionCompleted));
 
             // We are interested in the site update done events only.
             if(MyUpdateStatusMessage.Equals(message))
@@ -348,8 +348,8 @@ namespace Melsatia.WebServer
                 // updates leave the searchers as they are.
                 if(psea.Exception == null) {
                     // donwload all or download new packages
-                    if(psea.State == UpdateStatusMsgState.StateEnum.DownloadAll ||
-                        psea.State == UpdateStatusMsgState.StateEnum.DownloadNew) {
+                    if(psea.State == UpdateStatusMsgState.StateEnum.COMPLETED ||
+                        psea.State == UpdateStatusMsgState.StateEnum.COMPLETED) {
                         ReloadSearchers(psea.SubscriptionID, null);
                     }
                 }
@@ -473,15 +473,15 @@ namespace Melsatia.WebServer
                 Subscription[] subs = null;
 
                 switch(type) {
+                    case Utils.SearcherIdType.AllPacks:
+                        subs = StoreManager.Instance.GetSubscriptions(store.Id, Subscription.SubscriptionType.Subscription);
+                        break;
+
                     case Utils.SearcherIdType.AllSites:
-                        subs = StoreManager.Instance.GetSubscriptions(store.Id, Subscription.SubscriptionType.Channel);
+                        subs = StoreManager.Instance.GetSubscriptions(store.Id, Subscription.SubscriptionType.MySites);
                         break;
 
-                    case Utils.SearcherIdType.AllChannels:
-                        subs = StoreManager.Instance.GetSubscriptions(store.Id, Subscription.SubscriptionType.Site);
-                        break;
-
-                    case Utils.SearcherIdType.AllIds:
+                    case Utils.SearcherIdType.All:
                         subs = StoreManager.Instance.GetSubscriptions(store.Id);
                         break;
 
@@ -606,7 +606,7 @@ namespace Melsatia.WebServer
 
             // All Site subscriptions share the channel key "-1" with an empty name. Other
             // subscriptions go under each of their category ids.
-            if(sub.Type == Subscription.SubscriptionType.Site) {
+            if(sub.Type == Subscription.SubscriptionType.MySites) {
                 string key = "-1";
 
                 if(m_ChannelList.ContainsKey(key))	{

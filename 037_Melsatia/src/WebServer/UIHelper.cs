@@ -76,13 +76,13 @@ namespace Melsatia.WebServer
                     switch (Convert.ToInt32(sortBy))
                     {
                         case 0:
-                            retValue = SubscriptionCompareField.LastUpdated;
+                            retValue = SubscriptionCompareField.LastUpdatedTime;
                             break;
                         case 1:
-                            retValue = SubscriptionCompareField.DateCreated;
+                            retValue = SubscriptionCompareField.CreatedOn;
                             break;
                         case 2:
-                            retValue = SubscriptionCompareField.Title;
+                            retValue = SubscriptionCompareField.Name;
                             break;
                     }
                 }

@@ -144,7 +144,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     {
                         if (PTSSharing.ToLower().Trim().Contains("on"))
                         {
-                            appSettingargs.P2PState = P2PStateEnum.ENABLED;
+                            appSettingargs.P2PState = P2PStateEnum.ON;
                         }
                         else
                         {
@@ -169,7 +169,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     // acceptance and redirects.
                     try
                     {
-                        if (MelsatiaLocation.Instance.LocationForMelsatia == Location.INSTALLED)
+                        if (MelsatiaLocation.Instance.LocationForMelsatia == Location.FIXED)
                         {
                         // The stored value is a version, not a flag, so acceptance belongs to the
                         // installed or disc version that was running.

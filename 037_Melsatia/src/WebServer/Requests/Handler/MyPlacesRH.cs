@@ -106,9 +106,9 @@ namespace Melsatia.WebServer.Requests.Handler
                 Subscription[] subscriptions = null;
                 
                 if (getRealPackSize && !getRealSiteSize)
-                    subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.PACKAGE);
+                    subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.Subscription);
                 else if (getRealSiteSize && !getRealPackSize)
-                    subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.MYSITE);
+                    subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.MySites);
                 else
                     subscriptions = GetSubscriptions(storeID, cardName);
 
@@ -131,7 +131,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                         long maxSize = 0;
 
-                        if (subscriptions[i].Type == Subscription.SubscriptionType.MYSITE)
+                        if (subscriptions[i].Type == Subscription.SubscriptionType.MySites)
                         {
                             if (storeDevice != null)
                                 maxSize = storeDevice.getSubscriptionSize(subscriptions[i].Id, storeID);
@@ -141,7 +141,7 @@ namespace Melsatia.WebServer.Requests.Handler
                             realSize = LibraryUtilities.AdjustSize(maxSize, out realSizeUnit);
                         }
 
-                        if (subscriptions[i].Type == Subscription.SubscriptionType.PACKAGE)
+                        if (subscriptions[i].Type == Subscription.SubscriptionType.Subscription)
                         {
                             if (cardName == null || cardName == string.Empty)
                             {
@@ -204,7 +204,7 @@ namespace Melsatia.WebServer.Requests.Handler
             
             Subscription[] subscriptions = GetSubscriptions(storeID, cardName);
             
-            SubscriptionCompareClass compareClass = new SubscriptionCompareClass(compareField, SubscriptionCompareOrder.DESC);
+            SubscriptionCompareClass compareClass = new SubscriptionCompareClass(compareField, SubscriptionCompareOrder.Descending);
             Array.Sort(subscriptions, compareClass);
             
             string[] indexArr = new string[subscriptions.Length];
@@ -218,7 +218,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
         private string ConstructSubFavListForStoreJSON(string storeID, string cardName)
         {
-            SubscriptionCompareClass compareClass = new SubscriptionCompareClass(SubscriptionCompareField.CREATED_ON, SubscriptionCompareOrder.DESC);
+            SubscriptionCompareClass compareClass = new SubscriptionCompareClass(SubscriptionCompareField.CreatedOn, SubscriptionCompareOrder.Descending);
             
             JSONUtils JSONUtility = new JSONUtils();
             
@@ -226,10 +226,10 @@ namespace Melsatia.WebServer.Requests.Handler
             {
                 JSONUtility.JSONWriteObjectStartElement();
 
-                Subscription[] packageSubs = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.PACKAGE);
+                Subscription[] packageSubs = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.Subscription);
                 Array.Sort(packageSubs, compareClass);
 
-                Subscription[] webpageSubs = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.MYSITE);
+                Subscription[] webpageSubs = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.MySites);
                 Array.Sort(webpageSubs, compareClass);
 
 
@@ -368,7 +368,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 JSONUtility.JSONWriteSeparator();
 
-                string sortedStoreIndexByLastCreated = GetSortedStoreIndexJSON(storeID, cardName, SubscriptionCompareField.CREATED_ON);
+                string sortedStoreIndexByLastCreated = GetSortedStoreIndexJSON(storeID, cardName, SubscriptionCompareField.CreatedOn);
                 JSONUtility.JSONWriteNameValueElement("IndexByLastCreated", sortedStoreIndexByLastCreated);
                 JSONUtility.JSONWriteSeparator();
 
@@ -415,7 +415,7 @@ namespace Melsatia.WebServer.Requests.Handler
             try
             {
                 storeGuid = new Guid(storeID);
-                if (type == Subscription.SubscriptionType.ALL)
+                if (type == Subscription.SubscriptionType.Any)
                 {
                     subscriptions = StoreManager.Instance.GetSubscriptions(storeGuid);
                 }
@@ -433,7 +433,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     if (subscriptions != null)
                         foreach (Subscription s in subscriptions)
                         {
-                            if (type == Subscription.SubscriptionType.ALL || s.Type == type)
+                            if (type == Subscription.SubscriptionType.Any || s.Type == type)
                             {
                                 subList.Add(s);
                             }
@@ -446,7 +446,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
         private Subscription[] GetSubscriptions(string storeID, string cardName)
         {
-            Subscription[] subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.ALL);
+            Subscription[] subscriptions = GetSubscriptions(storeID, cardName, Subscription.SubscriptionType.Any);
             return subscriptions;
         }
     }

@@ -91,7 +91,7 @@ namespace Melsatia.WebServer.Requests.Handler
             else
             {
 				// Integer division rounds down, so a limit of 2.5 MB is shown as 2.
-				int maxSize = (int)(site.SiteSizeLimit/Utils.MB);
+				int maxSize = (int)(site.SiteSizeLimit/(long)Utils.MB);
             
                 const string xmlData = @"<XmlData>
 	<Favorite>
@@ -115,7 +115,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     UrlUtility.Encode(site.DisplayUrl),
                     site.SiteLinkLevel, 
                     site.ImageCopyFlag ? "1" : "0", 
-                    site.SiteFilterType == FILTER_TYPE.PLD ? "1" : "0",
+                    site.SiteFilterType == FILTER_TYPE.EXACT_DOMAIN ? "1" : "0",
                     site.FileTypes,
                     maxSize.ToString(),
                     site.SitePageLimit.ToString(),

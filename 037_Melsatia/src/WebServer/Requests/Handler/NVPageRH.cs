@@ -230,9 +230,9 @@ namespace Melsatia.WebServer.Requests.Handler
 
 					// A tab click is reported each time the content page is served; the time stamp
 					// is UTC ticks as a string.
-					MessageImpl msgContentClicked = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TabClickedMessage));
+					MessageImpl msgContentClicked = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TabClickedMsg));
 					msgContentClicked.Description = "Tab clicked message";
-					msgContentClicked.State = new TabClickedMsgState(DateTime.UtcNow.Ticks.ToString(), Tabtype.ContentTab);
+					msgContentClicked.State = new TabClickedMsgState(DateTime.UtcNow.Ticks.ToString(), Tabtype.Content);
 					MiscTrackerEventService.Instance.Send(msgContentClicked);
 
 					template = new NVTemplateImpl("library.html");
@@ -292,9 +292,9 @@ namespace Melsatia.WebServer.Requests.Handler
 						return true;
 					}
 
-					MessageImpl msgSettingClicked = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TabClickedMessage));
+					MessageImpl msgSettingClicked = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.TabClickedMsg));
 					msgSettingClicked.Description = "Tab clicked message";
-					msgSettingClicked.State = new TabClickedMsgState(DateTime.UtcNow.Ticks.ToString(), Tabtype.SettingTab);
+					msgSettingClicked.State = new TabClickedMsgState(DateTime.UtcNow.Ticks.ToString(), Tabtype.Preferences);
 					MiscTrackerEventService.Instance.Send(msgSettingClicked);
 
 					template = new NVTemplateImpl("preferences.html");

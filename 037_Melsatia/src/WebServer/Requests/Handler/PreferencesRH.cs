@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Xml;
+using System.Web;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -104,7 +105,7 @@ namespace Melsatia.WebServer.Requests.Handler
 						try
 						{
 							UpgradeManager updateMgr = new UpgradeManager();
-							if (MelsatiaLocation.Instance.LocationForMelsatia == Location.USB)
+							if (MelsatiaLocation.Instance.LocationForMelsatia == Location.U3)
 							{
 								updateMgr.setU3Flag(true);
 							}
@@ -153,7 +154,7 @@ namespace Melsatia.WebServer.Requests.Handler
 									melsatiaSettingFrmPage.MySitesAutoUpdates != melsatiaSettingFrmDB.MySitesAutoUpdates
 									)
 								{
-									MessageImpl msgUpdateMetrics = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.Melsatia_MSGTYPE_UPDATE_SETTINGS));
+									MessageImpl msgUpdateMetrics = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.UpdateSettingsMsg));
 									msgUpdateMetrics.Description = "Update settings message";
 									msgUpdateMetrics.State = new UpdateSettingsMsgState(DateTime.UtcNow.Ticks.ToString(), melsatiaSettingFrmPage.AutoUpdates,
 										melsatiaSettingFrmPage.MySitesAutoUpdates);
@@ -403,7 +404,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
 								case "contentlocation":
 									{
-										if (MelsatiaLocation.Instance.LocationForMelsatia != Location.DESKTOP)
+										if (MelsatiaLocation.Instance.LocationForMelsatia != Location.FIXED)
 											break;
 
 										string sNewContentLocation = xml.InnerText.ToLower();

@@ -14,7 +14,7 @@ using Melsatia.Store;
 using Melsatia.Subscriptions;
 using Melsatia.Update;
 using Melsatia.Utilities;
-using Melsatia.WebServer.WebServer;
+using static Melsatia.WebServer.WebServer;
 
 namespace Melsatia.WebServer.Requests.Handler
 {
@@ -199,20 +199,20 @@ namespace Melsatia.WebServer.Requests.Handler
                         string target = (device == null) ? "Client" : device.ID;
                         for (int i = 0; i < subscriptions.Length; i++)
                         {
-                            IMessage subsDelMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.SUBS_DELETE));
+                            IMessage subsDelMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.SubsDeleteMsg));
                             subsDelMessage.Description = "Sub delete message";
 
                             // One tracker event is sent per subscription, whatever its outcome.
                             // Site events carry the double-encoded display URL in place of the
                             // name.
-                            if (subscriptions[i].Type == Subscription.SubscriptionType.PACK)
+                            if (subscriptions[i].Type == Subscription.SubscriptionType.Subscription)
                             {
-                                subsDelMessage.State = new SubsDeleteMsgState(subscriptions[i].Id, subscriptions[i].Name, DateTime.UtcNow.Ticks.ToString(), SubsType.PACK, target, statusMessages[i]);
+                                subsDelMessage.State = new SubsDeleteMsgState(subscriptions[i].Id, subscriptions[i].Name, DateTime.UtcNow.Ticks.ToString(), SubsType.Pack, target, statusMessages[i]);
                             }
                             else
                             {
                                 Site site = subscriptions[i] as Site;
-                                subsDelMessage.State = new SubsDeleteMsgState(subscriptions[i].Id, UrlUtility.DoubleEncode(site.DisplayUrl), DateTime.UtcNow.Ticks.ToString(), SubsType.SITE, target, statusMessages[i]);
+                                subsDelMessage.State = new SubsDeleteMsgState(subscriptions[i].Id, UrlUtility.DoubleEncode(site.DisplayUrl), DateTime.UtcNow.Ticks.ToString(), SubsType.Site, target, statusMessages[i]);
                             }
 
                             MiscTrackerEventService.Instance.Send(subsDelMessage);
@@ -254,7 +254,7 @@ namespace Melsatia.WebServer.Requests.Handler
                                     statusMessages[i] = StoreManager.Instance.AddSubscription(addSite);
                                     if (statusMessages[i])
                                     {
-                                        IMessage siteAddMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.SITE_ADD));
+                                        IMessage siteAddMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.AddSubscriptionMsg));
                                         siteAddMessage.Description = "Web site add message";
                                         siteAddMessage.State = new TrayMsgState(rm.GetString("WebSiteAdded", Resource.Instance.CurrentCulture), addSite.Name, "SubAddedTitle");
                                         MiscTrackerEventService.Instance.Send(siteAddMessage);
@@ -271,7 +271,7 @@ namespace Melsatia.WebServer.Requests.Handler
                                     {
                                         if (!onlyChangeAutoToManual)
                                         {
-                                            UpdateManager.Instance.AddSubscription(addSite.Id, UpdateType.MANUAL);
+                                            UpdateManager.Instance.AddSubscription(addSite.Id, UpdateType.Manual);
                                             _showEditMessage = false;
                                         }
                                         else
@@ -303,7 +303,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                         // Any devicetype other than "localcard" (case-insensitive) is treated as a
                         // mobile card.
-                        CardType card = (_storeClass.ToLower().Equals("localcard") ? CardType.LocalCard : CardType.MobileCard);
+                        CardType card = (_storeClass.ToLower().Equals("localcard") ? CardType.LocalCard : CardType.DeviceCard);
                         new Melsatia.Store.Cards(x, card);
                         // An empty card name means the subscriptions are added to the local
                         // library; a non-empty name means they are added to a device.
@@ -397,7 +397,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                                         if (statusMessages[i] && addSite != null)
                                         {
-                                            IMessage siteAddMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.SITE_ADD));
+                                            IMessage siteAddMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.AddSubscriptionMsg));
                                             siteAddMessage.Description = "Web site add message";
                                             siteAddMessage.State = new TrayMsgState(rm.GetString("WebSiteAdded", Resource.Instance.CurrentCulture), addSite.Name, "SubAddedTitle");
                                             // Bookmark imports add many sites at once, so the
@@ -423,7 +423,7 @@ namespace Melsatia.WebServer.Requests.Handler
                                     {
                                         // Every successful add or update is queued for a manual
                                         // download.
-                                        UpdateManager.Instance.AddSubscription(subscriptions[i].Id, UpdateType.MANUAL);
+                                        UpdateManager.Instance.AddSubscription(subscriptions[i].Id, UpdateType.Manual);
                                     }
                                 }
                                 else // When add subscriptions to device
@@ -468,9 +468,9 @@ namespace Melsatia.WebServer.Requests.Handler
                             // entry here would throw.
                             if (subscriptions.Length > 0)
                             {
-                                if (subscriptions[0].Type == Subscription.SubscriptionType.PACK)
+                                if (subscriptions[0].Type == Subscription.SubscriptionType.Subscription)
                                     subscriptionResourceId = rm.GetString("WebPack");
-                                else if (subscriptions[0].Type == Subscription.SubscriptionType.SITE)
+                                else if (subscriptions[0].Type == Subscription.SubscriptionType.MySites)
                                     subscriptionResourceId = rm.GetString("WebSite");
                             }
                         }
@@ -569,7 +569,7 @@ namespace Melsatia.WebServer.Requests.Handler
             {
                 //When we change top-level domain and try to add, because ID is hash of base domain extracted from URL,it does not get the site
                 //e.g. www.yahoo.com and www.yahoo.in has same hash
-                Subscription[] subscriptions = StoreManager.Instance.GetSubscriptions(Subscription.SubscriptionType.SITE);
+                Subscription[] subscriptions = StoreManager.Instance.GetSubscriptions(Subscription.SubscriptionType.MySites);
                 // Falls back to an exact display-URL match when no stored site has this ID.
                 foreach (Subscription sub in subscriptions)
                 {
@@ -656,7 +656,7 @@ namespace Melsatia.WebServer.Requests.Handler
         {
             for (int i = 0; i < subscriptions.Length; i++)
             {
-                if (subscriptions[i] != null && subscriptions[i].Type == Subscription.SubscriptionType.PACK)
+                if (subscriptions[i] != null && subscriptions[i].Type == Subscription.SubscriptionType.Subscription)
                 {
                     if (subscriptions[i].UpdateserverUrl == null || subscriptions[i].UpdateserverUrl.Trim() == string.Empty)
                     {
@@ -731,14 +731,14 @@ namespace Melsatia.WebServer.Requests.Handler
                                 case "subscriptions":
                                     if (node.ChildNodes.Count > 0)
                                     {
-                                        packages = FormSubscriptions(node, Subscription.SubscriptionType.PACK);
+                                        packages = FormSubscriptions(node, Subscription.SubscriptionType.Subscription);
                                     }
                                     break;
 
                                 case "favorites":
                                     if (node.ChildNodes.Count > 0)
                                     {
-                                        sites = FormSubscriptions(node, Subscription.SubscriptionType.SITE);
+                                        sites = FormSubscriptions(node, Subscription.SubscriptionType.MySites);
                                     }
                                     break;
                             }
@@ -802,7 +802,7 @@ namespace Melsatia.WebServer.Requests.Handler
             foreach (XmlNode subNode in subsNode.ChildNodes)
             {
                 Site newSite = null;
-                if (subType == Subscription.SubscriptionType.PACK)
+                if (subType == Subscription.SubscriptionType.Subscription)
                 {
                     retSubs[packagesNum] = new Subscription();
                 }
@@ -929,7 +929,7 @@ namespace Melsatia.WebServer.Requests.Handler
                             {
                                 // "0" selects subdomains; any other value selects the main domain
                                 // only.
-                                newSite.SiteFilterType = domainFilterFlag == "0" ? Melsatia.MySites.FILTER_TYPE.SUBDOMAINS : Melsatia.MySites.FILTER_TYPE.MAIN_DOMAIN;
+                                newSite.SiteFilterType = domainFilterFlag == "0" ? Melsatia.MySites.FILTER_TYPE.SUB_DOMAIN : Melsatia.MySites.FILTER_TYPE.EXACT_DOMAIN;
                             }
                             break;
 
@@ -973,7 +973,7 @@ namespace Melsatia.WebServer.Requests.Handler
                             string siteSize = node.InnerText.ToLower();
                             if (newSite != null)
                             {
-                                newSite.SiteSizeLimit = long.Parse(siteSize) * Utils.MB;
+                                newSite.SiteSizeLimit = long.Parse(siteSize) * (long)Utils.MB;
                             }
                             break;
 

@@ -188,12 +188,12 @@ namespace Melsatia.WebServer.Requests.Handler
 					string searchQuery = GetTopicString(uiHandler, qs);
 					if(searchQuery == null)
 					{
-                        Services.IMessage msg = new Services.MessageImpl("Melsatia.MiscTrackerEvent", System.Convert.ToInt32(Services.MiscMessageType.TopicLogEvent));
+                        SylaRio.IMessage msg = new SylaRio.MessageImpl("Melsatia.MiscTrackerEvent", System.Convert.ToInt32(SylaRio.MiscMessageType.TopicMsg));
 						msg.Description = "Topic message";
 						// The timestamp is the UTC tick count, written as a string.
-						msg.State = new Services.TopicMsgState(System.DateTime.UtcNow.Ticks.ToString(), srchr,
-							subs.Name, searchQuery);
-						((Services.MessageServiceImpl)Services.MiscTrackerEventService.Instance).Send(msg);
+						msg.State = new SylaRio.TopicMsgState(System.DateTime.UtcNow.Ticks.ToString(), srchr,
+							subs.Name, searchQuery, GetParentTopic(uiHandler, qs));
+						((SylaRio.MessageServiceImpl)SylaRio.MiscTrackerEventService.Instance).Send(msg);
 					}
 
 					break;
@@ -217,15 +217,15 @@ namespace Melsatia.WebServer.Requests.Handler
 					// GetTopicQuery returns "&txtSearch=" followed by a double-encoded query. The
 					// whole string is double-decoded here before it is logged.
 					string query = Melsatia.Utilities.UrlUtility.DoubleDecode(GetTopicQuery(uiHandler, qs));
-                    Services.IMessage msg1 = new Services.MessageImpl("Melsatia.MiscTrackerEvent", System.Convert.ToInt32(Services.MiscMessageType.TopicResultLogEvent));
+                    SylaRio.IMessage msg1 = new SylaRio.MessageImpl("Melsatia.MiscTrackerEvent", System.Convert.ToInt32(SylaRio.MiscMessageType.TopicResultMsg));
 					msg1.Description = "Topic result message";
 					// flt and slt are logged as received, so slt may be null here even though
 					// GetTopicString falls back to flt.
-					msg1.State = new Services.TopicResultMsgState(System.DateTime.UtcNow.Ticks.ToString(), srchr,
+					msg1.State = new SylaRio.TopicResultMsgState(System.DateTime.UtcNow.Ticks.ToString(), srchr,
 						subs.Name, GetTopicString(uiHandler, qs),
 						sr.TotalResults.ToString(),
 						qs["flt"], qs["slt"], GetParentTopic(uiHandler, qs), query);
-					((Services.MessageServiceImpl)Services.MiscTrackerEventService.Instance).Send(msg1);
+					((SylaRio.MessageServiceImpl)SylaRio.MiscTrackerEventService.Instance).Send(msg1);
 					break;
 				}	
 

@@ -110,7 +110,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
              MessageImpl message = new MessageImpl(
                  "Melsatia.MiscTrackerEvent",
-                 (int)MiscMessageType.TAB_CLICKED);
+                 (int)MiscMessageType.TabClickedMsg);
              message.Description = "Tab clicked message";
 
              INVTemplate search = null;
@@ -366,7 +366,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                      MessageImpl messsage = new MessageImpl(
                          "Melsatia.MiscTrackerEvent",
-                         (int)MiscMessageType.PAGE);
+                         (int)MiscMessageType.PageMsg);
 
                      messsage.Description = "Page message";
                      messsage.CheckStateEquality = true;
@@ -460,7 +460,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                             MessageImpl rewriteMessage = new MessageImpl(
                                 "Melsatia.MiscTrackerEvent",
-                                (int)MiscMessageType.REWRITE);
+                                (int)MiscMessageType.RewriteMsg);
 
                             rewriteMessage.Description = "Rewrite message";
 
@@ -581,7 +581,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                         Melsatia.Store.IStore store = StoreManager.Instance.GetLocalStore();
                         Guid sid = store.Id;
-                        Subscription[] subs = StoreManager.Instance.GetSubscriptions(sid, Subscription.SubscriptionType.BROWSEUI_SITE);
+                        Subscription[] subs = StoreManager.Instance.GetSubscriptions(sid, Subscription.SubscriptionType.MySites);
                         builder.JSONWriteObjectStartElement();
                         builder.JSONWriteNameElement("Response");
  
@@ -739,7 +739,7 @@ namespace Melsatia.WebServer.Requests.Handler
           if (OriginalURL == null || OriginalURL == String.Empty)
               return String.Empty;
           
-          HttpWebRequest webrequest=(HttpWebRequest) WebRequest.Create(OriginalURL);
+          HttpWebRequest webrequest=(HttpWebRequest) System.Net.WebRequest.Create(OriginalURL);
           webrequest.Method = "HEAD";
           //now check the header response
           HttpWebResponse response=null;
@@ -794,7 +794,7 @@ namespace Melsatia.WebServer.Requests.Handler
       private byte[] GetUpdatedSubscriptions()
       {
           Melsatia.Store.IStore local = StoreManager.Instance.GetLocalStore();
-          Subscription[] siteSubs = StoreManager.Instance.GetSubscriptions(local.Id, Subscription.SubscriptionType.PACKAGE);
+          Subscription[] siteSubs = StoreManager.Instance.GetSubscriptions(local.Id, Subscription.SubscriptionType.Subscription);
           MemoryStream stream = new MemoryStream(400);
           XmlTextWriter xWriter = new XmlTextWriter(stream, Encoding.UTF8);
           xWriter.WriteStartDocument(true);
@@ -1090,7 +1090,7 @@ namespace Melsatia.WebServer.Requests.Handler
                       //Log this rewrite
                       MessageImpl rewriteMessage = new MessageImpl(
                                             "Melsatia.MiscTrackerEvent",
-                                            (int)MiscMessageType.REWRITE);
+                                            (int)MiscMessageType.RewriteMsg);
 
                       rewriteMessage.Description = "Rewrite message";
 

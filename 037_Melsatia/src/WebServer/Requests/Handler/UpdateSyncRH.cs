@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Web;
 using System.Reflection;
 using System.Collections;
 using Melsatia.Utilities;
@@ -106,7 +107,7 @@ namespace Melsatia.WebServer.Requests.Handler
                         {
                             // Queuing an update is always reported as a success. As a result,
                             // "/update" replies never show failures.
-                            UpdateManager.Instance.AddSubscription(subscriptions[i], UpdateType.MELSATIA);
+                            UpdateManager.Instance.AddSubscription(subscriptions[i], UpdateType.Manual);
                             status[i] = true;
                         }
 
@@ -307,7 +308,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 // null. A missing type throws on ToLower and yields "{status:null}".
                 if ((statusType == "all") ||(statusType == "pack"))
                 {
-                    packStatusDetails = Services.ServiceManager.Updates.PackManager.GetStatus(null);
+                    packStatusDetails = SylaRio.ServiceManager.Updates.PackManager.GetStatus(null);
                 }
                 
                 // The pack and site keys are always written, with null when their type was not
@@ -317,7 +318,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 if ((statusType == "all") || (statusType == "site"))
                 {
-                    siteStatusDetails = Services.ServiceManager.Updates.SiteManager.GetStatus(null);
+                    siteStatusDetails = SylaRio.ServiceManager.Updates.SiteManager.GetStatus(null);
                 }
                 WriteStatusDetailsJSON(JSONPackSiteSyncStatus, siteStatusDetails, 1);
                 JSONPackSiteSyncStatus.JSONWriteSeparator();
@@ -467,7 +468,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 // category 0 and an empty tag. It ignores psi, ssi, cat and tag.
                 if (statusUpdateSubType == "all")
                 {
-                    packStatusDetails = Services.ServiceManager.Updates.PackManager.NVGetStatus(0, Utils.NO_OF_PACKS_TO_DISPLAY_SEARCHHOME, 0);
+                    packStatusDetails = SylaRio.ServiceManager.Updates.PackManager.NVGetStatus(0, Utils.NO_OF_PACKS_TO_DISPLAY_SEARCHHOME, 0);
                 }
                 else
                 {
@@ -488,7 +489,7 @@ namespace Melsatia.WebServer.Requests.Handler
                         category = Int32.Parse(catIndex);
                     }
 
-                    packStatusDetails = Services.ServiceManager.Updates.PackManager.NVGetStatus(sIdx, Utils.NO_OF_PACKS_TO_DISPLAY_ALLWEBPACKS, category);
+                    packStatusDetails = SylaRio.ServiceManager.Updates.PackManager.NVGetStatus(sIdx, Utils.NO_OF_PACKS_TO_DISPLAY_ALLWEBPACKS, category);
                 }
 
                 WriteWebPackStatusDetailsJSON(JSONPackSiteSyncStatus, packStatusDetails, 0);
@@ -497,7 +498,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 string tag = String.Empty;
                 if (statusUpdateSubType == "all")
                 {
-                    siteStatusDetails = Services.ServiceManager.Updates.SiteManager.NVGetStatus(0, Utils.NO_OF_SITES_TO_DISPLAY_SEARCHHOME,tag);
+                    siteStatusDetails = SylaRio.ServiceManager.Updates.SiteManager.NVGetStatus(0, Utils.NO_OF_SITES_TO_DISPLAY_SEARCHHOME,tag);
                 }
                 else
                 {
@@ -516,7 +517,7 @@ namespace Melsatia.WebServer.Requests.Handler
                         tag = String.Empty;
                     }
 
-                    siteStatusDetails = Services.ServiceManager.Updates.SiteManager.NVGetStatus(sIdx, Utils.NO_OF_SITES_TO_DISPLAY_ALLWEBSITES, tag);
+                    siteStatusDetails = SylaRio.ServiceManager.Updates.SiteManager.NVGetStatus(sIdx, Utils.NO_OF_SITES_TO_DISPLAY_ALLWEBSITES, tag);
                 }
                 WriteWebSiteStatusDetailsJSON(JSONPackSiteSyncStatus, siteStatusDetails, 1, tag);
 

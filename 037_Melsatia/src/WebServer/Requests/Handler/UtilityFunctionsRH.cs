@@ -20,6 +20,7 @@ using SylaRio;
 using Melsatia.LanguageSetting;
 using Melsatia.Update;
 using Melsatia.SessionManager;
+using WrapperServices;
 using Melsatia.Globalization;
 using Melsatia.XMLStore;
 using Melsatia.Settings;
@@ -170,7 +171,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 }
                 String tags = UrlUtility.Decode(qs["TAG"]);
                 Site s = new Site();
-                s.Type = Subscription.SubscriptionType.Site;
+                s.Type = Subscription.SubscriptionType.MySites;
                 s.ImageCopyFlag = true;
                 s.SiteLinkLevel = 0;
                 s.SiteURL = "file:///" + fileName;
@@ -186,7 +187,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 Subscription sub = StoreManager.Instance.GetSubscription(Utils.GenerateSiteId(url));
                 if (sub == null)
                 {
-                    Subscription[] subs = StoreManager.Instance.GetSubscriptions(Subscription.SubscriptionType.Site);
+                    Subscription[] subs = StoreManager.Instance.GetSubscriptions(Subscription.SubscriptionType.MySites);
                     foreach (Subscription ss in subs)
                     {
                         Site s1 = ss as Site;
@@ -208,12 +209,12 @@ namespace Melsatia.WebServer.Requests.Handler
                     StoreManager.Instance.AddSubscription(s);
                 }
                 
-                MiscMessageType mmt = MiscMessageType.MiscE_UPDATE_SUB_ADD;
+                MiscMessageType mmt = MiscMessageType.AddSubscriptionMsg;
                 MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(mmt));
                 msg.Description = "Capture page add message";
                 msg.State = new TrayMsgState(rm.GetString("WebSiteAdded", Resource.Instance.CurrentCulture), title, "SubAddedTitle");
                 MiscTrackerEventService.Instance.Send(msg);
-                UpdateManager.Instance.AddSubscription(s.Id, UpdateType.UPTYPE_SITE_UPPER);
+                UpdateManager.Instance.AddSubscription(s.Id, UpdateType.NEWSITE);
                 
                 string noMorePopups = UrlUtility.Decode(qs["no_more_popups"]);
                 if (noMorePopups == "true")
@@ -389,7 +390,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     break;
 
                 case "/capture_page":
-                    if (MelsatiaLocation.Instance.LocationForMelsatia != Location.Desktop)
+                    if (MelsatiaLocation.Instance.LocationForMelsatia != Location.FIXED)
                     {
                         MessageBox.Show(rm.GetString("Capture_NotSupported_from_ExternalStorage", Resource.Instance.CurrentCulture));
                         return true;
@@ -498,7 +499,7 @@ namespace Melsatia.WebServer.Requests.Handler
             }
 
             byte[] data = Encoding.UTF8.GetBytes(st);
-            WebRequest wr = WebRequest.Create("http://127.0.0.1:" + Melsatia.Settings.MelsatiaSettings.Instance.Port + "/melsatia/e29f1fe6/savemysubs?request=add");
+            System.Net.WebRequest wr = System.Net.WebRequest.Create("http://127.0.0.1:" + Melsatia.Settings.MelsatiaSettings.Instance.Port + "/melsatia/e29f1fe6/savemysubs?request=add");
             wr.Method = "POST";
             wr.ContentType = "application/x-www-form-urlencoded";
             wr.ContentLength = data.Length;
@@ -509,7 +510,7 @@ namespace Melsatia.WebServer.Requests.Handler
             Encoding encoding1252 = Encoding.GetEncoding(1252);
             StreamReader sr = new StreamReader(wr.GetResponse().GetResponseStream(), encoding1252);
 
-            MiscMessageType mmt = MiscMessageType.MiscE_UPDATE_SUB_ADD;
+            MiscMessageType mmt = MiscMessageType.AddSubscriptionMsg;
             MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(mmt));
             msg.Description = "Get subscription message";
             st = st.Substring(st.IndexOf('=') + 1).Trim();
@@ -674,15 +675,15 @@ namespace Melsatia.WebServer.Requests.Handler
         {
             StringWriter locationString = new StringWriter();
             XmlTextWriter xmlWriter = new XmlTextWriter(locationString);
-            if (MelsatiaLocation.Instance.LocationForMelsatia == Location.ExternalStorage)
+            if (MelsatiaLocation.Instance.LocationForMelsatia == Location.U3)
             {
                 xmlWriter.WriteElementString("Location", "U3");
             }
-            else if (MelsatiaLocation.Instance.LocationForMelsatia == Location.Removable)
+            else if (MelsatiaLocation.Instance.LocationForMelsatia == Location.REMOVABLE)
             {
                 xmlWriter.WriteElementString("Location", "Removable");
             }
-            else if (MelsatiaLocation.Instance.LocationForMelsatia == Location.Desktop)
+            else if (MelsatiaLocation.Instance.LocationForMelsatia == Location.FIXED)
             {
                 xmlWriter.WriteElementString("Location", "Desktop");
             }
@@ -757,7 +758,7 @@ namespace Melsatia.WebServer.Requests.Handler
             string installDir = string.Empty;
             try
             {
-                if (MelsatiaLocation.Instance.LocationForMelsatia != Location.Desktop)
+                if (MelsatiaLocation.Instance.LocationForMelsatia != Location.FIXED)
                 {
                     installDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 }
