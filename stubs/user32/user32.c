@@ -16,3 +16,30 @@ int MessageBox(int hWnd, const char *text, const char *caption, int type)
 {
     return handler ? handler(hWnd, text, caption, type) : 0;
 }
+
+/* SetWindowRgn: the window system takes the region (a gdi32 region handle) as the window's shape.
+   The windows here are drawn by Mono's Windows Forms, which shapes none of them, so the stand-in
+   keeps each window's region, as Windows owns it after the call; nonzero means success. */
+#define MAX_WINDOW_REGIONS 256
+
+static struct { int hWnd; int hRgn; } window_regions[MAX_WINDOW_REGIONS];
+
+int SetWindowRgn(int hWnd, int hRgn, int bRedraw)
+{
+    int i, free_slot = -1;
+    if (hWnd == 0)
+        return 0;
+    for (i = 0; i < MAX_WINDOW_REGIONS; i++) {
+        if (window_regions[i].hWnd == hWnd) {
+            window_regions[i].hRgn = hRgn;
+            return 1;
+        }
+        if (free_slot < 0 && window_regions[i].hWnd == 0)
+            free_slot = i;
+    }
+    if (free_slot < 0)
+        return 0;
+    window_regions[free_slot].hWnd = hWnd;
+    window_regions[free_slot].hRgn = hRgn;
+    return 1;
+}

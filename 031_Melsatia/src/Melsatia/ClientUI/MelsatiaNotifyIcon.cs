@@ -10,6 +10,7 @@ using Melsatia.Globalization;
 using Melsatia.Settings;
 using Melsatia.Store;
 using Melsatia.Exceptions;
+using Melsatia.Security;
 
 namespace Melsatia.ClientUI
 {
@@ -214,14 +215,14 @@ namespace Melsatia.ClientUI
         /// </summary>
         internal ApplicationInvoker() { }
         /// <summary>
-        /// Looks up the sync application for the Pocket PC device type and starts it with /SYNCNOW.
+        /// Looks up the sync application for the Pocket PC (a Windows CE device) and starts it with /SYNCNOW.
         /// It does not wait for the process to exit.
         /// </summary>
         static public void InvokeSyncApp()
         {
             try 
             {
-                string path = RegistryReader.GetSychronizationApplication(DeviceType.POCKETPC);
+                string path = RegistryReader.GetSychronizationApplication(DeviceType.WindowsCE);
                 System.Diagnostics.Process proc = new System.Diagnostics.Process();
                 proc.StartInfo.FileName = path;
                 proc.StartInfo.RedirectStandardOutput = false;
@@ -243,5 +244,259 @@ namespace Melsatia.ClientUI
         }
 
 
+    }
+
+    /// <summary>
+    /// The desktop program (MelsatiaClient.exe): Main starts the services, the local web server and
+    /// the windows in the order their callers expect, then sits in the tray. The tray menu opens the
+    /// search page, the status window, the about box, runs the device sync program and exits.
+    /// </summary>
+    public class MelsatiaNotifyIcon
+    {
+        private const string DONT_OPEN_HOME_PAGE = "DONT_OPEN_HOME_PAGE";
+        private static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(typeof(MelsatiaNotifyIcon));
+
+        private System.ComponentModel.Container components = new System.ComponentModel.Container();
+        private System.Windows.Forms.NotifyIcon notifyIcon;
+        private System.Windows.Forms.ContextMenu contextMenu;
+        private System.Windows.Forms.MenuItem openMenuItem;
+        private System.Windows.Forms.MenuItem statusMenuItem;
+        private System.Windows.Forms.MenuItem aboutMenuItem;
+        private System.Windows.Forms.MenuItem syncMenuItem;
+        private System.Windows.Forms.MenuItem exitMenuItem;
+
+        private WebInvoker webInvoker;
+        private MelsatiaStatus statusWindow;
+        private TrayStatusForm trayStatusForm;
+        private AboutMelsatiaForm aboutForm;
+        private System.Threading.ManualResetEvent webServerStopped = new System.Threading.ManualResetEvent(false);
+        private bool exiting = false;
+
+        [STAThread]
+        public static void Main(string[] args)
+        {
+            // Config.xml, db.xsd, version.txt, Home/ and LanguageResources/ are opened relative to
+            // the working directory: the install folder, where this program is.
+            System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
+            Utils.ConfigureLog4Net("MelsatiaClient.log");
+            Application.EnableVisualStyles();
+            try
+            {
+                new MelsatiaNotifyIcon().Run(args);
+            }
+            catch (Exception e)
+            {
+                LOG.Fatal("Melsatia could not start", e);
+                Environment.Exit(1);
+            }
+        }
+
+        private void Run(string[] args)
+        {
+            bool openHomePage = Array.IndexOf(args, DONT_OPEN_HOME_PAGE) < 0;
+
+            // Settings and the database first: everything after reads them.
+            MelsatiaSettings settings = MelsatiaSettings.Instance;
+            Melsatia.XMLStore.MetaDataStore.Instance.GetMelsatiaAppSettings();
+
+            // The installer starts the client with the language the user chose.
+            if (args.Length > 0 && args[0] != DONT_OPEN_HOME_PAGE)
+                MelsatiaConfiguration.SetLanguage(args[0]);
+
+            // The installer marks a new install (ShowWelcomePage) or an upgrade (ShowNewFeatures);
+            // the configuration for it is applied once, on the first start after it.
+            MelsatiaConfiguration configuration = new MelsatiaConfiguration();
+            if (DiskConfigurationManager.Instance.getValue("ShowWelcomePage") == "1")
+            {
+                configuration.NewInstallConfiguration();
+                DiskConfigurationManager.Instance.SetValue("ShowWelcomePage", "0");
+            }
+            else if (DiskConfigurationManager.Instance.getValue("ShowNewFeatures") == "1")
+            {
+                configuration.UpgradeInstallConfiguration();
+                DiskConfigurationManager.Instance.SetValue("ShowNewFeatures", "0");
+            }
+
+            // The services: the update server wrapper, the session, the update manager and its
+            // scheduler; then the message services the windows and handlers talk to.
+            MiscTrackerEventService.Instance.RegisterService();
+            ServiceManager.Updates.Start();
+            UsageMonitor.Instance.Initialize();
+            Melsatia.Users.UserProfileManager userProfiles = Melsatia.Users.UserProfileManager.Instance;
+            Melsatia.MySites.MySitesManager.RegisterService();
+            SubscriptionBUI.Instance.RegisterService();
+            Melsatia.WebServer.Requests.Handler.LanguageResourceManagerRH.Instance.RegisterService();
+            ServerMessageList serverMessages = ServerMessageList.Instance;
+            DeviceManager.RemoteDeviceManager devices = DeviceManager.RemoteDeviceManager.Instance;
+
+            webInvoker = new WebInvoker();
+            webInvoker.CalroNixEvent += new WebInvoker.CalroNixStatus(OnWebStatus);
+            webInvoker.CalroNixErrorEvent += new WebInvoker.CalroNixStatus(OnWebError);
+            webInvoker.StartWebServer();
+
+            // The windows are made here, on the thread that runs the message loop, so the
+            // service threads that show them later reach them through this thread.
+            statusWindow = new MelsatiaStatus();
+            statusWindow.RegisterEvents();
+            IntPtr handle = statusWindow.Handle;
+            UpdateTray updateTray = new UpdateTray();
+            handle = updateTray.Handle;
+            trayStatusForm = new TrayStatusForm(updateTray);
+            handle = trayStatusForm.Handle;
+
+            InitializeComponent();
+            notifyIcon.Visible = true;
+
+            if (openHomePage)
+                OpenPage(Utils.MELSATIA_TOKEN + "/home");
+
+            Application.Run();
+        }
+
+        private void InitializeComponent()
+        {
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(MelsatiaNotifyIcon));
+            this.notifyIcon = new System.Windows.Forms.NotifyIcon(this.components);
+            this.contextMenu = new System.Windows.Forms.ContextMenu();
+            this.openMenuItem = new System.Windows.Forms.MenuItem();
+            this.statusMenuItem = new System.Windows.Forms.MenuItem();
+            this.aboutMenuItem = new System.Windows.Forms.MenuItem();
+            this.syncMenuItem = new System.Windows.Forms.MenuItem();
+            this.exitMenuItem = new System.Windows.Forms.MenuItem();
+            // 
+            // contextMenu
+            // 
+            this.contextMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+                this.openMenuItem, this.statusMenuItem, this.aboutMenuItem, this.syncMenuItem, this.exitMenuItem});
+            this.openMenuItem.DefaultItem = true;
+            this.openMenuItem.Text = "Open Melsatia";
+            this.openMenuItem.Click += new System.EventHandler(this.openMenuItem_Click);
+            this.statusMenuItem.Text = "Status";
+            this.statusMenuItem.Click += new System.EventHandler(this.statusMenuItem_Click);
+            this.aboutMenuItem.Text = "About Melsatia";
+            this.aboutMenuItem.Click += new System.EventHandler(this.aboutMenuItem_Click);
+            this.syncMenuItem.Text = "Sync Now";
+            this.syncMenuItem.Click += new System.EventHandler(this.syncMenuItem_Click);
+            this.exitMenuItem.Text = "Exit";
+            this.exitMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
+            // 
+            // notifyIcon
+            // 
+            this.notifyIcon.ContextMenu = this.contextMenu;
+            this.notifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon.Icon")));
+            this.notifyIcon.Text = "Melsatia";
+            this.notifyIcon.DoubleClick += new System.EventHandler(this.statusMenuItem_Click);
+        }
+
+        /// <summary>
+        /// Opens the page in the system browser. A path without a host is a page of the local web
+        /// server.
+        /// </summary>
+        public static void OpenPage(string url)
+        {
+            if (url == null || url.Trim() == string.Empty)
+                return;
+            if (url.StartsWith("/"))
+                url = "http://127.0.0.1:" + MelsatiaSettings.Instance.Port + url;
+            try
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+            catch (Exception e)
+            {
+                LOG.Error("Could not open " + url, e);
+            }
+        }
+
+        private void openMenuItem_Click(object sender, System.EventArgs e)
+        {
+            OpenPage(Utils.MELSATIA_TOKEN + "/search");
+        }
+
+        private void statusMenuItem_Click(object sender, System.EventArgs e)
+        {
+            statusWindow.ShowWindow();
+        }
+
+        private void aboutMenuItem_Click(object sender, System.EventArgs e)
+        {
+            if (aboutForm == null || aboutForm.IsDisposed)
+                aboutForm = new AboutMelsatiaForm();
+            aboutForm.Show();
+            aboutForm.Activate();
+        }
+
+        private void syncMenuItem_Click(object sender, System.EventArgs e)
+        {
+            try
+            {
+                ApplicationInvoker.InvokeSyncApp();
+            }
+            catch (Exception er)
+            {
+                LOG.Error("Could not start the sync application", er);
+                MessageBox.Show(er.Message, "Melsatia");
+            }
+        }
+
+        private void exitMenuItem_Click(object sender, System.EventArgs e)
+        {
+            ExitMelsatia();
+        }
+
+        /// <summary>
+        /// Server status, raised on the server's threads: /showstatus opens the status window and
+        /// /shutdown (stopping) exits the program.
+        /// </summary>
+        private void OnWebStatus(object o, EventArgs e)
+        {
+            WebStatusInfo wsi = (WebStatusInfo)o;
+            LOG.Info("Web server: " + wsi.ws + " " + wsi.message);
+            switch (wsi.ws)
+            {
+                case WebStatusEnum.WS_SHOWSTATUS:
+                    statusWindow.ShowWindow();
+                    break;
+                case WebStatusEnum.WS_STOPPING:
+                    statusWindow.BeginInvoke(new MethodInvoker(ExitMelsatia));
+                    break;
+                case WebStatusEnum.WS_STOPPED:
+                    webServerStopped.Set();
+                    break;
+            }
+        }
+
+        private void OnWebError(object o, EventArgs e)
+        {
+            ExceptionInfo ei = (ExceptionInfo)o;
+            LOG.Error("Web server: " + ei.message, ei.e);
+        }
+
+        /// <summary>
+        /// Stops the web server (waiting a while for it), the update services and the usage log,
+        /// takes the icon out of the tray and ends the process, whose service threads never end by
+        /// themselves.
+        /// </summary>
+        private void ExitMelsatia()
+        {
+            if (exiting)
+                return;
+            exiting = true;
+            try
+            {
+                webInvoker.StopWebServer();
+                webServerStopped.WaitOne(5000, false);
+                ServiceManager.Updates.Stop();
+                UsageMonitor.Instance.SaveAllLogs();
+                notifyIcon.Visible = false;
+                components.Dispose();
+            }
+            catch (Exception e)
+            {
+                LOG.Error("Error while stopping Melsatia", e);
+            }
+            Application.Exit();
+            Environment.Exit(0);
+        }
     }
 }

@@ -974,47 +974,47 @@ namespace Melsatia.ClientUI
 
 
 			// started
-			if (message.MessageId == (int) Actions.SyncStarted && syncState != null)
+			if (message.MessageId == (int) PredefinedMessages.ActionStarted && syncState != null)
 			{
 				SyncStarted (syncState.card);
 			}
-			else if (message.MessageId == (int) Actions.SyncCompleted && syncState != null)
+			else if (message.MessageId == (int) PredefinedMessages.ActionCompleted && syncState != null)
 			{
 				SyncCompleted ();
 			}
-			else if (message.MessageId == (int) Actions.SyncException && syncState != null)
+			else if (message.MessageId == (int) PredefinedMessages.ActionException && syncState != null)
 			{
 				SyncException (syncState.cardType);
 			}
-			else if (message.MessageId == (int) Actions.SyncDeletePackagesStarted && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_DELETE_STARTED && syncState != null)
 			{
 				SyncDeletePackagesStarted (syncState.subscriptionName, syncState.store);
 			}
-			else if (message.MessageId == (int) Actions.SyncDeletePackagesCompleted && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_DELETE_COMPLETED && syncState != null)
 			{
 				SyncDeletePackagesCompleted(syncState.success, syncState.queueSize, syncState.store, syncState.cardType);
 			}
-			else if (message.MessageId == (int) Actions.StoreSyncOutOfSpace && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_OUT_OF_SPACE && syncState != null)
 			{
 				StoreSyncOutOfSpace (syncState.subscriptionId);
 			}
-			else if (message.MessageId == (int) Actions.StoreSyncStart && syncState != null)
+			else if (message.MessageId == (int) PredefinedMessages.ActionStatus && syncState != null)
 			{
 				SyncSubscription (syncState.subscriptionName, syncState.store);
 			}
-			else if (message.MessageId == (int) Actions.StoreSyncSize && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_SIZE_INFORMATION && syncState != null)
 			{
 				SyncSize (syncState.size, syncState.bytesWritten);
 			}
-			else if (message.MessageId == (int) Actions.StoreSyncIncr && syncState != null)
+			else if (message.MessageId == (int) PredefinedMessages.ActionProgress && syncState != null)
 			{
 				SyncIncr (syncState.bytesWritten);
 			}
-			else if (message.MessageId == (int) Actions.StoreSyncDisappear && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_STORE_DISAPPEAR && syncState != null)
 			{
 				StoreSyncDisappear (syncState.success);
 			}
-			else if (message.MessageId == (int) Actions.SyncItemsInQueue && syncState != null)
+			else if (message.MessageId == (int) DeviceManager.SyncMessageType.SYNC_CONTENT_COULD_NOT_BE_COPIED && syncState != null)
 			{
 				SyncItemsInQueue (syncState.packsInQ, syncState.sitesInQ);
 			}
@@ -1087,7 +1087,7 @@ namespace Melsatia.ClientUI
 
 			this.BeginInvoke (new SetVisibility (setVisibility), new object[] { progressBarSync, false });
 
-			if (type == Melsatia.Store.CardType.Device)
+			if (type == Melsatia.Store.CardType.DeviceCard)
 			{
 				if (device != null && device.isConnected)
 				{
@@ -1153,7 +1153,7 @@ namespace Melsatia.ClientUI
 			this.syncBytesWritten = written;
 			// Whole megabytes, rounded down, with a floor of 1. A 500 KB sync gives 0 and then
 			// becomes 1.
-			this.syncSizeMB = (int) (size / Utils.MB);
+			this.syncSizeMB = (int) (size / (long) Utils.MB);
 			if (this.syncSizeMB < 1)
 				this.syncSizeMB = 1;
 		}
@@ -1211,7 +1211,7 @@ namespace Melsatia.ClientUI
 					this.BeginInvoke (new SetLabelTextDelegate (SetMessage), new object[] { labelmobile, string.Format (rm.GetString ("Sync_DeleteCompletedLast", Resource.Instance.CurrentCulture), Melsatia.Utilities.Utils.TruncateString(cardName, 15)) });
 				}
 			}
-			else if (cardType == CardType.Device)
+			else if (cardType == CardType.DeviceCard)
 			{
 				if (device != null && device.isConnected)
 					this.BeginInvoke (new SetLabelTextDelegate (SetMessage), new object[] { labelmobile, rm.GetString ("Sync_DeleteInCompletedDevice", Resource.Instance.CurrentCulture) });
@@ -1285,7 +1285,7 @@ namespace Melsatia.ClientUI
 		private void HandlePackStatusMessage (SylaRio.IMessage message)
 		{
 			MessageImpl msg = new MessageImpl ("Melsatia.PackUpdateManager", -1);
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateProgress);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionProgress);
 			if (msg.Equals (message))
 			{
 				Melsatia.Update.UpdateProgressState state = message.State as Melsatia.Update.UpdateProgressState;
@@ -1296,7 +1296,7 @@ namespace Melsatia.ClientUI
 				}
 			}
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateStatus);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionStatus);
 			if (msg.Equals (message))
 			{
 				Melsatia.Update.UpdateStatusMsgState state = message.State as Melsatia.Update.UpdateStatusMsgState;
@@ -1337,7 +1337,7 @@ namespace Melsatia.ClientUI
 						prevPackUpdateMsgFirstLine = string.Empty;
 					}
 
-					if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Starting)
+					if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.STARTED)
 					{
 						ShowPackView = true;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("NewUpdateProgressStringStartString", Resource.Instance.CurrentCulture),strSubs);
@@ -1346,50 +1346,50 @@ namespace Melsatia.ClientUI
 						this.BeginInvoke (new SetVisibility (setVisibility), new object[] { this.lblPacksInQueue, true });
 						this.BeginInvoke (new IncrementProgressValue (IncrementProgressBarValue), new object[] { this.progressBarPlaces, 0 });
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.CompleteSuccess)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.COMPLETED)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Upd_done", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.CompleteError)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.ERRORCOMPLETED)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Upd_done_Err", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.ProxyFailure)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.PROXYSERVERERROR)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Upd_Proxy_Err", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.PackLowStorage)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.LOWSTORAGEERROR)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Pack_LowStorage_Err", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if (ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.InternetFailure)
+					else if (ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.NOINTERNETCONNECTION)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Msg_Internet_Err", Resource.Instance.CurrentCulture));
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.NoServer)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.NOUPDATESERVER)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("No_Update_Srv", Resource.Instance.CurrentCulture));
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.NoUpdates)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("Msg_No_Updates", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 						UpdatePacksInQueueLabel(ea.TotalSubscriptions);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Cancelling)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.CANCELLING)
 					{
 						ShowPackView = false;
 						if(ea.SubscriptionName != null)
@@ -1405,7 +1405,7 @@ namespace Melsatia.ClientUI
 							strMessage.Append(rm.GetString("UpdateProgressCancellingAllString", Resource.Instance.CurrentCulture));
 						}
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Cancelled)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.CANCELLED)
 					{
 						ShowPackView = false;
 						if(ea.SubscriptionName != null)
@@ -1423,19 +1423,19 @@ namespace Melsatia.ClientUI
 						this.BeginInvoke (new SetVisibility (setVisibility), new object[] { this.lblCancelWebPackUpdate, false });
 						this.BeginInvoke (new SetVisibility (setVisibility), new object[] { this.lblPacksInQueue, false });
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Extracting)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.EXTRACTING)
 					{
 						ShowPackView = true;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("UpdateProgressExtractingString", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Extracted)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.EXTRACTED)
 					{
 						ShowPackView = false;
 						prevPackUpdateMsgSecondLine = string.Format(rm.GetString("UpdateProgressExtractedString", Resource.Instance.CurrentCulture),strSubs);
 						strMessage.Append(prevPackUpdateMsgSecondLine);
 					}
-					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.Timeout)
+					else if(ea.State == Melsatia.Update.UpdateStatusMsgState.StateEnum.TIMEOUT)
 					{
 						ShowPackView = false;
 						// On timeout, the last second line is shown again, since nothing new is
@@ -1638,10 +1638,10 @@ namespace Melsatia.ClientUI
 
 		private void HandleSiteStatusMessage (SylaRio.IMessage message)
 		{
-			MessageImpl msg = new MessageImpl ("Melsatia.SiteUpdateManager", Convert.ToInt32 (PredefinedMessages.UpdateStatus));
+			MessageImpl msg = new MessageImpl ("Melsatia.SiteUpdateManager", Convert.ToInt32 (PredefinedMessages.ActionStatus));
 			if (msg.Equals (message))
 			{
-				Melsatia.Update.SiteStatusMsgState state = message.State as Melsatia.Update.SiteStatusMsgState;
+				SiteStatusMsgState state = message.State as SiteStatusMsgState;
 				if (state != null)
 				{
 					this.Sites_StatusChanged (state);
@@ -1649,7 +1649,7 @@ namespace Melsatia.ClientUI
 			}
 		}
 
-		private void Sites_StatusChanged (Melsatia.Update.SiteStatusMsgState ea)
+		private void Sites_StatusChanged (SiteStatusMsgState ea)
 		{
 			try
 			{
@@ -1660,25 +1660,25 @@ namespace Melsatia.ClientUI
 				string siteMessage = null;
 				bool hideLinks = false;
 
-				if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.CompleteSuccess)
+				if(ea.State == SiteStatusMsgState.SiteStateEnum.DONE)
 				{
 					//Check to see if updates are complete.If so hide the links.
 					hideLinks = true;
 				}
-				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.Cancelling)
+				else if(ea.State == SiteStatusMsgState.SiteStateEnum.CANCELLING)
 				{
 					siteMessage = string.Format(rm.GetString("SiteCancellingAllString", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}
-				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.Cancelled)
+				else if(ea.State == SiteStatusMsgState.SiteStateEnum.CANCELLED)
 				{
 					siteMessage = string.Format(rm.GetString("SiteCancelledAllString", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 					hideLinks = true;
 				}
-				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.LowStorage)
+				else if(ea.State == SiteStatusMsgState.SiteStateEnum.LOWSTORAGE)
 				{
 					siteMessage = string.Format(rm.GetString("MySitesLowStorage", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}
-				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.UpdateError)
+				else if(ea.State == SiteStatusMsgState.SiteStateEnum.ERROR)
 				{
 					siteMessage = string.Format(rm.GetString("MySitesError", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}
@@ -1701,7 +1701,7 @@ namespace Melsatia.ClientUI
 			MessageImpl msg = new MessageImpl ("Melsatia.MySiteManager", -1);
 			Melsatia.MySites.MySiteMessageState state = null;
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateInit);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionStarted);
 			if (msg.Equals (message))
 			{
 				state = message.State as Melsatia.MySites.MySiteMessageState;
@@ -1712,7 +1712,7 @@ namespace Melsatia.ClientUI
 				}
 			}
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateComplete);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionCompleted);
 			if (msg.Equals (message))
 			{
 				state = message.State as Melsatia.MySites.MySiteMessageState;
@@ -1723,7 +1723,7 @@ namespace Melsatia.ClientUI
 				}
 			}
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateProgress);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionProgress);
 			if (msg.Equals (message))
 			{
 				state = message.State as Melsatia.MySites.MySiteMessageState;
@@ -1734,7 +1734,7 @@ namespace Melsatia.ClientUI
 				}
 			}
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateProcessing);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionStatus);
 			if (msg.Equals (message))
 			{
 				state = message.State as Melsatia.MySites.MySiteMessageState;
@@ -1745,7 +1745,7 @@ namespace Melsatia.ClientUI
 				}
 			}
 
-			msg.MessageId = Convert.ToInt32 (PredefinedMessages.UpdateError);
+			msg.MessageId = Convert.ToInt32 (PredefinedMessages.ActionException);
 			if (msg.Equals (message))
 			{
 				state = message.State as Melsatia.MySites.MySiteMessageState;
@@ -1863,9 +1863,9 @@ namespace Melsatia.ClientUI
 				try
 				{
 					device.Subscribe (new DeviceManager.DisconnectedDelegate (deviceDisconnected));
-					MessageImpl trackMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.DeviceStatusTracking));
+					MessageImpl trackMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.DeviceStatusMsg));
 					trackMessage.Description = "Device status message";
-					trackMessage.State = new DeviceStatusMsgState(DateTime.UtcNow.Ticks.ToString(), Devicestatus.connected);
+					trackMessage.State = new DeviceStatusMsgState(DateTime.UtcNow.Ticks.ToString(), Devicestatus.Connected);
 					MiscTrackerEventService.Instance.Send(trackMessage);
 				}
 				catch(Exception e)
@@ -1915,9 +1915,9 @@ namespace Melsatia.ClientUI
 			DevicePresent = false;
 			try
 			{
-				MessageImpl trackMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.DeviceStatusTracking));
+				MessageImpl trackMessage = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.DeviceStatusMsg));
 				trackMessage.Description = "Device status message";
-				trackMessage.State = new DeviceStatusMsgState(DateTime.UtcNow.Ticks.ToString(), Devicestatus.disconnected);
+				trackMessage.State = new DeviceStatusMsgState(DateTime.UtcNow.Ticks.ToString(), Devicestatus.Disconnected);
 				MiscTrackerEventService.Instance.Send(trackMessage);
 			}
 			catch(Exception e)

@@ -1,5 +1,6 @@
 namespace Melsatia.ClientUI
 {
+	using System.ComponentModel;
 	using System.Threading;
 	using System.Windows.Forms;
 	

@@ -191,14 +191,14 @@ namespace Melsatia.ClientUI
                                 // language setting resource 
                             case "Melsatia.GetLanguageResource":
                                 TrayMsgState trayMsgState = msg.State as TrayMsgState;
-                                if (msg.MessageId == Convert.ToInt32(PredefinedMessages.InfoMessage))
+                                if (msg.MessageId == Convert.ToInt32(PredefinedMessages.INSTR_SHOW_TRAYPOPUP2))
                                 {
                                     if (trayMsgState == null)
                                         break;
                                     ShowTrayBalloon(String.Empty, trayMsgState.header, String.Format(rm.GetString(trayMsgState.ResourceString,Resource.Instance.CurrentCulture), trayMsgState.title),
                                             NotifyInfoFlags.Info, 5000, String.Empty);
                                 }
-                                else if (msg.MessageId == Convert.ToInt32(PredefinedMessages.ErrorMessage))
+                                else if (msg.MessageId == Convert.ToInt32(PredefinedMessages.INSTR_SHOW_TRAYPOPUP3))
                                 {
                                     if (trayMsgState == null)
                                         break;
@@ -227,10 +227,10 @@ namespace Melsatia.ClientUI
 
                             // On successful pack news update, show the news.            
                             if (msg.OriginatorId == "Melsatia.PackUpdateManager" &&
-                                msg.MessageId == Convert.ToInt32(PredefinedMessages.Done))
+                                msg.MessageId == Convert.ToInt32(PredefinedMessages.ActionCompleted))
                             {
                                 UpdateStatusMsgState args = msg.State as UpdateStatusMsgState;
-                                if (args.Exception == null && args.State == UpdateStatusMsgState.StateEnum.PackInstalled)
+                                if (args.Exception == null && args.State == UpdateStatusMsgState.StateEnum.COMPLETED)
                                 {
                                     packNewsTray.ShowNews(args.SubscriptionID);
                                 }
@@ -616,7 +616,7 @@ namespace Melsatia.ClientUI
         {
             // Only SiteUpdateManager Done messages with a SiteStatusMsgState are handled; all
             // others from this originator are ignored.
-            MessageImpl msg = new MessageImpl("Melsatia.SiteUpdateManager", Convert.ToInt32(PredefinedMessages.Done));
+            MessageImpl msg = new MessageImpl("Melsatia.SiteUpdateManager", Convert.ToInt32(PredefinedMessages.ActionCompleted));
             SiteStatusMsgState msgState = null;
             if (msg.Equals(message))
             {
@@ -636,9 +636,9 @@ namespace Melsatia.ClientUI
         /// <param name="ea"></param>
         private void Sites_StatusChanged(SiteStatusMsgState ea)
         {
-            // Only the NotUpdated state shows a notice; it uses the low-storage text and links to
+            // Only the low-storage state shows a notice; it uses the low-storage text and links to
             // the content location page.
-            if (ea.State == SiteStatusMsgState.SiteStateEnum.NotUpdated)
+            if (ea.State == SiteStatusMsgState.SiteStateEnum.LOWSTORAGE)
             {
                 string notUpdatedMessage = string.Format(rm.GetString("MySitesLowStorage", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
                 string headingForNotificationForSiteUpdateError = rm.GetString("WebSiteNotUpdated_Alert", Resource.Instance.CurrentCulture);
@@ -656,7 +656,7 @@ namespace Melsatia.ClientUI
             MessageImpl msg = new MessageImpl("Melsatia.MySiteManager", -1);
             MySiteMessageState msgState = null;
 
-            msg.MessageId = Convert.ToInt32(PredefinedMessages.InfoMessage);
+            msg.MessageId = Convert.ToInt32(PredefinedMessages.ActionCompleted);
             if (msg.Equals(message))
             {
                 msgState = message.State as MySiteMessageState;
@@ -667,7 +667,7 @@ namespace Melsatia.ClientUI
                 }
             }
 
-            msg.MessageId = Convert.ToInt32(PredefinedMessages.ErrorMessage);
+            msg.MessageId = Convert.ToInt32(PredefinedMessages.ActionException);
             if (msg.Equals(message))
             {
                 msgState = message.State as MySiteMessageState;
@@ -814,7 +814,7 @@ namespace Melsatia.ClientUI
         /// <param name="message"></param>
         private void HandlePackStatusMessage(IMessage message)
         {
-            MessageImpl msg = new MessageImpl("Melsatia.PackUpdateManager", Convert.ToInt32(PredefinedMessages.Done));
+            MessageImpl msg = new MessageImpl("Melsatia.PackUpdateManager", Convert.ToInt32(PredefinedMessages.ActionCompleted));
             if (msg.Equals(message))
             {
                 UpdateStatusMsgState msgState = message.State as UpdateStatusMsgState;
@@ -855,7 +855,7 @@ namespace Melsatia.ClientUI
                     {
 
                         // download and update successful
-                        case UpdateStatusMsgState.StateEnum.PackInstalled:
+                        case UpdateStatusMsgState.StateEnum.COMPLETED:
 
                             CombinedErrorShown = false;
                             statusMsgForMainPage = string.Format(rm.GetString("Upd_Alert_done", Resource.Instance.CurrentCulture), pubName);
@@ -877,7 +877,7 @@ namespace Melsatia.ClientUI
                             break;
 
                         // installation of updates fail
-                        case UpdateStatusMsgState.StateEnum.DownloadErrorOrPackShaFailed:
+                        case UpdateStatusMsgState.StateEnum.ERRORCOMPLETED:
                             CombinedErrorShown = false;
                             statusMsgForMainPage = string.Format(rm.GetString("Upd_Alert_done_Err", Resource.Instance.CurrentCulture), pubName);
                             target = "";
@@ -886,10 +886,10 @@ namespace Melsatia.ClientUI
                                 statusMsgForMainPage, NotifyInfoFlags.Error, 1000, target);
                             break;
                         // downloading/updating fails
-                        case UpdateStatusMsgState.StateEnum.NoProxy:
+                        case UpdateStatusMsgState.StateEnum.PROXYSERVERERROR:
                             
-                        case UpdateStatusMsgState.StateEnum.UpdateFailed:
-                        case UpdateStatusMsgState.StateEnum.UpdateFailedNoNetConnection:
+                        case UpdateStatusMsgState.StateEnum.NOUPDATESERVER:
+                        case UpdateStatusMsgState.StateEnum.NOINTERNETCONNECTION:
                             string url = "http://" + Utils.GetLocalhost() + ":" + MelsatiaSettings.Instance.Port + "/melsatia/e29f1fe6/preferences#PrefIndex_2";
                             target = url;
                             if (ea.Type == UpdateType.Manual)
@@ -911,7 +911,7 @@ namespace Melsatia.ClientUI
                             }
                             break;
                         //Pack not updated due to Low storage
-                        case UpdateStatusMsgState.StateEnum.NotUpdatedLowStorage:
+                        case UpdateStatusMsgState.StateEnum.LOWSTORAGEERROR:
                             CombinedErrorShown = false;
                             statusMsgForMainPage = string.Format(rm.GetString("Pack_LowStorage_Alert_Err", Resource.Instance.CurrentCulture), pubName);
 
@@ -920,7 +920,7 @@ namespace Melsatia.ClientUI
                             ShowTrayBalloon("", headingForNotificationForUpdateError,
                                 statusMsgForMainPage, NotifyInfoFlags.Error, 1000, target);
                             break;
-                        case UpdateStatusMsgState.StateEnum.NoUpdate:
+                        case UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE:
                             //No update Available
                             CombinedErrorShown = false;
                             if (ea.Type == UpdateType.Manual)
