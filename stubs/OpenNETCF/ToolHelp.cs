@@ -30,10 +30,17 @@ namespace OpenNETCF.ToolHelp
 		public static ProcessEntry[] GetProcesses()
 		{
 			Process[] processes = Process.GetProcesses();
-			ProcessEntry[] entries = new ProcessEntry[processes.Length];
+			System.Collections.Generic.List<ProcessEntry> entries = new System.Collections.Generic.List<ProcessEntry>();
 			for (int i = 0; i < processes.Length; i++)
-				entries[i] = new ProcessEntry(processes[i].Id, ExeName(processes[i]));
-			return entries;
+			{
+				// a process that ends while the list is read is left out, as a snapshot would not hold it
+				try
+				{
+					entries.Add(new ProcessEntry(processes[i].Id, ExeName(processes[i])));
+				}
+				catch (InvalidOperationException) { }
+			}
+			return entries.ToArray();
 		}
 
 		// A managed program run by mono shows as "mono": its .exe is the first such argument of its

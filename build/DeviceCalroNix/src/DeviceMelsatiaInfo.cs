@@ -77,6 +77,9 @@ namespace QuaraNix
 				}
 			}
 
+			// as the simulator does at its start: no state left from an earlier run (browse UI folder,
+			// searchers, package stores)
+			DeviceWebServer.Cleanup();
 			server = new DeviceWebServer(this);
 			Thread listener = new Thread(new ThreadStart(server.Listen));
 			listener.Start();

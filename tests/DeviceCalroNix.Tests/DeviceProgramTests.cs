@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace DeviceCalroNix.Tests
+{
+	/// <summary>The device program started once from its device folder, with a card holding a pack and a site.</summary>
+	public class RunningDevice : DeviceFolder
+	{
+		public RunningDevice()
+		{
+			Start();
+		}
+	}
+
+	public class DeviceProgramTests : IClassFixture<RunningDevice>
+	{
+		private readonly RunningDevice device;
+
+		public DeviceProgramTests(RunningDevice device)
+		{
+			this.device = device;
+		}
+
+		// D2: a search finds the pack's page; the page opens from the pack with the words highlighted.
+		[Fact]
+		public void SearchFindsPageThatOpensHighlighted()
+		{
+			string results = device.Get("/searchresult?main=1&txtSearch=tides");
+			Match link = Regex.Match(results, "href=\"http://[^\"]*(/page\\?name=501[^\"]*)\"");
+			Assert.True(link.Success, results);
+			string page = device.Get(WebUtility.HtmlDecode(link.Groups[1].Value));
+			Assert.Contains("rise twice a day", page);
+			Assert.Matches("<span class=\"term_0\">\\s*tides", page);
+		}
+
+		// D2: the pack's browse UI (topics from browseUI.xml), the pack, site and tag lists, the main page.
+		[Fact]
+		public void MobileRoutesAnswerFromTheCard()
+		{
+			Assert.Contains("Ocean tides", device.Get("/topics?searcherid=77"));
+			Assert.Contains("World News", device.Get("/allwebpacks"));
+			Assert.Contains("Travel notes SD Card", device.Get("/allwebsites"));
+			Assert.Contains("travel", device.Get("/alltags"));
+			string main = device.Get("/mainpage");
+			Assert.Contains("World News", main);
+			Assert.Contains("Travel notes", main);
+			Assert.Contains("Pocket PC", device.Get("/cssfordevice"));
+		}
+
+		// D6: the GPS fix read from the port file is logged on the card with the nearest capital.
+		[Fact]
+		public void GpsFixIsLoggedWithNearestCapital()
+		{
+			string log = Path.Combine(device.Cards, "SD Card", "MelsatiaStore", "DeviceLog", "location_" + DateTime.Now.ToString("ddMMyyyy") + ".txt");
+			DeviceFolder.WaitUntil(() => File.Exists(log) && new FileInfo(log).Length > 0);
+			Assert.Contains("Paris", File.ReadAllText(log));
+		}
+
+		// Error paths: a chunk the pack lacks, an unknown route, a file path leaving the web root.
+		[Fact]
+		public void BadRequestsGetErrorPages()
+		{
+			Assert.Contains("could not be found", device.Get("/page?name=501&chunkid=999999&searcherid=77"));
+			Assert.Contains("Invalid request", device.Get("/nosuchroute"));
+			Assert.Contains("Cannot proceed", device.Get("/html?filePath=../Config.xml"));
+		}
+	}
+}
