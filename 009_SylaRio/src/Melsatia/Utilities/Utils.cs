@@ -1318,7 +1318,7 @@ namespace Melsatia.Utilities {
 					StreamReader logConfigIn = null;
 					try {
 						string assemblyPath = 
-							Path.GetDirectoryName (Assembly.GetExecutingAssembly ().GetName ().CodeBase);
+							Path.GetDirectoryName (Assembly.GetExecutingAssembly ().Location);
 						string logConfigPath = Path.Combine (assemblyPath, "Melsatia.config");
 						if (File.Exists (logConfigPath)) {
 							logConfigIn = new StreamReader (logConfigPath);
