@@ -97,7 +97,7 @@ namespace DeviceCalroNix.Tests
 			File.WriteAllText(Path.Combine(data, "browseUI.xml"), "<BROWSEUI><CHANNEL NAME=\"News\"><EPMSG>Picks of " + packName + "</EPMSG></CHANNEL>"
 				+ "<TOPICS><TITLE DISPLAY=\"" + title + "\" SEARCH=\"" + title.ToLower() + "\"/></TOPICS></BROWSEUI>");
 
-			IndexWriter writer = new IndexWriter(index, new ManageAnalyzers().getAnalyzer("en", false), true);
+			IndexWriter writer = new IndexWriter(index, new ManageAnalyzers().getAnalyzer("en"), true);
 			Document doc = new Document();
 			doc.Add(new Field(LuceneFieldConstants.KEYWORD, "www.example.com", false, true, true, true));
 			doc.Add(new Field(LuceneFieldConstants.TEXT, title + " " + text, false, true, true, true));

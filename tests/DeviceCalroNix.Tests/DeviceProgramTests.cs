@@ -36,11 +36,14 @@ namespace DeviceCalroNix.Tests
 			Assert.Matches("<span class=\"term_0\">\\s*tides", page);
 		}
 
-		// D2: the pack's browse UI (topics from browseUI.xml), the pack, site and tag lists, the main page.
+		// D2: the pack's browse UI (its topics from browseUI.xml find their pages), the pack, site and tag
+		// lists, the main page.
 		[Fact]
 		public void MobileRoutesAnswerFromTheCard()
 		{
-			Assert.Contains("Ocean tides", device.Get("/topics?searcherid=77"));
+			Match topic = Regex.Match(device.Get("/topics?searcherid=77"), "flt=(-?[0-9]+)&slt=(-?[0-9]+)'>Ocean tides<");
+			Assert.True(topic.Success);
+			Assert.Contains("page?name=501", device.Get("/browseui?main=1&searcherid=77&flt=" + topic.Groups[1] + "&slt=" + topic.Groups[2]));
 			Assert.Contains("World News", device.Get("/allwebpacks"));
 			Assert.Contains("Travel notes SD Card", device.Get("/allwebsites"));
 			Assert.Contains("travel", device.Get("/alltags"));
