@@ -36,7 +36,7 @@ namespace DeviceCalroNix.Tests
 		}
 
 		// D8: DeviceMelsatiaStart starts the device program, makes its shortcuts, and once the program
-		// runs opens its search page in the device's browser.
+		// runs opens its search page in the device's browser (D1: so does a second start of the program).
 		[Fact]
 		public void StartProgramStartsServerThenOpensSearchPage()
 		{
@@ -57,6 +57,10 @@ namespace DeviceCalroNix.Tests
 				Assert.True(Process.Start(start).WaitForExit(20000));
 				DeviceFolder.WaitUntil(() => File.Exists(opened));
 				Assert.Equal("http://127.0.0.1:" + device.Port + "/melsatia/e29f1fe6/search", File.ReadAllText(opened).Trim());
+
+				// D1: a second DeviceCalroNix.exe opens the same page and leaves
+				Assert.True(Process.Start(DeviceFolder.Mono(Path.Combine(device.CalroNix, "DeviceCalroNix.exe"), browser)).WaitForExit(20000));
+				DeviceFolder.WaitUntil(() => File.ReadAllLines(opened).Length == 2);
 			}
 		}
 	}
