@@ -11,7 +11,6 @@ namespace LangIdentifier
 	public class LanguageIdentifier
 	{
 		private const string DEFAULT_LANGUAGE = "en";
-		private static readonly LanguageIdentifier _instance = new LanguageIdentifier();
 
 		private static readonly string[][] COMMON_WORDS = new string[][]
 		{
@@ -24,6 +23,7 @@ namespace LangIdentifier
 			new string[] { "nl", "de het een en van is dat op te in niet zijn met voor die" },
 		};
 
+		private static readonly LanguageIdentifier _instance = new LanguageIdentifier();
 		private readonly Hashtable words = new Hashtable();
 
 		public static LanguageIdentifier Instance

@@ -31,6 +31,21 @@ namespace Melsatia.Update.Http
 
 		protected override IDownloadInfo Fetch(IFetchInfo fetchInfo, Transfer transfer)
 		{
+			try
+			{
+				return Download(fetchInfo, transfer);
+			}
+			catch (Exception e)
+			{
+				// However the aborted request failed (closed stream, disposed socket), it is a cancel.
+				if (transfer.Aborted && !(e is WebException && ((WebException)e).Status == WebExceptionStatus.RequestCanceled))
+					throw new WebException("Download cancelled", e, WebExceptionStatus.RequestCanceled, null);
+				throw;
+			}
+		}
+
+		private IDownloadInfo Download(IFetchInfo fetchInfo, Transfer transfer)
+		{
 			HttpWebRequest request = null;
 			try
 			{

@@ -1,0 +1,344 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Searcher = AccessLucene.Searcher;
+using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Documents;
+using Lucene.Net.QueryParsers;
+using Lucene.Net.Search;
+using Melsatia.MySites;
+using Melsatia.Store;
+using Melsatia.Update;
+using Melsatia.Utilities;
+using Melsatia.Settings;
+using Melsatia.XMLStore;
+using Melsatia.Users;
+using Melsatia.LanguageSetting;
+using Xunit;
+using Store = Melsatia.PackageStore.PackageStore;
+using Parser = _HTMLParser;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MySites.Tests
+{
+	/// <summary>
+	/// The process-wide data folder (MELSATIA_DATA_PATH, a temp folder unless another test assembly
+	/// set it first) and the output folder as working directory (db.xsd is opened relative to it).
+	/// </summary>
+	public static class Env
+	{
+		public static readonly string Bin = Path.GetDirectoryName(typeof(Env).Assembly.Location);
+		private static bool registered;
+
+		public static string Enter()
+		{
+			if (Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH") == null)
+				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", Temp());
+			string saved = Directory.GetCurrentDirectory();
+			Directory.SetCurrentDirectory(Bin);
+			if (!registered)
+			{
+				// as a first run leaves it: English, no proxy, one user
+				MelsatiaAppSettingArgs args = MetaDataStore.Instance.GetMelsatiaAppSettings();
+				args.Language = "en";
+				args.LanguageCultureInfo = "en-GB";
+				args.ProxyHost = string.Empty;
+				Assert.True(MetaDataStore.Instance.SetMelsatiaAppSettings(args));
+				LanguageOptions.refreshResource();
+				if (MetaDataStore.Instance.GetTheUser() == null)
+				{
+					User user = new User();
+					user.Name = "mysites";
+					user.Password = new byte[0];
+					Assert.True(MetaDataStore.Instance.AddUser(user));
+				}
+				MySitesManager.RegisterService();
+				registered = true;
+			}
+			return saved;
+		}
+
+		public static string Temp()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "mysites-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(path);
+			return path;
+		}
+
+		public static Site NewSite(string url, FILTER_TYPE filter)
+		{
+			Site site = new Site();
+			site.Name = "Harbour";
+			site.SiteURL = url;
+			site.DisplayUrl = url;
+			site.Id = Utils.GenerateSiteId(url);
+			site.SiteLinkLevel = 2;
+			site.SiteFilterType = filter;
+			site.ImageCopyFlag = true;
+			return site;
+		}
+
+		public static string Page(string title, string body)
+		{
+			return "<html><head><title>" + title + "</title></head><body>" + body + "</body></html>";
+		}
+
+		/// <summary>
+		/// A crawl as SiteUpdateManager runs it, on its own thread, bounded; during() runs meanwhile.
+		/// </summary>
+		public static Crawl Run(MySitesManager manager, Site site, ThreadStart during)
+		{
+			Crawl c = new Crawl();
+			Thread t = new Thread(delegate ()
+			{
+				c.Status = manager.InitFrontierAndStartUpdate(new Site[] { site }, 4000, out c.ChunkId, out c.Pages, out c.Bytes);
+			});
+			t.IsBackground = true;
+			t.Start();
+			if (during != null)
+				during();
+			Assert.True(t.Join(TimeSpan.FromSeconds(120)), "the crawl did not end");
+			c.PackagePath = manager.PackagePath;
+			manager.Close();
+			return c;
+		}
+
+		public static Document[] Find(string indexPath, string field, string words)
+		{
+			IndexSearcher searcher = new IndexSearcher(indexPath);
+			try
+			{
+				Hits hits = searcher.Search(QueryParser.Parse(words, field, new StandardAnalyzer()));
+				Document[] docs = new Document[hits.Length()];
+				for (int i = 0; i < docs.Length; i++)
+					docs[i] = hits.Doc(i);
+				return docs;
+			}
+			finally
+			{
+				searcher.Close();
+			}
+		}
+
+		public static Package CopyPackage(string packagePath, string number, long creationTime)
+		{
+			string dir = Path.Combine(Temp(), number);
+			Assert.True(Utils.CopyRecursively(packagePath, dir));
+			Package p = new Package();
+			p.Number = number;
+			p.IndexPath = Path.Combine(dir, "Index");
+			p.DataPath = Path.Combine(dir, "PackageStore");
+			p.CreationTime = creationTime;
+			return p;
+		}
+	}
+
+	public class Crawl
+	{
+		public UpdateStatusDetails Status;
+		public string ChunkId;
+		public int Pages;
+		public long Bytes;
+		public string PackagePath;
+	}
+
+	/// <summary>
+	/// One crawl of a small site: four linked pages (one sent without a length, which the chunked
+	/// download manager takes), an image, a stylesheet, an off-site link and a broken link; the
+	/// site's filter keeps the crawl on its own server.
+	/// </summary>
+	public class CrawledSite
+	{
+		public static readonly byte[] PNG = Convert.FromBase64String(
+			"iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
+		public readonly TestSite Web = new TestSite();
+		public readonly Crawl Result;
+
+		public CrawledSite()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				Web.Add("index.html", Env.Page("Harbour Home", "<p>The lighthouse keeper writes here.</p>"
+					+ "<a href=\"a.html\">Anchor</a> <a href=\"b.html\">Beacon</a> <a href=\"missing.html\">gone</a>"
+					+ " <a href=\"http://offsite.invalid/x.html\">elsewhere</a>"));
+				Web.Add("a.html", "<html><head><title>Anchor Page</title><link rel=\"stylesheet\" type=\"text/css\" href=\"style.css\"></head>"
+					+ "<body><p>A zeppelin floats over the bay.</p><img src=\"pic.png\"><a href=\"index.html\">home</a></body></html>");
+				Web.Add("b.html", Env.Page("Beacon Tower", "<p>Marmalade sandwiches.</p><a href=\"c.html\">next</a>"));
+				Web.Add("c.html", Env.Page("Cove", "<p>Quartz pebbles.</p>"));
+				Web.Unsized["c.html"] = true;
+				Web.Add("style.css", "text/css", Encoding.ASCII.GetBytes("p { color: navy; }"));
+				Web.Add("pic.png", "image/png", PNG);
+				Site site = Env.NewSite(Web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+				Result = Env.Run(new MySitesManager(UpdateType.Manual), site, null);
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+	}
+
+	public class MySitesTests : IClassFixture<CrawledSite>
+	{
+		private readonly CrawledSite site;
+
+		public MySitesTests(CrawledSite site)
+		{
+			this.site = site;
+		}
+
+		[Fact]
+		public void CrawlStoresTheSiteWithLinksRewrittenToTheLocalServer()
+		{
+			Crawl c = site.Result;
+			Assert.Equal(UpdateStatus.DONE, c.Status.status);
+			Assert.Equal(4, c.Pages);
+			Assert.True(c.Bytes > 0);
+			Assert.DoesNotContain("x.html", site.Web.Requested.ToArray());
+
+			string index = Path.Combine(c.PackagePath, "Index");
+			Document[] anchor = Env.Find(index, LuceneFieldConstants.TEXT, "zeppelin");
+			Assert.Single(anchor);
+			Assert.Equal(site.Web.Root + "a.html", anchor[0].Get(LuceneFieldConstants.URL));
+
+			string stores = Path.Combine(c.PackagePath, "PackageStore");
+			Store pages = Store.CreatePackageStore(stores, Store.TYPE.HTML, Store.ACCESS.READ);
+			string html = Encoding.UTF8.GetString(pages.getContent(anchor[0].Get(LuceneFieldConstants.STORE_ID)).getContent());
+			pages.close();
+			Assert.Contains("/melsatia/e29f1fe6/rewrite?type=html&url=", html);
+			Assert.DoesNotContain("href=\"style.css\"", html);
+
+			int img = html.IndexOf("/melsatia/e29f1fe6/rewrite?type=img&id=");
+			Assert.True(img > 0, html);
+			string chunk = html.Substring(img + 39).Split('"')[0];
+			Store images = Store.CreatePackageStore(stores, Store.TYPE.IMAGES, Store.ACCESS.READ);
+			Assert.Equal(CrawledSite.PNG, images.getContent(chunk).getContent());
+			images.close();
+		}
+
+		[Fact]
+		public void SearcherFindsCrawledPagesByTextAndTitleAndNamesThePackage()
+		{
+			Package p = Env.CopyPackage(site.Result.PackagePath, "pkg-search", DateTime.Now.Ticks);
+			string id = Utils.GenerateSiteId(site.Web.Root + "index.html");
+			Searcher.Instance.AddToSearcherHash(new Package[] { p }, id);
+
+			Hits text = Searcher.Instance.MultiIndexSort("zeppelin", id, string.Empty, false);
+			Assert.Equal(1, text.Length());
+			Assert.Equal(site.Web.Root + "a.html", text.Doc(0).Get(LuceneFieldConstants.URL));
+			Assert.Equal("pkg-search", Searcher.Instance.GetSearcherName(text.Id(0), id));
+
+			Hits title = Searcher.Instance.MultiIndexSort("cove", id, string.Empty, false);
+			Assert.Equal(1, title.Length());
+			Assert.Equal(site.Web.Root + "c.html", title.Doc(0).Get(LuceneFieldConstants.URL));
+		}
+
+		[Fact]
+		public void DeleteDuplicateUrlDropsTheOlderCopy()
+		{
+			Package older = Env.CopyPackage(site.Result.PackagePath, "pkg-old", 100);
+			Package newer = Env.CopyPackage(site.Result.PackagePath, "pkg-new", 200);
+			Searcher.Instance.DeleteDuplicteURL(newer, new Package[] { older });
+
+			Assert.Empty(Env.Find(older.IndexPath, LuceneFieldConstants.URL_INDEX, "html"));
+			Assert.Equal(4, Env.Find(newer.IndexPath, LuceneFieldConstants.URL_INDEX, "html").Length);
+		}
+	}
+
+	public class MySitesCancelAndFilterTests
+	{
+		[Fact]
+		public void CancelledCrawlStopsAndKeepsThePagesItReports()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				using (TestSite web = new TestSite())
+				{
+					StringBuilder links = new StringBuilder("<p>Lighthouse log.</p>");
+					for (int i = 0; i < 8; i++)
+					{
+						web.Add("s" + i + ".html", Env.Page("Slow " + i, "<p>slow</p>"));
+						web.Slow["s" + i + ".html"] = true;
+						links.Append("<a href=\"s" + i + ".html\">s</a>");
+					}
+					web.Add("index.html", Env.Page("Log", links.ToString()));
+
+					MySitesManager manager = new MySitesManager(UpdateType.Manual);
+					DateTime cancelled = DateTime.MaxValue;
+					Crawl c = Env.Run(manager, Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN), delegate ()
+					{
+						for (int wait = 0; wait < 300 && web.Requested.Count < 2; wait++)
+							Thread.Sleep(100);
+						manager.CancelUpdateAndSave();
+						cancelled = DateTime.Now;
+					});
+
+					Assert.True(DateTime.Now - cancelled < TimeSpan.FromSeconds(20));
+					Assert.Equal(UpdateStatus.MOSTLYDONE, c.Status.status);
+					Assert.Equal(1, c.Pages);
+					Assert.True(web.Requested.Count < 9);
+					Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "lighthouse"));
+					Assert.Empty(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "slow"));
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		[Fact]
+		public void FilterKeepsOrDropsOffDomainLinksAsTheSiteSays()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				Assert.Equal(new string[] { "http://www.example-a.com/", "http://news.example-a.com/n.html" },
+					Frontier(FILTER_TYPE.TOP_LEVEL_DOMAIN));
+				Assert.Equal(new string[] { "http://www.example-a.com/", "http://news.example-a.com/n.html", "http://www.other.org/o.html" },
+					Frontier(FILTER_TYPE.NO_FILTER));
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		private static string[] Frontier(FILTER_TYPE filter)
+		{
+			Site site = Env.NewSite("http://www.example-a.com/", filter);
+			ConfigurationManager config = new ConfigurationManager(-(int)filter - 7000);
+			QueueManager queues = new QueueManager(config);
+			Frontier frontier = new Frontier(new Site[] { site }, 100, queues, config);
+			foreach (string url in new string[] { "http://news.example-a.com/n.html", "http://www.other.org/o.html" })
+			{
+				FetchObject fo = new FetchObject();
+				fo.OutlinkObj = new Parser.OutlinkObject();
+				fo.OutlinkObj.FullUrl = fo.OutlinkObj.PartialUrl = url;
+				fo.OutlinkObj.BaseUrl = site.SiteURL;
+				fo.OutlinkObj.Type = Parser.OutlinkType.HTML;
+				fo.Url = new Uri(url);
+				fo.CurDepth = 1;
+				fo.MaxDepth = 3;
+				fo.FilterType = filter;
+				fo.FileType = site.FileTypes;
+				fo.SizeLimit = site.SiteSizeLimit;
+				fo.PageLimit = -1;
+				queues.FetchObjectQ.Enqueue(fo);
+			}
+			FetchObjectReturnType type;
+			ArrayList next = frontier.getNextFetchObjects(10, 0, 0, out type);
+			queues.CloseFiles(false);
+			config.CleanAll(false);
+			ArrayList urls = new ArrayList();
+			foreach (FetchObject fo in next)
+				urls.Add(fo.Url.AbsoluteUri);
+			return (string[])urls.ToArray(typeof(string));
+		}
+	}
+}
