@@ -16,8 +16,8 @@ namespace QuaraNix
 {
 	/// <summary>
 	/// The device program (DeviceCalroNix.exe): starts the web server (which watches the cards and
-	/// reloads on the Melsatia_Reload event), the GPS tracker with the settings' GPS values and the
-	/// usage log, and stays until /shutdown. A second start opens the search page of the running one.
+	/// reloads on the Melsatia_Reload event), the GPS tracker with the settings' GPS values, the
+	/// usage log and the link to the desktop (DesktopLink), and stays until /shutdown. A second start opens the search page of the running one.
 	/// </summary>
 	public class DeviceMelsatiaInfo : WebStatus
 	{
@@ -83,9 +83,11 @@ namespace QuaraNix
 			server = new DeviceWebServer(this);
 			Thread listener = new Thread(new ThreadStart(server.Listen));
 			listener.Start();
+			DesktopLink.Instance.Start();
 
 			stopped.WaitOne();
 
+			DesktopLink.Instance.Stop();
 			server.Stop();
 			CardNotification.Stop();
 			if (gpsTracker != null)

@@ -73,6 +73,13 @@ namespace Melsatia.Settings
 		public int DeviceDownloadPort;
 
 		/// <summary>
+		/// UDP port of the desktop's discovery daemon, and the address the discovery request goes
+		/// to (the broadcast address when the setting is absent).
+		/// </summary>
+		public int DeviceDiscoveryPort;
+		public string DesktopAddress;
+
+		/// <summary>
 		/// Instance MelsatiaSettings
 		/// </summary>
 		public static MelsatiaSettings Instance
@@ -141,6 +148,10 @@ namespace Melsatia.Settings
 							break;
 						case "devicedownloadport": m_nvlSettings.Add("devicedownloadport", node.Attributes["value"].Value);
 							break;
+						case "devicediscoveryport": m_nvlSettings.Add("devicediscoveryport", node.Attributes["value"].Value);
+							break;
+						case "desktopaddress": m_nvlSettings.Add("desktopaddress", node.Attributes["value"].Value);
+							break;
 					}
 				}
 			}
@@ -173,6 +184,14 @@ namespace Melsatia.Settings
 				DeviceCommPort = int.Parse(m_nvlSettings.Get("devicecommport"));
 			}
 			catch	{}
+			// The discovery daemon's own default port.
+			DeviceDiscoveryPort = 20500;
+			try
+			{
+				DeviceDiscoveryPort = int.Parse(m_nvlSettings.Get("devicediscoveryport"));
+			}
+			catch	{}
+			DesktopAddress = m_nvlSettings.Get("desktopaddress");
 		}
 		/// <summary>
 		/// Rewrites the whole file from the values last read, not from the public fields. Values

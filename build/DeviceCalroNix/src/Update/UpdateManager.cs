@@ -1,14 +1,15 @@
 using System;
 using System.Collections;
+using System.Threading;
 using Melsatia.IPC;
 using OpenNETCF.Win32;
 
 namespace Melsatia.Update
 {
 	/// <summary>
-	/// The device's update manager: takes the desktop's sync jobs ("type,storeId,value") and tells the
-	/// web server to reload its packs after a change. Pulling a job's files from the desktop is the
-	/// link's part (issue [11]); until then jobs wait in the queue.
+	/// The device's update manager: takes the desktop's sync jobs (subscription id, store id and the
+	/// desktop's last update ticks, one a line), downloads them one at a time on a thread of its own
+	/// (SubscriptionDownload), and tells the web server to reload its packs after a change.
 	/// </summary>
 	public class UpdateManager
 	{
@@ -16,6 +17,8 @@ namespace Melsatia.Update
 		private static object syncRoot = new object();
 		private Queue jobs = Queue.Synchronized(new Queue());
 		private string updatingSubscriptionId = null;
+		private AutoResetEvent jobAvailable = new AutoResetEvent(false);
+		private Thread worker;
 
 		public static UpdateManager Instance
 		{
@@ -39,6 +42,32 @@ namespace Melsatia.Update
 		public void EnqueueJob(string job)
 		{
 			jobs.Enqueue(job);
+			jobAvailable.Set();
+			lock (syncRoot)
+			{
+				if (worker == null)
+				{
+					worker = new Thread(new ThreadStart(Work));
+					worker.Name = "UpdateManager";
+					worker.IsBackground = true;
+					worker.Start();
+				}
+			}
+		}
+
+		private void Work()
+		{
+			while (true)
+			{
+				jobAvailable.WaitOne();
+				while (jobs.Count > 0)
+				{
+					SubscriptionDownload download = new SubscriptionDownload((string)jobs.Dequeue());
+					updatingSubscriptionId = download.SubscriptionId;
+					download.Run();
+					updatingSubscriptionId = null;
+				}
+			}
 		}
 
 		/// <summary>
