@@ -19,9 +19,15 @@ namespace Melsatia.Tests
 
 		static CoreEnvironment()
 		{
-			DataFolder = Path.Combine(Path.GetTempPath(), "melsatia-core-" + Guid.NewGuid().ToString("N"));
+			// Test assemblies run in one process: an earlier one may have set the data folder and
+			// opened the data store in it already.
+			DataFolder = Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH");
+			if (DataFolder == null)
+			{
+				DataFolder = Path.Combine(Path.GetTempPath(), "melsatia-core-" + Guid.NewGuid().ToString("N"));
+				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
+			}
 			Directory.CreateDirectory(DataFolder);
-			Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
 		}
 
 		protected CoreEnvironment()

@@ -15,6 +15,8 @@ using Melsatia.Configuration;
 using WrapperServices;
 using DeviceClientCommunicator;
 using InstallerLib;
+using Package = Melsatia.Store.Package;
+using ClientVersion = SylaRio.ClientVersion;
 
 namespace DeviceManager
 {
@@ -513,7 +515,7 @@ namespace DeviceManager
 				//Add the subscription in your store
 				Package[] packages = StoreManager.Instance.GetPackages(SubscriptionId);
 				if(packages == null || packages.Length == 0)
-					UpdateManager.Instance.AddSubscription(SubscriptionId, UpdateType.full);
+					UpdateManager.Instance.AddSubscription(SubscriptionId, UpdateType.Manual);
 				String IMessageConstant = this.marshalSubscription(sb, SubscriptionId, cardId);
 				if(conn != null && conn.IsConnected)
 					conn.SendData(System.Text.Encoding.UTF8.GetBytes(IMessageConstant),
@@ -628,7 +630,7 @@ namespace DeviceManager
 						//Add the subscription in your store
 						Package[] packages = StoreManager.Instance.GetPackages(subscriptionIds[i]);
 						if(packages == null || packages.Length == 0)
-							UpdateManager.Instance.AddSubscription(subscriptionIds[i], UpdateType.full);
+							UpdateManager.Instance.AddSubscription(subscriptionIds[i], UpdateType.Manual);
 						sb.Append(subscriptionIds[i]);
 						sb.Append(OwnMarshaller.DELIMITER);
 						subscri = StoreManager.Instance.GetSubscription(subscriptionIds[i]);
@@ -1125,7 +1127,7 @@ namespace DeviceManager
 			try
 			{
 				IDeviceSetting.INSTALLSTATUS status = melsatiaRegistry.readDeviceInstallKey();
-				if(status == IDeviceSetting.INSTALLSTATUS.MelsatiaFullyInstalled)
+				if(status == IDeviceSetting.INSTALLSTATUS.INSTALLED)
 				{
 					return true;
 				}
@@ -1392,7 +1394,7 @@ namespace DeviceManager
 				{
 					if(melsatiaRegistry != null)
 					{
-						melsatiaRegistry.setDeviceInstallKey(IDeviceSetting.INSTALLSTATUS.MelsatiaFullyInstalled);
+						melsatiaRegistry.setDeviceInstallKey(IDeviceSetting.INSTALLSTATUS.INSTALLED);
 						melsatiaRegistry.setInstallPath(installPath);
 						melsatiaRegistry.setTrackingKey();
 						return true;
@@ -1585,7 +1587,7 @@ namespace DeviceManager
 							sub.FileTypes = tempString;
 						}
 						sub.FileSize = OwnMarshaller.getInt32(buffer, bytesRead, ref start, ref length, ref temp);
-						sub.Type = Subscription.SubscriptionType.SITE;
+						sub.Type = Subscription.SubscriptionType.MySites;
 					}
 					else
 					{
@@ -1619,7 +1621,7 @@ namespace DeviceManager
 						tempStr = string.Empty;
 						OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref tempStr);
 						sub.Application = tempStr;
-						sub.Type = Subscription.SubscriptionType.AGG_SUBSCRIPTION;
+						sub.Type = Subscription.SubscriptionType.Subscription;
 					}
 					string temp2 = "";
 					OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref temp2);
@@ -1684,7 +1686,7 @@ namespace DeviceManager
 			// The boolean written here is the same site flag that ParseSubscriptions reads first.
 			// The site fields that follow must keep this order, but note that link level comes
 			// before filter type here, while the parser reads filter type first.
-			if(sub.Type == Subscription.SubscriptionType.SITE)
+			if(sub.Type == Subscription.SubscriptionType.MySites)
 			{
 				sb.Append(true);
 				sb.Append(OwnMarshaller.DELIMITER);
@@ -1750,21 +1752,21 @@ namespace DeviceManager
 			switch(number)
 			{
 				case 0:
-					return Melsatia.MySites.FILTER_TYPE.NO_FILTERING;
+					return Melsatia.MySites.FILTER_TYPE.NO_FILTER;
 				case 1:
-					return Melsatia.MySites.FILTER_TYPE.TAG_BASED_FILTERING;
+					return Melsatia.MySites.FILTER_TYPE.TOP_LEVEL_DOMAIN;
 				case 2:
-					return Melsatia.MySites.FILTER_TYPE.HOST_BASED_FILTERING;
+					return Melsatia.MySites.FILTER_TYPE.NEG_TOP_LEVEL_DOMAIN;
 				case 3:
-					return Melsatia.MySites.FILTER_TYPE.TAG_BASED_HOST_FILTERING;
+					return Melsatia.MySites.FILTER_TYPE.EXACT_DOMAIN;
 				case 4:
-					return Melsatia.MySites.FILTER_TYPE.TAG_BASED_HOST_RELATION;
+					return Melsatia.MySites.FILTER_TYPE.NEG_EXACT_DOMAIN;
 				case 5:
-					return Melsatia.MySites.FILTER_TYPE.TAG_BASED_HOST_RELATION_IMAGE_FETCHING;
+					return Melsatia.MySites.FILTER_TYPE.SUB_DOMAIN;
 				case 6:
-					return Melsatia.MySites.FILTER_TYPE.TAG_BASED_HOST_IMAGE_FETCHING;
+					return Melsatia.MySites.FILTER_TYPE.NEG_SUB_DOMAIN;
 				default:
-					return Melsatia.MySites.FILTER_TYPE.NO_FILTERING;
+					return Melsatia.MySites.FILTER_TYPE.NO_FILTER;
 			}
 		}
 	}

@@ -574,6 +574,7 @@ namespace DeviceManager
                 
                         //Remove all registry keys
                         removeAllRegistryKeys(isUpgrading);
+                        return true;
                 }
                 catch (DeviceInstallationException die)
                 {

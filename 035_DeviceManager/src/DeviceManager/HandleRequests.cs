@@ -8,6 +8,7 @@ using Melsatia.Subscriptions;
 using log4net;
 using WrapperServices;
 using Utils = Melsatia.Utilities.Utils;
+using Package = Melsatia.Store.Package;
 
 namespace DeviceManager
 {

@@ -38,15 +38,15 @@ namespace DeviceManager{
 			try
 			{
 				Object regEntry = melsatiaRegistryKey.GetValue(INSTALLEDKEY);
-				// A missing value, or any number other than 1 or 2, reads as UNINSTALLED. A value
+				// A missing value, or any number other than 1 or 2, reads as NOTINSTALLED. A value
 				// that is not a uint fails the cast and surfaces as RegistryException.
 				if (regEntry == null)
-					return INSTALLSTATUS.UNINSTALLED;
+					return INSTALLSTATUS.NOTINSTALLED;
 				else if ((uint)regEntry == 1)
 					return INSTALLSTATUS.OUTDATED;
 				else if ((uint)regEntry == 2)
 					return INSTALLSTATUS.CURRENT;
-				return INSTALLSTATUS.UNINSTALLED;
+				return INSTALLSTATUS.NOTINSTALLED;
 			}
 			catch (Exception)
 			{

@@ -110,7 +110,7 @@ namespace DeviceManager
                 }
                 catch { }
                 // if there was an error, currently get the first index folder to use
-                if ((pkg != null) && (pkg.Length > 0) && (subscription != null) && (subscription.Type == Subscription.SubscriptionType.BroadCast))
+                if ((pkg != null) && (pkg.Length > 0) && (subscription != null) && (subscription.Type == Subscription.SubscriptionType.Subscription))
                 {
                     int index = 0;
                     for (index = 0; index < pkg.Length; index++)

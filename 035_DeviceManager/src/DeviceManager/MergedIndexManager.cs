@@ -114,6 +114,9 @@ namespace DeviceManager
                         // Registered before Start so a concurrent startMerge sees the entry and
                         // does not start again.
                         this.mergedIndices[subscriptionId] = index;
+                        // Cleared before the thread runs, so a waiter that comes before the merge
+                        // has reset it itself does not pass with no result.
+                        index.mergeDone.Reset();
                         mergeIndexThread.Start();
                     }
                 }

@@ -89,7 +89,7 @@ namespace DeviceManager
 								if (foundSub == null)
 								{
 									//Need to add a conversion for site
-									if (sub.Type == Subscription.SubscriptionType.Web)
+									if (sub.Type == Subscription.SubscriptionType.Subscription)
 									{
 										// Web ids holding those characters are converted with
 										// Utils.UpgradeSubId before being added.

@@ -208,7 +208,7 @@ namespace DeviceManager {
                 {
                     if (syncEndCallback != null)
                     {
-                        syncEndCallback(true, driveName, nameOfSubscription, false, false, true, CardType.CARD);
+                        syncEndCallback(true, driveName, nameOfSubscription, false, false, true, CardType.LocalCard);
                     }
                     downloadInProgress = false;
                 }
@@ -216,7 +216,7 @@ namespace DeviceManager {
                 {
                     if (syncEndCallback != null)
                     {
-                        syncEndCallback(false, driveName, String.Empty, false, false, false, CardType.CARD);
+                        syncEndCallback(false, driveName, String.Empty, false, false, false, CardType.LocalCard);
                     }
                     deleteInProgress = false;
                 }
@@ -224,7 +224,7 @@ namespace DeviceManager {
                 {
                     if (syncEndCallback != null)
                     {
-                        syncEndCallback(true, String.Empty, String.Empty, false, false, false, CardType.CARD);
+                        syncEndCallback(true, String.Empty, String.Empty, false, false, false, CardType.LocalCard);
                     }
                 }
                 syncEndCallback = null;
@@ -276,7 +276,7 @@ namespace DeviceManager {
                 StoreManager.Instance.SubscribeStore(this.Id, SubscriptionId);
                 if (p == null || p.Length == 0)
                 {
-                    Melsatia.Update.UpdateManager.Instance.AddSubscription(SubscriptionId, Melsatia.Update.UpdateType.Low);
+                    Melsatia.Update.UpdateManager.Instance.AddSubscription(SubscriptionId, Melsatia.Update.UpdateType.Auto);
                 }
                 return true;
             }
@@ -635,7 +635,7 @@ namespace DeviceManager {
                                 pkg = StoreManager.Instance.GetPackages(subscriptionId[i]);
                                 if (pkg == null || pkg.Length == 0)
                                 {
-                                    Melsatia.Update.UpdateManager.Instance.AddSubscription(subscriptionId[i], Melsatia.Update.UpdateType.Low);
+                                    Melsatia.Update.UpdateManager.Instance.AddSubscription(subscriptionId[i], Melsatia.Update.UpdateType.Auto);
                                 }
                                 else
                                 {
@@ -1021,11 +1021,11 @@ namespace DeviceManager {
 							{
 								if (xe2.InnerText.Equals("0")) 
 								{
-									site.SiteFilterType = FILTER_TYPE.FILTER_STRICT;
+									site.SiteFilterType = FILTER_TYPE.EXACT_DOMAIN;
 								} 
 								else 
 								{
-									site.SiteFilterType = FILTER_TYPE.FILTER_MODERATE;
+									site.SiteFilterType = FILTER_TYPE.SUB_DOMAIN;
 								}
 							} 
 							else if (xe2.Name.Equals("PageLimit")) 
@@ -1222,7 +1222,7 @@ namespace DeviceManager {
 				    newChild.InnerText = DateTime.MinValue.Ticks.ToString();
 					node2.AppendChild(newChild);
 
-					if (subscription.Type == Subscription.SubscriptionType.SITE) 
+					if (subscription.Type == Subscription.SubscriptionType.MySites) 
 					{
 						Melsatia.MySites.Site site = (Melsatia.MySites.Site) subscription;
 						newChild = document.CreateNode(XmlNodeType.Element, "SiteURL", "");
@@ -1232,7 +1232,7 @@ namespace DeviceManager {
 						newChild.InnerText = site.SiteLinkLevel.ToString();
 						node2.AppendChild(newChild);
 						newChild = document.CreateNode(XmlNodeType.Element, "DomainFilterOption", "");
-						newChild.InnerText = (site.SiteFilterType == FILTER_TYPE.FILTER_STRICT ? 0 : 1).ToString();
+						newChild.InnerText = (site.SiteFilterType == FILTER_TYPE.EXACT_DOMAIN ? 0 : 1).ToString();
 						node2.AppendChild(newChild);
 						newChild = document.CreateNode(XmlNodeType.Element, "PageLimit", "");
 						newChild.InnerText = site.SitePageLimit.ToString();
@@ -1484,7 +1484,7 @@ namespace DeviceManager {
             set { }
         }
 
-        StoreType _storeType = StoreType.MS;
+        StoreType _storeType = StoreType.StorageCard;
         public StoreType getStoreType()
         {
             return _storeType;
@@ -2105,14 +2105,14 @@ namespace DeviceManager {
 				this.nameOfSubscription = nameOfSubscription;
 				if( syncStartCallback != null)
 				{
-						syncStartCallback( true , nameOfSubscription , driveName , totalSize , CardType.CARD );
+						syncStartCallback( true , nameOfSubscription , driveName , totalSize , CardType.LocalCard );
                     }
 			}
         
 			private void progressBar(long completed)
 			{
 				if(syncProgressCallback != null)
-					syncProgressCallback(true, completed , CardType.CARD);
+					syncProgressCallback(true, completed , CardType.LocalCard);
                 }
 
 			private void SendSyncDone(string id, string nameOfSubscription, bool success, bool outOfSpace, bool exception)
@@ -2120,7 +2120,7 @@ namespace DeviceManager {
 				downloadInProgress = false;
 				if( syncEndCallback != null)
 				{
-                syncEndCallback(true, driveName, nameOfSubscription, success,outOfSpace, exception, CardType.CARD);
+                syncEndCallback(true, driveName, nameOfSubscription, success,outOfSpace, exception, CardType.LocalCard);
 				}
 				this.nameOfSubscription = String.Empty;
 				// The end callback fires once; callers must pass callbacks again for the next
@@ -2133,7 +2133,7 @@ namespace DeviceManager {
 				deleteInProgress = true;
 				if( syncStartCallback != null)
 				{
-					syncStartCallback( false , subscriptionName , driveName , 0 , CardType.CARD );
+					syncStartCallback( false , subscriptionName , driveName , 0 , CardType.LocalCard );
                     }
                 }
 			public void notifyDeleteEnded(bool success)
@@ -2141,7 +2141,7 @@ namespace DeviceManager {
 				deleteInProgress = false;
 				if( syncEndCallback != null)
 				{
-				syncEndCallback(false, driveName, String.Empty, success, false, false, CardType.CARD);
+				syncEndCallback(false, driveName, String.Empty, success, false, false, CardType.LocalCard);
 				}
 				// The start callback is left in place, but the end callback is cleared, as in
 				// SendSyncDone.

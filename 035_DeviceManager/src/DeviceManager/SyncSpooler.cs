@@ -69,7 +69,7 @@ namespace DeviceManager
 		/// </summary>
 		private SyncSpooler(): 
 			 base(  "Melsatia.Sync"+Environment.TickCount.ToString()+"sp",
-			 	    MessageServiceType.OS)
+			 	    MessageServiceType.Publisher)
 		{
 			spoolQ		= new Queue();	
 			spoolQArray = new ArrayList();
@@ -86,7 +86,7 @@ namespace DeviceManager
 				IMessageService statWindow = MessageController.Instance.GetMessageService("Melsatia.StatusWindow");
 				
 				if (statWindow != null)
-					MessageController.Instance.Subscribe(statWindow, this, MessageCategory.SyncMessage);
+					MessageController.Instance.Subscribe(statWindow, this, MessageCategory.Synchronization);
 			}
 			catch
 			{
@@ -279,7 +279,7 @@ namespace DeviceManager
     		// user interface knows how this store is doing
     		if (sub != null)
     		{
-    			if (sub.Type == Subscription.SubscriptionType.Site)
+    			if (sub.Type == Subscription.SubscriptionType.MySites)
     			{
 					sJob.isAPack = false;
 					sitesInQ++;
@@ -373,22 +373,22 @@ namespace DeviceManager
 	  private void	InitializeMessagingSystem()
 	  {
 	  	ArrayList	statusTypes= new ArrayList();
-	  	statusTypes.Add((int)PredefinedMessages.START_STAT);
-	  	statusTypes.Add((int)PredefinedMessages.DOWNLOAD_COMPLETED);
-	  	statusTypes.Add((int)PredefinedMessages.EXCEPTION);
+	  	statusTypes.Add((int)PredefinedMessages.ActionStarted);
+	  	statusTypes.Add((int)PredefinedMessages.ActionCompleted);
+	  	statusTypes.Add((int)PredefinedMessages.ActionException);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_OUT_OF_SPACE);
-	  	statusTypes.Add((int)PredefinedMessages.INFO_STAT);
+	  	statusTypes.Add((int)PredefinedMessages.ActionStatus);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_SIZE_INFORMATION);
-	  	statusTypes.Add((int)PredefinedMessages.DOWNLOAD_PROGRESS);
+	  	statusTypes.Add((int)PredefinedMessages.ActionProgress);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_STORE_DISAPPEAR);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_DELETE_COMPLETED);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_DELETE_STARTED);
 	  	statusTypes.Add((int)SyncMessageType.SYNC_CONTENT_COULD_NOT_BE_COPIED);
 	  	
-	  	AddMessageMapping(MessageCategory.SyncMessage,
+	  	AddMessageMapping(MessageCategory.Synchronization,
 	  							 (int[]) statusTypes.ToArray(typeof(int)));
 	  	
-	  	AddMessageMapping(MessageCategory.Normal,
+	  	AddMessageMapping(MessageCategory.Common,
  							 (int[]) statusTypes.ToArray(typeof(int)));
 	  }
 	  
@@ -411,7 +411,7 @@ namespace DeviceManager
 			msgstate.store = driveName;
 			msgstate.subscriptionName = nameOfSubscription;
 								
-			MessageImpl	msgStart = new  MessageImpl(_serviceId, (int)PredefinedMessages.START_STAT); 
+			MessageImpl	msgStart = new  MessageImpl(_serviceId, (int)PredefinedMessages.ActionStarted); 
 			msgStart.Description = "Sync started message";			
 			msgStart.State = msgstate;
 			Send(msgStart);
@@ -445,7 +445,7 @@ namespace DeviceManager
 		{
 			msgState.queueSize = spoolQ.Count;
 		}
-		MessageImpl syncInfoMsg = new  MessageImpl(_serviceId, (int)PredefinedMessages.INFO_STAT); 
+		MessageImpl syncInfoMsg = new  MessageImpl(_serviceId, (int)PredefinedMessages.ActionStatus); 
 		syncInfoMsg.Description = "Sync info message";			
 		syncInfoMsg.State = msgState;
 		
@@ -461,7 +461,7 @@ namespace DeviceManager
 			msgState.cardType = cardType;
 			msgState.bytesWritten = completed;				
 			
-			MessageImpl msgProg = new  MessageImpl(_serviceId, (int)PredefinedMessages.DOWNLOAD_PROGRESS); 
+			MessageImpl msgProg = new  MessageImpl(_serviceId, (int)PredefinedMessages.ActionProgress); 
 			msgProg.Description = "Sync progress message";
 			msgProg.State = msgState;
 			Send(msgProg);
@@ -503,7 +503,7 @@ namespace DeviceManager
 					{
 						msgState.queueSize = spoolQ.Count;
 					}
-					msgEnd = new MessageImpl(_serviceId, (int)PredefinedMessages.DOWNLOAD_COMPLETED);
+					msgEnd = new MessageImpl(_serviceId, (int)PredefinedMessages.ActionCompleted);
 					msgEnd.Description = "Sync completed message";
 					msgEnd.State = msgState;
 				}
@@ -519,7 +519,7 @@ namespace DeviceManager
 					SyncStatusMessageState msgState =  new  SyncStatusMessageState();
 					msgState.cardType = cardType;	
 					msgState.subscriptionName = nameOfSubscription;
-					msgEnd	= new MessageImpl(_serviceId, (int)PredefinedMessages.EXCEPTION);
+					msgEnd	= new MessageImpl(_serviceId, (int)PredefinedMessages.ActionException);
 					msgEnd.Description = "Sync exception message";
 					msgEnd.State = msgState;
 				}

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+
+using DeviceManager;
+using Melsatia.Store;
+using Melsatia.Subscriptions;
+using Melsatia.Utilities;
+using Melsatia.XMLStore;
+using SylaRio;
+using Xunit;
+
+namespace DeviceManager.Tests
+{
+	public class CardSyncTests : DeviceEnvironment
+	{
+		private static StorageCard CardIn(string folder)
+		{
+			foreach (IDevice device in RemoteDeviceManager.Instance.RepopulateRemoteObjects())
+			{
+				if (device is StorageCard && device.ID.StartsWith(folder))
+					return (StorageCard)device;
+			}
+			return null;
+		}
+
+		// C17, card half: a card put in a slot becomes a StorageCard; a pack is synced to it through
+		// the spooler (pages, merged index, Store.xml) while the status window hears about it; taken
+		// out and put back, ReverseSync gives the desktop its store and subscriptions again; the
+		// pack's removal deletes its files from the card.
+		[Fact]
+		public void APackIsSyncedToACardImportedBackWhenTheCardReturnsAndRemovedFromIt()
+		{
+			Subscription sub = AddPack(TempFolder(), "cardnews", "alpha harbour", "bravo lighthouse");
+			string slot = Path.Combine(CardRoot, "card" + Guid.NewGuid().ToString("N").Substring(0, 6));
+			Directory.CreateDirectory(slot);
+			StorageCard card = null;
+			Assert.True(WaitUntil(delegate { return (card = CardIn(slot)) != null; }));
+
+			Assert.True(card.addSubscriptionToMobileStore(sub.Id, card.StoreID));
+			string storeId = card.StoreID;
+			int completed = CountStatus((int)PredefinedMessages.ActionCompleted);
+			bool busy = false;
+			Assert.True(SyncSpooler.Instance.Enqueue(sub.Id, storeId, true, false, ref busy));
+			Assert.True(WaitUntil(delegate { return CountStatus((int)PredefinedMessages.ActionCompleted) > completed; }));
+
+			Package[] onCard = card.getPackagesBySubscription(sub.Id);
+			Assert.Equal(2, onCard.Length);
+			foreach (Package p in StoreManager.Instance.GetPackages(sub.Id))
+				Assert.True(File.Exists(Path.Combine(Path.Combine(Path.Combine(slot, DeviceConstants.MELSATIA_PAGE_FOLDER), p.Number), "page.html")));
+			string mergedIndex = Path.Combine(slot, onCard[0].IndexPath);
+			Assert.Equal(1, Search(mergedIndex, "harbour"));
+			Assert.Equal(1, Search(mergedIndex, "lighthouse"));
+			Assert.True(CountStatus((int)PredefinedMessages.ActionStarted) > 0);
+			Assert.True(CountStatus((int)PredefinedMessages.ActionProgress) > 0);
+
+			string away = slot + ".out";
+			Directory.Move(slot, away);
+			Assert.True(WaitUntil(delegate { return RemoteDeviceManager.Instance.getDevice(storeId) == null; }));
+			// The slots are looked at twice a second: let the removal be seen before the card returns.
+			System.Threading.Thread.Sleep(1500);
+			Guid store = new Guid(storeId);
+			MetaDataStore.Instance.UnsubscribeStore(store, sub.Id);
+			Directory.Move(away, slot);
+			Assert.True(WaitUntil(delegate
+			{
+				Subscription[] subs = StoreManager.Instance.GetSubscriptions(store);
+				return StoreManager.Instance.GetStore(store) != null && subs != null && subs.Length == 1 && subs[0].Id == sub.Id;
+			}));
+			// ReverseSync queues the card's subscription again; it is up to date, so nothing is copied.
+			Assert.True(WaitUntil(delegate { return CountStatus((int)PredefinedMessages.ActionCompleted) > completed + 1; }));
+
+			card = CardIn(slot);
+			int deleted = CountStatus((int)SyncMessageType.SYNC_DELETE_COMPLETED);
+			Assert.True(SyncSpooler.Instance.Enqueue(sub.Id, storeId, false, false, ref busy));
+			Assert.False(busy);
+			Assert.True(WaitUntil(delegate { return CountStatus((int)SyncMessageType.SYNC_DELETE_COMPLETED) > deleted; }));
+			Assert.Null(card.getSubscriptions(sub.Id));
+			Assert.False(Directory.Exists(mergedIndex));
+			Assert.Empty(Directory.GetDirectories(Path.Combine(slot, DeviceConstants.MELSATIA_PAGE_FOLDER)));
+		}
+
+		// The merged index of a pack holds the documents of all its packages.
+		[Fact]
+		public void TheMergedIndexOfAPackFindsThePagesOfEachPackage()
+		{
+			Subscription sub = AddPack(TempFolder(), "merged", "charlie orchard", "delta meadow");
+			Assert.True(MergedIndexManager.Instance.startMerge(sub.Id));
+			MergeIndexObject merged = MergedIndexManager.Instance.getIndex(sub.Id);
+			Assert.True(merged.mergeDone.WaitOne(60000));
+			Assert.True(merged.SuccessfullyCompleted);
+			Assert.Equal(1, Search(merged.IndexPath, "orchard"));
+			Assert.Equal(1, Search(merged.IndexPath, "meadow"));
+		}
+	}
+}
