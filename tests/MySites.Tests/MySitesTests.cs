@@ -16,6 +16,7 @@ using Melsatia.Settings;
 using Melsatia.XMLStore;
 using Melsatia.Users;
 using Melsatia.LanguageSetting;
+using SylaRio;
 using Xunit;
 using Store = Melsatia.PackageStore.PackageStore;
 using Parser = _HTMLParser;
@@ -156,6 +157,27 @@ namespace MySites.Tests
 			"iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg==");
 		public readonly TestSite Web = new TestSite();
 		public readonly Crawl Result;
+		public readonly ArrayList Progress = ArrayList.Synchronized(new ArrayList());
+
+		/// <summary>
+		/// Listens to the crawler's progress messages as the status window does.
+		/// </summary>
+		private class Listener : IMessageSubscriber
+		{
+			private readonly ArrayList progress;
+
+			public Listener(ArrayList progress)
+			{
+				this.progress = progress;
+			}
+
+			public bool Receive(IMessage message)
+			{
+				if (message.State is MySiteMessageState)
+					progress.Add(message.State);
+				return true;
+			}
+		}
 
 		public CrawledSite()
 		{
@@ -173,6 +195,8 @@ namespace MySites.Tests
 				Web.Add("style.css", "text/css", Encoding.ASCII.GetBytes("p { color: navy; }"));
 				Web.Add("pic.png", "image/png", PNG);
 				Site site = Env.NewSite(Web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+				Assert.True(MessageController.Instance.Subscribe(new MessageServiceImpl("MySites.Tests.Progress", null, new Listener(Progress)),
+					MessageController.Instance.GetMessageService("Melsatia.MySiteManager"), (int)PredefinedMessages.ActionProgress));
 				Result = Env.Run(new MySitesManager(UpdateType.Manual), site, null);
 			}
 			finally
@@ -198,6 +222,18 @@ namespace MySites.Tests
 			Assert.Equal(UpdateStatus.DONE, c.Status.status);
 			Assert.Equal(4, c.Pages);
 			Assert.True(c.Bytes > 0);
+			int pagesDone = 0;
+			long bytesDone = 0;
+			for (int wait = 0; wait < 50 && pagesDone < 4; wait++, Thread.Sleep(100))
+			{
+				foreach (MySiteMessageState state in site.Progress.ToArray())
+				{
+					pagesDone = Math.Max(pagesDone, state.pagesDone);
+					bytesDone = Math.Max(bytesDone, state.bytesDone);
+				}
+			}
+			Assert.Equal(4, pagesDone);
+			Assert.True(bytesDone > 0);
 			Assert.DoesNotContain("x.html", site.Web.Requested.ToArray());
 
 			string index = Path.Combine(c.PackagePath, "Index");
