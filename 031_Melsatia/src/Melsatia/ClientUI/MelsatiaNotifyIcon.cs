@@ -249,14 +249,15 @@ namespace Melsatia.ClientUI
     /// <summary>
     /// The desktop program (MelsatiaClient.exe): Main starts the services, the local web server and
     /// the windows in the order their callers expect, then sits in the tray. The tray menu opens the
-    /// search page, the status window, the about box, runs the device sync program and exits.
+    /// search page, the status window, the about box, runs the device sync program and exits. The
+    /// form itself stays hidden: it owns the tray icon and the program's message loop.
     /// </summary>
-    public class MelsatiaNotifyIcon
+    public class MelsatiaNotifyIcon : System.Windows.Forms.Form
     {
         private const string DONT_OPEN_HOME_PAGE = "DONT_OPEN_HOME_PAGE";
         private static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(typeof(MelsatiaNotifyIcon));
 
-        private System.ComponentModel.Container components = new System.ComponentModel.Container();
+        private System.ComponentModel.IContainer components = new System.ComponentModel.Container();
         private System.Windows.Forms.NotifyIcon notifyIcon;
         private System.Windows.Forms.ContextMenu contextMenu;
         private System.Windows.Forms.MenuItem openMenuItem;
@@ -287,7 +288,7 @@ namespace Melsatia.ClientUI
             catch (Exception e)
             {
                 LOG.Fatal("Melsatia could not start", e);
-                Environment.Exit(1);
+                System.Diagnostics.Process.GetCurrentProcess().Kill();
             }
         }
 
@@ -303,6 +304,17 @@ namespace Melsatia.ClientUI
             if (args.Length > 0 && args[0] != DONT_OPEN_HOME_PAGE)
                 MelsatiaConfiguration.SetLanguage(args[0]);
 
+            // The first start makes the user the client registers and logs in with.
+            if (Melsatia.XMLStore.MetaDataStore.Instance.GetTheUser() == null)
+            {
+                Melsatia.Users.User user = new Melsatia.Users.User();
+                user.Name = Environment.UserName;
+                user.Password = new byte[0];
+                user.Language = MelsatiaAppSettings.Instance.Language;
+                user.RememberMeAsActiveUser = true;
+                Melsatia.XMLStore.MetaDataStore.Instance.AddUser(user);
+            }
+
             // The installer marks a new install (ShowWelcomePage) or an upgrade (ShowNewFeatures);
             // the configuration for it is applied once, on the first start after it.
             MelsatiaConfiguration configuration = new MelsatiaConfiguration();
@@ -317,17 +329,26 @@ namespace Melsatia.ClientUI
                 DiskConfigurationManager.Instance.SetValue("ShowNewFeatures", "0");
             }
 
+            // The user logs in (registering first) on its own thread; the server's news is fetched
+            // once that is done.
+            Melsatia.Users.UserProfileManager userProfiles = Melsatia.Users.UserProfileManager.Instance2;
+            userProfiles.loginDone += new Melsatia.Users.LoginDone(OnLoginDone);
+            SafeThread login = new SafeThread("LoginThread", new System.Threading.ThreadStart(userProfiles.Login));
+            new System.Threading.Thread(new System.Threading.ThreadStart(login.WrapThread)).Start();
+
             // The services: the update server wrapper, the session, the update manager and its
             // scheduler; then the message services the windows and handlers talk to.
             MiscTrackerEventService.Instance.RegisterService();
             ServiceManager.Updates.Start();
             UsageMonitor.Instance.Initialize();
-            Melsatia.Users.UserProfileManager userProfiles = Melsatia.Users.UserProfileManager.Instance;
             Melsatia.MySites.MySitesManager.RegisterService();
             SubscriptionBUI.Instance.RegisterService();
             Melsatia.WebServer.Requests.Handler.LanguageResourceManagerRH.Instance.RegisterService();
-            ServerMessageList serverMessages = ServerMessageList.Instance;
             DeviceManager.RemoteDeviceManager devices = DeviceManager.RemoteDeviceManager.Instance;
+
+            // The tray's own window first, so server threads can hand it work from the start.
+            InitializeComponent();
+            IntPtr handle = this.Handle;
 
             webInvoker = new WebInvoker();
             webInvoker.CalroNixEvent += new WebInvoker.CalroNixStatus(OnWebStatus);
@@ -338,19 +359,23 @@ namespace Melsatia.ClientUI
             // service threads that show them later reach them through this thread.
             statusWindow = new MelsatiaStatus();
             statusWindow.RegisterEvents();
-            IntPtr handle = statusWindow.Handle;
+            handle = statusWindow.Handle;
             UpdateTray updateTray = new UpdateTray();
             handle = updateTray.Handle;
             trayStatusForm = new TrayStatusForm(updateTray);
             handle = trayStatusForm.Handle;
 
-            InitializeComponent();
             notifyIcon.Visible = true;
 
             if (openHomePage)
                 OpenPage(Utils.MELSATIA_TOKEN + "/home");
 
-            Application.Run();
+            Application.Run(this);
+        }
+
+        private void OnLoginDone()
+        {
+            ServerMessageList serverMessages = ServerMessageList.Instance;
         }
 
         private void InitializeComponent()
@@ -386,6 +411,20 @@ namespace Melsatia.ClientUI
             this.notifyIcon.Icon = ((System.Drawing.Icon)(resources.GetObject("notifyIcon.Icon")));
             this.notifyIcon.Text = "Melsatia";
             this.notifyIcon.DoubleClick += new System.EventHandler(this.statusMenuItem_Click);
+            // 
+            // MelsatiaNotifyIcon
+            // 
+            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.Name = "MelsatiaNotifyIcon";
+            this.ShowInTaskbar = false;
+            this.Text = "Melsatia";
+            this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
+            this.Load += new System.EventHandler(this.MelsatiaNotifyIcon_Load);
+        }
+
+        private void MelsatiaNotifyIcon_Load(object sender, System.EventArgs e)
+        {
+            this.BeginInvoke(new MethodInvoker(this.Hide));
         }
 
         /// <summary>
@@ -458,7 +497,7 @@ namespace Melsatia.ClientUI
                     statusWindow.ShowWindow();
                     break;
                 case WebStatusEnum.WS_STOPPING:
-                    statusWindow.BeginInvoke(new MethodInvoker(ExitMelsatia));
+                    this.BeginInvoke(new MethodInvoker(ExitMelsatia));
                     break;
                 case WebStatusEnum.WS_STOPPED:
                     webServerStopped.Set();
@@ -475,7 +514,8 @@ namespace Melsatia.ClientUI
         /// <summary>
         /// Stops the web server (waiting a while for it), the update services and the usage log,
         /// takes the icon out of the tray and ends the process, whose service threads never end by
-        /// themselves.
+        /// themselves. The process is killed rather than exited: under Mono, Environment.Exit does
+        /// not return while other threads wait in Monitor.Wait, as the service threads do.
         /// </summary>
         private void ExitMelsatia()
         {
@@ -495,8 +535,7 @@ namespace Melsatia.ClientUI
             {
                 LOG.Error("Error while stopping Melsatia", e);
             }
-            Application.Exit();
-            Environment.Exit(0);
+            System.Diagnostics.Process.GetCurrentProcess().Kill();
         }
     }
 }

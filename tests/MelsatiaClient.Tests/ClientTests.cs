@@ -1,0 +1,189 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace MelsatiaClient.Tests
+{
+	/// <summary>
+	/// MelsatiaClient.exe run as a user runs it (through ClientDriver.exe) from a copy of this output
+	/// folder, with its data, registry and home in a temporary folder, its ports free ones and its
+	/// update server the stand-in, which serves a small site and some news.
+	/// </summary>
+	public sealed class Client : IDisposable
+	{
+		public const string TOKEN = "tk9";
+		public readonly string Root = Path.Combine(Path.GetTempPath(), "mcl-" + Guid.NewGuid().ToString("N"));
+		public readonly int Port = FreePort();
+		public readonly UpdateServer.Server Server;
+		private readonly Process driver;
+
+		public Client()
+		{
+			string bin = Path.GetDirectoryName(typeof(Client).Assembly.Location);
+			string install = Path.Combine(Root, "install"), served = Path.Combine(Root, "served");
+			Copy(bin, install);
+			Directory.CreateDirectory(Path.Combine(served, "site"));
+			File.WriteAllText(Path.Combine(served, "site/index.html"), "<html><head><title>Harbour</title></head><body><p>Lighthouse notes.</p><a href=\"b.html\">Beacon</a></body></html>");
+			File.WriteAllText(Path.Combine(served, "site/b.html"), "<html><head><title>Beacon Tower</title></head><body><p>Marmalade sandwiches.</p></body></html>");
+			File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><news id='7' type='news' title='Tides' url='http://example.invalid/tides'>"
+				+ "<excerpt>Spring tides</excerpt><details>High water at noon</details></news><language id='en' name='English'/></catalog>");
+			Server = new UpdateServer.Server(FreePort(), served);
+			Server.Start();
+			File.WriteAllText(Path.Combine(install, "Config.xml"), "<configuration><appSettings>"
+				+ "<add key='serverport' value='" + Port + "'/><add key='devicecommport' value='" + FreePort() + "'/>"
+				+ "<add key='devicedownloadport' value='" + FreePort() + "'/><add key='memorycardroot' value='" + Path.Combine(Root, "cards") + "'/>"
+				+ "<add key='updateserverurl' value='" + Server.ServiceUrl + "'/></appSettings></configuration>");
+			// What the installer leaves in the registry, and ActiveSync's sync program (a script that
+			// notes its arguments)
+			string sync = Path.Combine(Root, "wcesmgr.sh");
+			File.WriteAllText(sync, "#!/bin/sh\necho \"$@\" > " + Path.Combine(Root, "synced.txt") + "\n");
+			Process.Start("chmod", "+x " + sync).WaitForExit();
+			RegistryValues(@"LocalMachine/software/melsatiainstall", "<value name=\"Token\" type=\"string\">" + TOKEN + "</value>"
+				+ "<value name=\"Port\" type=\"string\">" + Port + "</value><value name=\"BuildTracker\" type=\"string\">1234567</value>");
+			RegistryValues(@"LocalMachine/software/microsoft/windows/currentversion/app paths/wcesmgr.exe", "<value name=\"\" type=\"string\">" + sync + "</value>");
+
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(install, "ClientDriver.exe") + "\" en-GB DONT_OPEN_HOME_PAGE");
+			start.UseShellExecute = false;
+			start.RedirectStandardInput = true;
+			start.RedirectStandardOutput = true;
+			start.EnvironmentVariables["HOME"] = Path.Combine(Root, "home");
+			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
+			start.EnvironmentVariables["MELSATIA_DATA_PATH"] = Path.Combine(Root, "data");
+			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			driver = Process.Start(start);
+			Assert.True(Until(() => Get("/jsping") != null && Ask("forms") != "starting", 90), "the client is up");
+		}
+
+		public bool Exited
+		{
+			get { return driver.WaitForExit(20000); }
+		}
+
+		/// <summary>A driver command's answer (see ClientDriver).</summary>
+		public string Ask(string command)
+		{
+			driver.StandardInput.WriteLine(command);
+			string line;
+			while ((line = driver.StandardOutput.ReadLine()) != null && !line.StartsWith("> "))
+				;
+			return line == null ? null : line.Substring(2);
+		}
+
+		/// <summary>The body of a route of the client's server, or null when it does not answer.</summary>
+		public string Get(string route)
+		{
+			try
+			{
+				using (WebClient web = new WebClient())
+					return web.DownloadString("http://127.0.0.1:" + Port + "/melsatia/e29f1fe6" + route);
+			}
+			catch (WebException e)
+			{
+				return e.Response != null ? string.Empty : null;
+			}
+		}
+
+		public string Post(string route, string body)
+		{
+			using (WebClient web = new WebClient())
+			{
+				web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+				return web.UploadString("http://127.0.0.1:" + Port + "/melsatia/e29f1fe6" + route, body);
+			}
+		}
+
+		public static bool Until(Func<bool> condition, int seconds)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!condition())
+			{
+				if (DateTime.Now > end)
+					return false;
+				Thread.Sleep(300);
+			}
+			return true;
+		}
+
+		private void RegistryValues(string key, string values)
+		{
+			string folder = Path.Combine(Path.Combine(Root, "registry"), key);
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "values.xml"), "<values>" + values + "</values>");
+		}
+
+		private static void Copy(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string file in Directory.GetFiles(from))
+				File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+			foreach (string dir in Directory.GetDirectories(from))
+				Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+		}
+
+		private static int FreePort()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			return port;
+		}
+
+		public void Dispose()
+		{
+			if (!driver.HasExited)
+				driver.Kill();
+			Server.Stop();
+			try { Directory.Delete(Root, true); } catch (Exception) { }
+		}
+	}
+
+	public class ClientTests
+	{
+		// C1, C14: the started client serves its pages, has registered and logged in with the
+		// update server and fetched its news; /showstatus opens the status window; /shutdown with
+		// the installer's token (and only with it) ends the program.
+		[Fact]
+		public void StartStatusAndShutdown()
+		{
+			using (Client client = new Client())
+			{
+				Assert.True(Client.Until(() => (client.Get("/news") ?? "").Contains("Tides"), 30));
+				Assert.DoesNotContain("MelsatiaStatus:", client.Ask("forms"));
+				client.Get("/showstatus");
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("MelsatiaStatus:"), 10));
+				client.Get("/shutdown?token=wrong");
+				Assert.NotNull(client.Get("/showstatus"));
+				client.Get("/shutdown?token=" + Client.TOKEN);
+				Assert.True(client.Exited);
+				Assert.Null(client.Get("/showstatus"));
+			}
+		}
+
+		// C1, C16: the tray menu's status window, about box and sync now (ActiveSync's program from
+		// the registry, with /SYNCNOW), then exit.
+		[Fact]
+		public void TrayMenu()
+		{
+			using (Client client = new Client())
+			{
+				Assert.DoesNotContain("MelsatiaStatus:", client.Ask("forms"));
+				Assert.Equal("clicked", client.Ask("menu Status"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("MelsatiaStatus:"), 10));
+				Assert.Equal("clicked", client.Ask("menu About Melsatia"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Build 1.0.0.0]"), 10));
+				Assert.Equal("clicked", client.Ask("menu Sync Now"));
+				string synced = Path.Combine(client.Root, "synced.txt");
+				Assert.True(Client.Until(() => File.Exists(synced) && File.ReadAllText(synced).Trim() == "/SYNCNOW", 10));
+				Assert.Equal("clicked", client.Ask("menu Exit"));
+				Assert.True(client.Exited);
+				Assert.Null(client.Get("/showstatus"));
+			}
+		}
+	}
+}
