@@ -41,6 +41,7 @@ namespace DeviceClientCommunicator
 			{
 				LOG.Error("Handshake with " + hostname + " failed", e);
 			}
+			sockUsage = 0;
 			conn.Close();
 			return null;
 		}
@@ -49,6 +50,11 @@ namespace DeviceClientCommunicator
 		{
 			outRemoteid = String.Empty;
 			isAuthenticated = false;
+			// As on the server, a handshake that stalls has its connection closed.
+			System.Threading.Thread t1 = new System.Threading.Thread(new System.Threading.ThreadStart(timeOut));
+			t1.IsBackground = true;
+			sockUsage = 100;
+			t1.Start();
 			byte[] ownSaltBytes = Guid.NewGuid().ToByteArray();
 
 			if (!Send(Encoding.UTF8.GetBytes(ownId), ownSaltBytes))

@@ -334,6 +334,24 @@ namespace Melsatia.Store
 			}
 		}
 
+		/// <summary>
+		/// Records when the subscription's content was last updated (a download brings the desktop's
+		/// time).
+		/// </summary>
+		public void SetLastUpdateTime(string subId, long ticks)
+		{
+			lock (storeLock)
+			{
+				XmlDocument doc = Load();
+				foreach (XmlElement e in doc.DocumentElement.SelectNodes("subscription"))
+				{
+					if (Text(e, "id") == subId)
+						e.SelectSingleNode("LastUpdateTime").InnerText = ticks.ToString();
+				}
+				Save(doc);
+			}
+		}
+
 		public bool RemoveSubscription(string subId)
 		{
 			lock (storeLock)

@@ -12,7 +12,7 @@ using Package = Melsatia.Store.Package;
 namespace Melsatia.Update
 {
 	/// <summary>
-	/// One sync job of the desktop ("subscription id, store id, last update ticks", one a line):
+	/// One sync job of the desktop (subscription id, store id, its last update ticks, one a line):
 	/// over a connection of its own to the desktop's file server (035 HandleRequests, ApiList.FileDownloader codes) it asks for
 	/// the subscription's packages, and copies each package the card lacks, pages and index, into
 	/// the card's page and index folders; the package joins the store's catalogue when all its
@@ -29,6 +29,7 @@ namespace Melsatia.Update
 
 		private string subId;
 		private string storeId;
+		private long lastUpdate;
 		private LinkCryptography conn;
 		private long completed;
 
@@ -37,6 +38,7 @@ namespace Melsatia.Update
 			string[] fields = job.Split(new string[] { OwnMarshaller.DELIMITER }, StringSplitOptions.None);
 			subId = fields[0];
 			storeId = fields.Length > 1 ? fields[1] : string.Empty;
+			lastUpdate = fields.Length > 2 ? long.Parse(fields[2]) : 0;
 		}
 
 		public string SubscriptionId
@@ -76,8 +78,12 @@ namespace Melsatia.Update
 								break;
 							}
 						}
-						if (missing.Count > 0)
+						if (success)
+						{
+							// The subscription is as new as the desktop's now.
+							store.SetLastUpdateTime(subId, lastUpdate);
 							UpdateManager.Instance.reloadPackagesOnWebServer("a," + store.StoreId + "," + subId);
+						}
 					}
 				}
 			}
@@ -142,9 +148,10 @@ namespace Melsatia.Update
 			string[] reply = Request(listRequest, number);
 			for (int i = 1; i + 1 < reply.Length; i += 2)
 			{
-				if (!Fetch(number + "\\" + folder + "\\" + reply[i], Path.Combine(dest, reply[i])))
+				long size = long.Parse(reply[i + 1]);
+				if (!Fetch(number + "\\" + folder + "\\" + reply[i], Path.Combine(dest, reply[i]), size))
 					return false;
-				completed += long.Parse(reply[i + 1]);
+				completed += size;
 				Device2ClientWrapper.Instance.progressBar(name, completed.ToString());
 			}
 			return true;
@@ -164,9 +171,10 @@ namespace Melsatia.Update
 		}
 
 		/// <summary>
-		/// Fetches one file: the reply's header gives its length, the content follows in pieces.
+		/// Fetches one file: the reply's header gives its length, the content follows in pieces. A
+		/// file the desktop does not have comes back empty, so the length must be the listed one.
 		/// </summary>
-		private bool Fetch(string requestFile, string dest)
+		private bool Fetch(string requestFile, string dest, long size)
 		{
 			conn.SendData((int)ApiList.FileDownloader.getFile + OwnMarshaller.DELIMITER + requestFile + OwnMarshaller.DELIMITER);
 			conn.Buffered = false;
@@ -182,7 +190,7 @@ namespace Melsatia.Update
 						fs.Write(piece, 0, bytesRead);
 						received += bytesRead;
 						if (received >= conn.GetContentLength)
-							return true;
+							return received == size;
 						piece = conn.ReceiveData(out bytesRead);
 					}
 				}
