@@ -59,6 +59,8 @@ namespace DeviceLink.Tests
 			psi.UseShellExecute = false;
 			psi.WorkingDirectory = CalroNix;
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			// The device's registry is its own, in its folder.
+			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "Registry");
 			program = Process.Start(psi);
 		}
 
