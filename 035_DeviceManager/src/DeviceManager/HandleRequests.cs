@@ -156,10 +156,10 @@ namespace DeviceManager
 						// Two trailing segments are cut from DataPath, e.g. "D:\Store\P1\Data"
 						// gives "D:\Store". The request, which starts with the package number, is
 						// then resolved against that.
-						pos = baseDir.LastIndexOf('\\');
+						pos = baseDir.LastIndexOf(Path.DirectorySeparatorChar);
 						baseDir = baseDir.Substring(0,pos);
                         // ignore the last part since this is a data folder and we need its parent
-						pos = baseDir.LastIndexOf('\\');
+						pos = baseDir.LastIndexOf(Path.DirectorySeparatorChar);
 						baseDir = baseDir.Substring(0,pos);
 					}
 					else 
@@ -197,6 +197,8 @@ namespace DeviceManager
 					// GetFullPath resolves relative segments before the containment check.
 					// Comparing the raw combined strings would not catch a request that climbs out
 					// of baseDir.
+					// The request names the file with backslashes; the local path may use another separator.
+					reqFile = reqFile.Replace('\\', Path.DirectorySeparatorChar);
 					string fullPath = Path.GetFullPath(Path.Combine(baseDir,reqFile));
 					string root = Path.GetFullPath(baseDir);
 					if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
@@ -291,7 +293,7 @@ namespace DeviceManager
 			toSend.Append (OwnMarshaller.DELIMITER);
 			foreach (string f in files)
 			{
-				temp = f.LastIndexOf('\\');
+				temp = f.LastIndexOf(Path.DirectorySeparatorChar);
 				if (temp>=0)
 				{
 					toSend.Append (f.Substring (temp+1));

@@ -85,6 +85,8 @@ namespace DeviceManager
 			try
 			{
 				musServer = new MUSServer();
+				// The id a device names this desktop by (its keys.txt holds the key for it).
+				musServer.OwnId = Environment.MachineName;
 				if (musServer.StartListeningForConnections())
 				{
 					musServer.ConnCallback = new AsyncCallback(DeviceConnected);
@@ -169,6 +171,17 @@ namespace DeviceManager
 			IConnection conn = accepted == null ? null : accepted.AsyncState as IConnection;
 			if (conn == null)
 				return;
+			// A further connection of a device whose link is up is for its downloads: the file
+			// server answers it.
+			foreach (IDevice linked in RepopulateRemoteObjects())
+			{
+				if (linked is Device && linked.ID == accepted.remoteId)
+				{
+					HandleRequests files = new HandleRequests(conn, MelsatiaSettings.Instance.MelsatiaFolder, accepted.remoteId);
+					StartThread("HandleRequestsThread", delegate { files.Start(null); });
+					return;
+				}
+			}
 			Device device = new Device(conn);
 			device.ID = accepted.remoteId;
 			device.isDevice = true;
