@@ -21,7 +21,7 @@ namespace DeviceLink.Tests
 	/// <summary>
 	/// The desktop's device manager, in an application domain of its own (the other test
 	/// assemblies of the run share the default one and its singletons): data in a temp folder, the
-	/// device link on a free port, a service named as the status window records what the sync
+	/// device link and its discovery daemon on free ports, a service named as the status window records what the sync
 	/// spooler reports.
 	/// </summary>
 	public class Desktop : MarshalByRefObject
@@ -61,7 +61,13 @@ namespace DeviceLink.Tests
 			new MessageServiceImpl("Melsatia.StatusWindow", null, new StatusWindow()).RegisterService();
 			MelsatiaSettings.Instance.MemoryCardRoot = string.Empty;
 			MelsatiaSettings.Instance.DeviceDownloadPort = DeviceProgram.FreePort(SocketType.Stream, ProtocolType.Tcp);
+			MelsatiaSettings.Instance.DeviceDiscoveryPort = DeviceProgram.FreePort(SocketType.Dgram, ProtocolType.Udp);
 			RemoteDeviceManager.Instance.ToString();
+		}
+
+		public int DiscoveryPort
+		{
+			get { return MelsatiaSettings.Instance.DeviceDiscoveryPort; }
 		}
 
 		public override object InitializeLifetimeService()

@@ -7,12 +7,10 @@ namespace DeviceLink.Tests
 {
 	/// <summary>
 	/// The desktop's device manager runs in the test (Desktop); the device program runs as its own
-	/// process and finds it over loopback. The desktop's discovery daemon listens on its default
-	/// port.
+	/// process and finds it over loopback.
 	/// </summary>
 	public class LinkTests
 	{
-		static readonly int DiscoveryPort = 20500;
 		static readonly Desktop desktop = Desktop.Start();
 
 		// C17 device half, D4, D5: the device finds the desktop, which takes the device's usage log,
@@ -23,7 +21,7 @@ namespace DeviceLink.Tests
 		public void TheDesktopSyncsAPackToTheDeviceAndRemovesIt()
 		{
 			string sub = desktop.AddPack("harbour", "301", "Harbour lights", "The harbour lights guide ships at night.");
-			using (DeviceProgram program = new DeviceProgram(DiscoveryPort, Desktop.Id, "s3cret"))
+			using (DeviceProgram program = new DeviceProgram(desktop.DiscoveryPort, Desktop.Id, "s3cret"))
 			{
 				desktop.AddKey(program.Id, "s3cret");
 				program.Start();
@@ -53,7 +51,7 @@ namespace DeviceLink.Tests
 		[Fact]
 		public void ADeviceWithAWrongKeyIsNotAdded()
 		{
-			using (DeviceProgram program = new DeviceProgram(DiscoveryPort, Desktop.Id, "wrong"))
+			using (DeviceProgram program = new DeviceProgram(desktop.DiscoveryPort, Desktop.Id, "wrong"))
 			{
 				desktop.AddKey(program.Id, "s3cret");
 				program.Start();

@@ -128,6 +128,11 @@ namespace Melsatia.Settings
                             m_nvlSettings.Add("devicedownloadport", node.Attributes["value"].Value);
                             break;
 
+                        case "devicediscoveryport":
+
+                            m_nvlSettings.Add("devicediscoveryport", node.Attributes["value"].Value);
+                            break;
+
                         case "searchindextype":
 
                             m_nvlSettings.Add("searchindextype", node.Attributes["value"].Value);
@@ -278,6 +283,28 @@ namespace Melsatia.Settings
             set
             {
                 m_nvlSettings.Set ("devicedownloadport", value.ToString() );
+            }
+        }
+
+        /// <summary>
+        /// The UDP port the discovery daemon answers devices on (the daemon's own default when
+        /// the key is missing or not a number).
+        /// </summary>
+        public int DeviceDiscoveryPort
+        {
+            get 
+            {
+                int nport = 20500;
+                try
+                {
+                    nport = (Int32.Parse (m_nvlSettings.Get ("devicediscoveryport"))) ;
+                }
+                catch{}
+                return nport ;
+            }
+            set
+            {
+                m_nvlSettings.Set ("devicediscoveryport", value.ToString() );
             }
         }
 

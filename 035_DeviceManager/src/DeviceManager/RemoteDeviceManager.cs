@@ -96,6 +96,7 @@ namespace DeviceManager
 					LOG.Error("Could not listen for devices on port " + musServer.Port);
 
 				daemon = new AutoDiscoveryDaemon();
+				daemon.ListenToPort = MelsatiaSettings.Instance.DeviceDiscoveryPort;
 				daemon.MUSPort = (ushort)musServer.Port;
 				daemon.DeviceInfoPort = (ushort)MelsatiaSettings.Instance.DeviceCommPort;
 				StartThread("AutoDiscoveryDaemonThread", new ThreadStart(daemon.StartDaemon));
