@@ -137,7 +137,9 @@ namespace UpdateServer
 			if (!file.StartsWith(folder + Path.DirectorySeparatorChar) || !File.Exists(file))
 				throw new ServiceException(404, "No such file: " + relative);
 			byte[] data = File.ReadAllBytes(file);
-			response.ContentType = "application/octet-stream";
+			string extension = Path.GetExtension(file).ToLowerInvariant();
+			response.ContentType = (extension == ".html" || extension == ".htm") ? "text/html; charset=utf-8"
+				: (extension == ".xml") ? "text/xml" : "application/octet-stream";
 			response.ContentLength64 = data.Length;
 			response.OutputStream.Write(data, 0, data.Length);
 		}

@@ -1,0 +1,192 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Searcher = AccessLucene.Searcher;
+using Lucene.Net.Search;
+using Melsatia.Settings;
+using Melsatia.SessionManager;
+using Melsatia.Store;
+using Melsatia.Subscriptions;
+using Melsatia.Update;
+using Melsatia.Users;
+using Melsatia.Utilities;
+using Melsatia.XMLStore;
+using Melsatia.Tests;
+using SylaRio;
+using ServerMsg = WrapperServices.ServerMsg;
+using Xunit;
+
+namespace Services.Tests
+{
+	public class ServicesTests : CoreEnvironment, IClassFixture<UpdateServerFixture>
+	{
+		private class Recorder : IMessageSubscriber
+		{
+			public readonly ArrayList Done = ArrayList.Synchronized(new ArrayList());
+			public readonly ArrayList States = ArrayList.Synchronized(new ArrayList());
+
+			public bool Receive(IMessage message)
+			{
+				UpdateStatusMsgState state = message.State as UpdateStatusMsgState;
+				if (state != null && message.MessageId == (int)PredefinedMessages.ActionCompleted)
+					Done.Add(state);
+				else if (state != null)
+					States.Add(state.State);
+				return true;
+			}
+
+			public UpdateStatusMsgState Next(int count)
+			{
+				for (int i = 0; i < 600 && Done.Count < count; i++)
+					Thread.Sleep(100);
+				Assert.True(Done.Count >= count, "the pack update did not end");
+				return (UpdateStatusMsgState)Done[count - 1];
+			}
+		}
+
+		private static Recorder recorder;
+		private readonly UpdateServerFixture server;
+
+		public ServicesTests(UpdateServerFixture server)
+		{
+			this.server = server;
+			ServiceManager.W2G.Url = server.Server.ServiceUrl;
+			if (recorder == null)
+			{
+				MetaDataStore mds = MetaDataStore.Instance;
+				if (mds.GetLocalStore() == null)
+				{
+					MelsatiaLocalStore store = new MelsatiaLocalStore();
+					store.setStoreType(StoreType.Local);
+					store.Id = Guid.NewGuid();
+					store.Name = "C:";
+					store.UserName = "reader";
+					Assert.True(mds.AddStore(store));
+				}
+				if (mds.GetTheUser() == null)
+				{
+					User user = new User();
+					user.Name = "reader";
+					user.Password = Encoding.UTF8.GetBytes("secret");
+					user.Language = "en";
+					user.RememberMeAsActiveUser = true;
+					Assert.True(mds.AddUser(user));
+				}
+
+				recorder = new Recorder();
+				PackUpdateManager packs = ServiceManager.Updates.PackManager;
+				Assert.True(ServiceManager.Updates.Start());
+				Assert.True(MessageController.Instance.Subscribe(new MessageServiceImpl("Tests.PackStatus", null, recorder), packs, MessageCategory.Status));
+			}
+		}
+
+		private static Subscription AddPack(string id)
+		{
+			Subscription sub = new Subscription();
+			sub.Id = id;
+			sub.Name = id;
+			sub.Type = Subscription.SubscriptionType.Subscription;
+			sub.SubscribedStore = new Guid[0];
+			sub.DataPath = TempFolder();
+			Assert.True(MetaDataStore.Instance.AddSubscription(sub));
+			Assert.True(MetaDataStore.Instance.SubscribeStore(MetaDataStore.Instance.GetLocalStore().Id, sub.Id));
+			return sub;
+		}
+
+		private static void Login()
+		{
+			UserProfileManager.Instance.Login();
+			Assert.Equal(MetaDataStore.Instance.GetTheUser().Name, SessionService.Instance.Username);
+		}
+
+		[Fact]
+		public void PackUpdateInstallsTheNewPackSearchablyAndASecondCheckFindsNothingNew()
+		{
+			Login();
+			Subscription sub = AddPack(UpdateServerFixture.PACK_SUB);
+			int done = recorder.Done.Count;
+			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
+
+			UpdateStatusMsgState end = recorder.Next(done + 1);
+			Assert.Equal(UpdateStatusMsgState.StateEnum.COMPLETED, end.State);
+			Assert.Contains(UpdateStatusMsgState.StateEnum.DOWNLOADING, recorder.States.ToArray());
+			Assert.Contains(UpdateStatusMsgState.StateEnum.EXTRACTED, recorder.States.ToArray());
+			Package[] installed = StoreManager.Instance.GetPackages(sub.Id);
+			Assert.Single(installed);
+			Assert.Equal(Path.Combine(sub.DataPath, "Packages/harbour-1/PackageStore"), installed[0].DataPath);
+			Assert.Equal("The harbour pages", StoreManager.Instance.GetSubscription(sub.Id).Description);
+
+			Searcher.Instance.AddToSearcherHash(installed, sub.Id);
+			Hits hits = Searcher.Instance.MultiIndexSort("quartz", sub.Id, string.Empty, false);
+			Assert.Equal(1, hits.Length());
+			Assert.EndsWith("/files/site/b.html", hits.Doc(0).Get(LuceneFieldConstants.URL));
+
+			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
+			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE, recorder.Next(done + 2).State);
+			Assert.False(UpdateManager.Instance.CheckForUpdate(StoreManager.Instance.GetSubscription(sub.Id)));
+		}
+
+		[Fact]
+		public void UpdateFailsWithTheReasonWhenTheServerIsNotThere()
+		{
+			Login();
+			Subscription sub = AddPack("pack-unreachable");
+			int done = recorder.Done.Count;
+			ServiceManager.W2G.Url = "http://127.0.0.1:" + UpdateServerFixture.FreePort() + "/service";
+			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
+
+			UpdateStatusMsgState end = recorder.Next(done + 1);
+			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESERVER, end.State);
+			Assert.IsAssignableFrom<System.Net.WebException>(end.Exception);
+			Assert.Empty(StoreManager.Instance.GetPackages(sub.Id));
+		}
+
+		[Fact]
+		public void ClientRegistersLogsInAndGetsTheServersNews()
+		{
+			Login();
+			Assert.False(string.IsNullOrEmpty(SessionService.Instance.Cookie));
+
+			ServerMsg[] news = ServerMessageList.Instance.GetAllMessages();
+			Assert.Single(news);
+			Assert.Equal("Tides", news[0].title);
+			Assert.Equal("High water at noon", news[0].details);
+		}
+
+		[Fact]
+		public void TransferLogsUploadsTheClientLogToTheServer()
+		{
+			Login();
+			UsageMonitor.Instance.Initialize();
+			IStore store = StoreManager.Instance.GetLocalStore();
+			Directory.CreateDirectory(store.ProfilePath);
+			string log = Path.Combine(store.ProfilePath, "ClientLogRead.txt");
+			File.WriteAllText(log, "Query#Client#harbour\n");
+
+			UpdateManager.Instance.TransferLogs(null);
+
+			Assert.False(File.Exists(log));
+			Assert.Contains("Query#Client#harbour", File.ReadAllText(Path.Combine(server.Server.LogFolder, SessionService.Instance.Username + ".log")));
+		}
+
+		[Fact]
+		public void RemovingAPackageStopsSeedingAndDropsItsCachedDownloads()
+		{
+			Subscription sub = AddPack("pack-removed");
+			Package p = new Package();
+			p.Number = "removed-1";
+			p.PackageSubscription = sub.Id;
+			p.MetadataPath = "removed";
+			string cache = new TorrentPolicy(sub.Id).CachePath;
+			File.WriteAllText(Path.Combine(cache, "removed_package.tar.gz"), "x");
+			string folder = Path.Combine(sub.DataPath, "Packages/removed-1");
+			Directory.CreateDirectory(folder);
+
+			Assert.True(PackageManager.Instance.RemovePackage(p));
+			Assert.False(File.Exists(Path.Combine(cache, "removed_package.tar.gz")));
+			Assert.False(Directory.Exists(folder));
+		}
+	}
+}
