@@ -2,7 +2,8 @@
 // and for the hosts the packs are downloaded from. It answers from a folder:
 //   catalog.xml   subscriptions and their packs, news, languages (and their packs), categories, client versions, tasks,
 //                 installers, delete lists (read anew on every request)
-//   <files>       the pack and image archives the catalog names, served under /files/
+//   <files>       the pack and image archives the catalog names, served under /files/ (a catalog
+//                 entry may also name an archive on another host by its full address)
 //   logs/         what clients send: usage logs (one file per user), download and installer reports
 // and from what clients send: registered users, their login strings and session cookies.
 using System;
@@ -362,11 +363,11 @@ namespace UpdateServer
 					package["packagetype"] = pack.GetAttribute("type");
 					package["contenttype"] = int.Parse("0" + pack.GetAttribute("contenttype"), CultureInfo.InvariantCulture);
 					package["summarytype"] = int.Parse("0" + pack.GetAttribute("summarytype"), CultureInfo.InvariantCulture);
-					package["packageurl"] = files + pack.GetAttribute("file");
+					package["packageurl"] = Link(pack.GetAttribute("file"), files);
 					package["packagesize"] = Size(pack.GetAttribute("file"));
 					if (pack.GetAttribute("images") != string.Empty)
 					{
-						package["imagesurl"] = files + pack.GetAttribute("images");
+						package["imagesurl"] = Link(pack.GetAttribute("images"), files);
 						package["imagessize"] = Size(pack.GetAttribute("images"));
 					}
 					packages.Add(package);
@@ -413,7 +414,7 @@ namespace UpdateServer
 
 		private long Size(string file)
 		{
-			if (file == string.Empty)
+			if (file == string.Empty || file.IndexOf("://") > 0)
 				return 0;
 			FileInfo f = new FileInfo(Path.Combine(folder, file));
 			return f.Exists ? f.Length : 0;
