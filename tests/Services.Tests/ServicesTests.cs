@@ -191,6 +191,33 @@ namespace Services.Tests
 		}
 
 		[Fact]
+		public void PackInstallerInstallsTheBundledPackOfTheContentFolder()
+		{
+			string drive = TempFolder();
+			string content = Path.Combine(drive, "Melsatia_e29f1fe6_Content");
+			Assert.True(new Inflator().UnTarGz(Path.Combine(server.Folder, "packs/harbour_package.tar.gz"), Path.Combine(content, "bundled-1")));
+			File.WriteAllText(Path.Combine(content, "content-" + Melsatia.LanguageSetting.LanguageOptions.CurrentLanguageCountrtyCode + ".xml"),
+				"<DataStore><subscription><id>pack-bundled</id><Name>Bundled</Name></subscription>"
+				+ "<package><number>bundled-1</number><datapath>x</datapath><indexpath>x</indexpath><creationtime>5</creationtime>"
+				+ "<packagesubscription>pack-bundled</packagesubscription></package></DataStore>");
+			Environment.SetEnvironmentVariable("SystemDrive", drive);
+			try
+			{
+				Assert.True(new PackInstaller().Install());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("SystemDrive", null);
+			}
+
+			Assert.Equal("Bundled", StoreManager.Instance.GetSubscription("pack-bundled").Name);
+			Package[] installed = StoreManager.Instance.GetPackages("pack-bundled");
+			Assert.Single(installed);
+			Assert.True(Directory.Exists(installed[0].IndexPath));
+			Assert.False(Directory.Exists(content));
+		}
+
+		[Fact]
 		public void RemovingAPackageStopsSeedingAndDropsItsCachedDownloads()
 		{
 			Subscription sub = AddPack("pack-removed");

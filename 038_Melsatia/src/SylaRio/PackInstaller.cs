@@ -20,7 +20,7 @@ namespace SylaRio
         private string pathToPacksXML = String.Empty;
         private string copyPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Melsatia\Cache\Torrent");
 
-        private string packPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Melsatia\Packages");
+        private string packPath = Path.Combine(Melsatia.Utilities.DataPath.Instance.GetDataPath(), @"Melsatia\Packages");
 
         public PackInstaller()
         {
@@ -29,7 +29,7 @@ namespace SylaRio
             string packFileName = "content-" + Melsatia.LanguageSetting.LanguageOptions.CurrentLanguageCountrtyCode + ".xml";
             // The first three characters of the system directory give the root of the system
             // drive, for example "C:\" from "C:\Windows\system32".
-            pathToPacksXML = System.Environment.SystemDirectory.Substring(0, 3); // C:\ or D:\
+            pathToPacksXML = System.Environment.GetEnvironmentVariable("SystemDrive") + Path.DirectorySeparatorChar; // C:\ or D:\
             pathToPacksXML = Path.Combine(pathToPacksXML, "Melsatia_e29f1fe6_Content");
             pathToPacksXML = Path.Combine(pathToPacksXML, packFileName);
         }
@@ -42,7 +42,7 @@ namespace SylaRio
 
             // The root is recomputed here; the shipped pack folders sit next to the content list
             // under the same folder.
-            string packsPath = Environment.SystemDirectory.Substring(0, 3); // C or D
+            string packsPath = Environment.GetEnvironmentVariable("SystemDrive") + Path.DirectorySeparatorChar; // C or D
             packsPath = Path.Combine(packsPath, "Melsatia_e29f1fe6_Content");
             if (!(Directory.Exists(packsPath)))
             {
