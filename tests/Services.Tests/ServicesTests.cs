@@ -37,12 +37,26 @@ namespace Services.Tests
 				return true;
 			}
 
-			public UpdateStatusMsgState Next(int count)
+			/// <summary>
+			/// The ends of the updates of one pack so far (the scheduler may update other packs).
+			/// </summary>
+			public ArrayList Ends(string subId)
 			{
-				for (int i = 0; i < 600 && Done.Count < count; i++)
+				ArrayList ends = new ArrayList();
+				foreach (UpdateStatusMsgState state in Done.ToArray())
+				{
+					if (state.SubscriptionID == subId)
+						ends.Add(state);
+				}
+				return ends;
+			}
+
+			public UpdateStatusMsgState Next(string subId, int count)
+			{
+				for (int i = 0; i < 600 && Ends(subId).Count < count; i++)
 					Thread.Sleep(100);
-				Assert.True(Done.Count >= count, "the pack update did not end");
-				return (UpdateStatusMsgState)Done[count - 1];
+				Assert.True(Ends(subId).Count >= count, "the pack update did not end");
+				return (UpdateStatusMsgState)Ends(subId)[count - 1];
 			}
 		}
 
@@ -106,10 +120,10 @@ namespace Services.Tests
 		{
 			Login();
 			Subscription sub = AddPack(UpdateServerFixture.PACK_SUB);
-			int done = recorder.Done.Count;
+			int done = recorder.Ends(sub.Id).Count;
 			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
 
-			UpdateStatusMsgState end = recorder.Next(done + 1);
+			UpdateStatusMsgState end = recorder.Next(sub.Id, done + 1);
 			Assert.Equal(UpdateStatusMsgState.StateEnum.COMPLETED, end.State);
 			Assert.Contains(UpdateStatusMsgState.StateEnum.DOWNLOADING, recorder.States.ToArray());
 			Assert.Contains(UpdateStatusMsgState.StateEnum.EXTRACTED, recorder.States.ToArray());
@@ -124,7 +138,7 @@ namespace Services.Tests
 			Assert.EndsWith("/files/site/b.html", hits.Doc(0).Get(LuceneFieldConstants.URL));
 
 			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
-			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE, recorder.Next(done + 2).State);
+			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE, recorder.Next(sub.Id, done + 2).State);
 			Assert.False(UpdateManager.Instance.CheckForUpdate(StoreManager.Instance.GetSubscription(sub.Id)));
 		}
 
@@ -133,7 +147,7 @@ namespace Services.Tests
 		{
 			Login();
 			Subscription sub = AddPack(UpdateServerFixture.STALLED_SUB);
-			int done = recorder.Done.Count;
+			int done = recorder.Ends(sub.Id).Count;
 			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
 			for (int i = 0; i < 300 && UpdateManager.Instance.PackManager.GetStatus(sub.Id)[0].Status != (int)Utils.UIStatus.INPROGRESS; i++)
 				Thread.Sleep(100);
@@ -142,7 +156,7 @@ namespace Services.Tests
 			cancel.State = new CancelUpdateMessageState();
 			Assert.True(UpdateManager.Instance.PackManager.Receive(cancel));
 
-			Assert.Equal(UpdateStatusMsgState.StateEnum.CANCELLED, recorder.Next(done + 1).State);
+			Assert.Equal(UpdateStatusMsgState.StateEnum.CANCELLED, recorder.Next(sub.Id, done + 1).State);
 			Assert.Empty(StoreManager.Instance.GetPackages(sub.Id));
 			Assert.Equal(string.Empty, UpdateManager.Instance.PackManager.CurrentSubscriptionId);
 		}
@@ -152,11 +166,11 @@ namespace Services.Tests
 		{
 			Login();
 			Subscription sub = AddPack("pack-unreachable");
-			int done = recorder.Done.Count;
+			int done = recorder.Ends(sub.Id).Count;
 			ServiceManager.W2G.Url = "http://127.0.0.1:" + UpdateServerFixture.FreePort() + "/service";
 			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
 
-			UpdateStatusMsgState end = recorder.Next(done + 1);
+			UpdateStatusMsgState end = recorder.Next(sub.Id, done + 1);
 			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESERVER, end.State);
 			Assert.IsAssignableFrom<System.Net.WebException>(end.Exception);
 			Assert.Empty(StoreManager.Instance.GetPackages(sub.Id));
