@@ -1074,6 +1074,8 @@ namespace Melsatia.Update
                 // Set before the thread starts, because the worker's first Peek returns null while
                 // this is false.
                 this.serviceInitialized = true;
+                // Registered so the status window and the usage monitor can find and subscribe to it.
+                this.RegisterService();
 
                 SafeThread safeUpdateThread = new SafeThread("SiteUpdateThread", SiteUpdateThread);
                 this.updateThread = new Thread(safeUpdateThread.WrapThread);
