@@ -671,7 +671,7 @@ namespace Melsatia.PackageStore
 			//- close file handlers based on current file mode
 			if (filemode == MODE.OPEN_WRITE || filemode == MODE.OPEN_APPEND || filemode == MODE.OPEN_READWRITE)
 			{
-				//- the header is what a later READ checks, so it is written with the final counts
+				// The header is what a later read checks, so it is written with the final counts.
 				result = writeHeader();
 				writer.Close();
 				writer = null;
