@@ -12,7 +12,7 @@ using Xunit;
 namespace LuceneNetAnalysis.Tests
 {
     // Package indexes written and searched through the Lucene 1.4 API (stubs/Lucene.Net over Lucene.Net 4.8),
-    // with the fields and analyzers of 027 Indexer and the queries of 001 Searcher.
+    // with the fields and analyzers of 027 Indexer: 028's own additions (analyzers, stemming switch, Chinese, merged store ids, recency source).
     public class LuceneTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "lucene-tests-" + Guid.NewGuid().ToString("N"));
@@ -53,51 +53,6 @@ namespace LuceneNetAnalysis.Tests
             return string.Join("|", titles);
         }
 
-        private string WriteBoxes()
-        {
-            return WritePackage("101", "en",
-                new[] { "http://a.example/red.html", "Red box", "a red wooden box for toys" },
-                new[] { "http://a.example/blue.html", "Blue box", "a blue metal box, the box is wooden inside" },
-                new[] { "http://a.example/red-car.html", "Red car", "a fast red car" });
-        }
-
-        [Fact]
-        public void FindsPagesByTermPhraseBooleanAndUrl()
-        {
-            IndexSearcher searcher = new IndexSearcher(WriteBoxes());
-            Analyzer analyzer = new ManageAnalyzers().getAnalyzer("en", false);
-
-            Assert.Equal(2, searcher.Search(QueryParser.Parse("red", LuceneFieldConstants.TEXT, analyzer)).Length());
-            Assert.Equal("Red box", Titles(searcher.Search(QueryParser.Parse("\"red wooden\"", LuceneFieldConstants.TEXT, analyzer))));
-
-            QueryParser parser = new QueryParser(LuceneFieldConstants.TEXT, analyzer);
-            parser.SetOperator(QueryParser.AND_OPERATOR);
-            BooleanQuery query = new BooleanQuery();
-            query.Add(parser.Parse("box wooden"), true, false);
-            query.Add(QueryParser.Parse("metal", LuceneFieldConstants.TEXT, analyzer), false, true);
-            Assert.Equal("Red box", Titles(searcher.Search(query)));
-
-            string url = QueryParser.Escape("http://a.example/red-car.html");
-            Hits hits = searcher.Search(MultiFieldQueryParser.Parse(url, new[] { LuceneFieldConstants.URL }, new UrlAnalyzer()));
-            Assert.Equal("101-2", hits.Doc(0).Get(LuceneFieldConstants.STORE_ID));
-            searcher.Close();
-        }
-
-        [Fact]
-        public void SearchesTwoPackagesAsOneAndNamesEachHitsPackage()
-        {
-            IndexSearcher first = new IndexSearcher(WritePackage("201", "en", new[] { "http://b.example/1", "Apple pie", "apple pie recipe" }));
-            IndexSearcher second = new IndexSearcher(WritePackage("202", "en", new[] { "http://c.example/1", "Pear", "pear jam" },
-                new[] { "http://c.example/2", "Apple jam", "apple jam apple" }));
-            MultiSearcher searcher = new MultiSearcher(new[] { first, second });
-
-            Hits hits = searcher.Search(QueryParser.Parse("apple", LuceneFieldConstants.TEXT, new UrlAnalyzer()), new Sort(new[] { new SortField(LuceneFieldConstants.TEXT, SortField.SCORE) }));
-            Assert.Equal(2, hits.Length());
-            Assert.Equal("Apple jam", hits.Doc(0).Get(LuceneFieldConstants.TITLE));
-            Assert.Equal("202", searcher.GetSearcherName(hits.Id(0)));
-            Assert.Equal("201", searcher.GetSearcherName(hits.Id(1)));
-        }
-
         [Fact]
         public void MergedIndexCarriesEachPackageNumberInTheStoreId()
         {
@@ -110,20 +65,6 @@ namespace LuceneNetAnalysis.Tests
 
             Hits hits = new IndexSearcher(merged).Search(QueryParser.Parse("owl", LuceneFieldConstants.TEXT, new UrlAnalyzer()));
             Assert.Equal("301-0" + LuceneFieldConstants.PACKAGE_NUMBER_DELIMITER + "301", hits.Doc(0).Get(LuceneFieldConstants.STORE_ID));
-        }
-
-        // As 001 Searcher.DeleteDocsFromPackage: unlock, delete by document number, close; the page is gone.
-        [Fact]
-        public void DeletedDocumentLeavesTheIndex()
-        {
-            string path = WriteBoxes();
-            IndexReader reader = IndexReader.Open(path);
-            IndexReader.Unlock(reader.Directory());
-            reader.Delete(0);
-            Assert.True(reader.IsDeleted(0));
-            Assert.False(reader.IsDeleted(1));
-            reader.Close();
-            Assert.Equal("Red car", Titles(new IndexSearcher(path).Search(QueryParser.Parse("red", LuceneFieldConstants.TEXT, new UrlAnalyzer()))));
         }
 
         // The recency clause of 001 Searcher: the page of the newer package scores higher.
@@ -174,12 +115,6 @@ namespace LuceneNetAnalysis.Tests
 
             IndexSearcher searcher = new IndexSearcher(WritePackage("501", "zh", new[] { "http://f.example/1", "大学", "北京大学的图书馆很大" }));
             Assert.Equal(1, searcher.Search(QueryParser.Parse("图书馆", LuceneFieldConstants.TEXT, analyzer)).Length());
-        }
-
-        [Fact]
-        public void QueryWithSyntaxErrorRaisesParseException()
-        {
-            Assert.Throws<ParseException>(() => QueryParser.Parse("box AND (red", LuceneFieldConstants.TEXT, new UrlAnalyzer()));
         }
     }
 }
