@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using Xunit;
 
 namespace MelsatiaClient.Tests
@@ -21,6 +22,7 @@ namespace MelsatiaClient.Tests
 		public readonly int Port = FreePort();
 		public readonly UpdateServer.Server Server;
 		private readonly Process driver;
+		private readonly System.Collections.Concurrent.BlockingCollection<string> answers = new System.Collections.Concurrent.BlockingCollection<string>();
 
 		public Client()
 		{
@@ -34,10 +36,8 @@ namespace MelsatiaClient.Tests
 				+ "<excerpt>Spring tides</excerpt><details>High water at noon</details></news><language id='en' name='English'/></catalog>");
 			Server = new UpdateServer.Server(FreePort(), served);
 			Server.Start();
-			File.WriteAllText(Path.Combine(install, "Config.xml"), "<configuration><appSettings>"
-				+ "<add key='serverport' value='" + Port + "'/><add key='devicecommport' value='" + FreePort() + "'/>"
-				+ "<add key='devicedownloadport' value='" + FreePort() + "'/><add key='memorycardroot' value='" + Path.Combine(Root, "cards") + "'/>"
-				+ "<add key='updateserverurl' value='" + Server.ServiceUrl + "'/></appSettings></configuration>");
+			Configure(Path.Combine(install, "Config.xml"), "serverport", Port.ToString(), "devicecommport", FreePort().ToString(),
+				"devicedownloadport", FreePort().ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
 			// What the installer leaves in the registry, and ActiveSync's sync program (a script that
 			// notes its arguments)
 			string sync = Path.Combine(Root, "wcesmgr.sh");
@@ -56,7 +56,16 @@ namespace MelsatiaClient.Tests
 			start.EnvironmentVariables["MELSATIA_DATA_PATH"] = Path.Combine(Root, "data");
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
 			driver = Process.Start(start);
-			Assert.True(Until(() => Get("/jsping") != null && Ask("forms") != "starting", 90), "the client is up");
+			Thread reader = new Thread(delegate()
+			{
+				string line;
+				while ((line = driver.StandardOutput.ReadLine()) != null)
+					if (line.StartsWith("> "))
+						answers.Add(line.Substring(2));
+			});
+			reader.IsBackground = true;
+			reader.Start();
+			Assert.True(Until(() => Get("/jsping") != null && (Ask("forms") ?? "starting") != "starting", 90), "the client is up");
 		}
 
 		public bool Exited
@@ -64,14 +73,12 @@ namespace MelsatiaClient.Tests
 			get { return driver.WaitForExit(20000); }
 		}
 
-		/// <summary>A driver command's answer (see ClientDriver).</summary>
+		/// <summary>A driver command's answer (see ClientDriver), or null after 20 seconds.</summary>
 		public string Ask(string command)
 		{
 			driver.StandardInput.WriteLine(command);
-			string line;
-			while ((line = driver.StandardOutput.ReadLine()) != null && !line.StartsWith("> "))
-				;
-			return line == null ? null : line.Substring(2);
+			string answer;
+			return answers.TryTake(out answer, 20000) ? answer : null;
 		}
 
 		/// <summary>The body of a route of the client's server, or null when it does not answer.</summary>
@@ -107,6 +114,26 @@ namespace MelsatiaClient.Tests
 				Thread.Sleep(300);
 			}
 			return true;
+		}
+
+		// Sets appSettings keys of the Config.xml, adding the missing ones: key, value, key, value, ...
+		private static void Configure(string file, params string[] settings)
+		{
+			XmlDocument config = new XmlDocument();
+			config.Load(file);
+			XmlNode appSettings = config.SelectSingleNode("/configuration/appSettings");
+			for (int i = 0; i < settings.Length; i += 2)
+			{
+				XmlElement add = (XmlElement)appSettings.SelectSingleNode("add[@key='" + settings[i] + "']");
+				if (add == null)
+				{
+					add = config.CreateElement("add");
+					add.SetAttribute("key", settings[i]);
+					appSettings.AppendChild(add);
+				}
+				add.SetAttribute("value", settings[i + 1]);
+			}
+			config.Save(file);
 		}
 
 		private void RegistryValues(string key, string values)
@@ -162,6 +189,26 @@ namespace MelsatiaClient.Tests
 				client.Get("/shutdown?token=" + Client.TOKEN);
 				Assert.True(client.Exited);
 				Assert.Null(client.Get("/showstatus"));
+			}
+		}
+
+		// C8, C16: a site added from the library page is crawled by the running client; the status
+		// window follows the crawl and a tray notice tells when it is done.
+		[Fact]
+		public void MySiteCrawl()
+		{
+			using (Client client = new Client())
+			{
+				client.Get("/showstatus");
+				string url = Uri.EscapeDataString(client.Server.ServiceUrl.Replace("/service", "/files/site/index.html"));
+				Assert.Contains("1 web site added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Favorites><Favorite>"
+					+ "<SiteName>Harbour</SiteName><SiteURL>" + url + "</SiteURL><DisplayUrl>" + url + "</DisplayUrl>"
+					+ "<SiteLinkLevel>2</SiteLinkLevel><UpdateTime>-1</UpdateTime></Favorite></Favorites></Response></XmlData>"));
+				Assert.True(Client.Until(() =>
+				{
+					string forms = client.Ask("forms");
+					return forms.Contains("[Harbour is up to date.]") && forms.Contains("TrayStatusForm:");
+				}, 60));
 			}
 		}
 

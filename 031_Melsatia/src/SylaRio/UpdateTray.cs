@@ -375,7 +375,7 @@ namespace SylaRio
 		{
 			try 
 			{
-				this.Hide();
+				this.Invoke(new MethodInvoker(this.Hide));
 			} 
 			catch(Exception e) 
 			{
@@ -503,7 +503,7 @@ namespace SylaRio
 				textSnippet.Links[0].LinkData = m.LinkUrls;
 				labelCaption.Links[0].LinkData = m.PackUrl;
 			
-				Show();
+				Invoke(new MethodInvoker(Show));
 			} 
 			catch (Exception e) 
 			{

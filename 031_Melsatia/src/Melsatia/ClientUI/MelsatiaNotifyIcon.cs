@@ -365,12 +365,28 @@ namespace Melsatia.ClientUI
             trayStatusForm = new TrayStatusForm(updateTray);
             handle = trayStatusForm.Handle;
 
+            // The status window shows the updates' progress, the tray notices their results.
+            string[] publishers = new string[] { ServiceIdInfo.PACK_UPDATE_SERVICE, ServiceIdInfo.SITE_UPDATE_SERVICE, ServiceIdInfo.MYSITE_MANAGER_SERVICE };
+            MessageCategory[] categories = new MessageCategory[] { MessageCategory.Common, MessageCategory.Common, MessageCategory.Status };
+            for (int i = 0; i < publishers.Length; i++)
+            {
+                Subscribe(ServiceIdInfo.STATUS_DISPLAY_SERVICE, publishers[i], categories[i]);
+                Subscribe(ServiceIdInfo.TRAY_STATUS_SERVICE, publishers[i], categories[i]);
+            }
+            Subscribe(ServiceIdInfo.TRAY_STATUS_SERVICE, ServiceIdInfo.LANG_DOWNLOAD_SERVICE, MessageCategory.Send);
+
             notifyIcon.Visible = true;
 
             if (openHomePage)
                 OpenPage(Utils.MELSATIA_TOKEN + "/home");
 
             Application.Run(this);
+        }
+
+        private static void Subscribe(string subscriber, string publisher, MessageCategory category)
+        {
+            MessageController.Instance.Subscribe(MessageController.Instance.GetMessageService(subscriber),
+                MessageController.Instance.GetMessageService(publisher), category);
         }
 
         private void OnLoginDone()

@@ -102,7 +102,8 @@ namespace Melsatia.ClientUI
 
             // Timer callbacks and the queue thread change the form and its controls directly, not
             // through Invoke; this switch stops Windows Forms from throwing for those cross-thread
-            // calls.
+            // calls. Only showing and hiding go through the form's thread (here and in UpdateTray):
+            // under Mono a window shown from another thread waits for its map notice forever.
             System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = false;
 
             packNewsTray = pnTray;
@@ -454,7 +455,7 @@ namespace Melsatia.ClientUI
                         else
                             linkLabel1.LinkArea = new LinkArea(0, 0);
                         Opacity = 1.0;
-                        Show();
+                        Invoke(new MethodInvoker(Show));
                     } // lock (trayStatusLock)
                     lock (_lock)
                     {
@@ -482,7 +483,7 @@ namespace Melsatia.ClientUI
         {
             try
             {
-                this.Hide();
+                this.Invoke(new MethodInvoker(this.Hide));
             }
             catch (Exception ex)
             {

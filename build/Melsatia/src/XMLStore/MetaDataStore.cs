@@ -183,6 +183,13 @@ namespace Melsatia.XMLStore
 			args.Language = Text(row, "Language");
 			args.LanguageCultureInfo = Text(row, "LanguageCultureInfo");
 			args.LanguageDefualtEncoding = Text(row, "LanguageDefualtEncoding");
+			// Only the culture is ever set (MelsatiaConfiguration.SetLanguage, the preferences page);
+			// the language and its default encoding, which LanguageOptions reads, follow from it.
+			if (args.LanguageCultureInfo != null && args.LanguageCultureInfo.Length >= 2)
+			{
+				args.Language = args.LanguageCultureInfo.Substring(0, 2).ToLower();
+				args.LanguageDefualtEncoding = Utils.GetDefualtLanguageEncoding(args.LanguageCultureInfo);
+			}
 			string p2p = Text(row, "P2PState");
 			if (p2p != null && Enum.IsDefined(typeof(P2PStateEnum), p2p))
 				args.P2PState = (P2PStateEnum)Enum.Parse(typeof(P2PStateEnum), p2p);
