@@ -11,6 +11,12 @@ namespace Melsatia.Installer
     /// </summary>
     public class SpecialFolderMappings
     {
+        // Under Mono, Shell32's SHGetSpecialFolderPath (stubs/shell32) answers from these folders.
+        public SpecialFolderMappings()
+        {
+            Shell32.SpecialFolders.SetHandler(delegate(int csidl) { return GetFolderPath((Environment.SpecialFolder)csidl); });
+        }
+
         public static string GetFolderPath(Environment.SpecialFolder folder)
         {
             string path = Environment.GetFolderPath(folder);

@@ -26,8 +26,9 @@ namespace Melsatia.Installer.CustomActions
         }
         public bool UndoProcessAction()
         {
-            // The root of the system directory gives the drive, e.g. "C:\Windows\system32" gives
-            // "C:\".
+            // The first three characters of the system directory give the drive root, e.g.
+            // "C:\Windows\system32" gives "C:\".
+            // Mono has no system directory: the root of the configured System folder stands for it.
             string targetDir = Path.GetPathRoot(SpecialFolderMappings.GetFolderPath(Environment.SpecialFolder.System));
             targetDir = Path.Combine(targetDir, "Melsatia_e29f1fe6_Content");
             try

@@ -8,13 +8,8 @@ namespace Melsatia.Installer.CustomActions
 {
     class Shortcuts : IAction
     {
-        // Shell32 is not there under Mono: the folder of a CSIDL (the Environment.SpecialFolder of
-        // the same number) comes from SpecialFolderMappings.
-        public static int SHGetSpecialFolderPath(IntPtr hwndOwner, StringBuilder lpszPath, int nFolder, int fCreate)
-        {
-            lpszPath.Length = 0;
-            return lpszPath.Append(SpecialFolderMappings.GetFolderPath((Environment.SpecialFolder)nFolder)).Length > 0 ? 1 : 0;
-        }
+        [DllImport("Shell32.dll")]
+        public static extern int SHGetSpecialFolderPath(IntPtr hwndOwner, StringBuilder lpszPath, int nFolder, int fCreate);
         private string message = "";
 
         public bool DoProcessAction()
