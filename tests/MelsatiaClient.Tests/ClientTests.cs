@@ -192,10 +192,11 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C8, C16: a site added from the library page is crawled by the running client; the status
-		// window follows the crawl and a tray notice tells when it is done.
+		// C8, C7, C16: a site added from the library page is crawled by the running client; the status
+		// window follows the crawl and a tray notice tells when it is done. Its package, as a pack of
+		// the update server, is then subscribed to, downloaded and installed, with the same notices.
 		[Fact]
-		public void MySiteCrawl()
+		public void MySiteAndPackUpdates()
 		{
 			using (Client client = new Client())
 			{
@@ -207,7 +208,22 @@ namespace MelsatiaClient.Tests
 				Assert.True(Client.Until(() =>
 				{
 					string forms = client.Ask("forms");
-					return forms.Contains("[Harbour is up to date.]") && forms.Contains("TrayStatusForm:");
+					return forms.Contains("[Harbour is up to date.]") && forms.Contains("[The web site Harbour has been updated.]");
+				}, 60));
+
+				string package = Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0];
+				string served = client.Server.Folder;
+				Directory.CreateDirectory(Path.Combine(served, "packs"));
+				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();
+				File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' language='en' updatefreq='24'>"
+					+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/></subscription></catalog>");
+				Assert.Contains("1 web pack added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions><Subscription>"
+					+ "<Subscription-id>pack-harbour</Subscription-id><Name>Harbour Pack</Name><Updateserver-uri>" + client.Server.ServiceUrl
+					+ "</Updateserver-uri><Categories>7:Harbour</Categories></Subscription></Subscriptions></Response></XmlData>"));
+				Assert.True(Client.Until(() =>
+				{
+					string forms = client.Ask("forms");
+					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
 				}, 60));
 			}
 		}
