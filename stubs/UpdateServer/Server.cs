@@ -1,7 +1,7 @@
 // Stand-in for the Melsatia update/registration server (the functions of SylaRio.YmlServiceWrapper)
 // and for the hosts the packs are downloaded from. It answers from a folder:
 //   catalog.xml   subscriptions and their packs, news, languages (and their packs), categories, client versions, tasks,
-//                 installers, delete lists (read anew on every request)
+//                 installers, delete lists, the channel catalogue (read anew on every request)
 //   <files>       the pack and image archives the catalog names, served under /files/ (a catalog
 //                 entry may also name an archive on another host by its full address)
 //   logs/         what clients send: usage logs (one file per user), download and installer reports
@@ -274,6 +274,13 @@ namespace UpdateServer
 					{
 						XmlElement task = (XmlElement)catalog.SelectSingleNode("task[@id='" + Str(p, "task_id") + "']");
 						r["xmldata"] = task == null ? null : task.InnerXml;
+						break;
+					}
+					case "GETCHANNELS":
+					{
+						// The catalog's channels element (sub entries with their channel, sub-channel and packs)
+						XmlElement channels = (XmlElement)catalog.SelectSingleNode("channels");
+						r["xmldata"] = channels == null ? null : channels.OuterXml;
 						break;
 					}
 					case "GETSUPPORTEDLANGUAGES":

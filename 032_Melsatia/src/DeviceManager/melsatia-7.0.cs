@@ -153,6 +153,9 @@ namespace Melsatia.Subscriptions
 			public DateTime NextUpdateDueTime;
 			public DateTime LastUpdatedTime = DateTime.MinValue;
 			public DateTime CreatedOn = DateTime.MinValue;
+			// The server channel and sub-channel of the subscription (ChannelDB matches channelInfo.xml on them)
+			public long ChannelID;
+			public long SubChannelID;
 
 			public Subscription()
 			{
@@ -177,6 +180,8 @@ namespace Melsatia.Subscriptions
 				NextUpdateDueTime = sub.NextUpdateDueTime;
 				LastUpdatedTime = sub.LastUpdatedTime;
 				CreatedOn = sub.CreatedOn;
+				ChannelID = sub.ChannelID;
+				SubChannelID = sub.SubChannelID;
 				_categories = sub._categories != null ? string.Copy(sub._categories) : null ;
 				_updateserverUrl = sub._updateserverUrl != null ? string.Copy(sub._updateserverUrl) : null ;
 				_registryUrl = sub._registryUrl != null ? string.Copy(sub._registryUrl) : null;

@@ -468,6 +468,29 @@ namespace SylaRio
 		}
 
 		/// <summary>
+		///	Gets the channel catalogue (the channelInfo.xml document) from the update server
+		///	</summary>
+		///	@return		string
+		///	@param		cookie			The cookie returned from doGetSessionCookie()
+		///	@param		oldVersion		version of the catalogue the client holds
+		public string doGetChannels( string cookie, string oldVersion )
+		{
+			Hashtable hshParams = new Hashtable();
+			try
+			{
+				hshParams.Add("cookie", cookie);
+				hshParams.Add("oldVersion", oldVersion);
+				hshParams = Send( YmlServiceWrapper.Function.GETCHANNELS, hshParams );
+				return hshParams[ "xmldata" ] as string;
+			}
+			catch(WebException wex)
+			{
+				do_handle_exception(wex);
+			}
+			return null;
+		}
+
+		/// <summary>
 		///	Gets task from update server, use when retrieving window position
 		///	</summary>
 		///	@return		string

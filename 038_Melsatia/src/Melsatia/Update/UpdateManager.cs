@@ -218,6 +218,28 @@ namespace Melsatia.Update
                 return "1.0.1";
             }
 		}	
+
+		/// <summary>
+		/// Fetches the channel catalogue from the update server and saves it as channelInfo.xml
+		/// under CommonApplicationData\Melsatia\Database, where ChannelDB reads it. An existing file
+		/// is kept unless overwrite is set.
+		/// </summary>
+		public void GetChannelInfoFile(bool overwrite)
+		{
+			string path = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Melsatia"), "Database");
+			path = Path.Combine(path, "channelInfo.xml");
+			if (!overwrite && File.Exists(path))
+				return;
+
+			string xml = ServiceManager.W2G.doGetChannels(m_session.Cookie, "");
+			if (xml == null || xml.Trim() == string.Empty)
+				return;
+
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			StreamWriter sw = new StreamWriter(path, false, System.Text.Encoding.UTF8);
+			sw.Write(xml);
+			sw.Close();
+		}
 		#endregion
 
 		#region Tracking functions
