@@ -47,7 +47,6 @@ namespace Services.Tests
 			MelsatiaAppSettingArgs args = MetaDataStore.Instance.GetMelsatiaAppSettings();
 			args.Language = "en";
 			args.LanguageCultureInfo = "en-GB";
-			args.ProxyHost = string.Empty;
 			Assert.True(MetaDataStore.Instance.SetMelsatiaAppSettings(args));
 			MySitesManager.RegisterService();
 			string url = "http://127.0.0.1:" + new Uri(Server.ServiceUrl).Port + "/files/site/index.html";

@@ -434,7 +434,7 @@ namespace Melsatia.Settings
     /// </summary>
 	public class MelsatiaAppSettingArgs
 	{
-		public string ProxyHost;
+		public string ProxyHost = string.Empty;
 		public int ProxyPort = -1;
 		public string NoProxyList;
 		public string ProxyUserName;
