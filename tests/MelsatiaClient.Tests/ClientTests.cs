@@ -104,6 +104,14 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
+		/// <summary>Adds a site to My Sites as the library page does (/savemysubs).</summary>
+		public string AddSite(string name, string url)
+		{
+			url = Uri.EscapeDataString(url);
+			return Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Favorites><Favorite><SiteName>" + name + "</SiteName><SiteURL>"
+				+ url + "</SiteURL><DisplayUrl>" + url + "</DisplayUrl><SiteLinkLevel>2</SiteLinkLevel><UpdateTime>-1</UpdateTime></Favorite></Favorites></Response></XmlData>");
+		}
+
 		public static bool Until(Func<bool> condition, int seconds)
 		{
 			DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -152,7 +160,7 @@ namespace MelsatiaClient.Tests
 				Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
 		}
 
-		private static int FreePort()
+		public static int FreePort()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -201,10 +209,7 @@ namespace MelsatiaClient.Tests
 			using (Client client = new Client())
 			{
 				client.Get("/showstatus");
-				string url = Uri.EscapeDataString(client.Server.ServiceUrl.Replace("/service", "/files/site/index.html"));
-				Assert.Contains("1 web site added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Favorites><Favorite>"
-					+ "<SiteName>Harbour</SiteName><SiteURL>" + url + "</SiteURL><DisplayUrl>" + url + "</DisplayUrl>"
-					+ "<SiteLinkLevel>2</SiteLinkLevel><UpdateTime>-1</UpdateTime></Favorite></Favorites></Response></XmlData>"));
+				Assert.Contains("1 web site added", client.AddSite("Harbour", client.Server.ServiceUrl.Replace("/service", "/files/site/index.html")));
 				Assert.True(Client.Until(() =>
 				{
 					string forms = client.Ask("forms");
@@ -225,6 +230,38 @@ namespace MelsatiaClient.Tests
 					string forms = client.Ask("forms");
 					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
 				}, 60));
+			}
+		}
+
+		// C16: a crawl of a slow site (a page a second) is cancelled from the status window, the user
+		// answering that the pages fetched so far need not be kept.
+		[Fact]
+		public void CancelSiteCrawl()
+		{
+			using (Client client = new Client())
+			using (HttpListener slow = new HttpListener())
+			{
+				string root = "http://127.0.0.1:" + Client.FreePort() + "/";
+				slow.Prefixes.Add(root);
+				slow.Start();
+				ThreadPool.QueueUserWorkItem(delegate
+				{
+					for (int page = 0; slow.IsListening; page++)
+					{
+						HttpListenerContext context = slow.GetContext();
+						Thread.Sleep(1000);
+						byte[] body = Encoding.UTF8.GetBytes("<html><body><a href=\"a" + page + ".html\">a</a><a href=\"b" + page + ".html\">b</a></body></html>");
+						context.Response.ContentType = "text/html";
+						context.Response.OutputStream.Write(body, 0, body.Length);
+						context.Response.Close();
+					}
+				});
+				client.Get("/showstatus");
+				client.AddSite("Slow", root + "index.html");
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Updating Slow...]"), 30));
+				Assert.Equal("clicked", client.Ask("click Mysites cancel"));
+				Assert.True(Client.Until(() => client.Ask("click No") == "clicked", 10));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The update of Slow was cancelled.]"), 30));
 			}
 		}
 

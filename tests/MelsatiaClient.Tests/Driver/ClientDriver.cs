@@ -11,6 +11,7 @@ namespace MelsatiaClient.Tests
 	/// Plays the user of MelsatiaClient.exe: starts the client's Main on its own thread, as the
 	/// program starts, then answers each line of standard input with a line starting "> ":
 	///   menu TEXT   clicks the tray menu item TEXT ("clicked", or "no item")
+	///   click TEXT  clicks the visible button or link TEXT of any window ("clicked", or "no control")
 	///   forms       the visible windows: "Type: texts of its controls", joined by " | "
 	/// Before the tray's window is up every answer is "starting".
 	/// </summary>
@@ -57,9 +58,43 @@ namespace MelsatiaClient.Tests
 					}
 				return "no item";
 			}
+			if (line.StartsWith("click "))
+			{
+				Control control = null;
+				foreach (Form form in Application.OpenForms)
+					if (form.Visible && control == null)
+						control = Find(form, line.Substring(6));
+				if (control == null)
+					return "no control";
+				tray.BeginInvoke(new MethodInvoker(delegate() { Click(control); }));
+				return "clicked";
+			}
 			if (line == "forms")
 				return (string)tray.Invoke(new Func<string>(VisibleForms));
 			return "unknown command";
+		}
+
+		private static Control Find(Control parent, string text)
+		{
+			foreach (Control child in parent.Controls)
+			{
+				if (child.Visible && child.Text == text && (child is Button || child is LinkLabel))
+					return child;
+				Control found = Find(child, text);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		private static void Click(Control control)
+		{
+			LinkLabel link = control as LinkLabel;
+			if (link == null)
+				((Button)control).PerformClick();
+			else
+				typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
 		}
 
 		private static string VisibleForms()

@@ -1201,7 +1201,7 @@ namespace Melsatia.Update
         /// <returns>true if successfully processed</returns>
         public override bool Receive(IMessage message)
         {
-            MessageImpl CancelUpdateMsg = new MessageImpl("Melsatia.StatusWindow", Convert.ToInt32(UIActionMessageType.CancelUpdate));
+            MessageImpl CancelUpdateMsg = new MessageImpl("Melsatia.StatusWindow", Convert.ToInt32(UIActionMessageType.CancelMySiteUpdate));
             // Matched by sender and message type; any other message is logged and rejected.
             if (CancelUpdateMsg.Equals(message))
             {
