@@ -246,14 +246,21 @@ namespace MelsatiaClient.Tests
 				slow.Start();
 				ThreadPool.QueueUserWorkItem(delegate
 				{
-					for (int page = 0; slow.IsListening; page++)
+					try
 					{
-						HttpListenerContext context = slow.GetContext();
-						Thread.Sleep(1000);
-						byte[] body = Encoding.UTF8.GetBytes("<html><body><a href=\"a" + page + ".html\">a</a><a href=\"b" + page + ".html\">b</a></body></html>");
-						context.Response.ContentType = "text/html";
-						context.Response.OutputStream.Write(body, 0, body.Length);
-						context.Response.Close();
+						for (int page = 0; ; page++)
+						{
+							HttpListenerContext context = slow.GetContext();
+							Thread.Sleep(1000);
+							byte[] body = Encoding.UTF8.GetBytes("<html><body><a href=\"a" + page + ".html\">a</a><a href=\"b" + page + ".html\">b</a></body></html>");
+							context.Response.ContentType = "text/html";
+							context.Response.OutputStream.Write(body, 0, body.Length);
+							context.Response.Close();
+						}
+					}
+					catch (Exception)
+					{
+						// the listener is closed when the test ends
 					}
 				});
 				client.Get("/showstatus");
