@@ -1,3 +1,4 @@
+// Stand-in for the Melsatia update/registration server: the program that starts it (see Server.cs).
 using System;
 using System.Threading;
 
