@@ -4,6 +4,7 @@ using System.IO;
 using DeviceManager;
 using Melsatia.Store;
 using Melsatia.Subscriptions;
+using Melsatia.SystemInfo;
 using Melsatia.Utilities;
 using Melsatia.XMLStore;
 using SylaRio;
@@ -53,11 +54,15 @@ namespace DeviceManager.Tests
 			Assert.True(CountStatus((int)PredefinedMessages.ActionStarted) > 0);
 			Assert.True(CountStatus((int)PredefinedMessages.ActionProgress) > 0);
 
-			string away = slot + ".out";
+			// Taken out of the slots (a folder beside the slot would be another card); the card is
+			// gone once the slot watch has seen its folder go, so that it sees it return.
+			bool removed = false;
+			MediaRemovalEventHandler watch = delegate(object sender, MediaRemovalEventArgs e) { removed |= e.DriveID == slot + '\\'; };
+			StorageMediaDetection.Instance.MediaRemoval += watch;
+			string away = Path.Combine(TempFolder(), "card");
 			Directory.Move(slot, away);
-			Assert.True(WaitUntil(delegate { return RemoteDeviceManager.Instance.getDevice(storeId) == null; }));
-			// The slots are looked at twice a second: let the removal be seen before the card returns.
-			System.Threading.Thread.Sleep(1500);
+			Assert.True(WaitUntil(delegate { return removed && RemoteDeviceManager.Instance.getDevice(storeId) == null; }));
+			StorageMediaDetection.Instance.MediaRemoval -= watch;
 			Guid store = new Guid(storeId);
 			MetaDataStore.Instance.UnsubscribeStore(store, sub.Id);
 			Directory.Move(away, slot);
@@ -71,8 +76,9 @@ namespace DeviceManager.Tests
 
 			card = CardIn(slot);
 			int deleted = CountStatus((int)SyncMessageType.SYNC_DELETE_COMPLETED);
-			Assert.True(SyncSpooler.Instance.Enqueue(sub.Id, storeId, false, false, ref busy));
-			Assert.False(busy);
+			// The completion is reported before the spooler lets go of the job, and a removal of the
+			// running job is refused as busy.
+			Assert.True(WaitUntil(delegate { busy = false; return SyncSpooler.Instance.Enqueue(sub.Id, storeId, false, false, ref busy) && !busy; }));
 			Assert.True(WaitUntil(delegate { return CountStatus((int)SyncMessageType.SYNC_DELETE_COMPLETED) > deleted; }));
 			Assert.Null(card.getSubscriptions(sub.Id));
 			Assert.False(Directory.Exists(mergedIndex));
