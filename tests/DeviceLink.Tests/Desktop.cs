@@ -13,69 +13,47 @@ using Melsatia.Settings;
 using Melsatia.Store;
 using Melsatia.Subscriptions;
 using Melsatia.XMLStore;
-using SylaRio;
+using System.Threading;
 using PStore = Melsatia.PackageStore.PackageStore;
 
 namespace DeviceLink.Tests
 {
 	/// <summary>
-	/// The desktop's device manager, in an application domain of its own (the other test
-	/// assemblies of the run share the default one and its singletons): data in a temp folder, the
-	/// device link and its discovery daemon on free ports, a service named as the status window records what the sync
-	/// spooler reports.
+	/// The desktop's device manager as the client runs it: data in a temp folder (unless the
+	/// process has one already), the device link and its discovery daemon on free ports. The sync
+	/// callbacks a Device reports to (as the sync spooler's do) record what the device tells.
 	/// </summary>
-	public class Desktop : MarshalByRefObject
+	public static class Desktop
 	{
 		public static readonly string Id = Environment.MachineName;
 		private static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "devicelink-desktop-" + Guid.NewGuid().ToString("N"));
-		private static readonly ArrayList Status = new ArrayList();
+		public static readonly ArrayList Events = new ArrayList();
+		private static readonly AutoResetEvent ended = new AutoResetEvent(false);
 
-		public static Desktop Start()
-		{
-			string bin = Path.GetDirectoryName(typeof(Desktop).Assembly.Location);
-			AppDomainSetup setup = new AppDomainSetup();
-			setup.ApplicationBase = bin;
-			AppDomain domain = AppDomain.CreateDomain("desktop", null, setup);
-			return (Desktop)domain.CreateInstanceAndUnwrap(typeof(Desktop).Assembly.FullName, typeof(Desktop).FullName);
-		}
-
-		private class StatusWindow : IMessageSubscriber
-		{
-			public bool Receive(IMessage message)
-			{
-				lock (Status)
-					Status.Add(message.MessageId);
-				return true;
-			}
-		}
-
-		public Desktop()
+		static Desktop()
 		{
 			if (Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH") == null)
 				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
-			Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+			Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Desktop).Assembly.Location));
 			MelsatiaAppSettingArgs args = MetaDataStore.Instance.GetMelsatiaAppSettings();
-			args.Language = "en";
-			args.LanguageCultureInfo = "en-GB";
-			MetaDataStore.Instance.SetMelsatiaAppSettings(args);
-			new MessageServiceImpl("Melsatia.StatusWindow", null, new StatusWindow()).RegisterService();
-			MelsatiaSettings.Instance.MemoryCardRoot = string.Empty;
+			if (args.LanguageCultureInfo == null)
+			{
+				args.Language = "en";
+				args.LanguageCultureInfo = "en-GB";
+				MetaDataStore.Instance.SetMelsatiaAppSettings(args);
+			}
+			// The device manager starts on free ports; the settings are put back for the other
+			// tests of the process.
+			int downloadPort = MelsatiaSettings.Instance.DeviceDownloadPort;
 			MelsatiaSettings.Instance.DeviceDownloadPort = DeviceProgram.FreePort(SocketType.Stream, ProtocolType.Tcp);
-			MelsatiaSettings.Instance.DeviceDiscoveryPort = DeviceProgram.FreePort(SocketType.Dgram, ProtocolType.Udp);
+			MelsatiaSettings.Instance.DeviceDiscoveryPort = DiscoveryPort;
 			RemoteDeviceManager.Instance.ToString();
+			MelsatiaSettings.Instance.DeviceDownloadPort = downloadPort;
 		}
 
-		public int DiscoveryPort
-		{
-			get { return MelsatiaSettings.Instance.DeviceDiscoveryPort; }
-		}
+		public static readonly int DiscoveryPort = DeviceProgram.FreePort(SocketType.Dgram, ProtocolType.Udp);
 
-		public override object InitializeLifetimeService()
-		{
-			return null;
-		}
-
-		private static Device Linked(string id)
+		public static Device Linked(string id)
 		{
 			foreach (IDevice d in RemoteDeviceManager.Instance.RepopulateRemoteObjects())
 			{
@@ -85,27 +63,8 @@ namespace DeviceLink.Tests
 			return null;
 		}
 
-		public void AddKey(string deviceId, string key)
-		{
-			KeyManager.Instance.AddKey(deviceId, key, false, true);
-		}
-
-		public bool WaitForDevice(string id, int tries)
-		{
-			return DeviceProgram.WaitUntil(() => Linked(id) != null, tries);
-		}
-
-		/// <summary>The device's cards: name and store id of each.</summary>
-		public string[] Cards(string id)
-		{
-			ArrayList cards = new ArrayList();
-			foreach (CardInfo card in Linked(id).getStorageCardsInfo())
-				cards.Add(card.cardname + "|" + card.storeid);
-			return (string[])cards.ToArray(typeof(string));
-		}
-
 		/// <summary>The device log the desktop keeps for the card's store.</summary>
-		public string DeviceLog(string storeId)
+		public static string DeviceLog(string storeId)
 		{
 			IStore store = null;
 			if (!DeviceProgram.WaitUntil(() => (store = StoreManager.Instance.GetStore(new Guid(storeId))) != null
@@ -114,51 +73,40 @@ namespace DeviceLink.Tests
 			return File.ReadAllText(Path.Combine(store.ProfilePath, "DeviceLog.txt"));
 		}
 
-		public string[] Subscriptions(string id, string storeId)
-		{
-			ArrayList ids = new ArrayList();
-			Subscription[] subs = Linked(id).populateSubscriptions(storeId);
-			if (subs != null)
-				foreach (Subscription s in subs)
-					ids.Add(s.Id);
-			return (string[])ids.ToArray(typeof(string));
-		}
-
-		public bool AddToDevice(string id, string subId, string storeId)
-		{
-			return Linked(id).addSubscriptionToMobileStore(subId, storeId);
-		}
-
 		/// <summary>
-		/// Queues the copy (or removal) with the sync spooler and waits for the status window to
-		/// hear that it ended.
+		/// Copies (or removes) the subscription on the device and waits until the device says it
+		/// ended; the result is the success the device reports.
 		/// </summary>
-		public bool Sync(string subId, string storeId, bool add)
+		public static bool Sync(Device device, string subId, string storeId, bool add)
 		{
-			int end = add ? (int)PredefinedMessages.ActionCompleted : (int)SyncMessageType.SYNC_DELETE_COMPLETED;
-			int before = Count(end);
-			bool busy = false;
-			return SyncSpooler.Instance.Enqueue(subId, storeId, add, false, ref busy)
-				&& DeviceProgram.WaitUntil(() => Count(end) > before);
+			bool success = false, busy;
+			syncStart start = delegate(bool a, string name, string drive, long total, CardType type) { Record("start"); };
+			syncProgress progress = delegate(bool a, long done, CardType type) { Record("progress"); };
+			syncEnd end = delegate(bool a, string drive, string name, bool ok, bool outOfSpace, bool someException, CardType type)
+			{
+				success = ok;
+				Record("end");
+				ended.Set();
+			};
+			ended.Reset();
+			if (add)
+				device.SyncSubscription(new string[] { subId }, storeId, start, progress, end);
+			else
+				device.removeAndDeleteSubscription(subId, storeId, out busy, start, progress, end);
+			return ended.WaitOne(60000) && success;
 		}
 
-		public int Count(int messageId)
+		private static void Record(string e)
 		{
-			lock (Status)
-			{
-				int n = 0;
-				foreach (int id in Status)
-					if (id == messageId)
-						n++;
-				return n;
-			}
+			lock (Events)
+				Events.Add(e);
 		}
 
 		/// <summary>
 		/// An installed pack on the desktop: one package, its page in a package store and its
 		/// Lucene index, in the package's PackageStore and Index folders.
 		/// </summary>
-		public string AddPack(string name, string number, string title, string text)
+		public static string AddPack(string name, string number, string title, string text)
 		{
 			string folder = Path.Combine(DataFolder, name);
 			Subscription sub = new Subscription();

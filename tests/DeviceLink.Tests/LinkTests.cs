@@ -1,6 +1,6 @@
 using System.IO;
+using DeviceClientCommunicator;
 using DeviceManager;
-using SylaRio;
 using Xunit;
 
 namespace DeviceLink.Tests
@@ -11,38 +11,38 @@ namespace DeviceLink.Tests
 	/// </summary>
 	public class LinkTests
 	{
-		static readonly Desktop desktop = Desktop.Start();
-
 		// C17 device half, D4, D5: the device finds the desktop, which takes the device's usage log,
 		// reads its card and subscriptions, adds a pack and syncs it (the files land on the card,
-		// the notifications reach the status window, the device's search finds the page), and
+		// the device's notifications reach the desktop, the device's search finds the page), and
 		// removes it again (files gone).
 		[Fact]
 		public void TheDesktopSyncsAPackToTheDeviceAndRemovesIt()
 		{
-			string sub = desktop.AddPack("harbour", "301", "Harbour lights", "The harbour lights guide ships at night.");
-			using (DeviceProgram program = new DeviceProgram(desktop.DiscoveryPort, Desktop.Id, "s3cret"))
+			string sub = Desktop.AddPack("harbour", "301", "Harbour lights", "The harbour lights guide ships at night.");
+			using (DeviceProgram program = new DeviceProgram(Desktop.DiscoveryPort, Desktop.Id, "s3cret"))
 			{
-				desktop.AddKey(program.Id, "s3cret");
+				KeyManager.Instance.AddKey(program.Id, "s3cret", false, true);
 				program.Start();
-				Assert.True(desktop.WaitForDevice(program.Id, 600));
-				Assert.Equal(new string[] { "SD Card|" + program.StoreId }, desktop.Cards(program.Id));
-				Assert.Contains("search|ocean tides", desktop.DeviceLog(program.StoreId));
+				Device device = null;
+				Assert.True(DeviceProgram.WaitUntil(() => (device = Desktop.Linked(program.Id)) != null));
+				CardInfo[] cards = device.getStorageCardsInfo();
+				Assert.Equal("SD Card", cards[0].cardname);
+				Assert.Equal(program.StoreId, cards[0].storeid);
+				Assert.Contains("search|ocean tides", Desktop.DeviceLog(program.StoreId));
 				Assert.False(File.Exists(program.Log));
-				Assert.Empty(desktop.Subscriptions(program.Id, program.StoreId));
+				Assert.Null(device.populateSubscriptions(program.StoreId));
 
-				Assert.True(desktop.AddToDevice(program.Id, sub, program.StoreId));
-				Assert.Equal(new string[] { sub }, desktop.Subscriptions(program.Id, program.StoreId));
-				Assert.True(desktop.Sync(sub, program.StoreId, true));
-				Assert.True(desktop.Count((int)PredefinedMessages.ActionStarted) > 0);
-				Assert.True(desktop.Count((int)PredefinedMessages.ActionProgress) > 0);
+				Assert.True(device.addSubscriptionToMobileStore(sub, program.StoreId));
+				Assert.Equal(sub, device.populateSubscriptions(program.StoreId)[0].Id);
+				Assert.True(Desktop.Sync(device, sub, program.StoreId, true));
+				Assert.Equal(new object[] { "start", "progress" }, Desktop.Events.GetRange(0, 2).ToArray());
 				string pages = Path.Combine(program.Card, "MelsatiaStore", "Root", "301");
 				Assert.True(File.Exists(Path.Combine(pages, "browseUI.xml")));
 				Assert.True(DeviceProgram.WaitUntil(() => program.Get("/searchresult?main=1&txtSearch=harbour").Contains("page?name=301")));
 
-				Assert.True(desktop.Sync(sub, program.StoreId, false));
+				Assert.True(Desktop.Sync(device, sub, program.StoreId, false));
 				Assert.False(Directory.Exists(pages));
-				Assert.Empty(desktop.Subscriptions(program.Id, program.StoreId));
+				Assert.Null(device.populateSubscriptions(program.StoreId));
 			}
 		}
 
@@ -51,11 +51,11 @@ namespace DeviceLink.Tests
 		[Fact]
 		public void ADeviceWithAWrongKeyIsNotAdded()
 		{
-			using (DeviceProgram program = new DeviceProgram(desktop.DiscoveryPort, Desktop.Id, "wrong"))
+			using (DeviceProgram program = new DeviceProgram(Desktop.DiscoveryPort, Desktop.Id, "wrong"))
 			{
-				desktop.AddKey(program.Id, "s3cret");
+				KeyManager.Instance.AddKey(program.Id, "s3cret", false, true);
 				program.Start();
-				Assert.False(desktop.WaitForDevice(program.Id, 100));
+				Assert.False(DeviceProgram.WaitUntil(() => Desktop.Linked(program.Id) != null, 100));
 			}
 		}
 	}
