@@ -65,7 +65,11 @@ namespace MelsatiaClient.Tests
 			});
 			reader.IsBackground = true;
 			reader.Start();
-			Assert.True(Until(() => Get("/jsping") != null && (Ask("forms") ?? "starting") != "starting", 90), "the client is up");
+			if (!Until(() => Get("/jsping") != null && (Ask("forms") ?? "starting") != "starting", 90))
+			{
+				Dispose();
+				Assert.True(false, "the client did not start");
+			}
 		}
 
 		public bool Exited
@@ -214,7 +218,7 @@ namespace MelsatiaClient.Tests
 				{
 					string forms = client.Ask("forms");
 					return forms.Contains("[Harbour is up to date.]") && forms.Contains("[The web site Harbour has been updated.]");
-				}, 60));
+				}, 60), client.Ask("forms"));
 
 				string package = Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0];
 				string served = client.Server.Folder;
@@ -229,7 +233,7 @@ namespace MelsatiaClient.Tests
 				{
 					string forms = client.Ask("forms");
 					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
-				}, 60));
+				}, 60), client.Ask("forms"));
 			}
 		}
 
