@@ -38,11 +38,13 @@ namespace MelsatiaClient.Tests
 			Server.Start();
 			Configure(Path.Combine(install, "Config.xml"), "serverport", Port.ToString(), "devicecommport", FreePort().ToString(),
 				"devicedownloadport", FreePort().ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
-			// What the installer leaves in the registry, and ActiveSync's sync program (a script that
-			// notes its arguments)
-			string sync = Path.Combine(Root, "wcesmgr.sh");
+			// What the installer leaves in the registry, ActiveSync's sync program and the desktop's
+			// page opener (scripts that note their arguments)
+			string sync = Path.Combine(Root, "wcesmgr.sh"), browser = Path.Combine(Root, "bin/xdg-open");
+			Directory.CreateDirectory(Path.Combine(Root, "bin"));
 			File.WriteAllText(sync, "#!/bin/sh\necho \"$@\" > " + Path.Combine(Root, "synced.txt") + "\n");
-			Process.Start("chmod", "+x " + sync).WaitForExit();
+			File.WriteAllText(browser, "#!/bin/sh\necho \"$@\" >> " + Path.Combine(Root, "opened.txt") + "\n");
+			Process.Start("chmod", "+x " + sync + " " + browser).WaitForExit();
 			RegistryValues(@"LocalMachine/software/melsatiainstall", "<value name=\"Token\" type=\"string\">" + TOKEN + "</value>"
 				+ "<value name=\"Port\" type=\"string\">" + Port + "</value><value name=\"BuildTracker\" type=\"string\">1234567</value>");
 			RegistryValues(@"LocalMachine/software/microsoft/windows/currentversion/app paths/wcesmgr.exe", "<value name=\"\" type=\"string\">" + sync + "</value>");
@@ -55,6 +57,7 @@ namespace MelsatiaClient.Tests
 			start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "registry");
 			start.EnvironmentVariables["MELSATIA_DATA_PATH"] = Path.Combine(Root, "data");
 			start.EnvironmentVariables["MONO_IOMAP"] = "all";
+			start.EnvironmentVariables["PATH"] = Path.Combine(Root, "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
 			driver = Process.Start(start);
 			Thread reader = new Thread(delegate()
 			{
@@ -276,13 +279,17 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C1, C16: the tray menu's status window, about box and sync now (ActiveSync's program from
-		// the registry, with /SYNCNOW), then exit.
+		// C1, C16: the tray menu's search page (in the browser), status window, about box and sync now
+		// (ActiveSync's program from the registry, with /SYNCNOW), then exit.
 		[Fact]
 		public void TrayMenu()
 		{
 			using (Client client = new Client())
 			{
+				Assert.Equal("clicked", client.Ask("menu Open Melsatia"));
+				string opened = Path.Combine(client.Root, "opened.txt");
+				Assert.True(Client.Until(() => File.Exists(opened), 10));
+				Assert.Equal("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/search", File.ReadAllText(opened).Trim());
 				Assert.DoesNotContain("MelsatiaStatus:", client.Ask("forms"));
 				Assert.Equal("clicked", client.Ask("menu Status"));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("MelsatiaStatus:"), 10));

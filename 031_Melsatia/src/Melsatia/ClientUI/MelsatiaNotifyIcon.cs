@@ -460,9 +460,18 @@ namespace Melsatia.ClientUI
             {
                 System.Diagnostics.Process.Start(url);
             }
-            catch (Exception e)
+            catch (System.ComponentModel.Win32Exception)
             {
-                LOG.Error("Could not open " + url, e);
+                // Mono's shell execution finds no program for a page address; on its desktops
+                // xdg-open is the one that hands it to the browser.
+                try
+                {
+                    System.Diagnostics.Process.Start("xdg-open", "\"" + url + "\"");
+                }
+                catch (Exception e)
+                {
+                    LOG.Error("Could not open " + url, e);
+                }
             }
         }
 
