@@ -153,7 +153,7 @@ function deleteSite(b) {
 // 12-hour clock plus 1 for PM, with 120 for midnight and 121 for noon.
 function editSite(b) {
     var id = typeof b == "string" ? b : b.getAttribute("data-id");
-    get(MELSATIA + "/mysites?edit=" + encodeURIComponent(id), function (t) {
+    get(MELSATIA + "/mysites?edit=" + id, function (t) {
         var doc = xmlOf(t), dec = function (s) { return decodeURIComponent(s.replace(/\+/g, " ")); };
         document.getElementById("siteid").value = id;
         document.getElementById("sitename").value = dec(textOf(doc, "SiteName"));

@@ -541,7 +541,8 @@ namespace Melsatia.Update
         {
             get
             {
-                return this.currentSite.id;
+                // No site is being updated between updates (the field is cleared then).
+                return this.currentSite == null ? string.Empty : this.currentSite.id;
             }
         }
 

@@ -1,0 +1,212 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Documents;
+using Lucene.Net.Index;
+using Lucene.Net.QueryParsers;
+using Lucene.Net.Search;
+using Melsatia.MySites;
+using Melsatia.Settings;
+using Melsatia.Store;
+using Melsatia.Subscriptions;
+using Melsatia.Tests;
+using Melsatia.Update;
+using Melsatia.Users;
+using Melsatia.Utilities;
+using Melsatia.WebServer;
+using Melsatia.XMLStore;
+using MySites.Tests;
+using SylaRio;
+using Xunit;
+
+namespace WebServer.Tests
+{
+	/// <summary>
+	/// The desktop web server (WebInvoker) on a free loopback port, over a store holding a site My
+	/// Sites crawled from a small loopback web site and a pack made from the same crawl: an added
+	/// editor-pick page in its index and a browseUI.xml with topics in its package store.
+	/// </summary>
+	public class WebServerFixture : CoreEnvironment, IDisposable
+	{
+		public const string PACK = "pack-harbour";
+		public readonly TestSite Web = new TestSite();
+		public readonly WebInvoker Invoker = new WebInvoker();
+		public readonly ManualResetEvent Running = new ManualResetEvent(false);
+		public readonly ManualResetEvent Stopped = new ManualResetEvent(false);
+		public readonly int Port;
+		public string SiteId;
+		public int StatusShown, Stopping;
+
+		public WebServerFixture()
+		{
+			MetaDataStore mds = MetaDataStore.Instance;
+			MelsatiaAppSettingArgs args = mds.GetMelsatiaAppSettings();
+			args.Language = "en";
+			args.LanguageCultureInfo = "en-GB";
+			args.ProxyHost = string.Empty;
+			Assert.True(mds.SetMelsatiaAppSettings(args));
+			MelsatiaLocalStore local = new MelsatiaLocalStore();
+			local.setStoreType(StoreType.Local);
+			local.Id = Guid.NewGuid();
+			local.Name = "C:";
+			local.UserName = "reader";
+			Assert.True(mds.AddStore(local));
+			User user = new User();
+			user.Name = "reader";
+			user.Password = new byte[0];
+			user.RememberMeAsActiveUser = true;
+			Assert.True(mds.AddUser(user));
+			DiskConfigurationManager.Instance.SetCUValue("eulasigned", Utils.GetInstalledVersion());
+			// the install's data folder layout: the editor-pick cache
+			Directory.CreateDirectory(Path.Combine(DataFolder, "Melsatia/browseui"));
+
+			Web.Add("index.html", "<html><head><title>Harbour Home</title></head><body><p>The lighthouse keeper writes here.</p>"
+				+ "<a href=\"b.html\">Beacon</a></body></html>");
+			Web.Add("b.html", "<html><head><title>Beacon Tower</title></head><body><p>Marmalade sandwiches by the quartz cove.</p></body></html>");
+			string url = Web.Root + "index.html";
+			Site site = new Site();
+			site.Name = "Harbour";
+			site.SiteURL = url;
+			site.DisplayUrl = url;
+			site.Id = SiteId = Utils.GenerateSiteId(url);
+			site.SiteLinkLevel = 2;
+			site.SiteFilterType = FILTER_TYPE.SUB_DOMAIN;
+			site.Tags = "sea";
+			site.Type = Subscription.SubscriptionType.MySites;
+			MySitesManager.RegisterService();
+			MySitesManager crawler = new MySitesManager(UpdateType.Manual);
+			string chunk;
+			int pages;
+			long bytes;
+			crawler.InitFrontierAndStartUpdate(new Site[] { site }, 4000, out chunk, out pages, out bytes);
+			Assert.Equal(2, pages);
+			crawler.CreateBrowseUI(site.Id + "-1", DateTime.Now.ToString("MM/dd/yyyy"), chunk);
+			string sitePackage = Install(crawler.PackagePath, site);
+			crawler.Close();
+
+			Subscription pack = new Subscription();
+			pack.Id = PACK;
+			pack.Name = "Harbour Pack";
+			pack.Type = Subscription.SubscriptionType.Subscription;
+			string packData = Install(sitePackage, pack);
+			File.WriteAllText(Path.Combine(packData, "PackageStore/browseUI.xml"),
+				"<BROWSEUI><CHANNEL NAME='Harbour'><EPMSG>Keeper's picks</EPMSG><EPORDER ORDER='RANKED'/></CHANNEL>"
+				+ "<TOPICS><TITLE DISPLAY='Lights' SEARCH='lighthouse'/>"
+				+ "<SUBTOPIC DISPLAY='Shore' SEARCH='cove'><TITLE DISPLAY='Pebbles' SEARCH='quartz'/></SUBTOPIC></TOPICS></BROWSEUI>");
+			// the editor pick: the beacon page marked with the pick keyword
+			IndexSearcher searcher = new IndexSearcher(Path.Combine(packData, "Index"));
+			Document beacon = searcher.Search(QueryParser.Parse("beacon", LuceneFieldConstants.TITLE, new StandardAnalyzer())).Doc(0);
+			searcher.Close();
+			IndexWriter writer = new IndexWriter(Path.Combine(packData, "Index"), new StandardAnalyzer(), false);
+			Document pick = new Document();
+			pick.Add(new Field(LuceneFieldConstants.KEYWORD, AccessLucene.Searcher.EDITOR_PICK_KEYWORD, false, true, true, false));
+			pick.Add(Field.Text(LuceneFieldConstants.TITLE, "Beacon Pick"));
+			pick.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, beacon.Get(LuceneFieldConstants.STORE_ID)));
+			pick.Add(new Field(LuceneFieldConstants.URL, beacon.Get(LuceneFieldConstants.URL), true, true, false, false));
+			writer.AddDocument(pick);
+			writer.Close();
+
+			Port = FreePort();
+			MelsatiaSettings.Instance.Port = Port;
+			SubscriptionBUI.Instance.RegisterService();
+			Invoker.CalroNixEvent += delegate (object o, EventArgs e)
+			{
+				WebStatusEnum ws = ((WebStatusInfo)o).ws;
+				if (ws == WebStatusEnum.WS_RUNNING)
+					Running.Set();
+				else if (ws == WebStatusEnum.WS_STOPPED)
+					Stopped.Set();
+				else if (ws == WebStatusEnum.WS_SHOWSTATUS)
+					StatusShown++;
+				else if (ws == WebStatusEnum.WS_STOPPING)
+					Stopping++;
+			};
+			Invoker.StartWebServer();
+			Assert.True(Running.WaitOne(TimeSpan.FromSeconds(30)), "the web server did not start");
+		}
+
+		/// <summary>
+		/// Copies a crawl's Index and PackageStore into the data folder and adds the subscription
+		/// and its package to the store, as the update managers do after a download.
+		/// </summary>
+		private static string Install(string crawl, Subscription sub)
+		{
+			// the folder is named after the package, as the searchers name their results' stores
+			string folder = Path.Combine(TempFolder(), sub.Id + "-1");
+			Assert.True(Utils.CopyRecursively(crawl, folder));
+			sub.DataPath = Path.GetDirectoryName(folder);
+			sub.SubscribedStore = new Guid[0];
+			sub.LastUpdatedTime = DateTime.Now;
+			Assert.True(StoreManager.Instance.AddSubscription(sub));
+			Assert.True(StoreManager.Instance.SubscribeStore(StoreManager.Instance.GetLocalStore().Id, sub.Id));
+			Package p = new Package();
+			p.Number = sub.Id + "-1";
+			p.PackageSubscription = sub.Id;
+			p.IndexPath = Path.Combine(folder, "Index");
+			p.DataPath = Path.Combine(folder, "PackageStore");
+			p.CreationTime = DateTime.Now.Ticks;
+			Assert.True(StoreManager.Instance.AddPackage(p));
+			return folder;
+		}
+
+		public static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		/// <summary>
+		/// One request under the path token (or at path itself when it starts with "!"), sent as a
+		/// browser sends it (no escaping): the status and body; a redirect's Location is the body.
+		/// </summary>
+		public string Get(string path, out int status, string post = null, string referer = null)
+		{
+			string target = path.StartsWith("!") ? path.Substring(1) : Utils.MELSATIA_TOKEN + path;
+			byte[] body = Encoding.UTF8.GetBytes(post ?? string.Empty);
+			string head = (post == null ? "GET " : "POST ") + target + " HTTP/1.0\r\nHost: 127.0.0.1:" + Port + "\r\n"
+				+ (referer == null ? "" : "Referer: " + referer + "\r\n")
+				+ (post == null ? "" : "Content-Type: application/x-www-form-urlencoded\r\nContent-Length: " + body.Length + "\r\n") + "\r\n";
+			using (TcpClient client = new TcpClient("127.0.0.1", Port))
+			{
+				client.ReceiveTimeout = 60000;
+				NetworkStream stream = client.GetStream();
+				byte[] h = Encoding.ASCII.GetBytes(head);
+				stream.Write(h, 0, h.Length);
+				stream.Write(body, 0, body.Length);
+				MemoryStream reply = new MemoryStream();
+				stream.CopyTo(reply);
+				string text = Encoding.UTF8.GetString(reply.ToArray());
+				int split = text.IndexOf("\r\n\r\n");
+				string headers = split < 0 ? text : text.Substring(0, split);
+				status = int.Parse(headers.Split(' ')[1]);
+				if (status == 302)
+					return Regex.Match(headers, "Location: (.*)").Groups[1].Value.Trim();
+				return split < 0 ? string.Empty : text.Substring(split + 4);
+			}
+		}
+
+		public string Get(string path, string post = null, string referer = null)
+		{
+			int status;
+			string body = Get(path, out status, post, referer);
+			Assert.Equal(200, status);
+			return body;
+		}
+
+		public new void Dispose()
+		{
+			Invoker.StopWebServer();
+			Stopped.WaitOne(TimeSpan.FromSeconds(20));
+			Web.Dispose();
+			base.Dispose();
+		}
+	}
+}
