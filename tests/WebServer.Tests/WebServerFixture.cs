@@ -62,8 +62,6 @@ namespace WebServer.Tests
 			user.RememberMeAsActiveUser = true;
 			Assert.True(mds.AddUser(user));
 			DiskConfigurationManager.Instance.SetCUValue("eulasigned", Utils.GetInstalledVersion());
-			// the install's data folder layout: the editor-pick cache
-			Directory.CreateDirectory(Path.Combine(DataFolder, "Melsatia/browseui"));
 
 			Web.Add("index.html", "<html><head><title>Harbour Home</title></head><body><p>The lighthouse keeper writes here.</p>"
 				+ "<a href=\"b.html\">Beacon</a></body></html>");

@@ -299,6 +299,8 @@ namespace Melsatia.WebServer
 
         public void RegisterService()
         {
+            // The editor-pick cache folder of the data layout (getEPFile writes there).
+            System.IO.Directory.CreateDirectory(getBUIDirName());
             this.buiMsgService.RegisterService();
         }
 
