@@ -1641,7 +1641,7 @@ namespace Melsatia.ClientUI
 			MessageImpl msg = new MessageImpl ("Melsatia.SiteUpdateManager", Convert.ToInt32 (PredefinedMessages.ActionStatus));
 			if (msg.Equals (message))
 			{
-				SiteStatusMsgState state = message.State as SiteStatusMsgState;
+				Melsatia.Update.SiteStatusMsgState state = message.State as Melsatia.Update.SiteStatusMsgState;
 				if (state != null)
 				{
 					this.Sites_StatusChanged (state);
@@ -1649,7 +1649,7 @@ namespace Melsatia.ClientUI
 			}
 		}
 
-		private void Sites_StatusChanged (SiteStatusMsgState ea)
+		private void Sites_StatusChanged (Melsatia.Update.SiteStatusMsgState ea)
 		{
 			try
 			{
@@ -1660,25 +1660,25 @@ namespace Melsatia.ClientUI
 				string siteMessage = null;
 				bool hideLinks = false;
 
-				if(ea.State == SiteStatusMsgState.SiteStateEnum.DONE)
+				if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.DONE)
 				{
 					//Check to see if updates are complete.If so hide the links.
 					hideLinks = true;
 				}
-				else if(ea.State == SiteStatusMsgState.SiteStateEnum.CANCELLING)
+				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.CANCELLING)
 				{
 					siteMessage = string.Format(rm.GetString("SiteCancellingAllString", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}
-				else if(ea.State == SiteStatusMsgState.SiteStateEnum.CANCELLED)
+				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.CANCELLED)
 				{
 					siteMessage = string.Format(rm.GetString("SiteCancelledAllString", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 					hideLinks = true;
 				}
-				else if(ea.State == SiteStatusMsgState.SiteStateEnum.LOWSTORAGE)
+				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.LOWSTORAGE)
 				{
 					siteMessage = string.Format(rm.GetString("MySitesLowStorage", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}
-				else if(ea.State == SiteStatusMsgState.SiteStateEnum.ERROR)
+				else if(ea.State == Melsatia.Update.SiteStatusMsgState.SiteStateEnum.ERROR)
 				{
 					siteMessage = string.Format(rm.GetString("MySitesError", Resource.Instance.CurrentCulture), LimitSiteName(ea.SiteName));
 				}

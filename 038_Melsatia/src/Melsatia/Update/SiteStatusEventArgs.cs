@@ -5,7 +5,7 @@ namespace Melsatia.Update
 	/// <summary>
 	/// provide information about the site update status
 	/// </summary>
-	public class SiteStatusEventArgs : EventArgs
+	public class SiteStatusMsgState : SylaRio.MessageStateImpl
 	{
 		public enum SiteStateEnum
 		{
@@ -23,14 +23,14 @@ namespace Melsatia.Update
 		public readonly string		SiteName;
         public readonly UpdateType  Type;
 
-		public SiteStatusEventArgs(SiteStateEnum state)
+		public SiteStatusMsgState(SiteStateEnum state)
 		{
 			// The short form gives an empty SiteName and the NEWSITE type.
 			this.State=state;
 			this.SiteName=string.Empty;
             this.Type = UpdateType.NEWSITE;
 		}
-        public SiteStatusEventArgs(SiteStateEnum state, string siteName, UpdateType type)
+        public SiteStatusMsgState(SiteStateEnum state, string siteName, UpdateType type)
         {
             this.State = state;
             this.SiteName = siteName;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 
-using Melsatia.Update;
 using Melsatia.Utilities;
 
 namespace SylaRio
@@ -140,37 +139,6 @@ namespace SylaRio
 			return (Type == SubsType.Pack ? "SubsDelete" : "SiteDelete") + c
 				+ ("Client".Equals(ClientOrCard) ? "Client" : "Device") + c
 				+ (Type == SubsType.Pack ? SubsId : SubsName) + c + Time + c + (Success ? "1" : "0");
-		}
-	}
-
-	/// <summary>
-	/// The state of a site update, sent by the site update manager to the status windows.
-	/// </summary>
-	[Serializable]
-	public class SiteStatusMsgState : MessageStateImpl
-	{
-		public enum SiteStateEnum
-		{
-			DONE,
-			LOWSTORAGE,
-			ERROR,
-			CANCELLING,
-			CANCELLED
-		}
-
-		public readonly SiteStateEnum State;
-		public readonly string SiteName;
-		public readonly UpdateType Type;
-
-		public SiteStatusMsgState(SiteStateEnum state) : this(state, string.Empty, UpdateType.NONE)
-		{
-		}
-
-		public SiteStatusMsgState(SiteStateEnum state, string siteName, UpdateType type)
-		{
-			State = state;
-			SiteName = siteName;
-			Type = type;
 		}
 	}
 }
