@@ -215,7 +215,7 @@ namespace Melsatia.ClientUI
         /// </summary>
         internal ApplicationInvoker() { }
         /// <summary>
-        /// Looks up the sync application for the Pocket PC (a Windows CE device) and starts it with /SYNCNOW.
+        /// Looks up the sync application for the Pocket PC device type and starts it with /SYNCNOW.
         /// It does not wait for the process to exit.
         /// </summary>
         static public void InvokeSyncApp()
