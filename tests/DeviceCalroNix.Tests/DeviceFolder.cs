@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Lucene.Net.Analysis.Languages;
@@ -11,6 +10,7 @@ using Lucene.Net.Index;
 using Lucene.Net.Search;
 using Melsatia.Store;
 using Melsatia.Utilities;
+using Tests.Shared;
 using PStore = Melsatia.PackageStore.PackageStore;
 
 namespace DeviceCalroNix.Tests
@@ -23,7 +23,7 @@ namespace DeviceCalroNix.Tests
 	public class DeviceFolder : IDisposable
 	{
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N"));
-		public readonly int Port = FreePort();
+		public readonly int Port = TestSetup.FreePort();
 		public string CalroNix { get { return Path.Combine(Root, "Program Files", "CalroNix"); } }
 		public string Cards { get { return Path.Combine(Root, "Storage Cards"); } }
 		private Process program;
@@ -42,15 +42,6 @@ namespace DeviceCalroNix.Tests
 			File.WriteAllLines(Path.Combine(Root, "Ports", "COM4"), new string[] {
 				Nmea("GPGGA,120000.00,,,,,0,00,,,M,,M,,"), Nmea("GPGGA,120001.00,4851.000,N,00221.000,E,1,08,0.9,35.0,M,47.0,M,,") });
 			MakeCard("SD Card", "77", "World News", "501", "Ocean tides", "The ocean tides rise twice a day along the coast.");
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		static void Copy(string from, string to)

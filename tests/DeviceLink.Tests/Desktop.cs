@@ -14,6 +14,7 @@ using Melsatia.Store;
 using Melsatia.Subscriptions;
 using Melsatia.XMLStore;
 using System.Threading;
+using Tests.Shared;
 using PStore = Melsatia.PackageStore.PackageStore;
 
 namespace DeviceLink.Tests
@@ -35,6 +36,8 @@ namespace DeviceLink.Tests
 			if (Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH") == null)
 				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
 			Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Desktop).Assembly.Location));
+			// The device manager starts on free ports, read from the Config.xml of the program folder.
+			TestSetup.Configure("Config.xml", "devicedownloadport", TestSetup.FreePort().ToString(), "devicediscoveryport", DiscoveryPort.ToString());
 			MelsatiaAppSettingArgs args = MetaDataStore.Instance.GetMelsatiaAppSettings();
 			if (args.LanguageCultureInfo == null)
 			{
@@ -42,16 +45,10 @@ namespace DeviceLink.Tests
 				args.LanguageCultureInfo = "en-GB";
 				MetaDataStore.Instance.SetMelsatiaAppSettings(args);
 			}
-			// The device manager starts on free ports; the settings are put back for the other
-			// tests of the process.
-			int downloadPort = MelsatiaSettings.Instance.DeviceDownloadPort;
-			MelsatiaSettings.Instance.DeviceDownloadPort = DeviceProgram.FreePort(SocketType.Stream, ProtocolType.Tcp);
-			MelsatiaSettings.Instance.DeviceDiscoveryPort = DiscoveryPort;
 			RemoteDeviceManager.Instance.ToString();
-			MelsatiaSettings.Instance.DeviceDownloadPort = downloadPort;
 		}
 
-		public static readonly int DiscoveryPort = DeviceProgram.FreePort(SocketType.Dgram, ProtocolType.Udp);
+		public static readonly int DiscoveryPort = TestSetup.FreePort(SocketType.Dgram, ProtocolType.Udp);
 
 		public static Device Linked(string id)
 		{
@@ -109,15 +106,7 @@ namespace DeviceLink.Tests
 		public static string AddPack(string name, string number, string title, string text)
 		{
 			string folder = Path.Combine(DataFolder, name);
-			Subscription sub = new Subscription();
-			sub.Id = "pack:" + name;
-			sub.Name = name;
-			sub.Type = Subscription.SubscriptionType.Subscription;
-			sub.SubscribedStore = new Guid[0];
-			sub.DataPath = folder;
-			sub.Categories = "5:News";
-			sub.LastUpdatedTime = DateTime.Now;
-			MetaDataStore.Instance.AddSubscription(sub);
+			Subscription sub = TestPacks.AddSubscription("pack:" + name, name, folder);
 
 			Package pkg = new Package();
 			pkg.Number = number;

@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
+using Tests.Shared;
 
 namespace DeviceLink.Tests
 {
@@ -18,7 +18,7 @@ namespace DeviceLink.Tests
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "devicelink-" + Guid.NewGuid().ToString("N"));
 		public readonly string Id = Guid.NewGuid().ToString();
 		public readonly string StoreId = Guid.NewGuid().ToString();
-		public readonly int Port = FreePort(SocketType.Stream, ProtocolType.Tcp);
+		public readonly int Port = TestSetup.FreePort();
 		public string CalroNix { get { return Path.Combine(Root, "Program Files", "CalroNix"); } }
 		public string Card { get { return Path.Combine(Root, "Storage Cards", "SD Card"); } }
 		public string Log { get { return Path.Combine(Card, "MelsatiaStore", "DeviceLog", "DeviceLogRead.txt"); } }
@@ -41,15 +41,6 @@ namespace DeviceLink.Tests
 			File.WriteAllText(Path.Combine(store, "Store.xml"), "<?xml version=\"1.0\" standalone=\"yes\"?><DataStore><store userid=\""
 				+ Guid.NewGuid() + "\"><name>SD Card</name><rootpath>MelsatiaStore</rootpath><id>" + StoreId + "</id></store></DataStore>");
 			File.WriteAllText(Log, "search|ocean tides\n");
-		}
-
-		public static int FreePort(SocketType type, ProtocolType protocol)
-		{
-			using (Socket s = new Socket(AddressFamily.InterNetwork, type, protocol))
-			{
-				s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-				return ((IPEndPoint)s.LocalEndPoint).Port;
-			}
 		}
 
 		/// <summary>Starts DeviceCalroNix.exe in its folder (it reads keys.txt there).</summary>

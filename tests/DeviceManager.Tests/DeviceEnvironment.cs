@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 
 using Lucene.Net.Analysis.Standard;
@@ -15,6 +13,7 @@ using Melsatia.Store;
 using Melsatia.Subscriptions;
 using Melsatia.XMLStore;
 using SylaRio;
+using Tests.Shared;
 
 // The tests share the device manager, the spooler and the data store of the process: one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -43,6 +42,7 @@ namespace DeviceManager.Tests
 			Directory.CreateDirectory(CardRoot);
 			if (Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH") == null)
 				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
+			TestSetup.Configure(Path.Combine(BinFolder, "Config.xml"), "memorycardroot", CardRoot, "devicedownloadport", TestSetup.FreePort().ToString());
 		}
 
 		private class StatusWindow : IMessageSubscriber
@@ -71,15 +71,7 @@ namespace DeviceManager.Tests
 				MetaDataStore.Instance.SetMelsatiaAppSettings(args);
 			}
 			new MessageServiceImpl("Melsatia.StatusWindow", null, new StatusWindow()).RegisterService();
-			MelsatiaSettings.Instance.MemoryCardRoot = CardRoot;
-			// The device link listens on a free port; the setting is given back once it listens.
-			int configured = MelsatiaSettings.Instance.DeviceDownloadPort;
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			MelsatiaSettings.Instance.DeviceDownloadPort = ((IPEndPoint)free.LocalEndpoint).Port;
-			free.Stop();
 			RemoteDeviceManager.Instance.ToString();
-			MelsatiaSettings.Instance.DeviceDownloadPort = configured;
 		}
 
 		public void Dispose()
@@ -125,15 +117,7 @@ namespace DeviceManager.Tests
 		/// </summary>
 		public static Subscription AddPack(string folder, string name, params string[] pageTexts)
 		{
-			Subscription sub = new Subscription();
-			sub.Id = "pack:" + name + Guid.NewGuid().ToString("N").Substring(0, 6);
-			sub.Name = name;
-			sub.Type = Subscription.SubscriptionType.Subscription;
-			sub.SubscribedStore = new Guid[0];
-			sub.DataPath = folder;
-			sub.Categories = "5:News";
-			sub.LastUpdatedTime = DateTime.Now;
-			MetaDataStore.Instance.AddSubscription(sub);
+			Subscription sub = TestPacks.AddSubscription("pack:" + name + Guid.NewGuid().ToString("N").Substring(0, 6), name, folder);
 			for (int i = 0; i < pageTexts.Length; i++)
 			{
 				Package pkg = new Package();

@@ -2,10 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Xml;
+using Tests.Shared;
 using Xunit;
 
 namespace MelsatiaClient.Tests
@@ -19,7 +18,7 @@ namespace MelsatiaClient.Tests
 	{
 		public const string TOKEN = "tk9";
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "mcl-" + Guid.NewGuid().ToString("N"));
-		public readonly int Port = FreePort();
+		public readonly int Port = TestSetup.FreePort();
 		public readonly UpdateServer.Server Server;
 		private readonly Process driver;
 		private readonly System.Collections.Concurrent.BlockingCollection<string> answers = new System.Collections.Concurrent.BlockingCollection<string>();
@@ -34,10 +33,10 @@ namespace MelsatiaClient.Tests
 			File.WriteAllText(Path.Combine(served, "site/b.html"), "<html><head><title>Beacon Tower</title></head><body><p>Marmalade sandwiches.</p></body></html>");
 			File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><news id='7' type='news' title='Tides' url='http://example.invalid/tides'>"
 				+ "<excerpt>Spring tides</excerpt><details>High water at noon</details></news><language id='en' name='English'/></catalog>");
-			Server = new UpdateServer.Server(FreePort(), served);
+			Server = new UpdateServer.Server(TestSetup.FreePort(), served);
 			Server.Start();
-			Configure(Path.Combine(install, "Config.xml"), "serverport", Port.ToString(), "devicecommport", FreePort().ToString(),
-				"devicedownloadport", FreePort().ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
+			TestSetup.Configure(Path.Combine(install, "Config.xml"), "serverport", Port.ToString(), "devicecommport", TestSetup.FreePort().ToString(),
+				"devicedownloadport", TestSetup.FreePort().ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
 			// What the installer leaves in the registry, ActiveSync's sync program and the desktop's
 			// page opener (scripts that note their arguments)
 			string sync = Path.Combine(Root, "wcesmgr.sh"), browser = Path.Combine(Root, "bin/xdg-open");
@@ -131,26 +130,6 @@ namespace MelsatiaClient.Tests
 			return true;
 		}
 
-		// Sets appSettings keys of the Config.xml, adding the missing ones: key, value, key, value, ...
-		private static void Configure(string file, params string[] settings)
-		{
-			XmlDocument config = new XmlDocument();
-			config.Load(file);
-			XmlNode appSettings = config.SelectSingleNode("/configuration/appSettings");
-			for (int i = 0; i < settings.Length; i += 2)
-			{
-				XmlElement add = (XmlElement)appSettings.SelectSingleNode("add[@key='" + settings[i] + "']");
-				if (add == null)
-				{
-					add = config.CreateElement("add");
-					add.SetAttribute("key", settings[i]);
-					appSettings.AppendChild(add);
-				}
-				add.SetAttribute("value", settings[i + 1]);
-			}
-			config.Save(file);
-		}
-
 		private void RegistryValues(string key, string values)
 		{
 			string folder = Path.Combine(Path.Combine(Root, "registry"), key);
@@ -167,15 +146,6 @@ namespace MelsatiaClient.Tests
 				Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
 		}
 
-		public static int FreePort()
-		{
-			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-			listener.Stop();
-			return port;
-		}
-
 		public void Dispose()
 		{
 			if (!driver.HasExited)
@@ -185,6 +155,7 @@ namespace MelsatiaClient.Tests
 		}
 	}
 
+#if !CLIENT_ONLY // Toolbar.Tests compiles this file for Client alone
 	public class ClientTests
 	{
 		// C1, C14: the started client serves its pages, has registered and logged in with the
@@ -248,7 +219,7 @@ namespace MelsatiaClient.Tests
 			using (Client client = new Client())
 			using (HttpListener slow = new HttpListener())
 			{
-				string root = "http://127.0.0.1:" + Client.FreePort() + "/";
+				string root = "http://127.0.0.1:" + TestSetup.FreePort() + "/";
 				slow.Prefixes.Add(root);
 				slow.Start();
 				ThreadPool.QueueUserWorkItem(delegate
@@ -304,4 +275,5 @@ namespace MelsatiaClient.Tests
 			}
 		}
 	}
+#endif
 }

@@ -16,6 +16,7 @@ using Melsatia.XMLStore;
 using Melsatia.Tests;
 using SylaRio;
 using ServerMsg = WrapperServices.ServerMsg;
+using Tests.Shared;
 using Xunit;
 
 namespace Services.Tests
@@ -167,7 +168,7 @@ namespace Services.Tests
 			Login();
 			Subscription sub = AddPack("pack-unreachable");
 			int done = recorder.Ends(sub.Id).Count;
-			ServiceManager.W2G.Url = "http://127.0.0.1:" + UpdateServerFixture.FreePort() + "/service";
+			ServiceManager.W2G.Url = "http://127.0.0.1:" + TestSetup.FreePort() + "/service";
 			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
 
 			UpdateStatusMsgState end = recorder.Next(sub.Id, done + 1);

@@ -12,6 +12,7 @@ using Melsatia.XMLStore;
 using Melsatia.Update;
 using Melsatia.Utilities;
 using Melsatia.Tests;
+using Tests.Shared;
 using Xunit;
 
 namespace Services.Tests
@@ -37,7 +38,7 @@ namespace Services.Tests
 		public UpdateServerFixture()
 		{
 			Folder = TempFolder();
-			Server = new UpdateServer.Server(FreePort(), Folder);
+			Server = new UpdateServer.Server(TestSetup.FreePort(), Folder);
 			Server.Start();
 
 			string site = Path.Combine(Folder, "site");
@@ -96,15 +97,6 @@ namespace Services.Tests
 					tar.WriteEntry(entry, false);
 				}
 			}
-		}
-
-		public static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		/// <summary>

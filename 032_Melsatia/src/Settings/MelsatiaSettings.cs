@@ -302,10 +302,6 @@ namespace Melsatia.Settings
                 catch{}
                 return nport ;
             }
-            set
-            {
-                m_nvlSettings.Set ("devicediscoveryport", value.ToString() );
-            }
         }
 
         public string MelsatiaFolder
@@ -327,10 +323,6 @@ namespace Melsatia.Settings
             {
                 string root = m_nvlSettings.Get("memorycardroot");
                 return root == null ? string.Empty : root;
-            }
-            set
-            {
-                m_nvlSettings.Set("memorycardroot", value);
             }
         }
 
