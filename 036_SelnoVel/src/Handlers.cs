@@ -137,7 +137,7 @@ namespace SelnoVel
 
         private static bool continue_for_url(string port, string url, HTMLDocument document, WebBrowser Explorer)
         {
-            string post_data = "url=" + DoubleEncode(url);
+            string post_data = "url=" + UrlEncodeForCalroNix(url);
             byte[] post_data_bytes = System.Text.Encoding.UTF8.GetBytes(post_data);
             WebRequest request = WebRequest.Create("http://127.0.0.1:" + port + "/melsatia/e29f1fe6/get_popup_preference_and_url_uniqueness");
 
@@ -153,6 +153,7 @@ namespace SelnoVel
             StreamReader reader = new StreamReader(response.GetResponseStream(), encode);
             XmlDocument xdoc = new XmlDocument();
             xdoc.Load(reader);
+            reader.Close();
 
             string pageAlreadyPresent = xdoc.GetElementsByTagName("PageAlreadyPresent").Item(0).InnerXml;
 
@@ -311,7 +312,7 @@ namespace SelnoVel
                         if (document.getElementsByTagName("base").length > 0)
                         {
                             IHTMLBaseElement baseElement = (IHTMLBaseElement)document.getElementsByTagName("base").item(null, 0);
-                            post_data = post_data + "&base_url=" + DoubleEncode(baseElement.href);
+                            post_data = post_data + "&base_url=" + UrlEncodeForCalroNix(baseElement.href);
                         }
                         byte[] post_data_bytes = System.Text.Encoding.UTF8.GetBytes(post_data);
                         WebRequest request = WebRequest.Create("http://127.0.0.1:" + port + "/melsatia/e29f1fe6/capture_page");
@@ -326,6 +327,7 @@ namespace SelnoVel
                         HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                         Encoding encode = System.Text.Encoding.GetEncoding(1252);
                         StreamReader reader = new StreamReader(response.GetResponseStream(), encode);
+                        reader.Close();
                     }
                     else if (melsatia_user_choice.value == "addmysite")
                     {
@@ -345,6 +347,7 @@ namespace SelnoVel
                         HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                         Encoding encode = System.Text.Encoding.GetEncoding(1252);
                         StreamReader reader = new StreamReader(response.GetResponseStream(), encode);
+                        reader.Close();
                     }
 
                 }

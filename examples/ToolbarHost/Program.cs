@@ -4,7 +4,6 @@
 // client's capture_page.js fills in a real browser).
 // Usage: mono ToolbarHost.exe <page URL> cache|addmysite
 using System;
-using System.Security;
 using System.Threading;
 using mshtml;
 using SelnoVel;
@@ -79,16 +78,17 @@ namespace ToolbarHost
             IHTMLTextAreaElement content = (IHTMLTextAreaElement)document.getElementById("melsatia_content");
             if (choice == "cache")
             {
-                ((IHTMLInputElement)document.getElementById("melsatia_title")).value = Handlers.DoubleEncode(document.title);
-                ((IHTMLInputElement)document.getElementById("melsatia_url")).value = Handlers.DoubleEncode(url);
+                ((IHTMLInputElement)document.getElementById("melsatia_title")).value = Handlers.UrlEncodeForCalroNix(document.title);
+                ((IHTMLInputElement)document.getElementById("melsatia_url")).value = Handlers.UrlEncodeForCalroNix(url);
                 IHTMLElement page = (IHTMLElement)document.getElementsByTagName("html").item(null, 0);
-                content.value = Handlers.DoubleEncode(page.outerHTML);
+                content.value = Handlers.UrlEncodeForCalroNix(page.outerHTML);
             }
             else
             {
-                content.value = "XMLData=" + Uri.EscapeDataString("<Request><Response><Favorites><Site><SiteName>" +
-                    SecurityElement.Escape(document.title) + "</SiteName><SiteURL>" + SecurityElement.Escape(url) +
-                    "</SiteURL></Site></Favorites></Response></Request>");
+                // /savemysubs reads XMLData as it comes and URL-decodes each field
+                url = Handlers.UrlEncodeForCalroNix(url);
+                content.value = "XMLData=<XmlData><Response><Favorites><Favorite><SiteName>" + Handlers.UrlEncodeForCalroNix(document.title) +
+                    "</SiteName><SiteURL>" + url + "</SiteURL><DisplayUrl>" + url + "</DisplayUrl></Favorite></Favorites></Response></XmlData>";
             }
             ((IHTMLInputElement)choiceInput).value = choice;
             return true;

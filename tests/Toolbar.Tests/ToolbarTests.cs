@@ -1,131 +1,78 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using MelsatiaClient.Tests;
 using Microsoft.Win32;
 using SelnoVel;
 using SHDocVw;
 using ToolbarHost;
 using Xunit;
 
-// T1: the toolbar button, with the example doing Internet Explorer's part. Until the real client serves
-// /jsping, /get_popup_preference_and_url_uniqueness, /capture_page and /savemysubs, a loopback listener
-// here plays those routes and records what the button sends.
+// T1: the toolbar button, with the example doing Internet Explorer's part, and the client running as a
+// user runs it (MelsatiaClient.Tests' Client); the button finds the client's port in the registry.
 public class ToolbarTests : IDisposable
 {
-    const string Token = "/melsatia/e29f1fe6";
-    const string Page = "<html><head><title>Offline page</title></head><body><p>Hello offline</p></body></html>";
-
     readonly RegistryKey install = Registry.CurrentUser.CreateSubKey(@"Software\MelsatiaInstall");
     readonly object oldPort;
-    readonly List<HttpListener> listeners = new List<HttpListener>();
-    readonly List<string> received = new List<string>();
     readonly List<string> boxes = new List<string>();
-    readonly ManualResetEventSlim posted = new ManualResetEventSlim(), boxShown = new ManualResetEventSlim();
+    readonly ManualResetEventSlim boxShown = new ManualResetEventSlim();
     readonly WebBrowserClass browser = new WebBrowserClass();
+    readonly Client client = new Client();
+    readonly string url;
 
     public ToolbarTests()
     {
         oldPort = install.GetValue("Port");
+        install.SetValue("Port", client.Port.ToString());
         User32.MessageBoxes.SetHandler((h, text, caption, type) =>
         {
             lock (boxes) boxes.Add(type + ":" + text);
             boxShown.Set();
             return 2; // Cancel
         });
-        int pagePort = Serve((path, body) => Page);
-        browser.Navigate("http://127.0.0.1:" + pagePort + "/site/page.html");
+        url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html");
+        browser.Navigate(url);
     }
 
     public void Dispose()
     {
-        listeners.ForEach(l => l.Close());
+        client.Dispose();
         if (oldPort == null) install.DeleteValue("Port", false); else install.SetValue("Port", oldPort);
         install.Close();
     }
 
+    // The capture choice stores the page as a site of My Sites, which the client then finds and opens;
+    // the add-site choice adds the page's site to My Sites, which the client crawls.
     [Theory]
-    [InlineData("cache", Token + "/capture_page")]
-    [InlineData("addmysite", Token + "/savemysubs?request=add")]
-    public void ChoiceIsPostedToTheClient(string choice, string route)
+    [InlineData("cache")]
+    [InlineData("addmysite")]
+    public void ChoiceReachesTheClient(string choice)
     {
-        int port = 0;
-        port = Serve((path, body) =>
-        {
-            lock (received) received.Add(path + " " + body);
-            if (path == Token + "/jsping")
-                return "melsatia_port = " + port + "; melsatia_port_loaded();";
-            if (path.StartsWith(Token + "/get_popup_preference_and_url_uniqueness"))
-                return "<Reply><ShowPopupForCapturePage>True</ShowPopupForCapturePage><PageAlreadyPresent>False</PageAlreadyPresent></Reply>";
-            posted.Set();
-            return "OK";
-        });
-        install.SetValue("Port", port.ToString());
-
         Program.Click(browser);
         Assert.True(Program.Choose(browser, choice, TimeSpan.FromSeconds(10)));
-        Assert.True(posted.Wait(TimeSpan.FromSeconds(10)));
 
-        lock (received)
-        {
-            Assert.Equal(3, received.Count);
-            Assert.Equal(Token + "/jsping ", received[0]);
-            Assert.Equal(Token + "/get_popup_preference_and_url_uniqueness url=" + Handlers.DoubleEncode(browser.LocationURL), received[1]);
-            Assert.StartsWith(route + " ", received[2]);
-            string expected = choice == "cache" ? Handlers.DoubleEncode("<p>Hello offline</p>") : Uri.EscapeDataString("<SiteName>Offline page</SiteName>");
-            Assert.Contains(expected, received[2]);
-        }
-        Assert.Empty(boxes);
+        Assert.True(Client.Until(() => client.Ask("forms").Contains("[The web site Harbour has been updated.]"), 60), client.Ask("forms"));
+        Program.Click(browser); // the page is now in the library
+        Assert.True(boxShown.Wait(TimeSpan.FromSeconds(10)));
+        lock (boxes)
+            Assert.Equal("1:The web site is already added to your library. Do you wish to overwrite the existing content?", Assert.Single(boxes));
+        client.Get("/eula?eulasigned=1");
+        string results = client.Get("/searchresult?txtSearch=lighthouse");
+        string page = Regex.Match(results, "/melsatia/e29f1fe6(/page\\?[^\"']*)").Groups[1].Value.Replace("&amp;", "&");
+        Assert.Contains("Lighthouse</span> notes", client.Get(page));
     }
 
     [Fact]
     public void WithoutTheClientTheButtonOffersToStartIt()
     {
-        install.SetValue("Port", FreePort().ToString());
+        client.Get("/shutdown?token=" + Client.TOKEN);
+        Assert.True(client.Exited);
 
         Program.Click(browser);
 
         Assert.True(boxShown.Wait(TimeSpan.FromSeconds(10)));
         lock (boxes)
             Assert.Equal("1:Melsatia is presently not running on your machine, click OK to start melsatia.", Assert.Single(boxes));
-    }
-
-    static int FreePort()
-    {
-        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    // A loopback HTTP server answering each request (path and query, posted body) from answer.
-    int Serve(Func<string, string, string> answer)
-    {
-        int port = FreePort();
-        HttpListener listener = new HttpListener();
-        listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-        listener.Start();
-        listeners.Add(listener);
-        new Thread(() =>
-        {
-            try
-            {
-                while (true)
-                {
-                    HttpListenerContext context = listener.GetContext();
-                    string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                    byte[] reply = Encoding.UTF8.GetBytes(answer(context.Request.Url.PathAndQuery, body));
-                    context.Response.ContentType = "text/html";
-                    context.Response.OutputStream.Write(reply, 0, reply.Length);
-                    context.Response.Close();
-                }
-            }
-            catch (Exception) { } // closed
-        }) { IsBackground = true }.Start();
-        return port;
     }
 }

@@ -174,7 +174,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 s.Type = Subscription.SubscriptionType.MySites;
                 s.ImageCopyFlag = true;
                 s.SiteLinkLevel = 0;
-                s.SiteURL = "file:///" + fileName;
+                s.SiteURL = new Uri(fileName).AbsoluteUri;
                 s.DisplayUrl = url;
                 s.Name = title;
                 s.Source = "CapturedPage";
