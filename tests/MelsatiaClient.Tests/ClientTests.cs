@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Tests.Shared;
 using Xunit;
@@ -137,7 +138,7 @@ namespace MelsatiaClient.Tests
 			File.WriteAllText(Path.Combine(folder, "values.xml"), "<values>" + values + "</values>");
 		}
 
-		private static void Copy(string from, string to)
+		internal static void Copy(string from, string to)
 		{
 			Directory.CreateDirectory(to);
 			foreach (string file in Directory.GetFiles(from))
@@ -180,7 +181,8 @@ namespace MelsatiaClient.Tests
 
 		// C8, C7, C16: a site added from the library page is crawled by the running client; the status
 		// window follows the crawl and a tray notice tells when it is done. Its package, as a pack of
-		// the update server, is then subscribed to, downloaded and installed, with the same notices.
+		// the update server with an editor pick added, is then subscribed to, downloaded and installed,
+		// with the same notices, and the news popup (UpdateTray) of a default pack's category shows the pick.
 		[Fact]
 		public void MySiteAndPackUpdates()
 		{
@@ -194,11 +196,14 @@ namespace MelsatiaClient.Tests
 					return forms.Contains("[Harbour is up to date.]") && forms.Contains("[The web site Harbour has been updated.]");
 				}, 60), client.Ask("forms"));
 
-				string package = Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0];
+				string package = Path.Combine(client.Root, "pack");
+				Client.Copy(Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], package);
+				EditorPicks.Add(Path.Combine(package, "Index"), "beacon", "Beacon Pick");
+				File.WriteAllText(Path.Combine(client.Root, "install/defaultPacks.txt"), "7\n");
 				string served = client.Server.Folder;
 				Directory.CreateDirectory(Path.Combine(served, "packs"));
 				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();
-				File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' language='en' updatefreq='24'>"
+				File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' categories='7:Harbour' language='en' updatefreq='24'>"
 					+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/></subscription></catalog>");
 				Assert.Contains("1 web pack added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions><Subscription>"
 					+ "<Subscription-id>pack-harbour</Subscription-id><Name>Harbour Pack</Name><Updateserver-uri>" + client.Server.ServiceUrl
@@ -208,6 +213,7 @@ namespace MelsatiaClient.Tests
 					string forms = client.Ask("forms");
 					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
 				}, 60), client.Ask("forms"));
+				Assert.True(Client.Until(() => Regex.IsMatch(client.Ask("forms"), @"UpdateTray:[^|]*\[Harbour Pack\][^|]*\[Beacon Pick\]"), 30), client.Ask("forms"));
 			}
 		}
 

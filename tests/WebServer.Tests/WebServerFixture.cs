@@ -22,6 +22,7 @@ using Melsatia.WebServer;
 using Melsatia.XMLStore;
 using MySites.Tests;
 using SylaRio;
+using Tests.Shared;
 using Xunit;
 
 namespace WebServer.Tests
@@ -97,17 +98,7 @@ namespace WebServer.Tests
 				+ "<TOPICS><TITLE DISPLAY='Lights' SEARCH='lighthouse'/>"
 				+ "<SUBTOPIC DISPLAY='Shore' SEARCH='cove'><TITLE DISPLAY='Pebbles' SEARCH='quartz'/></SUBTOPIC></TOPICS></BROWSEUI>");
 			// the editor pick: the beacon page marked with the pick keyword
-			IndexSearcher searcher = new IndexSearcher(Path.Combine(packData, "Index"));
-			Document beacon = searcher.Search(QueryParser.Parse("beacon", LuceneFieldConstants.TITLE, new StandardAnalyzer())).Doc(0);
-			searcher.Close();
-			IndexWriter writer = new IndexWriter(Path.Combine(packData, "Index"), new StandardAnalyzer(), false);
-			Document pick = new Document();
-			pick.Add(new Field(LuceneFieldConstants.KEYWORD, AccessLucene.Searcher.EDITOR_PICK_KEYWORD, false, true, true, false));
-			pick.Add(Field.Text(LuceneFieldConstants.TITLE, "Beacon Pick"));
-			pick.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, beacon.Get(LuceneFieldConstants.STORE_ID)));
-			pick.Add(new Field(LuceneFieldConstants.URL, beacon.Get(LuceneFieldConstants.URL), true, true, false, false));
-			writer.AddDocument(pick);
-			writer.Close();
+			EditorPicks.Add(Path.Combine(packData, "Index"), "beacon", "Beacon Pick");
 
 			Port = FreePort();
 			MelsatiaSettings.Instance.Port = Port;
