@@ -95,6 +95,21 @@ namespace WebServer.Tests
 			Save("edit", string.Format(site, "<ID>" + id + "</ID>", "Quiet%20Cove"));
 			Assert.Equal("Quiet Cove", StoreManager.Instance.GetSubscription(id).Name);
 
+			// The site as /mysites?edit= gives it goes back through an edit unchanged.
+			Site stored = (Site)StoreManager.Instance.GetSubscription(id);
+			stored.ImageCopyFlag = true;
+			stored.UpdateTime = 15;
+			stored.SiteFilterType = FILTER_TYPE.EXACT_DOMAIN;
+			stored.FileTypes = "1";
+			Assert.True(StoreManager.Instance.UpdateSubscription(stored));
+			string fav = Regex.Match(server.Get("/mysites?edit=" + id), "<Favorite>(.*)</Favorite>", RegexOptions.Singleline).Groups[1].Value;
+			Save("edit", "<Favorites><Favorite><ID>" + id + "</ID><DisplayUrl>" + Uri.EscapeDataString(url) + "</DisplayUrl>" + fav + "</Favorite></Favorites>");
+			stored = (Site)StoreManager.Instance.GetSubscription(id);
+			Assert.True(stored.ImageCopyFlag);
+			Assert.Equal(15, stored.UpdateTime);
+			Assert.Equal(FILTER_TYPE.EXACT_DOMAIN, stored.SiteFilterType);
+			Assert.Equal("shore", stored.Tags);
+
 			Save("delete", string.Format(site, "<ID>" + id + "</ID>", "Quiet%20Cove"));
 			Assert.Null(StoreManager.Instance.GetSubscription(id));
 		}

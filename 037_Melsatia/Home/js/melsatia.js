@@ -28,10 +28,10 @@ function sendSubs(request, storeXml, listXml) {
     return false;
 }
 
-function siteXml(id, name, url, level, updateTime, tags) {
+function siteXml(id, name, url, level, updateTime, tags, more) {
     return "<Favorites><Favorite>" + (id ? fld("ID", id) : "") + encFld("SiteName", name) + encFld("SiteURL", url) +
         encFld("DisplayUrl", url) + fld("SiteLinkLevel", level) + fld("UpdateTime", updateTime) + encFld("TAG", tags) +
-        "</Favorite></Favorites>";
+        (more || "") + "</Favorite></Favorites>";
 }
 
 function packXml(id, name, updateServer, categories) {
@@ -149,27 +149,28 @@ function deleteSite(b) {
         b.getAttribute("data-level"), -1, b.getAttribute("data-tag")));
 }
 
-// /mysites?edit= gives the hour of the daily update (-1: none); /savemysubs takes it as hour*10 on a
-// 12-hour clock plus 1 for PM, with 120 for midnight and 121 for noon.
+// /mysites?edit= gives the site as /savemysubs reads it; the fields the form does not show go back as
+// they came.
+var KEPT = ["ImageCopyFlag", "DomainFilterFlag", "FileTypes", "MaxSize", "MaxPages", "FileSize"], kept = "";
+
 function editSite(b) {
     var id = typeof b == "string" ? b : b.getAttribute("data-id");
     get(MELSATIA + "/mysites?edit=" + id, function (t) {
         var doc = xmlOf(t), dec = function (s) { return decodeURIComponent(s.replace(/\+/g, " ")); };
         document.getElementById("siteid").value = id;
         document.getElementById("sitename").value = dec(textOf(doc, "SiteName"));
-        document.getElementById("siteurl").value = dec(textOf(doc, "SiteUrl"));
+        document.getElementById("siteurl").value = dec(textOf(doc, "SiteURL"));
         document.getElementById("sitelevel").value = textOf(doc, "SiteLinkLevel");
         document.getElementById("sitehour").value = textOf(doc, "UpdateTime");
-        document.getElementById("sitetags").value = dec(textOf(doc, "Tag"));
+        document.getElementById("sitetags").value = dec(textOf(doc, "TAG"));
+        kept = KEPT.map(function (n) { return textOf(doc, n) ? fld(n, textOf(doc, n)) : ""; }).join("");
     });
     return false;
 }
 
 function saveSite(request) {
-    var hour = parseInt(val("sitehour"), 10), code = -1;
-    if (hour >= 0) code = hour == 0 ? 120 : hour == 12 ? 121 : hour > 12 ? (hour - 12) * 10 + 1 : hour * 10;
     return sendSubs(request, storeXml(), siteXml(request == "edit" ? val("siteid") : "", val("sitename"), val("siteurl"),
-        val("sitelevel"), code, val("sitetags")));
+        val("sitelevel"), val("sitehour"), val("sitetags"), request == "edit" ? kept : ""));
 }
 
 // The preferences page: /settings?request=get fills the form; saving sends the XMLData that

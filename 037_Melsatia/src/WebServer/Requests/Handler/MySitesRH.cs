@@ -96,7 +96,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 const string xmlData = @"<XmlData>
 	<Favorite>
 		<SiteName><![CDATA[{0}]]></SiteName>
-		<SiteUrl>{1}</SiteUrl>
+		<SiteURL>{1}</SiteURL>
 		<SiteLinkLevel>{2}</SiteLinkLevel>
 		<ImageCopyFlag>{3}</ImageCopyFlag>
 		<DomainFilterFlag>{4}</DomainFilterFlag>
@@ -105,7 +105,7 @@ namespace Melsatia.WebServer.Requests.Handler
 		<MaxPages>{7}</MaxPages>
 		<FileSize>{8}</FileSize>
 		<UpdateTime>{9}</UpdateTime>
-		<Tag><![CDATA[{10}]]></Tag>
+		<TAG><![CDATA[{10}]]></TAG>
 	</Favorite>
 </XmlData>";
                 
@@ -114,13 +114,13 @@ namespace Melsatia.WebServer.Requests.Handler
                     UrlUtility.Encode(site.Name),
                     UrlUtility.Encode(site.DisplayUrl),
                     site.SiteLinkLevel, 
-                    site.ImageCopyFlag ? "1" : "0", 
+                    site.ImageCopyFlag.ToString(), 
                     site.SiteFilterType == FILTER_TYPE.EXACT_DOMAIN ? "1" : "0",
                     site.FileTypes,
                     maxSize.ToString(),
                     site.SitePageLimit.ToString(),
                     site.FileSize,
-                    site.UpdateTime,
+                    site.UpdateTime == -1 ? -1 : site.UpdateTime % 12 == 0 ? 120 + site.UpdateTime / 12 : site.UpdateTime % 12 * 10 + site.UpdateTime / 12,
                     UrlUtility.Encode(site.Tags));
             }
             
