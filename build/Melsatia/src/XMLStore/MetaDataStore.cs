@@ -141,6 +141,20 @@ namespace Melsatia.XMLStore
 			return true;
 		}
 
+		/// <summary>
+		/// Adds the row; a stored row with the same value in the column (any row for a null
+		/// column) is replaced, or kept and false returned when replace is false.
+		/// </summary>
+		private bool Put(MelsatiaEntity entity, string column, string value, DataRow row, bool replace)
+		{
+			DataRow[] old = Rows(entity, column, value);
+			if (old.Length > 0 && !replace)
+				return false;
+			foreach (DataRow r in old)
+				DeleteWithChildren(r);
+			return db.AddRow(row, entity);
+		}
+
 		public bool DeleteEntity(MelsatiaEntity entity, string key, string value)
 		{
 			lock (_syncRoot)
@@ -212,11 +226,7 @@ namespace Melsatia.XMLStore
 			{
 				lock (_syncRoot)
 				{
-					DataRow row = new SettingsDataBaseObject(args).GetRow();
-					DataRow[] old = Rows(MelsatiaEntity.appsettings, null, null);
-					foreach (DataRow r in old)
-						r.Delete();
-					db.AddRow(row, MelsatiaEntity.appsettings);
+					Put(MelsatiaEntity.appsettings, null, null, new SettingsDataBaseObject(args).GetRow(), true);
 				}
 				MelsatiaAppSettings.Instance.Set(args);
 				return true;
@@ -285,9 +295,7 @@ namespace Melsatia.XMLStore
 				return false;
 			lock (_syncRoot)
 			{
-				if (Row(MelsatiaEntity.user, "Name", user.Name) != null)
-					return false;
-				return db.AddRow(new UserDataBaseObject(user).GetRow(), MelsatiaEntity.user);
+				return Put(MelsatiaEntity.user, "Name", user.Name, new UserDataBaseObject(user).GetRow(), false);
 			}
 		}
 
@@ -300,10 +308,7 @@ namespace Melsatia.XMLStore
 				return false;
 			lock (_syncRoot)
 			{
-				DataRow row = new UserDataBaseObject(user).GetRow();
-				foreach (DataRow old in Rows(MelsatiaEntity.user, "Name", user.Name))
-					old.Delete();
-				return db.AddRow(row, MelsatiaEntity.user);
+				return Put(MelsatiaEntity.user, "Name", user.Name, new UserDataBaseObject(user).GetRow(), true);
 			}
 		}
 
@@ -388,12 +393,7 @@ namespace Melsatia.XMLStore
 		{
 			lock (_syncRoot)
 			{
-				DataRow[] old = Rows(MelsatiaEntity.store, "id", id);
-				if (old.Length > 0 && !replace)
-					return false;
-				foreach (DataRow r in old)
-					r.Delete();
-				return db.AddRow(row, MelsatiaEntity.store);
+				return Put(MelsatiaEntity.store, "id", id, row, replace);
 			}
 		}
 
@@ -572,13 +572,10 @@ namespace Melsatia.XMLStore
 				return false;
 			lock (_syncRoot)
 			{
-				DataRow[] old = Rows(MelsatiaEntity.subscription, "id", subscription.Id);
-				if (old.Length > 0 && !replace)
+				// GetRow already adds the store rows, so a kept subscription is found first.
+				if (!replace && Row(MelsatiaEntity.subscription, "id", subscription.Id) != null)
 					return false;
-				foreach (DataRow r in old)
-					DeleteWithChildren(r);
-				DataRow row = new SubscriptionDataBaseObject(subscription).GetRow();
-				return db.AddRow(row, MelsatiaEntity.subscription);
+				return Put(MelsatiaEntity.subscription, "id", subscription.Id, new SubscriptionDataBaseObject(subscription).GetRow(), true);
 			}
 		}
 
@@ -758,10 +755,7 @@ namespace Melsatia.XMLStore
 				return false;
 			lock (_syncRoot)
 			{
-				DataRow row = new PackageDataBaseObject(package).GetRow();
-				foreach (DataRow old in Rows(MelsatiaEntity.package, "Number", package.Number))
-					old.Delete();
-				return db.AddRow(row, MelsatiaEntity.package);
+				return Put(MelsatiaEntity.package, "Number", package.Number, new PackageDataBaseObject(package).GetRow(), true);
 			}
 		}
 
