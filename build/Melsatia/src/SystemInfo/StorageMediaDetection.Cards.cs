@@ -98,16 +98,6 @@ namespace Melsatia.SystemInfo
 			}
 		}
 
-		public void StopDetection()
-		{
-			lock (_syncRoot)
-			{
-				if (cardWatch != null)
-					cardWatch.Dispose();
-				cardWatch = null;
-			}
-		}
-
 		private void LookForCards(object state)
 		{
 			try
