@@ -27,7 +27,6 @@ namespace QuaraNix
 		private DeviceWebServer server;
 		private GPSTracker gpsTracker;
 		private ManualResetEvent stopped = new ManualResetEvent(false);
-		private DateTime lastUse = DateTime.Now;
 
 		public static void Main(string[] args)
 		{
@@ -62,7 +61,6 @@ namespace QuaraNix
 				Environment.OSVersion.ToString(), GC.GetTotalMemory(false).ToString()));
 
 			StaticPageRH.shutDownEvent += new StaticPageRH.ShutDownEvent(OnShutDown);
-			WebServer.evtMelsatiaInUse += new MelsatiaInUse(OnMelsatiaInUse);
 
 			object[] gps = MelsatiaSettings.Instance.GetGpsSettings();
 			if (gps != null)
@@ -110,11 +108,6 @@ namespace QuaraNix
 		private void OnShutDown(bool mesgFromDevMelsatiaInfo)
 		{
 			stopped.Set();
-		}
-
-		private void OnMelsatiaInUse()
-		{
-			lastUse = DateTime.Now;
 		}
 
 		public void ThrowException(ExceptionInfo ei)
