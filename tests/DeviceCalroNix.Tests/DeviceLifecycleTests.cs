@@ -7,6 +7,8 @@ using Xunit;
 
 namespace DeviceCalroNix.Tests
 {
+	// one device program at a time: a second one on this machine only opens the first one's page
+	[Collection("DeviceCalroNix")]
 	public class DeviceLifecycleTests
 	{
 		// D3 and D7: a card put in reloads the packs, /cleanup answers, /shutdown stops the program, and the

@@ -15,6 +15,7 @@ namespace DeviceCalroNix.Tests
 		}
 	}
 
+	[Collection("DeviceCalroNix")]
 	public class DeviceProgramTests : IClassFixture<RunningDevice>
 	{
 		private readonly RunningDevice device;
