@@ -18,13 +18,6 @@ namespace NVelocity.Runtime
 			foreach (Node node in nodes)
 				node.Render(context, writer);
 		}
-
-		public static string RenderToString(Node[] nodes, VelocityContext context)
-		{
-			StringWriter writer = new StringWriter();
-			RenderAll(nodes, context, writer);
-			return writer.ToString();
-		}
 	}
 
 	internal class TextNode : Node
@@ -34,7 +27,7 @@ namespace NVelocity.Runtime
 		public override void Render(VelocityContext context, TextWriter writer) { writer.Write(text); }
 	}
 
-	/// <summary>$a, $!a, ${a}, $a.B.C, $a.M(x): an unset value prints the reference as written, or
+	/// <summary>$a, $!a, $a.B.C: an unset value prints the reference as written, or
 	/// nothing for $!.</summary>
 	internal class ReferenceNode : Node
 	{
@@ -162,14 +155,6 @@ namespace NVelocity.Runtime
 		public override object Eval(VelocityContext context) { return value; }
 	}
 
-	/// <summary>A double-quoted string: references inside it are filled in.</summary>
-	internal class InterpolatedExpr : Expr
-	{
-		private readonly Node[] parts;
-		public InterpolatedExpr(Node[] parts) { this.parts = parts; }
-		public override object Eval(VelocityContext context) { return Node.RenderToString(parts, context); }
-	}
-
 	internal class UnaryExpr : Expr
 	{
 		private readonly string op;
@@ -225,7 +210,7 @@ namespace NVelocity.Runtime
 		}
 	}
 
-	/// <summary>A reference as an expression: $a.B.M(x).</summary>
+	/// <summary>A reference as an expression: $a.B.C.</summary>
 	internal class Reference : Expr
 	{
 		private readonly string root;
@@ -233,28 +218,19 @@ namespace NVelocity.Runtime
 
 		public Reference(string root) { this.root = root; }
 
-		public void AddMember(string name, Expr[] arguments)
+		public void AddMember(string name)
 		{
-			members.Add(new object[] { name, arguments });
+			members.Add(name);
 		}
 
 		public override object Eval(VelocityContext context)
 		{
 			object value = context.Get(root);
-			foreach (object[] member in members)
+			foreach (string member in members)
 			{
 				if (value == null)
 					return null;
-				Expr[] arguments = (Expr[])member[1];
-				if (arguments == null)
-					value = Values.GetMember(value, (string)member[0]);
-				else
-				{
-					object[] args = new object[arguments.Length];
-					for (int i = 0; i < args.Length; i++)
-						args[i] = arguments[i].Eval(context);
-					value = Values.Invoke(value, (string)member[0], args);
-				}
+				value = Values.GetMember(value, member);
 			}
 			return value;
 		}
@@ -357,36 +333,6 @@ namespace NVelocity.Runtime
 				return field.GetValue(target);
 			IDictionary dictionary = target as IDictionary;
 			return dictionary == null ? null : dictionary[name];
-		}
-
-		/// <summary>$a.M(x, y): the first public method of that name (any case) and arity whose
-		/// parameters take the arguments, converting simple values where needed.</summary>
-		public static object Invoke(object target, string name, object[] args)
-		{
-			foreach (MethodInfo method in target.GetType().GetMethods(Members))
-			{
-				ParameterInfo[] parameters = method.GetParameters();
-				if (!string.Equals(method.Name, name, StringComparison.OrdinalIgnoreCase) || parameters.Length != args.Length)
-					continue;
-				object[] converted = new object[args.Length];
-				bool fits = true;
-				for (int i = 0; i < args.Length && fits; i++)
-				{
-					Type wanted = parameters[i].ParameterType;
-					if (args[i] == null || wanted.IsInstanceOfType(args[i]))
-						converted[i] = args[i];
-					else if (args[i] is IConvertible && typeof(IConvertible).IsAssignableFrom(wanted))
-					{
-						try { converted[i] = Convert.ChangeType(args[i], wanted, CultureInfo.InvariantCulture); }
-						catch (Exception) { fits = false; }
-					}
-					else
-						fits = false;
-				}
-				if (fits)
-					return method.Invoke(target, converted);
-			}
-			return null;
 		}
 	}
 }

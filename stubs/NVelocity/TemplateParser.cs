@@ -1,6 +1,6 @@
 // Part of the NVelocity stand-in (see Velocity.cs): turns template text into nodes. A '$' or '#' that
 // does not start a reference or a directive is plain text, so '#anchor' links and '$' in text pass
-// through; \$ and \# write the character itself.
+// through.
 using System;
 using System.Collections;
 using System.Globalization;
@@ -40,12 +40,7 @@ namespace NVelocity.Runtime
 			while (pos < src.Length)
 			{
 				char c = src[pos];
-				if (c == '\\' && pos + 1 < src.Length && (src[pos + 1] == '$' || src[pos + 1] == '#'))
-				{
-					text.Append(src[pos + 1]);
-					pos += 2;
-				}
-				else if (c == '$')
+				if (c == '$')
 				{
 					int start = pos;
 					bool silent;
@@ -58,19 +53,6 @@ namespace NVelocity.Runtime
 					}
 					Flush(text, nodes);
 					nodes.Add(new ReferenceNode(reference, silent, src.Substring(start, pos - start)));
-				}
-				else if (c == '#' && Peek(1) == '#')
-				{
-					while (pos < src.Length && src[pos] != '\n')
-						pos++;
-					pos++;
-				}
-				else if (c == '#' && Peek(1) == '*')
-				{
-					int close = src.IndexOf("*#", pos + 2, StringComparison.Ordinal);
-					if (close < 0)
-						throw Error("unclosed #* comment");
-					pos = close + 2;
 				}
 				else if (c == '#' && StartsDirective())
 				{
@@ -204,21 +186,11 @@ namespace NVelocity.Runtime
 			return found;
 		}
 
-		/// <summary>Reads "#name" or "#{name}" and leaves pos after it.</summary>
+		/// <summary>Reads "#name" and leaves pos after it.</summary>
 		private string ReadDirectiveName()
 		{
 			pos++;
-			bool braced = Peek(0) == '{';
-			if (braced)
-				pos++;
-			string word = ReadIdentifier();
-			if (braced)
-			{
-				if (Peek(0) != '}')
-					return null;
-				pos++;
-			}
-			return word;
+			return ReadIdentifier();
 		}
 
 		private Expr ParseArgument()
@@ -235,27 +207,19 @@ namespace NVelocity.Runtime
 			if (Peek(0) != '$')
 				throw Error("expected a $variable");
 			pos++;
-			bool braced = Peek(0) == '{';
-			if (braced)
-				pos++;
 			string variable = ReadIdentifier();
-			if (variable == null || (braced && Peek(0) != '}'))
+			if (variable == null)
 				throw Error("bad variable name");
-			if (braced)
-				pos++;
 			return variable;
 		}
 
-		/// <summary>Reads $a, $!a, ${a}, $!{a} with .B and .M(args) members; returns null, pos
-		/// unspecified, when the text there is not a reference.</summary>
+		/// <summary>Reads $a or $!a with .B members; returns null, pos unspecified, when the text
+		/// there is not a reference.</summary>
 		private Reference TryReference(out bool silent)
 		{
 			pos++;
 			silent = Peek(0) == '!';
 			if (silent)
-				pos++;
-			bool braced = Peek(0) == '{';
-			if (braced)
 				pos++;
 			string root = ReadIdentifier();
 			if (root == null)
@@ -264,38 +228,7 @@ namespace NVelocity.Runtime
 			while (Peek(0) == '.' && IsIdentifierStart(Peek(1)))
 			{
 				pos++;
-				string member = ReadIdentifier();
-				Expr[] arguments = null;
-				if (Peek(0) == '(')
-				{
-					pos++;
-					ArrayList list = new ArrayList();
-					SkipSpace();
-					if (Peek(0) == ')')
-						pos++;
-					else
-					{
-						while (true)
-						{
-							list.Add(ParseExpression());
-							SkipSpace();
-							char separator = Peek(0);
-							pos++;
-							if (separator == ')')
-								break;
-							if (separator != ',')
-								throw Error("expected , or ) in the arguments of ." + member);
-						}
-					}
-					arguments = (Expr[])list.ToArray(typeof(Expr));
-				}
-				reference.AddMember(member, arguments);
-			}
-			if (braced)
-			{
-				if (Peek(0) != '}')
-					return null;
-				pos++;
+				reference.AddMember(ReadIdentifier());
 			}
 			return reference;
 		}
@@ -385,7 +318,7 @@ namespace NVelocity.Runtime
 					throw Error("unclosed string");
 				string body = src.Substring(pos + 1, close - pos - 1);
 				pos = close + 1;
-				return c == '\'' ? new LiteralExpr(body) : (Expr)new InterpolatedExpr(Parse(body, name));
+				return new LiteralExpr(body);
 			}
 			if (char.IsDigit(c) || c == '-')
 			{

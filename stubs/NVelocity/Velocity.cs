@@ -1,8 +1,8 @@
 // Stand-in for NVelocity (the .NET port of the Apache Velocity template engine): Velocity.Init with a
 // properties file, Velocity.GetTemplate, Template.Merge, VelocityContext and IContext, the members the
 // web server's NVTemplate classes call. The template language it reads is the part of Velocity the
-// views use: $ref, $!ref, ${ref}, $a.B, $a.M(args), #if/#elseif/#else/#end, #foreach/#end (with
-// $velocityCount), #set, #parse, ## and #* *# comments.
+// views use: $ref, $!ref, $a.B, #if/#elseif/#else/#end, #foreach/#end (with $velocityCount), #set,
+// #parse.
 using System;
 using System.Collections;
 using System.IO;
