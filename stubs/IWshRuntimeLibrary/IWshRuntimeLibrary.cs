@@ -7,7 +7,6 @@ namespace IWshRuntimeLibrary
 {
     public interface IWshShortcut
     {
-        string FullName { get; }
         string TargetPath { get; set; }
         string Arguments { get; set; }
         string WorkingDirectory { get; set; }
@@ -32,7 +31,6 @@ namespace IWshRuntimeLibrary
             path = pathLink;
         }
 
-        public string FullName { get { return path; } }
         public string TargetPath { get; set; }
         public string Arguments { get; set; }
         public string WorkingDirectory { get; set; }
