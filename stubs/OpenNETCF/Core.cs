@@ -66,12 +66,6 @@ namespace OpenNETCF.Win32
 			return e != null && e.Set();
 		}
 
-		public static bool ResetEvent(IntPtr handle)
-		{
-			EventWaitHandle e = Get(handle) as EventWaitHandle;
-			return e != null && e.Reset();
-		}
-
 		/// <summary>Waits for the handle; timeouts of 0x7FFFFFFF ms and more wait without end.</summary>
 		public static int WaitForSingleObject(IntPtr handle, int milliseconds)
 		{

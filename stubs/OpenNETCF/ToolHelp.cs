@@ -22,11 +22,6 @@ namespace OpenNETCF.ToolHelp
 			get { return processId; }
 		}
 
-		public string ExeFile
-		{
-			get { return exeFile; }
-		}
-
 		public static ProcessEntry[] GetProcesses()
 		{
 			Process[] processes = Process.GetProcesses();
@@ -62,11 +57,6 @@ namespace OpenNETCF.ToolHelp
 			}
 			catch (Exception) { }
 			return name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name : name + ".exe";
-		}
-
-		public void Kill()
-		{
-			Process.GetProcessById(processId).Kill();
 		}
 
 		public override string ToString()
