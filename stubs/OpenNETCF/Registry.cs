@@ -7,8 +7,6 @@ namespace OpenNETCF.Win32
 	public static class Registry
 	{
 		public static readonly RegistryKey LocalMachine = new RegistryKey(Microsoft.Win32.Registry.LocalMachine);
-		public static readonly RegistryKey CurrentUser = new RegistryKey(Microsoft.Win32.Registry.CurrentUser);
-		public static readonly RegistryKey ClassesRoot = new RegistryKey(Microsoft.Win32.Registry.ClassesRoot);
 	}
 
 	public class RegistryKey : IDisposable
@@ -23,21 +21,6 @@ namespace OpenNETCF.Win32
 		private static RegistryKey Wrap(Microsoft.Win32.RegistryKey k)
 		{
 			return k == null ? null : new RegistryKey(k);
-		}
-
-		public string Name
-		{
-			get { return key.Name; }
-		}
-
-		public int SubKeyCount
-		{
-			get { return key.SubKeyCount; }
-		}
-
-		public int ValueCount
-		{
-			get { return key.ValueCount; }
 		}
 
 		public RegistryKey OpenSubKey(string name)
@@ -55,49 +38,14 @@ namespace OpenNETCF.Win32
 			return Wrap(key.CreateSubKey(name));
 		}
 
-		public void DeleteSubKey(string name)
-		{
-			key.DeleteSubKey(name);
-		}
-
-		public void DeleteSubKeyTree(string name)
-		{
-			key.DeleteSubKeyTree(name);
-		}
-
 		public object GetValue(string name)
 		{
 			return key.GetValue(name);
 		}
 
-		public object GetValue(string name, object defaultValue)
-		{
-			return key.GetValue(name, defaultValue);
-		}
-
 		public void SetValue(string name, object value)
 		{
 			key.SetValue(name, value);
-		}
-
-		public void DeleteValue(string name)
-		{
-			key.DeleteValue(name);
-		}
-
-		public string[] GetSubKeyNames()
-		{
-			return key.GetSubKeyNames();
-		}
-
-		public string[] GetValueNames()
-		{
-			return key.GetValueNames();
-		}
-
-		public void Flush()
-		{
-			key.Flush();
 		}
 
 		public void Close()
@@ -108,11 +56,6 @@ namespace OpenNETCF.Win32
 		public void Dispose()
 		{
 			Close();
-		}
-
-		public override string ToString()
-		{
-			return key.ToString();
 		}
 	}
 }
