@@ -11,7 +11,6 @@ namespace Melsatia.Instrumentation.DC.Trace { }
 namespace Melsatia.Security { }
 namespace Melsatia.WebServer.Setting { }
 namespace Melsatia.WebCore { }
-namespace Melsatia.Installer { }
 namespace Melsatia.Util { }
 namespace Melsatia.MySites.Manager { }
 namespace Melsatia.Settings.Logging { }
