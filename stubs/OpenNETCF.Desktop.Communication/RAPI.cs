@@ -9,7 +9,7 @@ using System.IO;
 
 namespace OpenNETCF.Desktop.Communication
 {
-	public partial class RAPI : IDisposable
+	public partial class RAPI
 	{
 		public const string StorageCardMarker = ".storagecard";
 		private const int FILE_ATTRIBUTE_DIRECTORY = 16;
@@ -17,9 +17,6 @@ namespace OpenNETCF.Desktop.Communication
 
 		private static string deviceRoot = Environment.GetEnvironmentVariable("OPENNETCF_RAPI_ROOT");
 		private bool connected;
-
-		public event EventHandler ActiveSyncConnect;
-		public event EventHandler ActiveSyncDisconnect;
 
 		public static string DeviceRoot
 		{
@@ -45,23 +42,11 @@ namespace OpenNETCF.Desktop.Communication
 		public void Connect(bool waitForInit, int timeoutSeconds)
 		{
 			connected = DevicePresent;
-			if (connected && ActiveSyncConnect != null)
-				ActiveSyncConnect(this, EventArgs.Empty);
-			if (connected && RAPIConnected != null)
-				RAPIConnected();
 		}
 
 		public void Disconnect()
 		{
-			bool was = connected;
 			connected = false;
-			if (was && ActiveSyncDisconnect != null)
-				ActiveSyncDisconnect(this, EventArgs.Empty);
-		}
-
-		public void Dispose()
-		{
-			Disconnect();
 		}
 
 		/// <summary>The local file that stands for a device path.</summary>

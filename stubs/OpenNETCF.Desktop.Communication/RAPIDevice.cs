@@ -63,7 +63,6 @@ namespace OpenNETCF.Desktop.Communication
 			Temporary = 0x100
 		}
 
-		public event RAPIConnectedHandler RAPIConnected;
 		public event RAPIConnectedHandler RAPIDisconnected;
 
 		private ActiveSync activeSync;
