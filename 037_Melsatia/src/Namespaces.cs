@@ -1,5 +1,4 @@
-// Namespaces that files of 037 import with a using directive but take no type from.
-namespace Melsatia.Core { }
+// Namespaces that files of 035 and 037 import with a using directive but take no type from.
 namespace Melsatia.BaseServices { }
 namespace Melsatia.NVDataConnector { }
 namespace Melsatia.StateMachine { }
@@ -20,3 +19,13 @@ namespace Melsatia.Icon { }
 namespace Melsatia.Reporting { }
 namespace Melsatia.Searching { }
 namespace Melsatia.P2P { }
+namespace Melsatia.Communicator { }
+namespace Melsatia.Core.Client.Store { }
+namespace Melsatia.Core.Client.Subscriptions { }
+namespace Melsatia.Core.UI.Browser { }
+namespace Melsatia.MobileStore { }
+namespace Melsatia.Subscriptions.ChannelsAndSearch { }
+namespace Melsatia.Packaging { }
+namespace WelraRioClientCommunicator.dsDeviceClient { }
+namespace Utilities { }
+namespace InstallerLib { }
