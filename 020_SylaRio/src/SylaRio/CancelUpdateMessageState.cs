@@ -1,6 +1,6 @@
 namespace SylaRio
 {
-#if false // repeated: 009 Service.cs holds the MessageStateImpl that is built (PLAN.md section 2)
+#if false // repeated: 009 Service.cs holds the MessageStateImpl that is built
     /// <summary>
     /// Base message state whose Process always reports success. _key is left for subclasses to set.
     /// </summary>
