@@ -6,4 +6,3 @@ namespace Melsatia.Indexing { }
 namespace Melsatia.LanguageSettings { }
 namespace Melsatia.ObjectCreator { }
 namespace HTML { }
-namespace Melsatia.Configuration { }
