@@ -3,7 +3,7 @@ using System;
 namespace Melsatia.WebServer
 {
 	/// <summary>
-	/// The HTTP header names and status texts the web servers know, after the standard lists: a known
+	/// The HTTP header names the web servers read and the status texts they send: a known
 	/// request header has an index (HttpHeaders keeps its value under it), a response header a name.
 	/// Shared by the device and the desktop web servers.
 	/// </summary>
@@ -14,12 +14,7 @@ namespace Melsatia.WebServer
 			ContentLength
 		}
 
-		private static readonly string[] RequestHeaders = {
-			"Cache-Control", "Connection", "Date", "Keep-Alive", "Pragma", "Transfer-Encoding",
-			"Content-Length", "Content-Type", "Content-Encoding", "Accept", "Accept-Charset",
-			"Accept-Encoding", "Accept-Language", "Authorization", "Cookie", "Host",
-			"If-Modified-Since", "If-None-Match", "Range", "Referer", "User-Agent"
-		};
+		private static readonly string[] RequestHeaders = { "Content-Length", "Content-Type", "Referer" };
 
 		private static readonly string[] ResponseHeaders = { "Content-Length" };
 
@@ -43,19 +38,12 @@ namespace Melsatia.WebServer
 		{
 			switch (code)
 			{
+				case 100: return "Continue";
 				case 200: return "OK";
-				case 204: return "No Content";
-				case 301: return "Moved Permanently";
 				case 302: return "Found";
-				case 304: return "Not Modified";
 				case 400: return "Bad Request";
-				case 401: return "Unauthorized";
-				case 403: return "Forbidden";
 				case 404: return "Not Found";
-				case 405: return "Method Not Allowed";
 				case 500: return "Internal Server Error";
-				case 501: return "Not Implemented";
-				case 503: return "Service Unavailable";
 			}
 			return string.Empty;
 		}

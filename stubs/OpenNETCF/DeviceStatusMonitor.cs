@@ -12,22 +12,15 @@ namespace OpenNETCF.Net
 	public class DeviceNotificationArgs : EventArgs
 	{
 		private readonly string deviceName;
-		private readonly bool deviceAttached;
 
-		public DeviceNotificationArgs(string deviceName, bool deviceAttached)
+		public DeviceNotificationArgs(string deviceName)
 		{
 			this.deviceName = deviceName;
-			this.deviceAttached = deviceAttached;
 		}
 
 		public string DeviceName
 		{
 			get { return deviceName; }
-		}
-
-		public bool DeviceAttached
-		{
-			get { return deviceAttached; }
 		}
 	}
 
@@ -36,8 +29,6 @@ namespace OpenNETCF.Net
 		public static readonly Guid STORE_MOUNT_GUID = new Guid("C1115848-46FD-4976-BDE9-D79448457004");
 		private const int POLL_MS = 500;
 
-		private readonly Guid deviceClass;
-		private readonly bool notifyAll;
 		private Thread watcher;
 		private volatile bool running;
 
@@ -45,8 +36,6 @@ namespace OpenNETCF.Net
 
 		public DeviceStatusMonitor(Guid deviceClass, bool notifyAll)
 		{
-			this.deviceClass = deviceClass;
-			this.notifyAll = notifyAll;
 		}
 
 		public void StartStatusMonitoring()
@@ -83,19 +72,19 @@ namespace OpenNETCF.Net
 				Hashtable now = Cards();
 				foreach (string name in now.Keys)
 					if (!known.ContainsKey(name))
-						Raise(name, true);
+						Raise(name);
 				foreach (string name in known.Keys)
 					if (!now.ContainsKey(name))
-						Raise(name, false);
+						Raise(name);
 				known = now;
 			}
 		}
 
-		private void Raise(string name, bool attached)
+		private void Raise(string name)
 		{
 			EventHandler handler = DeviceNotification;
 			if (handler != null)
-				handler(this, new DeviceNotificationArgs(name, attached));
+				handler(this, new DeviceNotificationArgs(name));
 		}
 	}
 }

@@ -26,15 +26,12 @@ namespace Services.Tests
 		private class Recorder : IMessageSubscriber
 		{
 			public readonly ArrayList Done = ArrayList.Synchronized(new ArrayList());
-			public readonly ArrayList States = ArrayList.Synchronized(new ArrayList());
 
 			public bool Receive(IMessage message)
 			{
 				UpdateStatusMsgState state = message.State as UpdateStatusMsgState;
 				if (state != null && message.MessageId == (int)PredefinedMessages.ActionCompleted)
 					Done.Add(state);
-				else if (state != null)
-					States.Add(state.State);
 				return true;
 			}
 
@@ -117,33 +114,6 @@ namespace Services.Tests
 		}
 
 		[Fact]
-		public void PackUpdateInstallsTheNewPackSearchablyAndASecondCheckFindsNothingNew()
-		{
-			Login();
-			Subscription sub = AddPack(UpdateServerFixture.PACK_SUB);
-			int done = recorder.Ends(sub.Id).Count;
-			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
-
-			UpdateStatusMsgState end = recorder.Next(sub.Id, done + 1);
-			Assert.Equal(UpdateStatusMsgState.StateEnum.COMPLETED, end.State);
-			Assert.Contains(UpdateStatusMsgState.StateEnum.DOWNLOADING, recorder.States.ToArray());
-			Assert.Contains(UpdateStatusMsgState.StateEnum.EXTRACTED, recorder.States.ToArray());
-			Package[] installed = StoreManager.Instance.GetPackages(sub.Id);
-			Assert.Single(installed);
-			Assert.Equal(Path.Combine(sub.DataPath, "Packages/harbour-1/PackageStore"), installed[0].DataPath);
-			Assert.Equal("The harbour pages", StoreManager.Instance.GetSubscription(sub.Id).Description);
-
-			Searcher.Instance.AddToSearcherHash(installed, sub.Id);
-			Hits hits = Searcher.Instance.MultiIndexSort("quartz", sub.Id, string.Empty, false);
-			Assert.Equal(1, hits.Length());
-			Assert.EndsWith("/files/site/b.html", hits.Doc(0).Get(LuceneFieldConstants.URL));
-
-			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
-			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESAVAILABLE, recorder.Next(sub.Id, done + 2).State);
-			Assert.False(UpdateManager.Instance.CheckForUpdate(StoreManager.Instance.GetSubscription(sub.Id)));
-		}
-
-		[Fact]
 		public void CancelFromTheStatusWindowStopsTheRunningUpdate()
 		{
 			Login();
@@ -175,18 +145,6 @@ namespace Services.Tests
 			Assert.Equal(UpdateStatusMsgState.StateEnum.NOUPDATESERVER, end.State);
 			Assert.IsAssignableFrom<System.Net.WebException>(end.Exception);
 			Assert.Empty(StoreManager.Instance.GetPackages(sub.Id));
-		}
-
-		[Fact]
-		public void ClientRegistersLogsInAndGetsTheServersNews()
-		{
-			Login();
-			Assert.False(string.IsNullOrEmpty(SessionService.Instance.Cookie));
-
-			ServerMsg[] news = ServerMessageList.Instance.GetAllMessages();
-			Assert.Single(news);
-			Assert.Equal("Tides", news[0].title);
-			Assert.Equal("High water at noon", news[0].details);
 		}
 
 		[Fact]

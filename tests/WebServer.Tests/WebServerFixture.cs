@@ -41,7 +41,6 @@ namespace WebServer.Tests
 		public readonly ManualResetEvent Stopped = new ManualResetEvent(false);
 		public readonly int Port;
 		public string SiteId;
-		public int StatusShown, Stopping;
 
 		public WebServerFixture()
 		{
@@ -110,10 +109,6 @@ namespace WebServer.Tests
 					Running.Set();
 				else if (ws == WebStatusEnum.WS_STOPPED)
 					Stopped.Set();
-				else if (ws == WebStatusEnum.WS_SHOWSTATUS)
-					StatusShown++;
-				else if (ws == WebStatusEnum.WS_STOPPING)
-					Stopping++;
 			};
 			Invoker.StartWebServer();
 			Assert.True(Running.WaitOne(TimeSpan.FromSeconds(30)), "the web server did not start");

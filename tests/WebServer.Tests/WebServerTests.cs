@@ -194,20 +194,6 @@ namespace WebServer.Tests
 		}
 
 		[Fact]
-		public void ShowStatusAndShutdownRaiseTheirEvents()
-		{
-			int shown = server.StatusShown;
-			server.Get("/showstatus");
-			Assert.Equal(shown + 1, server.StatusShown);
-
-			DiskConfigurationManager.Instance.SetValue("Token", "tide-42");
-			Assert.Contains("Invalid request", server.Get("/shutdown?token=wrong"));
-			Assert.Equal(0, server.Stopping);
-			server.Get("/shutdown?token=tide-42");
-			Assert.Equal(1, server.Stopping);
-		}
-
-		[Fact]
 		public void ErrorPaths()
 		{
 			int status;

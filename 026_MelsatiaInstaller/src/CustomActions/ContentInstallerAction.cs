@@ -26,9 +26,8 @@ namespace Melsatia.Installer.CustomActions
         }
         public bool UndoProcessAction()
         {
-            // The first three characters of the system directory give the drive root, e.g.
-            // "C:\Windows\system32" gives "C:\".
-            // Mono has no system directory: the root of the configured System folder stands for it.
+            // The drive root of the System folder, e.g. "C:\Windows\system32" gives "C:\" (Mono has
+            // no system directory: Install.exe.config sets the System folder).
             string targetDir = Path.GetPathRoot(SpecialFolderMappings.GetFolderPath(Environment.SpecialFolder.System));
             targetDir = Path.Combine(targetDir, "Melsatia_e29f1fe6_Content");
             try

@@ -350,8 +350,7 @@ namespace Melsatia.WebServer
                 // updates leave the searchers as they are.
                 if(psea.Exception == null) {
                     // donwload all or download new packages
-                    if(psea.State == UpdateStatusMsgState.StateEnum.COMPLETED ||
-                        psea.State == UpdateStatusMsgState.StateEnum.COMPLETED) {
+                    if(psea.State == UpdateStatusMsgState.StateEnum.COMPLETED) {
                         ReloadSearchers(psea.SubscriptionID, null);
                     }
                 }

@@ -27,8 +27,8 @@ namespace SylaRio
             // The content list is chosen by the current language code, so only the file for the
             // active language is installed.
             string packFileName = "content-" + Melsatia.LanguageSetting.LanguageOptions.CurrentLanguageCountrtyCode + ".xml";
-            // The first three characters of the system directory give the root of the system
-            // drive, for example "C:\" from "C:\Windows\system32".
+            // The root of the system drive that the SystemDrive setting names, for example "C:\"
+            // from "C:" (unset, the root of the file system).
             pathToPacksXML = System.Environment.GetEnvironmentVariable("SystemDrive") + Path.DirectorySeparatorChar; // C:\ or D:\
             pathToPacksXML = Path.Combine(pathToPacksXML, "Melsatia_e29f1fe6_Content");
             pathToPacksXML = Path.Combine(pathToPacksXML, packFileName);
