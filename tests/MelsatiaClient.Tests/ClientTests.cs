@@ -211,7 +211,7 @@ namespace MelsatiaClient.Tests
 				Assert.True(Client.Until(() =>
 				{
 					string forms = client.Ask("forms");
-					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
+					return forms.Contains("[Web packs] [Harbour Pack has been updated.]") && forms.Contains("[Web pack updated]");
 				}, 60), client.Ask("forms"));
 				Assert.True(Client.Until(() => Regex.IsMatch(client.Ask("forms"), @"UpdateTray:[^|]*\[Harbour Pack\][^|]*\[Beacon Pick\]"), 30), client.Ask("forms"));
 			}
@@ -250,9 +250,23 @@ namespace MelsatiaClient.Tests
 				client.Get("/showstatus");
 				client.AddSite("Slow", root + "index.html");
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Updating Slow...]"), 30));
-				Assert.Equal("clicked", client.Ask("click Mysites cancel"));
+				Assert.Equal("clicked", client.Ask("click Cancel"));
 				Assert.True(Client.Until(() => client.Ask("click No") == "clicked", 10));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The update of Slow was cancelled.]"), 30));
+			}
+		}
+
+		// Deleting a pack from a memory card answers with its kind and "deleted".
+		[Fact]
+		public void DeletingFromACardNamesTheKind()
+		{
+			using (Client client = new Client())
+			{
+				Directory.CreateDirectory(Path.Combine(client.Root, "cards/slot"));
+				string card = null;
+				Assert.True(Client.Until(() => (card = Regex.Match(client.Get("/xml?request=leftmenu") ?? "", "<ID>([^<]*slot[^<]*)</ID>").Groups[1].Value) != "", 30));
+				Assert.Contains("1 web pack deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><Response>"
+					+ "<Subscriptions><Subscription><Subscription-id>harbour-pack</Subscription-id><Name>Harbour</Name></Subscription></Subscriptions></Response></XmlData>"));
 			}
 		}
 

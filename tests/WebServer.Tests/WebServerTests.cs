@@ -110,14 +110,15 @@ namespace WebServer.Tests
 			Assert.Equal(FILTER_TYPE.EXACT_DOMAIN, stored.SiteFilterType);
 			Assert.Equal("shore", stored.Tags);
 
-			Save("delete", string.Format(site, "<ID>" + id + "</ID>", "Quiet%20Cove"));
+			Assert.Contains("1 web site deleted.", Save("delete", string.Format(site, "<ID>" + id + "</ID>", "Quiet%20Cove")));
 			Assert.Null(StoreManager.Instance.GetSubscription(id));
 		}
 
-		private void Save(string request, string list)
+		private string Save(string request, string list)
 		{
 			string reply = server.Get("/savemysubs?request=" + request, "XMLData=<XmlData><Response>" + list + "</Response></XmlData>");
 			Assert.Contains("<Response", reply);
+			return reply;
 		}
 
 		[Fact]

@@ -100,6 +100,8 @@ namespace Melsatia.WebServer.Requests.Handler
                 case "delete":
                     {
                         strMsg = "";
+                        // The reply names the kind of the first entry, as an add's reply does.
+                        subscriptionResourceId = rm.GetString(subscriptions[0].Type == Subscription.SubscriptionType.MySites ? "WebSite" : "WebPack");
                         IDevice device = null;
                         allLocal = false;
 
@@ -108,7 +110,7 @@ namespace Melsatia.WebServer.Requests.Handler
                         if (_storeID != "")
                         {
                             int j = 0;
-                            strMsg = "DeviceAddStatus";
+                            strMsg = "DeleteStatus";
                             foreach (Subscription sub in subscriptions)
                             {
                                 // The device lookup is repeated for every subscription. If the
