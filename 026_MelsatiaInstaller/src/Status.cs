@@ -340,18 +340,18 @@ namespace Melsatia.Installer
         {
             string retVal = string.Empty;
             string versionFile = string.Empty;
-            // In removal, the version comes from the installed copy. Otherwise a Version.txt in
+            // In removal, the version comes from the installed copy. Otherwise a version.txt in
             // the working directory is used, and if there is none it is downloaded.
             if (_install == InstallStatus.REMOVE)
             {
-                versionFile = Path.Combine(Instance.InstallDirectory, "Version.txt");
+                versionFile = Path.Combine(Instance.InstallDirectory, "version.txt");
             }
-            else if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "Version.txt")) == false)
+            else if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "version.txt")) == false)
             {
-                versionFile = new FileFetcher().FetchFile(Utilities.Utilities.GetFileUrl("Version.txt"));
+                versionFile = new FileFetcher().FetchFile(Utilities.Utilities.GetFileUrl("version.txt"));
             }
             else
-                versionFile = Path.Combine(Directory.GetCurrentDirectory(), "Version.txt");
+                versionFile = Path.Combine(Directory.GetCurrentDirectory(), "version.txt");
             
             try
             {

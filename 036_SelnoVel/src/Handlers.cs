@@ -77,15 +77,9 @@ namespace SelnoVel
                 }
                 else
                 {
-                    string hexVal = String.Format("%{0:x2}", Convert.ToInt16(ch));
-                    sb.Append(hexVal);
-
-                    if (ch > 0xFF)
-                    {
-                        ch >>= 8;
-                        hexVal = String.Format("%{0:x2}", Convert.ToInt16(ch));
-                        sb.Append(hexVal);
-                    }
+                    // each byte of the character's UTF-8 form, as the client decodes it
+                    foreach (byte b in Encoding.UTF8.GetBytes(ch.ToString()))
+                        sb.Append(String.Format("%{0:x2}", b));
                 }
             }
             return sb.ToString();

@@ -3,22 +3,25 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
+using log4net.Appender;
+using log4net.Config;
 using Melsatia.Installer;
 using Microsoft.Win32;
+using Tests.Shared;
 using Xunit;
 
 namespace Installer.Tests
 {
     // Each run of Install.exe goes through its Main in an AppDomain of its own (fresh statics, as a
     // new process), with Install.exe.config, Mono's registry (MONO_REGISTRY_PATH) and AppData
-    // (XDG_CONFIG_HOME) pointed into a temp folder. The packs folder and the content folder sit at
-    // the drive root, where the installer looks for them.
+    // (XDG_CONFIG_HOME) pointed into a temp folder; the current user's registry is the runner's
+    // (HOME). The install folder is made from the client's build output (copied beside these tests).
+    // The packs folder and the content folder sit at the drive root, where the installer looks for them.
     public class InstallerTests : IDisposable
     {
         const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
@@ -26,13 +29,21 @@ namespace Installer.Tests
         readonly string root = Path.Combine(Path.GetTempPath(), "inst" + Guid.NewGuid().ToString("N"));
         readonly string packs = "/" + Guid.NewGuid().ToString("N") + "_melsatiapacks";
         readonly string installDir, config;
+        readonly string port = TestSetup.FreePort().ToString();
 
         public InstallerTests()
         {
             installDir = Path.Combine(root, "pf/Melsatia");
             Directory.CreateDirectory(Path.Combine(installDir, "FirefoxToolbar/button@melsatia.com"));
+            string bin = Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location);
+            foreach (string dir in Directory.GetDirectories(bin, "*", SearchOption.AllDirectories))
+                Directory.CreateDirectory(installDir + dir.Substring(bin.Length));
+            foreach (string file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
+                File.Copy(file, installDir + file.Substring(bin.Length));
+            TestSetup.Configure(Path.Combine(installDir, "Config.xml"), "serverport", port, "devicecommport", TestSetup.FreePort().ToString(),
+                "devicedownloadport", TestSetup.FreePort().ToString(), "memorycardroot", Path.Combine(root, "cards"),
+                "updateserverurl", "http://127.0.0.1:" + TestSetup.FreePort() + "/service");
             File.WriteAllText(Path.Combine(installDir, "FirefoxToolbar/button@melsatia.com/install.rdf"), "rdf");
-            File.WriteAllText(Path.Combine(installDir, "Version.txt"), "1.0.0");
             Directory.CreateDirectory(Path.Combine(root, "cfg/Mozilla/Firefox/Profiles/p1/extensions"));
             Directory.CreateDirectory(Path.Combine(root, "desktop"));
             config = Path.Combine(root, "Install.exe.config");
@@ -58,6 +69,7 @@ namespace Installer.Tests
             foreach (string dir in new[] { root, packs, Content })
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\MelsatiaInstall", false);
         }
 
         // Runs Install.exe with args in a new domain; before gives the machine state the run finds
@@ -87,80 +99,81 @@ namespace Installer.Tests
             }
         }
 
-        // I1: registry entries, shortcuts, protocol handler, the pack unpacked, the toolbar copied.
+        // I1: registry entries (the version the client ships; the client's port and a shutdown token
+        // for the client and the toolbar button), shortcuts, protocol handler, run.txt, the pack
+        // unpacked, the toolbar copied.
         [Fact]
         public void InstallWritesKeysShortcutsContentAndToolbar()
         {
             Run(null, d =>
             {
-                Assert.Equal("1.0.0", d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
+                Assert.Equal(File.ReadAllLines(Path.Combine(installDir, "version.txt"))[0], d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
                 Assert.Equal(installDir, d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "TargetDir", null));
+                Assert.Equal(port, d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "Port", null));
+                Assert.Matches("^[0-9a-f]{32}$", d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "Token", null));
+                Assert.Equal(port, d.Key(RegistryHive.CurrentUser, @"Software\MelsatiaInstall", "Port", null));
+                Assert.Equal(installDir, d.Key(RegistryHive.CurrentUser, @"Software\MelsatiaInstall", "TargetDir", null));
                 Assert.Contains("ClientLauncher.exe", d.Key(RegistryHive.ClassesRoot, @"melsatia\shell\open\command", "", null));
             });
+            Assert.True(File.Exists(Path.Combine(root, "cfg/Melsatia/run.txt")));
             Assert.True(File.Exists(Path.Combine(root, "programs/Melsatia/Melsatia.lnk")));
             Assert.True(File.Exists(Path.Combine(root, "desktop/Melsatia.lnk")));
             Assert.Equal("<html>pack</html>", File.ReadAllText(Path.Combine(Content, "101/page.html")));
             Assert.True(File.Exists(Path.Combine(root, "cfg/Mozilla/Firefox/Profiles/p1/extensions/button@melsatia.com/install.rdf")));
         }
 
-        // I2: a newer Version.txt takes the upgrade path.
+        // I2: a newer version.txt takes the upgrade path.
         [Fact]
         public void NewerVersionUpgrades()
         {
             Run(null, d => { });
-            File.WriteAllText(Path.Combine(installDir, "Version.txt"), "1.0.1");
+            File.WriteAllText(Path.Combine(installDir, "version.txt"), "9.0.0.0");
             Run(null, d =>
             {
-                Assert.Equal("1.0.1", d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
+                Assert.Equal("9.0.0.0", d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
                 Assert.Equal("1", d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "ShowNewFeatures", null));
             });
         }
 
-        // I3: the running client is asked to stop, keys and shortcuts go, and the data goes too
-        // when "keep my data" is unticked in the dialog.
+        // I3: the client started from the install folder is stopped through /shutdown with the token
+        // the install wrote before its data go (when "keep my data" is unticked in the dialog); keys,
+        // the current user's key and shortcuts go.
         [Fact]
         public void UninstallStopsClientAndRemovesAll()
         {
             Run(null, d => { });
-            string data = Path.Combine(root, "data");
-            Directory.CreateDirectory(data);
-            Directory.CreateDirectory(Path.Combine(root, "cfg/Melsatia/Database"));
-            File.WriteAllText(Path.Combine(root, "cfg/Melsatia/Database/db.xml"), "<db><DataPath>" + data + "</DataPath></db>");
-
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            HttpListener web = new HttpListener();
-            web.Prefixes.Add("http://127.0.0.1:" + port + "/melsatia/e29f1fe6/");
-            web.Start();
-            string client = Path.Combine(root, "MelsatiaClient");
-            File.Copy("/bin/sleep", client);
-            Process proc = Process.Start(client, "60");
-            string asked = null;
-            Thread server = new Thread(() =>
-            {
-                HttpListenerContext ctx = web.GetContext();
-                asked = ctx.Request.Url.PathAndQuery;
-                proc.Kill();
-                ctx.Response.Close();
-            });
-            server.Start();
+            ProcessStartInfo start = new ProcessStartInfo("mono", "MelsatiaClient.exe en-GB DONT_OPEN_HOME_PAGE");
+            start.UseShellExecute = false;
+            start.WorkingDirectory = installDir;
+            start.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
+            start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "reg");
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(root, "cfg");
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            Process client = Process.Start(start);
+            string data = Path.Combine(root, "cfg/Melsatia");
             try
             {
-                Run(d =>
+                DateTime end = DateTime.Now.AddSeconds(90);
+                while (!Answers("/jsping") || !File.Exists(Path.Combine(data, "Database/db.xml")))
                 {
-                    d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "Port", port.ToString());
-                    d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "Token", "tk1");
-                    d.KeepData = false;
-                }, d =>
+                    Assert.True(DateTime.Now < end, "the client did not start");
+                    Thread.Sleep(300);
+                }
+                string log = null;
+                Stopwatch uninstall = Stopwatch.StartNew();
+                Run(d => d.KeepData = false, d =>
                 {
                     Assert.Null(d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
                     Assert.Null(d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "TargetDir", null));
+                    Assert.Null(d.Key(RegistryHive.CurrentUser, @"Software\MelsatiaInstall", "Port", null));
                     Assert.Null(d.Key(RegistryHive.ClassesRoot, @"melsatia\shell\open\command", "", null));
+                    log = d.Log;
                 }, "uninstall");
-                Assert.Equal("/melsatia/e29f1fe6/shutdown?token=tk1", asked);
-                Assert.True(proc.WaitForExit(5000));
+                Assert.True(client.WaitForExit(5000));
+                // not killed: setup kills on a failed request, and after two minutes
+                Assert.True(uninstall.Elapsed < TimeSpan.FromSeconds(60));
+                Assert.Contains("Stopping Melsatia", log);
+                Assert.DoesNotContain("Killing Melsatia", log);
                 Assert.False(Directory.Exists(Path.Combine(root, "programs/Melsatia")));
                 Assert.False(File.Exists(Path.Combine(root, "desktop/Melsatia.lnk")));
                 Assert.False(Directory.Exists(Content));
@@ -168,9 +181,21 @@ namespace Installer.Tests
             }
             finally
             {
-                if (!proc.HasExited)
-                    proc.Kill();
-                web.Close();
+                if (!client.HasExited)
+                    client.Kill();
+            }
+        }
+
+        bool Answers(string route)
+        {
+            try
+            {
+                using (WebClient web = new WebClient())
+                    return web.DownloadString("http://127.0.0.1:" + port + "/melsatia/e29f1fe6" + route) != null;
+            }
+            catch (WebException)
+            {
+                return false;
             }
         }
     }
@@ -180,9 +205,17 @@ namespace Installer.Tests
     public class Driver : MarshalByRefObject
     {
         public bool KeepData = true;
+        readonly MemoryAppender log = new MemoryAppender();
+
+        // What setup logged in this run (its Logger writes to the log4net set up here).
+        public string Log
+        {
+            get { return string.Join("\n", Array.ConvertAll(log.GetEvents(), e => e.RenderedMessage)); }
+        }
 
         public bool Run(string[] args)
         {
+            BasicConfigurator.Configure(log);
             Thread main = new Thread(() =>
             {
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-GB");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using System.Xml.XPath;
 using Microsoft.Win32;
 
 namespace Melsatia.Installer.CustomActions
@@ -100,6 +101,16 @@ namespace Melsatia.Installer.CustomActions
                     {
                         trackerInfo.SetValue("ShowWelcomePage", "1");
                     }
+                    // The client's port (its Config.xml) and the token its /shutdown asks for
+                    string port = new XPathDocument(Path.Combine(Status.Instance.InstallDirectory, "Config.xml")).CreateNavigator()
+                        .SelectSingleNode("//add[@key='serverport']/@value").Value;
+                    trackerInfo.SetValue("Port", port);
+                    trackerInfo.SetValue("Token", Guid.NewGuid().ToString("N"));
+                    trackerInfo.Close();
+                    // What the toolbar button reads: the client's port and the install folder
+                    trackerInfo = Registry.CurrentUser.CreateSubKey("Software\\MelsatiaInstall");
+                    trackerInfo.SetValue("Port", port);
+                    trackerInfo.SetValue("TargetDir", Status.Instance.InstallDirectory);
                     trackerInfo.Close();
                 }
                 catch (Exception ex)
@@ -115,6 +126,8 @@ namespace Melsatia.Installer.CustomActions
                 try
                 {
                     Status.Instance.Log.InfoLog("Trying to delete tracker information");
+                    // The current user's key too: under Mono, Registry.Users (CleanAllCURegistry) holds no users
+                    Registry.CurrentUser.DeleteSubKeyTree("Software\\MelsatiaInstall", false);
                     trackerInfo = Registry.LocalMachine.OpenSubKey("Software", true);
                     trackerInfo.DeleteSubKeyTree("MelsatiaInstall");
                     trackerInfo.Close();

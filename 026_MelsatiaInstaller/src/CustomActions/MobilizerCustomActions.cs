@@ -102,7 +102,7 @@ namespace Melsatia.Installer.CustomActions
 
                     RegistryKey keyLocalHost = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\\User Agent\\Post Platform", true);
                     // The value name must match the version recorded at install time. During
-                    // removal, that version comes from the installed Version.txt.
+                    // removal, that version comes from the installed version.txt.
                     keyLocalHost.DeleteValue(System.IO.Path.Combine("Melsatia/", Status.Instance.Version));
                     keyLocalHost.Close();
                     Status.Instance.Log.InfoLog("Removed IE useragent..");

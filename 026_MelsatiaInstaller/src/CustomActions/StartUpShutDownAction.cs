@@ -55,6 +55,13 @@ namespace Melsatia.Installer.CustomActions
         {
             Status.Instance.Log.InfoLog("Stopping Melsatia");
             Process[] wbProcs = Process.GetProcessesByName("MelsatiaClient");
+            // Under Mono the client runs as mono: it is the process that has this install's MelsatiaClient.exe loaded
+            if (wbProcs.Length == 0)
+                wbProcs = Array.FindAll(Process.GetProcesses(), p =>
+                {
+                    try { return File.ReadAllText("/proc/" + p.Id + "/maps").Contains(Path.Combine(Status.Instance.InstallDirectory, "MelsatiaClient.exe") + "\n"); }
+                    catch (Exception) { return false; } // not Linux, ended, or not ours to read
+                });
             if (wbProcs.Length > 0)
             {
                 DialogResult result = DialogResult.OK;

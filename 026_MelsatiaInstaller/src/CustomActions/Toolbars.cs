@@ -194,6 +194,7 @@ namespace Melsatia.Installer.CustomActions
                 string startupShortCutPath = "Melsatia_Startup.lnk";
 
                 string temp = dataFilePath;
+                Directory.CreateDirectory(Path.GetDirectoryName(temp));
 
                 StreamWriter sw = new StreamWriter(temp);
                 if (sw != null)
