@@ -27,7 +27,7 @@ namespace MelsatiaClient.Tests
 		public Client()
 		{
 			string bin = Path.GetDirectoryName(typeof(Client).Assembly.Location);
-			string install = Path.Combine(Root, "install"), served = Path.Combine(Root, "served");
+			string install = Path.Combine(Root, "Melsatia"), served = Path.Combine(Root, "served");
 			Copy(bin, install);
 			Directory.CreateDirectory(Path.Combine(served, "site"));
 			File.WriteAllText(Path.Combine(served, "site/index.html"), "<html><head><title>Harbour</title></head><body><p>Lighthouse notes.</p><a href=\"b.html\">Beacon</a></body></html>");
@@ -199,7 +199,7 @@ namespace MelsatiaClient.Tests
 				string package = Path.Combine(client.Root, "pack");
 				Client.Copy(Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], package);
 				EditorPicks.Add(Path.Combine(package, "Index"), "beacon", "Beacon Pick");
-				File.WriteAllText(Path.Combine(client.Root, "install/defaultPacks.txt"), "7\n");
+				File.WriteAllText(Path.Combine(client.Root, "Melsatia/defaultPacks.txt"), "7\n");
 				string served = client.Server.Folder;
 				Directory.CreateDirectory(Path.Combine(served, "packs"));
 				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();

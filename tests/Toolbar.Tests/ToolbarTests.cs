@@ -1,20 +1,22 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using MelsatiaClient.Tests;
 using Microsoft.Win32;
 using SelnoVel;
 using SHDocVw;
+using Tests.Shared;
 using ToolbarHost;
 using Xunit;
 
 // T1: the toolbar button, with the example doing Internet Explorer's part, and the client running as a
-// user runs it (MelsatiaClient.Tests' Client); the button finds the client's port in the registry.
+// user runs it (MelsatiaClient.Tests' Client); the button finds the client's port in the registry, where
+// Install.exe, run in the client's install folder as setup runs it, put it. The page has Chinese text.
 public class ToolbarTests : IDisposable
 {
-    readonly RegistryKey install = Registry.CurrentUser.CreateSubKey(@"Software\MelsatiaInstall");
-    readonly object oldPort;
     readonly List<string> boxes = new List<string>();
     readonly ManualResetEventSlim boxShown = new ManualResetEventSlim();
     readonly WebBrowserClass browser = new WebBrowserClass();
@@ -23,23 +25,34 @@ public class ToolbarTests : IDisposable
 
     public ToolbarTests()
     {
-        oldPort = install.GetValue("Port");
-        install.SetValue("Port", client.Port.ToString());
+        // Install.exe with its own machine registry and AppData; the current user's is this runner's
+        string install = Path.Combine(client.Root, "Melsatia"), setup = Path.Combine(client.Root, "setup");
+        Directory.CreateDirectory(Path.Combine(setup, @"registry/LocalMachine/software/microsoft/windows/currentversion/uninstall"));
+        TestSetup.Configure(Path.Combine(install, "Install.exe.config"), "ProgramFiles", client.Root, "CommonPrograms", setup,
+            "CommonDesktopDirectory", setup, "System", setup);
+        ProcessStartInfo start = new ProcessStartInfo("mono", "Install.exe");
+        start.UseShellExecute = false;
+        start.WorkingDirectory = install;
+        start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(setup, "registry");
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = setup;
+        Assert.True(Process.Start(start).WaitForExit(60000), "Install.exe did not finish");
+
         User32.MessageBoxes.SetHandler((h, text, caption, type) =>
         {
             lock (boxes) boxes.Add(type + ":" + text);
             boxShown.Set();
             return 2; // Cancel
         });
-        url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html");
+        File.WriteAllText(Path.Combine(client.Root, "served/site/cn.html"), "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">"
+            + "<title>Harbour</title></head><body><p>Lighthouse notes: 灯塔，港口的守望者。</p><a href=\"b.html\">Beacon</a></body></html>");
+        url = client.Server.ServiceUrl.Replace("/service", "/files/site/cn.html");
         browser.Navigate(url);
     }
 
     public void Dispose()
     {
         client.Dispose();
-        if (oldPort == null) install.DeleteValue("Port", false); else install.SetValue("Port", oldPort);
-        install.Close();
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\MelsatiaInstall", false);
     }
 
     // The capture choice stores the page as a site of My Sites, which the client then finds and opens;
@@ -60,7 +73,9 @@ public class ToolbarTests : IDisposable
         client.Get("/eula?eulasigned=1");
         string results = client.Get("/searchresult?txtSearch=lighthouse");
         string page = Regex.Match(results, "/melsatia/e29f1fe6(/page\\?[^\"']*)").Groups[1].Value.Replace("&amp;", "&");
-        Assert.Contains("Lighthouse</span> notes", client.Get(page));
+        page = client.Get(page);
+        Assert.Contains("Lighthouse</span> notes", page);
+        Assert.Contains("灯塔，港口的守望者。", page);
     }
 
     [Fact]
