@@ -201,6 +201,12 @@ namespace Melsatia.WebServer
                     searcherid = qs["searcherid"];
                     string flt2 = qs["flt"];
                     string slt2 = qs["slt"];
+                    // Without a topic, the pack's entry page, as /topics gives it.
+                    if (searcherid != null && flt2 == null)
+                    {
+                        result.HtmlResult = new StringBuilder(GetFirstLevelHtml(UrlUtility.DoubleDecode(searcherid)));
+                        result.ContentType = Connection.HTMLCONTENTTYPE;
+                    }
                     if (searcherid != null && flt2 != null && slt2 != null)
                     {
                         _responsevariables["searcherid"] = searcherid;

@@ -17,7 +17,8 @@ namespace DeviceCalroNix.Tests
 {
 	/// <summary>
 	/// A device on this machine: a temp folder holding Program Files/CalroNix (a copy of the built device
-	/// program with its own Config.xml: a free port, GPS on COM4:), a GPS port file, Windows/Start Menu, and
+	/// program with its own Config.xml: a free port, GPS on COM4:), a GPS port file, the build output's
+	/// Windows/Start Menu folders, and
 	/// a storage card whose store has an installed pack (pages, excerpts, index, browseUI.xml) and a site.
 	/// </summary>
 	public class DeviceFolder : IDisposable
@@ -33,15 +34,16 @@ namespace DeviceCalroNix.Tests
 			string dir = Path.GetDirectoryName(typeof(DeviceFolder).Assembly.Location);
 			while (!File.Exists(Path.Combine(dir, "Melsatia.sln")))
 				dir = Path.GetDirectoryName(dir);
-			Copy(Path.Combine(dir, "build", "DeviceCalroNix", "bin", "Debug", "Program Files", "CalroNix"), CalroNix);
+			string device = Path.Combine(dir, "build", "DeviceCalroNix", "bin", "Debug");
+			Copy(Path.Combine(device, "Program Files", "CalroNix"), CalroNix);
+			Copy(Path.Combine(device, "Windows"), Path.Combine(Root, "Windows"));
 			string config = File.ReadAllText(Path.Combine(CalroNix, "Config.xml"));
 			File.WriteAllText(Path.Combine(CalroNix, "Config.xml"), config.Replace("\"9768\"", "\"" + Port + "\"").Replace("\"5\"", "\"1\""));
-			Directory.CreateDirectory(Path.Combine(Root, "Windows", "Start Menu", "Programs"));
 			Directory.CreateDirectory(Path.Combine(Root, "Ports"));
 			// a receiver's first sentences: no fix yet, then a fix near Paris
 			File.WriteAllLines(Path.Combine(Root, "Ports", "COM4"), new string[] {
 				Nmea("GPGGA,120000.00,,,,,0,00,,,M,,M,,"), Nmea("GPGGA,120001.00,4851.000,N,00221.000,E,1,08,0.9,35.0,M,47.0,M,,") });
-			MakeCard("SD Card", "77", "World News", "501", "Ocean tides", "The ocean tides rise twice a day along the coast.");
+			MakeCard("SD Card", "news-77", "World News", "501", "Ocean tides", "The ocean tides rise twice a day along the coast.");
 		}
 
 		static void Copy(string from, string to)
@@ -63,8 +65,9 @@ namespace DeviceCalroNix.Tests
 
 		/// <summary>
 		/// A card with a store holding one pack (subscription subId, package number) with a page and its
-		/// index, written as the desktop installs packs: 008 PackageStore files and a Lucene index with the
-		/// fields 027's Indexer writes; and a site with its mysitesbrowseui.xml.
+		/// index, laid out as the desktop's sync leaves it (MelsatiaStore/Root/&lt;package&gt; and
+		/// Index/&lt;package&gt;): 008 PackageStore files and a Lucene index with the fields 027's Indexer
+		/// writes; and a site with its mysitesbrowseui.xml.
 		/// </summary>
 		public void MakeCard(string name, string subId, string packName, string number, string title, string text)
 		{
@@ -94,7 +97,7 @@ namespace DeviceCalroNix.Tests
 			doc.Add(new Field(LuceneFieldConstants.TEXT, title + " " + text, false, true, true, true));
 			doc.Add(Field.Text(LuceneFieldConstants.TITLE, title));
 			doc.Add(Field.UnIndexed(LuceneFieldConstants.EXCERPTID, excerpt));
-			doc.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, chunk + LuceneFieldConstants.PACKAGE_NUMBER_DELIMITER + number));
+			doc.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, chunk));
 			doc.Add(new Field(LuceneFieldConstants.URL, url, true, true, false, false));
 			doc.Add(new Field(LuceneFieldConstants.URL_INDEX, url, false, true, true, false));
 			writer.AddDocument(doc);

@@ -22,7 +22,7 @@ namespace DeviceCalroNix.Tests
 				Match link = Regex.Match(device.Get("/searchresult?main=1&txtSearch=tides"), "href=\"http://[^\"]*(/page\\?name=501[^\"]*)\"");
 				device.Get(WebUtility.HtmlDecode(link.Groups[1].Value));
 				Assert.DoesNotContain("Mountain Guide", device.Get("/allwebpacks"));
-				device.MakeCard("CF Card", "88", "Mountain Guide", "601", "Alpine passes", "Alpine passes open in June.");
+				device.MakeCard("CF Card", "guide-88", "Mountain Guide", "601", "Alpine passes", "Alpine passes open in June.");
 				DeviceFolder.WaitUntil(() => device.Get("/allwebpacks").Contains("Mountain Guide"));
 				Assert.Contains("Cleaned up", device.Get("/cleanup"));
 

@@ -37,14 +37,26 @@ namespace DeviceCalroNix.Tests
 			Assert.Matches("<span class=\"term_0\">\\s*tides", page);
 		}
 
-		// D2: the pack's browse UI (its topics from browseUI.xml find their pages), the pack, site and tag
-		// lists, the main page.
+		// The pack's id as its link on the pack list carries it.
+		private string PackLink()
+		{
+			Match link = Regex.Match(device.Get("/allwebpacks"), "/topics\\?searcherid=([^']*)'");
+			Assert.True(link.Success);
+			return link.Groups[1].Value;
+		}
+
+		// D2: the pack's browse UI (its topics from browseUI.xml find their pages; without a topic, its
+		// entry page), the pack, site and tag lists, the main page.
 		[Fact]
 		public void MobileRoutesAnswerFromTheCard()
 		{
-			Match topic = Regex.Match(device.Get("/topics?searcherid=77"), "flt=(-?[0-9]+)&slt=(-?[0-9]+)'>Ocean tides<");
+			string id = PackLink();
+			Match topic = Regex.Match(device.Get("/topics?searcherid=" + id), "flt=(-?[0-9]+)&slt=(-?[0-9]+)'>Ocean tides<");
 			Assert.True(topic.Success);
-			Assert.Contains("page?name=501", device.Get("/browseui?main=1&searcherid=77&flt=" + topic.Groups[1] + "&slt=" + topic.Groups[2]));
+			Assert.Contains("page?name=501", device.Get("/browseui?main=1&searcherid=" + id + "&flt=" + topic.Groups[1] + "&slt=" + topic.Groups[2]));
+			string entry = device.Get("/browseui?searcherid=" + id);
+			Assert.Contains("<h1>World News</h1>", entry);
+			Assert.Contains(">Ocean tides<", entry);
 			Assert.Contains("World News", device.Get("/allwebpacks"));
 			Assert.Contains("Travel notes SD Card", device.Get("/allwebsites"));
 			Assert.Contains("travel", device.Get("/alltags"));
@@ -52,6 +64,18 @@ namespace DeviceCalroNix.Tests
 			Assert.Contains("World News", main);
 			Assert.Contains("Travel notes", main);
 			Assert.Contains("Pocket PC", device.Get("/cssfordevice"));
+		}
+
+		// The search form of the pack's page, sent as a browser sends it, searches inside the pack.
+		[Fact]
+		public void SearchInsideThePackFindsItsPage()
+		{
+			Match field = Regex.Match(device.Get("/topics?searcherid=" + PackLink()), "name=\"searcherid\" value=\"' \\+ '([^']*)'");
+			Assert.True(field.Success);
+			string results = device.Get("/searchresult?searcherid=" + Uri.EscapeDataString(field.Groups[1].Value) + "&main=1&txtSearch=tides");
+			Match link = Regex.Match(results, "href=\"http://[^\"]*(/page\\?name=501[^\"]*)\"");
+			Assert.True(link.Success, results);
+			Assert.Contains("rise twice a day", device.Get(WebUtility.HtmlDecode(link.Groups[1].Value)));
 		}
 
 		// D6: the GPS fix read from the port file is logged on the card with the nearest capital.
@@ -67,7 +91,7 @@ namespace DeviceCalroNix.Tests
 		[Fact]
 		public void BadRequestsGetErrorPages()
 		{
-			Assert.Contains("could not be found", device.Get("/page?name=501&chunkid=999999&searcherid=77"));
+			Assert.Contains("could not be found", device.Get("/page?name=501&chunkid=999999&searcherid=news-77"));
 			Assert.Contains("Invalid request", device.Get("/nosuchroute"));
 			Assert.Contains("Cannot proceed", device.Get("/html?filePath=../Config.xml"));
 		}

@@ -100,8 +100,9 @@ namespace DeviceLink.Tests
 		}
 
 		/// <summary>
-		/// An installed pack on the desktop: one package, its page in a package store and its
-		/// Lucene index, in the package's PackageStore and Index folders.
+		/// An installed pack on the desktop: one package, its page and excerpt in package stores and
+		/// its Lucene index with the fields 027's Indexer writes, in the package's PackageStore and
+		/// Index folders.
 		/// </summary>
 		public static string AddPack(string name, string number, string title, string text)
 		{
@@ -118,12 +119,16 @@ namespace DeviceLink.Tests
 			PStore pages = PStore.CreatePackageStore(pkg.DataPath, PStore.TYPE.HTML, PStore.PACKAGETYPE.Raw, PStore.COMPRESSIONTYPE.None, PStore.ACCESS.WRITE);
 			string chunk = pages.addFile("text/html", Encoding.UTF8.GetBytes("<html><head><title>" + title + "</title></head><body>" + text + "</body></html>"));
 			pages.close();
+			PStore excerpts = PStore.CreatePackageStore(pkg.DataPath, PStore.TYPE.TEXT, PStore.PACKAGETYPE.Raw, PStore.COMPRESSIONTYPE.None, PStore.ACCESS.WRITE);
+			string excerpt = excerpts.addFile("text/plain", Encoding.UTF8.GetBytes(text));
+			excerpts.close();
 			File.WriteAllText(Path.Combine(pkg.DataPath, "browseUI.xml"), "<BROWSEUI/>");
 			IndexWriter writer = new IndexWriter(pkg.IndexPath, new ManageAnalyzers().getAnalyzer("en"), true);
 			Document doc = new Document();
 			doc.Add(new Field(LuceneFieldConstants.TEXT, title + " " + text, false, true, true, true));
 			doc.Add(Field.Text(LuceneFieldConstants.TITLE, title));
-			doc.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, chunk + LuceneFieldConstants.PACKAGE_NUMBER_DELIMITER + number));
+			doc.Add(Field.UnIndexed(LuceneFieldConstants.EXCERPTID, excerpt));
+			doc.Add(Field.UnIndexed(LuceneFieldConstants.STORE_ID, chunk));
 			doc.Add(new Field(LuceneFieldConstants.URL, "http://www.example.com/" + number + ".html", true, true, false, false));
 			writer.AddDocument(doc);
 			writer.Close();

@@ -46,13 +46,34 @@ namespace DeviceLink.Tests
 		/// <summary>Starts DeviceCalroNix.exe in its folder (it reads keys.txt there).</summary>
 		public void Start()
 		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(CalroNix, "DeviceCalroNix.exe") + "\"");
+			program = Process.Start(Mono("DeviceCalroNix.exe"));
+		}
+
+		private ProcessStartInfo Mono(string exe)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(CalroNix, exe) + "\"");
 			psi.UseShellExecute = false;
 			psi.WorkingDirectory = CalroNix;
 			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
 			// The device's registry is its own, in its folder.
 			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Root, "Registry");
-			program = Process.Start(psi);
+			return psi;
+		}
+
+		/// <summary>
+		/// Runs DeviceMelsatiaStart.exe beside the program and gives the page it opens in the
+		/// browser that DEVICE_BROWSER names (null when it opens none).
+		/// </summary>
+		public string StartProgramOpens()
+		{
+			string opened = Path.Combine(Root, "opened.txt");
+			string browser = Path.Combine(Root, "browser.sh");
+			File.WriteAllText(browser, "#!/bin/sh\necho \"$1\" > \"" + opened + "\"\n");
+			Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
+			ProcessStartInfo psi = Mono("DeviceMelsatiaStart.exe");
+			psi.EnvironmentVariables["DEVICE_BROWSER"] = browser;
+			Process.Start(psi).WaitForExit(20000);
+			return WaitUntil(() => File.Exists(opened), 100) ? File.ReadAllText(opened).Trim() : null;
 		}
 
 		public string Get(string route)

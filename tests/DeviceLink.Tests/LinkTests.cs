@@ -1,6 +1,7 @@
 using System.IO;
 using DeviceClientCommunicator;
 using DeviceManager;
+using Melsatia.Utilities;
 using Xunit;
 
 namespace DeviceLink.Tests
@@ -13,8 +14,9 @@ namespace DeviceLink.Tests
 	{
 		// C17 device half, D4, D5: the device finds the desktop, which takes the device's usage log,
 		// reads its card and subscriptions, adds a pack and syncs it (the files land on the card,
-		// the device's notifications reach the desktop, the device's search finds the page), and
-		// removes it again (files gone).
+		// the device's notifications reach the desktop, the device's pages and search find the
+		// pack's page, DeviceMelsatiaStart opens the device's search page), and removes it again
+		// (files gone).
 		[Fact]
 		public void TheDesktopSyncsAPackToTheDeviceAndRemovesIt()
 		{
@@ -38,7 +40,12 @@ namespace DeviceLink.Tests
 				Assert.Equal(new object[] { "start", "progress" }, Desktop.Events.GetRange(0, 2).ToArray());
 				string pages = Path.Combine(program.Card, "MelsatiaStore", "Root", "301");
 				Assert.True(File.Exists(Path.Combine(pages, "browseUI.xml")));
+				// the pack's page, as another page of the pack links it, before any search was made
+				string rewrite = "/rewrite?type=html&url=" + UrlUtility.UrlEncodeForCalroNix("http://www.example.com/301.html");
+				Assert.True(DeviceProgram.WaitUntil(() => program.Get(rewrite).Contains("guide ships at night")));
 				Assert.True(DeviceProgram.WaitUntil(() => program.Get("/searchresult?main=1&txtSearch=harbour").Contains("page?name=301")));
+				// DeviceMelsatiaStart: the sync left the device's Melsatia registry key without a port
+				Assert.Equal("http://127.0.0.1:" + program.Port + "/melsatia/e29f1fe6/search", program.StartProgramOpens());
 
 				Assert.True(Desktop.Sync(device, sub, program.StoreId, false));
 				Assert.False(Directory.Exists(pages));

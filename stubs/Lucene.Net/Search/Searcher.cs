@@ -79,14 +79,18 @@ namespace Lucene.Net.Search
             return reader;
         }
 
-        /// <summary>The project's addition: the package whose index holds document n, named by the folder that
-        /// holds the index folder (packages keep their index in &lt;package number&gt;\Index).</summary>
+        /// <summary>The project's addition: the package whose index holds document n. The desktop keeps a
+        /// package's index in &lt;package&gt;\Index, a card in MelsatiaStore\Index\&lt;package&gt;: the index
+        /// folder named Index is named by the folder that holds it, any other by itself.</summary>
         public string GetSearcherName(int n)
         {
             int i = searchers.Length - 1;
             while (i > 0 && starts[i] > n)
                 i--;
             string path = searchers[i].Path.Replace('\\', '/').TrimEnd('/');
+            string name = path.Substring(path.LastIndexOf('/') + 1);
+            if (!name.Equals("Index", System.StringComparison.OrdinalIgnoreCase))
+                return name;
             string parent = path.Substring(0, System.Math.Max(path.LastIndexOf('/'), 0));
             return parent.Substring(parent.LastIndexOf('/') + 1);
         }

@@ -1259,9 +1259,7 @@ namespace Melsatia.Utilities {
 			string port = "" + MelsatiaPort;
 	        try {
 				melsatia = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Melsatia");
-	        	// If the value is missing or not a string, this gives null without throwing, so
-	        	// null is returned instead of a fallback.
-	        	port = melsatia.GetValue("Port") as string;
+	        	port = melsatia.GetValue("Port").ToString();
 	        } catch(Exception)	{
 				try{
 					port = "" + MelsatiaSettings.Instance.Port;

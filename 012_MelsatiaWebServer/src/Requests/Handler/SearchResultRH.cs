@@ -245,6 +245,7 @@ namespace Melsatia.WebServer.Requests.Handler
 					UIHandler uiHandler = UIHandlerFactory.Instance.GetUIHandler(searcherid);
 					sr = uiHandler.GetUIData(qs, path);
 					sr.HtmlResult = sr.HtmlResult.Replace(SearchHtml.ReplaceSearchOptions, subscriptionBUI.searchOptionDisplay(searcheridParam, false));
+					sr.HtmlResult = sr.HtmlResult.Replace(BrowseUIHtml.ReplaceSearcherID, "'"+JsEncode(searcherid)+"'");
 					if (qs["main"] != null)
 					{
 						sr.ContentType = Connection.HTMLCONTENTTYPE;
@@ -279,8 +280,9 @@ namespace Melsatia.WebServer.Requests.Handler
 					sr.ContentType = Connection.HTMLCONTENTTYPE;
 					Subscription sub = DeviceStoreManager.Instance.GetSubscriptionById(searcherid);
 					// The searcher id is JavaScript-escaped and put in single quotes because it is
-					// inserted as a script string literal.
-					sr.HtmlResult = sr.HtmlResult.Replace(BrowseUIHtml.ReplaceSearcherID, "'"+JsEncode(searcheridParam)+"'");
+					// inserted as a script string literal. It goes in decoded: the page's search form
+					// sends it, and the browser encodes it then.
+					sr.HtmlResult = sr.HtmlResult.Replace(BrowseUIHtml.ReplaceSearcherID, "'"+JsEncode(searcherid)+"'");
 					if(flt != null)
 					{
 						//track point

@@ -850,6 +850,8 @@ namespace Melsatia.WebServer.Requests.Handler
                     url = url.Substring(0, pos);
                 }
                 url = QueryParser.Escape(url);
+                // the searcher of all packages, which only the main page makes otherwise
+                SubscriptionBUI.Instance.CreateSearchers(null, false);
                 Hits h = AccessLucene.Searcher.Instance.MultiIndexUrlSearcher(url, null);
 
                 if (h != null)
