@@ -43,3 +43,31 @@ int SetWindowRgn(int hWnd, int hRgn, int bRedraw)
     window_regions[free_slot].hRgn = hRgn;
     return 1;
 }
+
+/* GetForegroundWindow: the window that has the focus, as the window system knows it: Mono's Windows
+   Forms draw in the X server of DISPLAY, whose input focus is that window. None when there is no
+   display, or the focus is on no window (None, PointerRoot) or on the root. libX11 is opened when
+   first needed, as Mono's Windows Forms open it. */
+#include <dlfcn.h>
+
+typedef void *(*x_open_display)(const char *name);
+typedef unsigned long (*x_default_root_window)(void *display);
+typedef int (*x_get_input_focus)(void *display, unsigned long *focus, int *revert_to);
+typedef int (*x_close_display)(void *display);
+
+long GetForegroundWindow(void)
+{
+    static void *x11;
+    unsigned long focus = 0, root;
+    int revert_to;
+    void *display;
+    if (!x11 && !(x11 = dlopen("libX11.so.6", RTLD_LAZY)))
+        return 0;
+    display = ((x_open_display)dlsym(x11, "XOpenDisplay"))(0);
+    if (!display)
+        return 0;
+    root = ((x_default_root_window)dlsym(x11, "XDefaultRootWindow"))(display);
+    ((x_get_input_focus)dlsym(x11, "XGetInputFocus"))(display, &focus, &revert_to);
+    ((x_close_display)dlsym(x11, "XCloseDisplay"))(display);
+    return focus > 1 && focus != root ? (long)focus : 0;
+}

@@ -12,6 +12,7 @@ namespace MelsatiaClient.Tests
 	/// program starts, then answers each line of standard input with a line starting "> ":
 	///   menu TEXT   clicks the tray menu item TEXT ("clicked", or "no item")
 	///   click TEXT  clicks the visible button or link TEXT of any window ("clicked", or "no control")
+	///   select TEXT selects the node TEXT of a visible tree view ("selected", or "no node")
 	///   forms       the visible windows: "Type: texts of its controls", joined by " | "
 	/// Before the tray's window is up every answer is "starting".
 	/// </summary>
@@ -69,6 +70,17 @@ namespace MelsatiaClient.Tests
 				tray.BeginInvoke(new MethodInvoker(delegate() { Click(control); }));
 				return "clicked";
 			}
+			if (line.StartsWith("select "))
+			{
+				TreeNode node = null;
+				foreach (Form form in Application.OpenForms)
+					if (form.Visible && node == null)
+						node = FindNode(form, line.Substring(7));
+				if (node == null)
+					return "no node";
+				node.TreeView.BeginInvoke(new MethodInvoker(delegate() { node.TreeView.SelectedNode = node; }));
+				return "selected";
+			}
 			if (line == "forms")
 				return (string)tray.Invoke(new Func<string>(VisibleForms));
 			return "unknown command";
@@ -81,6 +93,28 @@ namespace MelsatiaClient.Tests
 				if (child.Visible && child.Text == text && (child is Button || child is LinkLabel))
 					return child;
 				Control found = Find(child, text);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		private static TreeNode FindNode(Control parent, string text)
+		{
+			foreach (Control child in parent.Controls)
+			{
+				TreeNode found = child is TreeView && child.Visible ? FindNode(((TreeView)child).Nodes, text) : FindNode(child, text);
+				if (found != null)
+					return found;
+			}
+			return null;
+		}
+
+		private static TreeNode FindNode(TreeNodeCollection nodes, string text)
+		{
+			foreach (TreeNode node in nodes)
+			{
+				TreeNode found = node.Text == text ? node : FindNode(node.Nodes, text);
 				if (found != null)
 					return found;
 			}

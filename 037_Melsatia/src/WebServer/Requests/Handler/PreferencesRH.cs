@@ -407,7 +407,7 @@ namespace Melsatia.WebServer.Requests.Handler
 										if (MelsatiaLocation.Instance.LocationForMelsatia != Location.FIXED)
 											break;
 
-										string sNewContentLocation = xml.InnerText.ToLower();
+										string sNewContentLocation = xml.InnerText;
 										if (sNewContentLocation.IndexOfAny(Path.InvalidPathChars) != -1)
 										{
 											break;

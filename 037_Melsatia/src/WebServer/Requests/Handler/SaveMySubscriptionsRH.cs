@@ -464,11 +464,11 @@ namespace Melsatia.WebServer.Requests.Handler
                                 strMsg = "UrlNotSupported";
                             else
                                 strMsg = "LocalStoreAddStatus";
-                            // The resource label comes from the first entry's type. A null first
-                            // entry here would throw.
+                            // The resource label comes from the first entry's type; a null entry
+                            // is a pack the server gave no details of.
                             if (subscriptions.Length > 0)
                             {
-                                if (subscriptions[0].Type == Subscription.SubscriptionType.Subscription)
+                                if (subscriptions[0] == null || subscriptions[0].Type == Subscription.SubscriptionType.Subscription)
                                     subscriptionResourceId = rm.GetString("WebPack");
                                 else if (subscriptions[0].Type == Subscription.SubscriptionType.MySites)
                                     subscriptionResourceId = rm.GetString("WebSite");

@@ -714,10 +714,10 @@ namespace Melsatia.WebServer.Requests.Handler
 
             if (folderDialog.ShowDialog(ForegroundWindow.Instance) == DialogResult.OK)
             {
-                int colPos = folderDialog.SelectedPath.IndexOf(':');
-                if (colPos != -1)
+                // The drive the folder is on: "C:" on Windows, the root "/" on Unix
+                string selDrive = System.IO.Path.IsPathRooted(folderDialog.SelectedPath) ? System.IO.Path.GetPathRoot(folderDialog.SelectedPath).TrimEnd('\\') : string.Empty;
+                if (selDrive != string.Empty)
                 {
-                    string selDrive = folderDialog.SelectedPath.Substring(0, colPos + 1);
                     if (StorageMediaDetection.Instance.IsLocalDrive(selDrive))
                     {
 
