@@ -280,6 +280,46 @@ namespace MelsatiaClient.Tests
 				Assert.Null(client.Get("/showstatus"));
 			}
 		}
+
+		// C12, C9: the preferences page's Browse (/showbrowsefolder) shows the folder window and
+		// answers with the folder chosen there (and Melsatia's folder in it); a content location with
+		// capitals is kept as given, so the data in it stay found.
+		[Fact]
+		public void ContentLocationFromTheFolderWindow()
+		{
+			using (Client client = new Client())
+			{
+				string answer = null;
+				Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
+				browse.Start();
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
+				Assert.Equal("selected", client.Ask("select Personal"));
+				Assert.Equal("clicked", client.Ask("click OK"));
+				Assert.True(browse.Join(20000));
+				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "home/melsatia") + "</FolderName>", answer);
+
+				string shelf = Path.Combine(client.Root, "Shelf/Melsatia");
+				Directory.CreateDirectory(Path.Combine(shelf, "Packages/pack"));
+				File.WriteAllBytes(Path.Combine(shelf, "Packages/pack/page.html"), new byte[2048]);
+				using (WebClient web = new WebClient())
+				{
+					web.Headers[HttpRequestHeader.Referer] = "http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/preferences";
+					web.DownloadString("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/settings?request=set&XMLData="
+						+ Uri.EscapeDataString("<XmlData><Response><ContentLocation>" + shelf + "</ContentLocation></Response></XmlData>"));
+				}
+				Assert.Contains("<ContentLocations>" + shelf + "?2.0 KB</ContentLocations><CurrentContentLocation>" + shelf + "</CurrentContentLocation>",
+					client.Get("/settings?request=get"));
+			}
+		}
+
+		// C6: a pack id the update server does not know gets the not-added reply.
+		[Fact]
+		public void UnknownPackIsNotAdded()
+		{
+			using (Client client = new Client())
+				Assert.Contains("1 web pack could not be added.", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions>"
+					+ "<Subscription><Subscription-id>pack-nowhere</Subscription-id><Name>Nowhere</Name></Subscription></Subscriptions></Response></XmlData>"));
+		}
 	}
 #endif
 }
