@@ -155,7 +155,7 @@ namespace QuaraNix
                         }
                         else
                         {
-                            string strGuid = DeviceStore.createMelsatiaFiles(wantedDrive.Name, 0,  0);
+                            string strGuid = DeviceStore.createMelsatiaFiles(wantedDrive.FullName, 0,  0);
                             // A null id means no store files were created, and the subscription is
                             // not added.
                             if (strGuid == null)

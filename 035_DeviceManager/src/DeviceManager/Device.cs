@@ -684,7 +684,7 @@ namespace DeviceManager
 						// Setting the resolver to null stops the version file from pulling in
 						// external DTDs or entities.
 						doc.XmlResolver = null;
-						doc.Load(@"DeviceInstaller\POCKETPCSDK2003\arm\CalroNix\Version.xml");
+						doc.Load(Path.Combine(DeviceConstants.WELRARIO_INSTALL_DIR_PATH, getPlatform(), "arm", DeviceConstants.WELRARIO_DIR, "version.xml"));
 						System.Xml.XmlNode docElement = doc.DocumentElement;
 						foreach(System.Xml.XmlNode item in docElement.ChildNodes)
 						{

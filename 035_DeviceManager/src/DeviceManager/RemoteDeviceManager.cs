@@ -309,10 +309,14 @@ namespace DeviceManager
 				cards = device.getStorageCardsInfo();
 			if (cards != null)
 			{
+				// A card with no store yet goes by its name, as the library lists it; the device
+				// makes its store when a subscription is first added to it.
 				foreach (CardInfo info in cards)
 				{
 					if (info != null && info.storeid != null && info.storeid.Length > 0)
 						ids.Add(info.storeid);
+					else if (info != null && info.cardname != null && info.cardname.Length > 0)
+						ids.Add(info.cardname);
 				}
 			}
 			return ids;

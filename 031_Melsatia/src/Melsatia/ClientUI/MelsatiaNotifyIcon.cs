@@ -358,8 +358,8 @@ namespace Melsatia.ClientUI
             // The windows are made here, on the thread that runs the message loop, so the
             // service threads that show them later reach them through this thread.
             statusWindow = new MelsatiaStatus();
-            statusWindow.RegisterEvents();
             handle = statusWindow.Handle;
+            statusWindow.RegisterEvents();
             UpdateTray updateTray = new UpdateTray();
             handle = updateTray.Handle;
             trayStatusForm = new TrayStatusForm(updateTray);

@@ -528,6 +528,9 @@ namespace Melsatia.ClientUI
 			DeviceManager.RemoteDeviceManager.Instance.onUpgrade +=new DeviceManager.UpgradeDelegate(this.DeployMelsatia);
 			DeviceManager.RemoteDeviceManager.Instance.deviceArrived += new DeviceManager.ConnectingDelegate (deviceArrived);
 			DeviceManager.RemoteDeviceManager.Instance.deviceGone += new DeviceManager.DeviceRemovedFromCradleDelegate (deviceGone);
+			// A device cradled before the window listened (the manager starts first) is taken now.
+			if (DeviceManager.RemoteDeviceManager.Instance.getRapiDevice () != null)
+				deviceConnected (DeviceManager.RemoteDeviceManager.Instance.getRapiDevice ());
 		}
 
 		protected override void Dispose( bool disposing )
@@ -1859,7 +1862,8 @@ namespace Melsatia.ClientUI
 			{
 				this.device = device;
 				DevicePresent = true;
-				ShowStatus();
+				// The device manager's thread calls here; the window is shown on its own thread.
+				ShowWindow();
 				try
 				{
 					device.Subscribe (new DeviceManager.DisconnectedDelegate (deviceDisconnected));
