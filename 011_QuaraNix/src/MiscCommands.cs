@@ -167,6 +167,8 @@ namespace QuaraNix
                             {
                                 System.Guid storeID = new System.Guid(strGuid);
                                 mySite.SubscribedStore = new System.Guid[] { storeID };
+                                // The store manager reads the new store, so the subscription is added to it below.
+                                Melsatia.Store.DeviceStoreManager.Instance.Refresh();
                                 LOG.Info("New Store Created -- Add Subscription");
                             }
                         }

@@ -37,7 +37,7 @@ namespace MelsatiaClient.Tests
 			Server = new UpdateServer.Server(TestSetup.FreePort(), served);
 			Server.Start();
 			TestSetup.Configure(Path.Combine(install, "Config.xml"), "serverport", Port.ToString(), "devicecommport", TestSetup.FreePort().ToString(),
-				"devicedownloadport", TestSetup.FreePort().ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
+				"devicedownloadport", TestSetup.FreePort().ToString(), "devicediscoveryport", TestSetup.FreePort(System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp).ToString(), "memorycardroot", Path.Combine(Root, "cards"), "updateserverurl", Server.ServiceUrl);
 			// What the installer leaves in the registry, ActiveSync's sync program and the desktop's
 			// page opener (scripts that note their arguments)
 			string sync = Path.Combine(Root, "wcesmgr.sh"), browser = Path.Combine(Root, "bin/xdg-open");

@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Xml;
+using DeviceLink.Tests;
 using Tests.Shared;
 using Xunit;
 
@@ -60,6 +63,47 @@ namespace MelsatiaClient.Tests
 			{
 				Environment.SetEnvironmentVariable("OPENNETCF_RAPI_ROOT", null);
 				try { Directory.Delete(device, true); } catch (IOException) { }
+			}
+		}
+
+		// C17: a card of a linked device that has no store yet is listed under its name; a pack the
+		// client has, added to it from the client, makes the card's store on the card and is synced
+		// there, where the device's search finds its pages.
+		[Fact]
+		public void APackAddedToAFreshCardOfALinkedDeviceGetsTheCardItsStoreAndIsSynced()
+		{
+			using (Client client = new Client())
+			{
+				// A pack of the update server: a site the client crawls, packed
+				client.Get("/showstatus");
+				Assert.Contains("1 web site added", client.AddSite("Harbour", client.Server.ServiceUrl.Replace("/service", "/files/site/index.html")));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Harbour is up to date.]"), 60), client.Ask("forms"));
+				string package = Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], served = client.Server.Folder;
+				Directory.CreateDirectory(Path.Combine(served, "packs"));
+				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();
+				File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' categories='7:Harbour' language='en' updatefreq='24'>"
+					+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/></subscription></catalog>");
+				Assert.Contains("1 web pack added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions><Subscription>"
+					+ "<Subscription-id>pack-harbour</Subscription-id><Name>Harbour Pack</Name><Updateserver-uri>" + client.Server.ServiceUrl
+					+ "</Updateserver-uri><Categories>7:Harbour</Categories></Subscription></Subscriptions></Response></XmlData>"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Harbour Pack has been updated.]"), 60), client.Ask("forms"));
+
+				XmlDocument config = new XmlDocument();
+				config.Load(Path.Combine(client.Root, "install/Config.xml"));
+				int discovery = int.Parse(((XmlElement)config.SelectSingleNode("//add[@key='devicediscoveryport']")).GetAttribute("value"));
+				using (DeviceProgram program = new DeviceProgram(discovery, Environment.MachineName, "s3cret"))
+				{
+					Directory.Delete(Path.Combine(program.Card, "MelsatiaStore"), true);
+					File.WriteAllText(Path.Combine(client.Root, "install/keys.txt"), program.Id + "\ns3cret\n");
+					program.Start();
+					Assert.True(Client.Until(() => (client.Get("/xml?request=leftmenu") ?? "").Contains("<ID>SD Card</ID>"), 60), client.Get("/xml?request=leftmenu"));
+
+					string reply = client.Post("/savemysubs?request=add", "XMLData=<XmlData><StoreID>SD Card</StoreID><CardName>SD%20Card</CardName><DeviceType>DeviceCard</DeviceType>"
+						+ "<Response><Subscriptions><Subscription><Subscription-id>pack-harbour</Subscription-id></Subscription></Subscriptions></Response></XmlData>");
+					Assert.DoesNotContain("No device", reply);
+					Assert.True(File.Exists(Path.Combine(program.Card, "MelsatiaStore/Store.xml")), reply);
+					Assert.True(Client.Until(() => (Page(program.Port, "/searchresult?main=1&txtSearch=lighthouse") ?? "").Contains("page?name="), 60));
+				}
 			}
 		}
 	}
