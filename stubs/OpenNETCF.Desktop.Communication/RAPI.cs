@@ -21,7 +21,6 @@ namespace OpenNETCF.Desktop.Communication
 		public static string DeviceRoot
 		{
 			get { return deviceRoot; }
-			set { deviceRoot = value; }
 		}
 
 		public bool DevicePresent
