@@ -25,7 +25,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C18: a cradled device (the RAPI stand-in's folder) without Melsatia makes the status window
+		// A cradled device (the RAPI stand-in's folder) without Melsatia makes the status window
 		// offer the install; /installmelsatia copies the device program the client ships onto it,
 		// registers it and starts it from the device's Program Files/CalroNix, where it serves its
 		// page; the status window's uninstall (keeping the user's data) takes it away again.
@@ -66,7 +66,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C17: a card of a linked device that has no store yet is listed under its name; a pack the
+		// A card of a linked device that has no store yet is listed under its name; a pack the
 		// client has, added to it from the client, makes the card's store on the card and is synced
 		// there, where the device's search finds its pages.
 		[Fact]
