@@ -155,7 +155,7 @@ namespace QuaraNix
                         }
                         else
                         {
-                            string strGuid = DeviceStore.createMelsatiaFiles(wantedDrive.Name, 0,  0);
+                            string strGuid = DeviceStore.createMelsatiaFiles(wantedDrive.FullName, 0,  0);
                             // A null id means no store files were created, and the subscription is
                             // not added.
                             if (strGuid == null)
@@ -167,6 +167,8 @@ namespace QuaraNix
                             {
                                 System.Guid storeID = new System.Guid(strGuid);
                                 mySite.SubscribedStore = new System.Guid[] { storeID };
+                                // The store manager reads the new store, so the subscription is added to it below.
+                                Melsatia.Store.DeviceStoreManager.Instance.Refresh();
                                 LOG.Info("New Store Created -- Add Subscription");
                             }
                         }
