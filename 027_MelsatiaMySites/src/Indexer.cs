@@ -153,8 +153,8 @@ namespace Melsatia.MySites
     }
 
     /// <summary>
-    /// Indexes one page. Only MAIN, FRAME and IMAGE outlinks are stored and indexed; every other
-    /// type returns with no effect.
+    /// Indexes one page. Only page, frame, stylesheet (the page links to it by URL) and image
+    /// outlinks are stored and indexed; every other type returns with no effect.
     /// </summary>
     private void processRewrittenObject(
       ExtractedObject eObj, 
@@ -167,6 +167,7 @@ namespace Melsatia.MySites
     {
       if (eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.HTML &&
         eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.FRAME_PAGE &&
+        eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.CSS &&
         eObj.DownloadedObj.FetchObj.OutlinkObj.Type != HTMLParser.OutlinkType.IMAGE)
       {
         return;

@@ -3,7 +3,8 @@
 //   catalog.xml   subscriptions and their packs, news, languages (and their packs), categories, client versions, tasks,
 //                 installers, delete lists, the channel catalogue (read anew on every request)
 //   <files>       the pack and image archives the catalog names, served under /files/ (a catalog
-//                 entry may also name an archive on another host by its full address)
+//                 entry may also name an archive on another host by its full address, its size in bytes
+//                 then given as size=)
 //   logs/         what clients send: usage logs (one file per user), download and installer reports
 // and from what clients send: registered users, their login strings and session cookies.
 using System;
@@ -140,7 +141,8 @@ namespace UpdateServer
 			byte[] data = File.ReadAllBytes(file);
 			string extension = Path.GetExtension(file).ToLowerInvariant();
 			response.ContentType = (extension == ".html" || extension == ".htm") ? "text/html; charset=utf-8"
-				: (extension == ".xml") ? "text/xml" : "application/octet-stream";
+				: (extension == ".xml") ? "text/xml" : (extension == ".css") ? "text/css"
+				: (extension == ".png") ? "image/png" : "application/octet-stream";
 			response.ContentLength64 = data.Length;
 			response.OutputStream.Write(data, 0, data.Length);
 		}
@@ -371,7 +373,7 @@ namespace UpdateServer
 					package["contenttype"] = int.Parse("0" + pack.GetAttribute("contenttype"), CultureInfo.InvariantCulture);
 					package["summarytype"] = int.Parse("0" + pack.GetAttribute("summarytype"), CultureInfo.InvariantCulture);
 					package["packageurl"] = Link(pack.GetAttribute("file"), files);
-					package["packagesize"] = Size(pack.GetAttribute("file"));
+					package["packagesize"] = pack.HasAttribute("size") ? long.Parse(pack.GetAttribute("size"), CultureInfo.InvariantCulture) : Size(pack.GetAttribute("file"));
 					if (pack.GetAttribute("images") != string.Empty)
 					{
 						package["imagesurl"] = Link(pack.GetAttribute("images"), files);

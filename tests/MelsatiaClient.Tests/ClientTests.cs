@@ -181,20 +181,27 @@ namespace MelsatiaClient.Tests
 
 		// C8, C7, C16: a site added from the library page is crawled by the running client; the status
 		// window follows the crawl and a tray notice tells when it is done. Its package, as a pack of
-		// the update server with an editor pick added, is then subscribed to, downloaded and installed,
-		// with the same notices, and the news popup (UpdateTray) of a default pack's category shows the pick.
+		// the update server with an editor pick added, is then subscribed to: from a slow host the
+		// status window's bar moves and its cancel link stops the download, nothing installed; from the
+		// server it is downloaded and installed, with the same notices, found at once in all content and
+		// in its own search, and a second check finds nothing new; the news popup (UpdateTray) of a
+		// default pack's category shows the pick. A site of four pages with an image, a stylesheet and a
+		// broken link, crawled after that, is found at once too, its stylesheet is served offline, and
+		// crawled again after an edit it still finds every page.
 		[Fact]
 		public void MySiteAndPackUpdates()
 		{
 			using (Client client = new Client())
 			{
 				client.Get("/showstatus");
+				client.Get("/eula?eulasigned=1&showalert=on");
 				Assert.Contains("1 web site added", client.AddSite("Harbour", client.Server.ServiceUrl.Replace("/service", "/files/site/index.html")));
 				Assert.True(Client.Until(() =>
 				{
 					string forms = client.Ask("forms");
 					return forms.Contains("[Harbour is up to date.]") && forms.Contains("[The web site Harbour has been updated.]");
 				}, 60), client.Ask("forms"));
+				Assert.Equal(1, Results(client.Get("/searchresult?txtSearch=tower")));
 
 				string package = Path.Combine(client.Root, "pack");
 				Client.Copy(Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], package);
@@ -203,18 +210,102 @@ namespace MelsatiaClient.Tests
 				string served = client.Server.Folder;
 				Directory.CreateDirectory(Path.Combine(served, "packs"));
 				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();
-				File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' categories='7:Harbour' language='en' updatefreq='24'>"
-					+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/></subscription></catalog>");
-				Assert.Contains("1 web pack added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions><Subscription>"
-					+ "<Subscription-id>pack-harbour</Subscription-id><Name>Harbour Pack</Name><Updateserver-uri>" + client.Server.ServiceUrl
-					+ "</Updateserver-uri><Categories>7:Harbour</Categories></Subscription></Subscriptions></Response></XmlData>"));
+				byte[] pack = File.ReadAllBytes(Path.Combine(served, "packs/harbour_package.tar.gz"));
+				using (HttpListener slow = new HttpListener())
+				{
+					string root = "http://127.0.0.1:" + TestSetup.FreePort() + "/";
+					slow.Prefixes.Add(root);
+					slow.Start();
+					ThreadPool.QueueUserWorkItem(delegate
+					{
+						try
+						{
+							HttpListenerContext context = slow.GetContext();
+							context.Response.ContentLength64 = pack.Length;
+							for (int sent = 0, part = pack.Length / 50 + 1; sent < pack.Length; sent += part)
+							{
+								Thread.Sleep(300);
+								context.Response.OutputStream.Write(pack, sent, Math.Min(part, pack.Length - sent));
+							}
+							context.Response.Close();
+						}
+						catch (Exception)
+						{
+							// the client stopped reading
+						}
+					});
+					PublishPack(served, "file='" + root + "harbour_package.tar.gz' size='" + pack.Length + "'");
+					Assert.Contains("1 web pack added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><Response><Subscriptions><Subscription>"
+						+ "<Subscription-id>pack-harbour</Subscription-id><Name>Harbour Pack</Name><Updateserver-uri>" + client.Server.ServiceUrl
+						+ "</Updateserver-uri><Categories>7:Harbour</Categories></Subscription></Subscriptions></Response></XmlData>"));
+					Assert.True(Client.Until(() => Regex.IsMatch(client.Ask("forms"), @"MelsatiaStatus:.*\[bar [1-9][0-9]?\]"), 30), client.Ask("forms"));
+					Assert.Equal("clicked", client.Ask("click My places cancel"));
+					Assert.True(Client.Until(() => client.Ask("click Yes") == "clicked", 10));
+					Assert.True(Client.Until(() => client.Ask("forms").Contains("[The update of Harbour Pack was cancelled.]"), 30), client.Ask("forms"));
+				}
+				Assert.Equal(1, Results(client.Get("/searchresult?txtSearch=tower")));
+
+				PublishPack(served, "file='packs/harbour_package.tar.gz'");
+				string update = "/update?XMLData=" + Uri.EscapeDataString("<XmlData><Response><ID>pack-harbour</ID></Response></XmlData>");
+				client.Get(update);
 				Assert.True(Client.Until(() =>
 				{
 					string forms = client.Ask("forms");
 					return forms.Contains("[My places] [Harbour Pack has been updated.]") && forms.Contains("[Web pack update alert]");
 				}, 60), client.Ask("forms"));
+				string all = client.Get("/searchresult?txtSearch=tower"), own = client.Get("/searchresult?txtSearch=tower&searcherid=pack-harbour");
+				Assert.Equal(2, Results(all));
+				Assert.Equal(1, Results(own));
+				client.Get(update);
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("No updates are available for Harbour Pack."), 30), client.Ask("forms"));
 				Assert.True(Client.Until(() => Regex.IsMatch(client.Ask("forms"), @"UpdateTray:[^|]*\[Harbour Pack\][^|]*\[Beacon Pick\]"), 30), client.Ask("forms"));
+
+				string cove = Path.Combine(served, "cove"), url = client.Server.ServiceUrl.Replace("/service", "/files/cove/");
+				Directory.CreateDirectory(cove);
+				File.WriteAllText(Path.Combine(cove, "index.html"), "<html><head><title>Cove</title><link rel=\"stylesheet\" href=\"style.css\"></head><body><p>Shingle beach.</p>"
+					+ "<img src=\"gull.png\"><a href=\"b.html\">B</a> <a href=\"c.html\">C</a> <a href=\"d.html\">D</a> <a href=\"gone.html\">Gone</a></body></html>");
+				foreach (string page in new string[] { "b", "c", "d" })
+					File.WriteAllText(Path.Combine(cove, page + ".html"), "<html><head><title>Cove " + page + "</title></head><body><p>Beach " + page + ".</p></body></html>");
+				File.WriteAllText(Path.Combine(cove, "style.css"), "p { color: navy; }");
+				File.WriteAllBytes(Path.Combine(cove, "gull.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
+				Assert.Contains("1 web site added", client.AddSite("Cove", url + "index.html"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The web site Cove has been updated.]"), 60), client.Ask("forms"));
+				string site = "-1^" + new Uri(url + "index.html").GetHashCode() + "^-1";
+				all = client.Get("/searchresult?txtSearch=beach");
+				own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
+				Assert.Equal(4, Results(all));
+				Assert.Equal(4, Results(own));
+				HttpWebRequest css = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/rewrite?type=html&url=" + Uri.EscapeDataString(url + "style.css"));
+				css.AllowAutoRedirect = false;
+				using (HttpWebResponse answer = (HttpWebResponse)css.GetResponse())
+				using (StreamReader body = new StreamReader(answer.GetResponseStream()))
+				{
+					Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+					Assert.Contains("navy", body.ReadToEnd());
+				}
+				// an edit saved queues a new crawl
+				client.Post("/savemysubs?request=edit", "XMLData=<XmlData><Response><Favorites><Favorite><ID>" + site + "</ID><SiteName>Cove</SiteName><SiteURL>"
+					+ Uri.EscapeDataString(url + "index.html") + "</SiteURL><DisplayUrl>" + Uri.EscapeDataString(url + "index.html")
+					+ "</DisplayUrl><SiteLinkLevel>3</SiteLinkLevel><UpdateTime>-1</UpdateTime></Favorite></Favorites></Response></XmlData>");
+				string crawled = Regex.Match(own, "/page\\?name=([^&]*)").Groups[1].Value;
+				Assert.True(Client.Until(() =>
+				{
+					own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
+					return Results(own) > 0 && !own.Contains("name=" + crawled);
+				}, 60), client.Ask("forms"));
+				Assert.Equal(4, Results(own));
 			}
+		}
+
+		private static void PublishPack(string served, string file)
+		{
+			File.WriteAllText(Path.Combine(served, "catalog.xml"), "<catalog><subscription id='pack-harbour' title='Harbour Pack' categories='7:Harbour' language='en' updatefreq='24'>"
+				+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' " + file + "/></subscription></catalog>");
+		}
+
+		private static int Results(string page)
+		{
+			return Regex.Matches(page, "/melsatia/e29f1fe6/page\\?").Count;
 		}
 
 		// C16: a crawl of a slow site (a page a second) is cancelled from the status window, the user

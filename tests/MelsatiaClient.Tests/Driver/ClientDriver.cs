@@ -12,7 +12,8 @@ namespace MelsatiaClient.Tests
 	/// program starts, then answers each line of standard input with a line starting "> ":
 	///   menu TEXT   clicks the tray menu item TEXT ("clicked", or "no item")
 	///   click TEXT  clicks the visible button or link TEXT of any window ("clicked", or "no control")
-	///   forms       the visible windows: "Type: texts of its controls", joined by " | "
+	///   forms       the visible windows: "Type: texts of its controls" (a progress bar's as
+	///               "bar VALUE"), joined by " | "
 	/// Before the tray's window is up every answer is "starting".
 	/// </summary>
 	public static class ClientDriver
@@ -116,6 +117,8 @@ namespace MelsatiaClient.Tests
 			{
 				if (child.Visible && child.Text != string.Empty)
 					all.Append(" [").Append(child.Text).Append("]");
+				if (child.Visible && child is ColorProgressBar.ColorProgressBar)
+					all.Append(" [bar ").Append(((ColorProgressBar.ColorProgressBar)child).Value).Append("]");
 				Texts(child, all);
 			}
 		}

@@ -15,6 +15,7 @@ namespace Melsatia.Update.Http
 		private byte[] bytes;
 		private string destination;
 		private Exception error;
+		private long received;
 
 		public HttpDownloadInfo(Uri responseUrl, NameValueCollection headers, byte[] bytes, string destination)
 		{
@@ -27,6 +28,19 @@ namespace Melsatia.Update.Http
 		public HttpDownloadInfo(Exception error)
 		{
 			this.error = error;
+		}
+
+		/// <summary>
+		/// A download still running, with the bytes received so far.
+		/// </summary>
+		public HttpDownloadInfo(long received)
+		{
+			this.received = received;
+		}
+
+		public long Received
+		{
+			get { return received; }
 		}
 
 		public Uri ResponseUrl

@@ -140,6 +140,8 @@ namespace Melsatia.Update.Http
 				total += read;
 				if (fetchInfo.FileSizeLimit != -1 && total > fetchInfo.FileSizeLimit)
 					throw new Exception("FILE_SIZE_EXCEEDED");
+				// The service reads the bytes so far from the request's info until the result replaces it.
+				fetchInfo.FetchData.DownloadInfo = new HttpDownloadInfo(total);
 				fetchInfo.UpdateService.DownloadProgress(fetchInfo);
 			}
 			return total;

@@ -374,6 +374,9 @@ namespace Melsatia.ClientUI
                 Subscribe(ServiceIdInfo.TRAY_STATUS_SERVICE, publishers[i], categories[i]);
             }
             Subscribe(ServiceIdInfo.TRAY_STATUS_SERVICE, ServiceIdInfo.LANG_DOWNLOAD_SERVICE, MessageCategory.Send);
+            // The searchers are rebuilt when a pack is installed or a site crawled.
+            Subscribe(ServiceIdInfo.SUB_BUI_SERVICE, ServiceIdInfo.PACK_UPDATE_SERVICE, MessageCategory.Status);
+            Subscribe(ServiceIdInfo.SUB_BUI_SERVICE, ServiceIdInfo.MYSITE_MANAGER_SERVICE, MessageCategory.Status);
             // The update managers hear the status window's cancel links.
             Subscribe(ServiceIdInfo.PACK_UPDATE_SERVICE, ServiceIdInfo.STATUS_DISPLAY_SERVICE, MessageCategory.Action);
             Subscribe(ServiceIdInfo.SITE_UPDATE_SERVICE, ServiceIdInfo.STATUS_DISPLAY_SERVICE, MessageCategory.Action);

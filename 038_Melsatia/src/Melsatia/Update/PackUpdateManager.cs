@@ -573,7 +573,7 @@ namespace Melsatia.Update
         public override bool Receive(IMessage message)
         {
             MessageImpl cancelUpdateMsg = new MessageImpl("Melsatia.StatusWindow", Convert.ToInt32(UIActionMessageType.CancelUpdate));
-            if (cancelUpdateMsg.Equals(message) && message.State is CancelUpdateMessageState)
+            if (cancelUpdateMsg.Equals(message))
             {
                 this.CancelUpdates();
                 return true;
@@ -591,8 +591,17 @@ namespace Melsatia.Update
         {
         }
 
+        /// <summary>
+        /// The bytes of the running download so far, after those of the packages already fetched,
+        /// go to the status window.
+        /// </summary>
         public void DownloadProgress(IFetchInfo fetchInfo)
         {
+            Melsatia.Update.Http.HttpDownloadInfo received = fetchInfo.FetchData.DownloadInfo as Melsatia.Update.Http.HttpDownloadInfo;
+            if (received != null)
+            {
+                SendProgress(currentPack.bytesAdjusted + received.Received, currentPack.totalPackBytes, currentPack.name);
+            }
         }
 
         public void DownloadCompleted(IFetchInfo fetchInfo)
