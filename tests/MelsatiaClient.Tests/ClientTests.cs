@@ -271,9 +271,9 @@ namespace MelsatiaClient.Tests
 				Assert.Contains("1 web site added", client.AddSite("Cove", url + "index.html"));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The web site Cove has been updated.]"), 60), client.Ask("forms"));
 				string site = "-1^" + new Uri(url + "index.html").GetHashCode() + "^-1";
-				all = client.Get("/searchresult?txtSearch=beach");
+				// the notice shows while the searchers are rebuilt
+				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=beach")) == 4, 10));
 				own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
-				Assert.Equal(4, Results(all));
 				Assert.Equal(4, Results(own));
 				HttpWebRequest css = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/rewrite?type=html&url=" + Uri.EscapeDataString(url + "style.css"));
 				css.AllowAutoRedirect = false;

@@ -247,6 +247,7 @@ namespace Melsatia.Update
                 string images = null;
                 if (summary != null && remote.imageUrls.Count > 0)
                 {
+                    currentPack.bytesAdjusted += remote.packagesize;
                     images = Download(remote, remote.imageUrls, PackageSubPart.DEPENDENCIES, policy, sub.Id);
                 }
                 if (this.cancelRequested)
