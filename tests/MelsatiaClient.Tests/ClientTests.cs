@@ -201,7 +201,7 @@ namespace MelsatiaClient.Tests
 					string forms = client.Ask("forms");
 					return forms.Contains("[Harbour is up to date.]") && forms.Contains("[The web site Harbour has been updated.]");
 				}, 60), client.Ask("forms"));
-				Assert.Equal(1, Results(client.Get("/searchresult?txtSearch=tower")));
+				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=tower")) == 1, 10));
 
 				string package = Path.Combine(client.Root, "pack");
 				Client.Copy(Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], package);
@@ -271,7 +271,7 @@ namespace MelsatiaClient.Tests
 				Assert.Contains("1 web site added", client.AddSite("Cove", url + "index.html"));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The web site Cove has been updated.]"), 60), client.Ask("forms"));
 				string site = "-1^" + new Uri(url + "index.html").GetHashCode() + "^-1";
-				// the notice shows while the searchers are rebuilt
+				// a site's notice shows while the searchers are rebuilt
 				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=beach")) == 4, 10));
 				own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
 				Assert.Equal(4, Results(own));
