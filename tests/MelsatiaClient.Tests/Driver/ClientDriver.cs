@@ -13,7 +13,8 @@ namespace MelsatiaClient.Tests
 	///   menu TEXT   clicks the tray menu item TEXT ("clicked", or "no item")
 	///   click TEXT  clicks the visible button or link TEXT of any window ("clicked", or "no control")
 	///   select TEXT selects the node TEXT of a visible tree view ("selected", or "no node")
-	///   forms       the visible windows: "Type: texts of its controls", joined by " | "
+	///   forms       the visible windows: "Type: texts of its controls" (a progress bar's as
+	///               "bar VALUE"), joined by " | "
 	/// Before the tray's window is up every answer is "starting".
 	/// </summary>
 	public static class ClientDriver
@@ -150,6 +151,8 @@ namespace MelsatiaClient.Tests
 			{
 				if (child.Visible && child.Text != string.Empty)
 					all.Append(" [").Append(child.Text).Append("]");
+				if (child.Visible && child is ColorProgressBar.ColorProgressBar)
+					all.Append(" [bar ").Append(((ColorProgressBar.ColorProgressBar)child).Value).Append("]");
 				Texts(child, all);
 			}
 		}

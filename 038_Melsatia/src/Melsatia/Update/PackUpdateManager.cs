@@ -247,6 +247,7 @@ namespace Melsatia.Update
                 string images = null;
                 if (summary != null && remote.imageUrls.Count > 0)
                 {
+                    currentPack.bytesAdjusted += remote.packagesize;
                     images = Download(remote, remote.imageUrls, PackageSubPart.DEPENDENCIES, policy, sub.Id);
                 }
                 if (this.cancelRequested)
@@ -573,7 +574,7 @@ namespace Melsatia.Update
         public override bool Receive(IMessage message)
         {
             MessageImpl cancelUpdateMsg = new MessageImpl("Melsatia.StatusWindow", Convert.ToInt32(UIActionMessageType.CancelUpdate));
-            if (cancelUpdateMsg.Equals(message) && message.State is CancelUpdateMessageState)
+            if (cancelUpdateMsg.Equals(message))
             {
                 this.CancelUpdates();
                 return true;
@@ -591,8 +592,17 @@ namespace Melsatia.Update
         {
         }
 
+        /// <summary>
+        /// The bytes of the running download so far, after those of the packages already fetched,
+        /// go to the status window.
+        /// </summary>
         public void DownloadProgress(IFetchInfo fetchInfo)
         {
+            Melsatia.Update.Http.HttpDownloadInfo received = fetchInfo.FetchData.DownloadInfo as Melsatia.Update.Http.HttpDownloadInfo;
+            if (received != null)
+            {
+                SendProgress(currentPack.bytesAdjusted + received.Received, currentPack.totalPackBytes, currentPack.name);
+            }
         }
 
         public void DownloadCompleted(IFetchInfo fetchInfo)
