@@ -41,9 +41,9 @@ namespace MelsatiaClient.Tests
 				{
 					// The device program's own ports, in the copy the client installs
 					int port = TestSetup.FreePort();
-					TestSetup.Configure(Path.Combine(client.Root, "install/DeviceInstaller/PocketPCSDK2003/arm/CalroNix/Config.xml"), "serverport", port.ToString(),
+					TestSetup.Configure(Path.Combine(client.Root, "Melsatia/DeviceInstaller/PocketPCSDK2003/arm/CalroNix/Config.xml"), "serverport", port.ToString(),
 						"devicediscoveryport", TestSetup.FreePort(SocketType.Dgram, ProtocolType.Udp).ToString());
-					Assert.True(Client.Until(() => client.Ask("forms").Contains("[Install melsatia]"), 30), client.Ask("forms"));
+					Assert.True(Client.Until(() => client.Ask("forms").Contains("[Install Melsatia on the device]"), 30), client.Ask("forms"));
 
 					client.Get("/installmelsatia");
 					string installed = Path.Combine(device, "Program Files/CalroNix");
@@ -52,11 +52,11 @@ namespace MelsatiaClient.Tests
 					Assert.True(File.Exists(Path.Combine(device, "Windows/Start Menu/Programs/Melsatia.lnk")));
 					Page(port, "/shutdown");
 
-					Assert.True(Client.Until(() => client.Ask("click Un install") == "clicked", 30), client.Ask("forms"));
+					Assert.True(Client.Until(() => client.Ask("click Uninstall") == "clicked", 30), client.Ask("forms"));
 					Assert.True(Client.Until(() => client.Ask("click No") == "clicked", 10));
 					Assert.True(Client.Until(() => !Directory.Exists(installed), 30));
 					Assert.False(File.Exists(Path.Combine(device, "Windows/Start Menu/Programs/Melsatia.lnk")));
-					Assert.True(Client.Until(() => client.Ask("forms").Contains("[Install melsatia]"), 30), client.Ask("forms"));
+					Assert.True(Client.Until(() => client.Ask("forms").Contains("[Install Melsatia on the device]"), 30), client.Ask("forms"));
 				}
 			}
 			finally
@@ -89,12 +89,12 @@ namespace MelsatiaClient.Tests
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Harbour Pack has been updated.]"), 60), client.Ask("forms"));
 
 				XmlDocument config = new XmlDocument();
-				config.Load(Path.Combine(client.Root, "install/Config.xml"));
+				config.Load(Path.Combine(client.Root, "Melsatia/Config.xml"));
 				int discovery = int.Parse(((XmlElement)config.SelectSingleNode("//add[@key='devicediscoveryport']")).GetAttribute("value"));
 				using (DeviceProgram program = new DeviceProgram(discovery, Environment.MachineName, "s3cret"))
 				{
 					Directory.Delete(Path.Combine(program.Card, "MelsatiaStore"), true);
-					File.WriteAllText(Path.Combine(client.Root, "install/keys.txt"), program.Id + "\ns3cret\n");
+					File.WriteAllText(Path.Combine(client.Root, "Melsatia/keys.txt"), program.Id + "\ns3cret\n");
 					program.Start();
 					Assert.True(Client.Until(() => (client.Get("/xml?request=leftmenu") ?? "").Contains("<ID>SD Card</ID>"), 60), client.Get("/xml?request=leftmenu"));
 
