@@ -18,7 +18,7 @@ namespace AutoDiscovery.Tests
             }
         }
 
-        // A1: the daemon answers the client's request with its two ports; the client's setting
+        // The daemon answers the client's request with its two ports; the client's setting
         // points it at this machine instead of the broadcast address.
         [Fact]
         public void DaemonAnswersClientWithItsPorts()

@@ -6,7 +6,7 @@ namespace CryptoService.Tests
 {
     public class CryptoServiceTests
     {
-        // K1: what one side encrypts, the other side decrypts back with the same key and not with another.
+        // What one side encrypts, the other side decrypts back with the same key and not with another.
         [Fact]
         public void EncryptsThenDecryptsWithMatchingKeyOnly()
         {

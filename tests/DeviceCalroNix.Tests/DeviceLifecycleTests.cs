@@ -11,7 +11,7 @@ namespace DeviceCalroNix.Tests
 	[Collection("DeviceCalroNix")]
 	public class DeviceLifecycleTests
 	{
-		// D3 and D7: a card put in reloads the packs, /cleanup answers, /shutdown stops the program, and the
+		// A card put in reloads the packs, /cleanup answers, /shutdown stops the program, and the
 		// usage log is then on a card, renamed for reading.
 		[Fact]
 		public void CardChangeReloadsShutdownStopsAndUsageLogIsLeftForReading()
@@ -37,8 +37,8 @@ namespace DeviceCalroNix.Tests
 			}
 		}
 
-		// D8: DeviceMelsatiaStart starts the device program, makes its shortcuts, and once the program
-		// runs opens its search page in the device's browser (D1: so does a second start of the program).
+		// DeviceMelsatiaStart starts the device program, makes its shortcuts, and once the program
+		// runs opens its search page in the device's browser (so does a second start of the program).
 		[Fact]
 		public void StartProgramStartsServerThenOpensSearchPage()
 		{
@@ -60,7 +60,7 @@ namespace DeviceCalroNix.Tests
 				DeviceFolder.WaitUntil(() => File.Exists(opened));
 				Assert.Equal("http://127.0.0.1:" + device.Port + "/melsatia/e29f1fe6/search", File.ReadAllText(opened).Trim());
 
-				// D1: a second DeviceCalroNix.exe opens the same page and leaves
+				// A second DeviceCalroNix.exe opens the same page and leaves
 				Assert.True(Process.Start(DeviceFolder.Mono(Path.Combine(device.CalroNix, "DeviceCalroNix.exe"), browser)).WaitForExit(20000));
 				DeviceFolder.WaitUntil(() => File.ReadAllLines(opened).Length == 2);
 			}

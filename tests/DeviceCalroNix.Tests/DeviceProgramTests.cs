@@ -25,7 +25,7 @@ namespace DeviceCalroNix.Tests
 			this.device = device;
 		}
 
-		// D2: a search finds the pack's page; the page opens from the pack with the words highlighted.
+		// A search finds the pack's page; the page opens from the pack with the words highlighted.
 		[Fact]
 		public void SearchFindsPageThatOpensHighlighted()
 		{
@@ -45,7 +45,7 @@ namespace DeviceCalroNix.Tests
 			return link.Groups[1].Value;
 		}
 
-		// D2: the pack's browse UI (its topics from browseUI.xml find their pages; without a topic, its
+		// The pack's browse UI (its topics from browseUI.xml find their pages; without a topic, its
 		// entry page), the pack, site and tag lists, the main page.
 		[Fact]
 		public void MobileRoutesAnswerFromTheCard()
@@ -78,7 +78,7 @@ namespace DeviceCalroNix.Tests
 			Assert.Contains("rise twice a day", device.Get(WebUtility.HtmlDecode(link.Groups[1].Value)));
 		}
 
-		// D6: the GPS fix read from the port file is logged on the card with the nearest capital.
+		// The GPS fix read from the port file is logged on the card with the nearest capital.
 		[Fact]
 		public void GpsFixIsLoggedWithNearestCapital()
 		{

@@ -12,7 +12,7 @@ namespace DeviceLink.Tests
 	/// </summary>
 	public class LinkTests
 	{
-		// C17 device half, D4, D5: the device finds the desktop, which takes the device's usage log,
+		// The device half of the link: the device finds the desktop, which takes the device's usage log,
 		// reads its card and subscriptions, adds a pack and syncs it (the files land on the card,
 		// the device's notifications reach the desktop, the device's pages and search find the
 		// pack's page, DeviceMelsatiaStart opens the device's search page), and removes it again

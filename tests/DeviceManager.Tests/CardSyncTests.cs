@@ -24,7 +24,7 @@ namespace DeviceManager.Tests
 			return null;
 		}
 
-		// C17, card half: a card put in a slot becomes a StorageCard; a pack is synced to it through
+		// The card half of the device link: a card put in a slot becomes a StorageCard; a pack is synced to it through
 		// the spooler (pages, merged index, Store.xml) while the status window hears about it; taken
 		// out and put back, ReverseSync gives the desktop its store and subscriptions again; the
 		// pack's removal deletes its files from the card.

@@ -6,7 +6,7 @@ namespace GradientFrame.Tests
 {
     public class GradientFrameTests
     {
-        // G1: on a shown form the frame paints its rounded outline with the gradient from the first
+        // On a shown form the frame paints its rounded outline with the gradient from the first
         // colour (top) to the second (bottom) at 90 degrees; the corners outside the outline stay
         // the control's background.
         [Fact]

@@ -99,7 +99,7 @@ namespace Installer.Tests
             }
         }
 
-        // I1: registry entries (the version the client ships; the client's port and a shutdown token
+        // Registry entries (the version the client ships; the client's port and a shutdown token
         // for the client and the toolbar button), shortcuts, protocol handler, run.txt, the pack
         // unpacked, the toolbar copied.
         [Fact]
@@ -122,7 +122,7 @@ namespace Installer.Tests
             Assert.True(File.Exists(Path.Combine(root, "cfg/Mozilla/Firefox/Profiles/p1/extensions/button@melsatia.com/install.rdf")));
         }
 
-        // I2: a newer version.txt takes the upgrade path.
+        // A newer version.txt takes the upgrade path.
         [Fact]
         public void NewerVersionUpgrades()
         {
@@ -135,7 +135,7 @@ namespace Installer.Tests
             });
         }
 
-        // I3: the client started from the install folder is stopped through /shutdown with the token
+        // The client started from the install folder is stopped through /shutdown with the token
         // the install wrote before its data go (when "keep my data" is unticked in the dialog); keys,
         // the current user's key and shortcuts go.
         [Fact]

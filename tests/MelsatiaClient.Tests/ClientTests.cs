@@ -159,7 +159,7 @@ namespace MelsatiaClient.Tests
 #if !CLIENT_ONLY // Toolbar.Tests compiles this file for Client alone
 	public class ClientTests
 	{
-		// C1, C14: the started client serves its pages, has registered and logged in with the
+		// The started client serves its pages, has registered and logged in with the
 		// update server and fetched its news; /showstatus opens the status window; /shutdown with
 		// the installer's token (and only with it) ends the program.
 		[Fact]
@@ -179,7 +179,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C8, C7, C16: a site added from the library page is crawled by the running client; the status
+		// A site added from the library page is crawled by the running client; the status
 		// window follows the crawl and a tray notice tells when it is done. Its package, as a pack of
 		// the update server with an editor pick added, is then subscribed to: from a slow host the
 		// status window's bar moves and its cancel link stops the download, nothing installed; from the
@@ -308,7 +308,7 @@ namespace MelsatiaClient.Tests
 			return Regex.Matches(page, "/melsatia/e29f1fe6/page\\?").Count;
 		}
 
-		// C16: a crawl of a slow site (a page a second) is cancelled from the status window, the user
+		// A crawl of a slow site (a page a second) is cancelled from the status window, the user
 		// answering that the pages fetched so far need not be kept.
 		[Fact]
 		public void CancelSiteCrawl()
@@ -361,7 +361,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C1, C16: the tray menu's search page (in the browser), status window, about box and sync now
+		// The tray menu's search page (in the browser), status window, about box and sync now
 		// (ActiveSync's program from the registry, with /SYNCNOW), then exit.
 		[Fact]
 		public void TrayMenu()
@@ -386,7 +386,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C12, C9: the preferences page's Browse (/showbrowsefolder) shows the folder window and
+		// The preferences page's Browse (/showbrowsefolder) shows the folder window and
 		// answers with the folder chosen there (and Melsatia's folder in it); a content location with
 		// capitals is kept as given, so the data in it stay found.
 		[Fact]
@@ -417,7 +417,7 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// C6: a pack id the update server does not know gets the not-added reply.
+		// A pack id the update server does not know gets the not-added reply.
 		[Fact]
 		public void UnknownPackIsNotAdded()
 		{

@@ -24,7 +24,7 @@ namespace PackageStore.Tests
             return dir;
         }
 
-        // P1: a store written with addFile reopens with ACCESS.READ (type taken from its header) and
+        // A store written with addFile reopens with ACCESS.READ (type taken from its header) and
         // gives back the same ids and bytes, raw and GZip-compressed.
         [Theory]
         [InlineData(Store.PACKAGETYPE.Raw, Store.COMPRESSIONTYPE.None)]

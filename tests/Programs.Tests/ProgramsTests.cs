@@ -32,7 +32,7 @@ namespace Programs.Tests
             }
         }
 
-        // L1: ClientLauncher starts the MelsatiaClient.exe beside it, in its folder, with its arguments.
+        // ClientLauncher starts the MelsatiaClient.exe beside it, in its folder, with its arguments.
         [Fact]
         public void LauncherStartsClientWithArguments()
         {
@@ -49,7 +49,7 @@ namespace Programs.Tests
             Directory.Delete(dir, true);
         }
 
-        // U1: run in the install folder, Uninstall makes the Start menu (under Mono: a Melsatia folder
+        // Run in the install folder, Uninstall makes the Start menu (under Mono: a Melsatia folder
         // beside it), startup, install-folder and desktop shortcuts.
         [Fact]
         public void UninstallMakesShortcuts()
@@ -70,7 +70,7 @@ namespace Programs.Tests
             Directory.Delete(dir, true);
         }
 
-        // B1: the Favorites tree (in the profile under HOME) comes out as bookmark HTML: subfolders as
+        // The Favorites tree (in the profile under HOME) comes out as bookmark HTML: subfolders as
         // headed lists, .url files as links, other files and javascript: links left out.
         [Fact]
         public void BookmarkReaderPrintsFavorites()

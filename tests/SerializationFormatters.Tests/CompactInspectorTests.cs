@@ -16,7 +16,7 @@ namespace SerializationFormatters.Tests
             public int Count { get { return count; } }
         }
 
-        // S1: InspectClass takes the fields of a class and its parents, SummonClass puts them back
+        // InspectClass takes the fields of a class and its parents, SummonClass puts them back
         // into another object; fields marked NotSerializable are left out both ways.
         [Fact]
         public void InspectThenSummonRestoresFields()

@@ -12,7 +12,7 @@ using Tests.Shared;
 using ToolbarHost;
 using Xunit;
 
-// T1: the toolbar button, with the example doing Internet Explorer's part, and the client running as a
+// The toolbar button, with the example doing Internet Explorer's part, and the client running as a
 // user runs it (MelsatiaClient.Tests' Client); the button finds the client's port in the registry, where
 // Install.exe, run in the client's install folder as setup runs it, put it. The page has Chinese text.
 public class ToolbarTests : IDisposable
