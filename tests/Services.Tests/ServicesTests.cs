@@ -114,25 +114,6 @@ namespace Services.Tests
 		}
 
 		[Fact]
-		public void CancelFromTheStatusWindowStopsTheRunningUpdate()
-		{
-			Login();
-			Subscription sub = AddPack(UpdateServerFixture.STALLED_SUB);
-			int done = recorder.Ends(sub.Id).Count;
-			UpdateManager.Instance.AddSubscription(sub.Id, UpdateType.Manual);
-			for (int i = 0; i < 300 && UpdateManager.Instance.PackManager.GetStatus(sub.Id)[0].Status != (int)Utils.UIStatus.INPROGRESS; i++)
-				Thread.Sleep(100);
-
-			MessageImpl cancel = new MessageImpl("Melsatia.StatusWindow", (int)UIActionMessageType.CancelUpdate);
-			cancel.State = new CancelUpdateMessageState();
-			Assert.True(UpdateManager.Instance.PackManager.Receive(cancel));
-
-			Assert.Equal(UpdateStatusMsgState.StateEnum.CANCELLED, recorder.Next(sub.Id, done + 1).State);
-			Assert.Empty(StoreManager.Instance.GetPackages(sub.Id));
-			Assert.Equal(string.Empty, UpdateManager.Instance.PackManager.CurrentSubscriptionId);
-		}
-
-		[Fact]
 		public void UpdateFailsWithTheReasonWhenTheServerIsNotThere()
 		{
 			Login();

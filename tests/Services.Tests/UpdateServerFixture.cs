@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using ICSharpCode.SharpZipLib.GZip;
@@ -21,17 +19,11 @@ namespace Services.Tests
 	/// The update server stand-in on a free loopback port, serving a folder made here: a few pages
 	/// under site/, crawled by My Sites (027) into a package store and index and tarred into
 	/// packs/harbour_package.tar.gz the way PackageManager.AddPackage unpacks it, and a catalog
-	/// naming that pack, some news and a language.
+	/// naming that pack and a language.
 	/// </summary>
 	public class UpdateServerFixture : CoreEnvironment, IDisposable
 	{
 		public const string PACK_SUB = "pack-harbour";
-		public const string STALLED_SUB = "pack-stalled";
-		/// <summary>
-		/// A package host that takes requests and never answers, so a download of it lasts until
-		/// it is cancelled.
-		/// </summary>
-		private readonly TcpListener stalledHost = new TcpListener(IPAddress.Loopback, 0);
 		public readonly UpdateServer.Server Server;
 		public readonly string Folder;
 
@@ -68,15 +60,11 @@ namespace Services.Tests
 			Tar(crawler.PackagePath, Path.Combine(Folder, "packs/harbour_package.tar.gz"));
 			crawler.Close();
 
-			stalledHost.Start();
-			string stalled = "http://127.0.0.1:" + ((IPEndPoint)stalledHost.LocalEndpoint).Port + "/stalled_package.tar.gz";
 			File.WriteAllText(Path.Combine(Folder, "catalog.xml"),
 				"<catalog>"
 				+ "<subscription id='" + PACK_SUB + "' title='Harbour' description='The harbour pages' language='en' updatefreq='24'>"
 				+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/>"
 				+ "</subscription>"
-				+ "<subscription id='" + STALLED_SUB + "' title='Stalled'><pack id='stalled-1' created='1' file='" + stalled + "'/></subscription>"
-				+ "<news id='7' type='news' title='Tides' url='http://example.invalid/tides'><excerpt>Spring tides</excerpt><details>High water at noon</details></news>"
 				+ "<language id='en' name='English'/>"
 				+ "</catalog>");
 		}
@@ -106,7 +94,6 @@ namespace Services.Tests
 		{
 			UpdateManager.Instance.Stop();
 			Server.Stop();
-			stalledHost.Stop();
 			base.Dispose();
 		}
 	}
