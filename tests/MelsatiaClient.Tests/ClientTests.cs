@@ -21,7 +21,7 @@ namespace MelsatiaClient.Tests
 		public readonly string Root = Path.Combine(Path.GetTempPath(), "mcl-" + Guid.NewGuid().ToString("N"));
 		public readonly int Port = TestSetup.FreePort();
 		public readonly UpdateServer.Server Server;
-		private readonly Process driver;
+		private Process driver;
 		private readonly System.Collections.Concurrent.BlockingCollection<string> answers = new System.Collections.Concurrent.BlockingCollection<string>();
 
 		public Client()
@@ -48,8 +48,13 @@ namespace MelsatiaClient.Tests
 			RegistryValues(@"LocalMachine/software/melsatiainstall", "<value name=\"Token\" type=\"string\">" + TOKEN + "</value>"
 				+ "<value name=\"Port\" type=\"string\">" + Port + "</value><value name=\"BuildTracker\" type=\"string\">1234567</value>");
 			RegistryValues(@"LocalMachine/software/microsoft/windows/currentversion/app paths/wcesmgr.exe", "<value name=\"\" type=\"string\">" + sync + "</value>");
+			Start();
+		}
 
-			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(install, "ClientDriver.exe") + "\" en-GB DONT_OPEN_HOME_PAGE");
+		/// <summary>Starts the client (again, once it has exited) over the same folders.</summary>
+		public void Start()
+		{
+			ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "install/ClientDriver.exe") + "\" en-GB DONT_OPEN_HOME_PAGE");
 			start.UseShellExecute = false;
 			start.RedirectStandardInput = true;
 			start.RedirectStandardOutput = true;
@@ -199,7 +204,6 @@ namespace MelsatiaClient.Tests
 				string package = Path.Combine(client.Root, "pack");
 				Client.Copy(Directory.GetDirectories(Path.Combine(client.Root, "data/Melsatia/Packages"))[0], package);
 				EditorPicks.Add(Path.Combine(package, "Index"), "beacon", "Beacon Pick");
-				File.WriteAllText(Path.Combine(client.Root, "install/defaultPacks.txt"), "7\n");
 				string served = client.Server.Folder;
 				Directory.CreateDirectory(Path.Combine(served, "packs"));
 				Process.Start("tar", "-czf " + Path.Combine(served, "packs/harbour_package.tar.gz") + " -C " + package + " PackageStore Index").WaitForExit();
@@ -278,6 +282,52 @@ namespace MelsatiaClient.Tests
 				Assert.Equal("clicked", client.Ask("menu Exit"));
 				Assert.True(client.Exited);
 				Assert.Null(client.Get("/showstatus"));
+			}
+		}
+
+		// C11: /preferences offers the update server's second language; choosing it downloads its
+		// pack, the pages then come from the pack and a tray notice tells it was downloaded.
+		[Fact]
+		public void LanguagePack()
+		{
+			using (Client client = new Client())
+			{
+				// The pack: the English pages with a French about page (no UI strings: those are
+				// loaded at the client's start)
+				string french = Path.Combine(client.Root, "lang/fr-FR");
+				Client.Copy(Path.Combine(client.Root, "install/LanguageResources/en-GB"), french);
+				File.Delete(Path.Combine(french, "Globalization.resources.dll"));
+				File.WriteAllText(Path.Combine(french, "about_melsatia.html"), "<h2>A propos de Melsatia</h2>");
+				Process.Start("tar", "-czf " + Path.Combine(client.Server.Folder, "fr-FR.tar.gz") + " -C " + Path.Combine(client.Root, "lang") + " fr-FR").WaitForExit();
+				File.WriteAllText(Path.Combine(client.Server.Folder, "catalog.xml"), "<catalog><language id='en-GB' name='English'/><language id='fr-FR' name='French' pack='fr-FR.tar.gz'/></catalog>");
+
+				Assert.True(Client.Until(() => (client.Get("/settings?request=get") ?? "").Contains("<LanguageList>English;French</LanguageList>"), 30));
+				using (WebClient web = new WebClient())
+				{
+					web.Headers[HttpRequestHeader.Referer] = "http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/preferences";
+					web.DownloadString("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/settings?request=set&XMLData="
+						+ Uri.EscapeDataString("<XmlData><Response><CurrentLanguage>French</CurrentLanguage></Response></XmlData>"));
+				}
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The French language pack has been downloaded.]"), 60), client.Ask("forms"));
+				Assert.Contains("A propos de Melsatia", client.Get("/about"));
+			}
+		}
+
+		// C15: a search is logged and, at the next start of the client, uploaded to the update server.
+		[Fact]
+		public void UsageLogUploadedAtNextStart()
+		{
+			using (Client client = new Client())
+			{
+				string log = Path.Combine(client.Server.LogFolder, Environment.UserName + ".log");
+				Assert.True(Client.Until(() => (client.Get("/news") ?? "").Contains("Tides"), 30));
+				client.Get("/eula?eulasigned=1");
+				client.Get("/searchresult?txtSearch=lighthouse");
+				client.Get("/shutdown?token=" + Client.TOKEN);
+				Assert.True(client.Exited);
+				Assert.False(File.Exists(log) && File.ReadAllText(log).Contains("lighthouse"));
+				client.Start();
+				Assert.True(Client.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("lighthouse"), 60));
 			}
 		}
 	}

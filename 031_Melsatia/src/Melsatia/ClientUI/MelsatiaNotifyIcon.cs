@@ -341,6 +341,7 @@ namespace Melsatia.ClientUI
             MiscTrackerEventService.Instance.RegisterService();
             ServiceManager.Updates.Start();
             UsageMonitor.Instance.Initialize();
+            UsageMonitor.Instance.SetLogFilePath(StoreManager.Instance.GetLocalStore().ProfilePath);
             Melsatia.MySites.MySitesManager.RegisterService();
             SubscriptionBUI.Instance.RegisterService();
             Melsatia.WebServer.Requests.Handler.LanguageResourceManagerRH.Instance.RegisterService();
@@ -378,6 +379,13 @@ namespace Melsatia.ClientUI
             Subscribe(ServiceIdInfo.PACK_UPDATE_SERVICE, ServiceIdInfo.STATUS_DISPLAY_SERVICE, MessageCategory.Action);
             Subscribe(ServiceIdInfo.SITE_UPDATE_SERVICE, ServiceIdInfo.STATUS_DISPLAY_SERVICE, MessageCategory.Action);
 
+            // The usage log goes up to the update server every hour (and after each login).
+            TaskScheduler logScheduler = new TaskScheduler();
+            BackgroundWorker logWorker = new BackgroundWorker();
+            logWorker.DoWork += new DoWorkEventHandler(logScheduler.StartScheduler);
+            logWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(logScheduler.OnScheduledInvoke);
+            logWorker.RunWorkerAsync(new object[] { this, new SchedulerEventDelegate(TransferLogs), 60 * 60 * 1000 });
+
             notifyIcon.Visible = true;
 
             if (openHomePage)
@@ -395,6 +403,13 @@ namespace Melsatia.ClientUI
         private void OnLoginDone()
         {
             ServerMessageList serverMessages = ServerMessageList.Instance;
+            TransferLogs();
+        }
+
+        private void TransferLogs()
+        {
+            SafeThread transfer = new SafeThread("TransferLogsThread", new System.Threading.WaitCallback(Melsatia.Update.UpdateManager.Instance.TransferLogs));
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(transfer.WrapPoolThread));
         }
 
         private void InitializeComponent()

@@ -17,7 +17,7 @@ namespace Melsatia.Installer
 	public class UpgradeManager
 	{
 		private static readonly ILog LOG = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-		private const string LANGUAGES_FILE = "Languages.txt";
+		public const string LANGUAGES_FILE = "Languages.txt";
 
 		private bool m_u3;
 

@@ -9,7 +9,7 @@ namespace Melsatia.Utilities
 {
 	/// <summary>
 	/// The languages Melsatia's pages come in, from SupportedLanguages.xml (one Language element per
-	/// language: LanguageCountryCode, LanguageName, English).
+	/// language: LanguageCountryCode, LanguageName, English) and the update server's Languages.txt.
 	/// </summary>
 	public class LanguageList
 	{
@@ -52,6 +52,14 @@ namespace Melsatia.Utilities
 			{
 				languages.Clear();
 			}
+			// then the others the update server offers (UpgradeManager.GetLanguagesFile: "code<tab>name" lines)
+			string offered = Path.Combine(Path.Combine(DataPath.Instance.GetDataPath(), "Melsatia"), Melsatia.Installer.UpgradeManager.LANGUAGES_FILE);
+			foreach (string line in File.Exists(offered) ? File.ReadAllLines(offered) : new string[0])
+			{
+				string[] language = line.Split('\t');
+				if (language.Length == 2 && getNameFromCultureInfo(languages, language[0]) == null)
+					languages.Add(new DictionaryEntry(language[0].Trim(), language[1].Trim()));
+			}
 			if (languages.Count == 0)
 				languages.Add(new DictionaryEntry(LanguageConstants.DEFUALT_LANGCOUNTRYCODE, "English"));
 			return languages;
@@ -63,12 +71,17 @@ namespace Melsatia.Utilities
 		/// </summary>
 		public static string getNameFromCultureInfo(string cultureInfo)
 		{
-			foreach (DictionaryEntry language in Read())
+			return getNameFromCultureInfo(Read(), cultureInfo) ?? cultureInfo;
+		}
+
+		private static string getNameFromCultureInfo(ArrayList languages, string cultureInfo)
+		{
+			foreach (DictionaryEntry language in languages)
 			{
 				if (string.Equals((string)language.Key, cultureInfo, StringComparison.OrdinalIgnoreCase))
 					return (string)language.Value;
 			}
-			return cultureInfo;
+			return null;
 		}
 
 		/// <summary>

@@ -163,7 +163,10 @@ namespace Melsatia.WebServer.Requests.Handler
                                 LanguageResourceFetchers.Remove(temp);
                                 LanguageResourceFetchers.Add(temp);
                                 if (LanguageSetting.LanguageOptions.UpdateDatabase(LanguageCultureInfo))
+                                {
+                                    LanguageSetting.LanguageOptions.refreshResource();
                                     SendMessage(LanguageCultureInfo, true);
+                                }
                                 else
                                     SendMessage(LanguageCultureInfo, false);
                                 return;
@@ -228,7 +231,10 @@ namespace Melsatia.WebServer.Requests.Handler
                     {
                         if (temp.DownloadSuccessful)
                         {
-                            LanguageSetting.LanguageOptions.UpdateDatabase(temp.DownloadLanguageCulture);                        
+                            // The pages come from the new language's folder from now on (its UI
+                            // strings from the next start: Globalization.resources is loaded once)
+                            if (LanguageSetting.LanguageOptions.UpdateDatabase(temp.DownloadLanguageCulture))
+                                LanguageSetting.LanguageOptions.refreshResource();
                             break;
                         }
                         i--;                                                
