@@ -301,6 +301,8 @@ namespace MelsatiaClient.Tests
 				Process.Start("tar", "-czf " + Path.Combine(client.Server.Folder, "fr-FR.tar.gz") + " -C " + Path.Combine(client.Root, "lang") + " fr-FR").WaitForExit();
 				File.WriteAllText(Path.Combine(client.Server.Folder, "catalog.xml"), "<catalog><language id='en-GB' name='English'/><language id='fr-FR' name='French' pack='fr-FR.tar.gz'/></catalog>");
 
+				// The licence accepted as its page sends it, alerts kept on (off, the tray shows no notices)
+				client.Get("/eula?eulasigned=1&showalert=on");
 				Assert.True(Client.Until(() => (client.Get("/settings?request=get") ?? "").Contains("<LanguageList>English;French</LanguageList>"), 30));
 				using (WebClient web = new WebClient())
 				{
