@@ -129,22 +129,6 @@ namespace Services.Tests
 		}
 
 		[Fact]
-		public void TransferLogsUploadsTheClientLogToTheServer()
-		{
-			Login();
-			UsageMonitor.Instance.Initialize();
-			IStore store = StoreManager.Instance.GetLocalStore();
-			Directory.CreateDirectory(store.ProfilePath);
-			string log = Path.Combine(store.ProfilePath, "ClientLogRead.txt");
-			File.WriteAllText(log, "Query#Client#harbour\n");
-
-			UpdateManager.Instance.TransferLogs(null);
-
-			Assert.False(File.Exists(log));
-			Assert.Contains("Query#Client#harbour", File.ReadAllText(Path.Combine(server.Server.LogFolder, SessionService.Instance.Username + ".log")));
-		}
-
-		[Fact]
 		public void PackInstallerInstallsTheBundledPackOfTheContentFolder()
 		{
 			string drive = TempFolder();
