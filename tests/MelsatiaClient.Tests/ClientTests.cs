@@ -351,7 +351,8 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// Deleting a pack from a memory card answers with its kind and "deleted".
+		// Deleting a pack from a memory card answers with its kind and "deleted"; so does deleting a
+		// site added to the card, which gave the card its store, under the id the left menu now gives.
 		[Fact]
 		public void DeletingFromACardNamesTheKind()
 		{
@@ -359,9 +360,20 @@ namespace MelsatiaClient.Tests
 			{
 				Directory.CreateDirectory(Path.Combine(client.Root, "cards/slot"));
 				string card = null;
-				Assert.True(Client.Until(() => (card = Regex.Match(client.Get("/xml?request=leftmenu") ?? "", "<ID>([^<]*slot[^<]*)</ID>").Groups[1].Value) != "", 30));
+				Func<bool> listed = () => (card = Regex.Match(client.Get("/xml?request=leftmenu") ?? "", "slot[^<]*</Name><ID>([^<]*)</ID>").Groups[1].Value) != "";
+				Assert.True(Client.Until(listed, 30));
 				Assert.Contains("1 web pack deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><Response>"
 					+ "<Subscriptions><Subscription><Subscription-id>harbour-pack</Subscription-id><Name>Harbour</Name></Subscription></Subscriptions></Response></XmlData>"));
+
+				string url = "http://127.0.0.1:1/cove.html", site = "<Favorites><Favorite><ID>-1^" + new Uri(url).GetHashCode() + "^-1</ID><SiteName>Cove</SiteName><DisplayUrl>"
+					+ Uri.EscapeDataString(url) + "</DisplayUrl></Favorite></Favorites>";
+				Assert.Contains("1 web site added", client.AddSite("Cove", url));
+				Assert.DoesNotContain("No device", client.Post("/savemysubs?request=add", "XMLData=<XmlData><StoreID>" + card + "</StoreID><CardName>"
+					+ Uri.EscapeDataString(card) + "</CardName><Response>" + site + "</Response></XmlData>"));
+				Assert.True(File.Exists(Path.Combine(client.Root, "cards/slot/MelsatiaStore/Store.xml")));
+				Assert.True(listed());
+				Assert.Contains("1 web site deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><CardName>"
+					+ Uri.EscapeDataString(card) + "</CardName><Response>" + site + "</Response></XmlData>"));
 			}
 		}
 

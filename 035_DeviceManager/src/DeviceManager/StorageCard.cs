@@ -598,8 +598,9 @@ namespace DeviceManager {
                 cinf = new CardInfo[1];
                 cinf[0] = GetCardInfo(null);
             }
-            // Sizes are refreshed on every call, but the rest of the cached CardInfo is kept from
-            // the first call.
+            // Sizes and the store id (the card's path until its first content makes its store) are
+            // refreshed on every call; the rest of the cached CardInfo is kept from the first call.
+            cinf[0].storeid = storeId;
             cinf[0].librarysize = Melsatia.Utilities.Utils.GetFolderSize(Path.Combine(driveName, DeviceConstants.MELSATIA_ROOT_FOLDER));
             cinf[0].freeSpace = Melsatia.Utilities.Utils.GetFreeStorage(driveName);    
             return cinf;
