@@ -3,8 +3,6 @@ using System.Collections;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Searcher = AccessLucene.Searcher;
-using Lucene.Net.Search;
 using Melsatia.Settings;
 using Melsatia.SessionManager;
 using Melsatia.Store;
@@ -15,7 +13,6 @@ using Melsatia.Utilities;
 using Melsatia.XMLStore;
 using Melsatia.Tests;
 using SylaRio;
-using ServerMsg = WrapperServices.ServerMsg;
 using Tests.Shared;
 using Xunit;
 
