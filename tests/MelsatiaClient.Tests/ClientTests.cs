@@ -190,9 +190,7 @@ namespace MelsatiaClient.Tests
 		// status window's bar moves and its cancel link stops the download, nothing installed; from the
 		// server it is downloaded and installed, with the same notices, found at once in all content and
 		// in its own search, and a second check finds nothing new; the news popup (UpdateTray) of a
-		// default pack's category shows the pick. A site of four pages with an image, a stylesheet and a
-		// broken link, crawled after that, is found at once too, its stylesheet is served offline, and
-		// crawled again after an edit it still finds every page.
+		// default pack's category shows the pick.
 		[Fact]
 		public void MySiteAndPackUpdates()
 		{
@@ -263,8 +261,19 @@ namespace MelsatiaClient.Tests
 				client.Get(update);
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("No updates are available for Harbour Pack."), 30), client.Ask("forms"));
 				Assert.True(Client.Until(() => Regex.IsMatch(client.Ask("forms"), @"UpdateTray:[^|]*\[Harbour Pack\][^|]*\[Beacon Pick\]"), 30), client.Ask("forms"));
+			}
+		}
 
-				string cove = Path.Combine(served, "cove"), url = client.Server.ServiceUrl.Replace("/service", "/files/cove/");
+		// A site of four pages with an image, a stylesheet and a broken link is crawled and found at
+		// once, in all content and in its own search; its stylesheet is served offline; crawled again
+		// after an edit, it still finds every page.
+		[Fact]
+		public void MySiteWithAStylesheetCrawledAgain()
+		{
+			using (Client client = new Client())
+			{
+				client.Get("/eula?eulasigned=1&showalert=on");
+				string served = client.Server.Folder, cove = Path.Combine(served, "cove"), url = client.Server.ServiceUrl.Replace("/service", "/files/cove/");
 				Directory.CreateDirectory(cove);
 				File.WriteAllText(Path.Combine(cove, "index.html"), "<html><head><title>Cove</title><link rel=\"stylesheet\" href=\"style.css\"></head><body><p>Shingle beach.</p>"
 					+ "<img src=\"gull.png\"><a href=\"b.html\">B</a> <a href=\"c.html\">C</a> <a href=\"d.html\">D</a> <a href=\"gone.html\">Gone</a></body></html>");
@@ -277,7 +286,7 @@ namespace MelsatiaClient.Tests
 				string site = "-1^" + new Uri(url + "index.html").GetHashCode() + "^-1";
 				// a site's notice shows while the searchers are rebuilt
 				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=beach")) == 4, 10));
-				own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
+				string own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
 				Assert.Equal(4, Results(own));
 				HttpWebRequest css = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/rewrite?type=html&url=" + Uri.EscapeDataString(url + "style.css"));
 				css.AllowAutoRedirect = false;

@@ -18,12 +18,11 @@ namespace Services.Tests
 	/// <summary>
 	/// The update server stand-in on a free loopback port, serving a folder made here: a few pages
 	/// under site/, crawled by My Sites (027) into a package store and index and tarred into
-	/// packs/harbour_package.tar.gz the way PackageManager.AddPackage unpacks it, and a catalog
-	/// naming that pack and a language.
+	/// packs/harbour_package.tar.gz the way PackageManager.AddPackage unpacks it, and an empty catalog
+	/// (the stand-in reads it on every request).
 	/// </summary>
 	public class UpdateServerFixture : CoreEnvironment, IDisposable
 	{
-		public const string PACK_SUB = "pack-harbour";
 		public readonly UpdateServer.Server Server;
 		public readonly string Folder;
 
@@ -60,13 +59,7 @@ namespace Services.Tests
 			Tar(crawler.PackagePath, Path.Combine(Folder, "packs/harbour_package.tar.gz"));
 			crawler.Close();
 
-			File.WriteAllText(Path.Combine(Folder, "catalog.xml"),
-				"<catalog>"
-				+ "<subscription id='" + PACK_SUB + "' title='Harbour' description='The harbour pages' language='en' updatefreq='24'>"
-				+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' file='packs/harbour_package.tar.gz'/>"
-				+ "</subscription>"
-				+ "<language id='en' name='English'/>"
-				+ "</catalog>");
+			File.WriteAllText(Path.Combine(Folder, "catalog.xml"), "<catalog/>");
 		}
 
 		/// <summary>
