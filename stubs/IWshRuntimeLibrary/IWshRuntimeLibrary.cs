@@ -1,7 +1,11 @@
 // Stand-in for the Windows Script Host shell object (IWshRuntimeLibrary: WshShell and IWshShortcut),
-// which does not exist off Windows. A shortcut is saved as a small text file at its own path that
-// records its target, arguments, working folder and icon, one "Name=value" line each.
+// which does not exist off Windows. A shortcut is saved at its own path as an executable shell script
+// that starts its target as the Windows shell starts a shortcut's: from its working folder, with its
+// arguments, a .exe under Mono. Its target, arguments, working folder and icon stand in it as comments,
+// one "# Name=value" line each.
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace IWshRuntimeLibrary
 {
@@ -36,11 +40,23 @@ namespace IWshRuntimeLibrary
         public string WorkingDirectory { get; set; }
         public string IconLocation { get; set; }
 
+        [DllImport("libc", SetLastError = true)]
+        private static extern int chmod(string path, int mode);
+
         public void Save()
         {
-            File.WriteAllLines(path, new[] {
-                "TargetPath=" + TargetPath, "Arguments=" + Arguments,
-                "WorkingDirectory=" + WorkingDirectory, "IconLocation=" + IconLocation });
+            File.WriteAllLines(path, new[] { "#!/bin/sh",
+                "# TargetPath=" + TargetPath, "# Arguments=" + Arguments,
+                "# WorkingDirectory=" + WorkingDirectory, "# IconLocation=" + IconLocation,
+                (string.IsNullOrEmpty(WorkingDirectory) ? "" : "cd " + Quoted(WorkingDirectory) + " && ") + "exec "
+                    + (TargetPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? "mono " : "") + Quoted(TargetPath) + " " + Arguments });
+            if (chmod(path, Convert.ToInt32("755", 8)) != 0)
+                throw new IOException("The shortcut " + path + " cannot be made executable (error " + Marshal.GetLastWin32Error() + ")");
+        }
+
+        private static string Quoted(string text)
+        {
+            return "'" + text.Replace("'", "'\\''") + "'";
         }
     }
 }

@@ -136,7 +136,7 @@ namespace MelsatiaClient.Tests
 			return true;
 		}
 
-		private void RegistryValues(string key, string values)
+		internal void RegistryValues(string key, string values)
 		{
 			string folder = Path.Combine(Path.Combine(Root, "registry"), key);
 			Directory.CreateDirectory(folder);
@@ -430,6 +430,27 @@ namespace MelsatiaClient.Tests
 				}
 				Assert.Contains("<ContentLocations>" + shelf + "?2.0 KB</ContentLocations><CurrentContentLocation>" + shelf + "</CurrentContentLocation>",
 					client.Get("/settings?request=get"));
+			}
+		}
+
+		// With Melsatia installed in the user's home folder, the folder window's choice of that folder
+		// is refused with a notice, and the route answers with the folder kept (the data folder).
+		[Fact]
+		public void ProgramFolderIsRefused()
+		{
+			using (Client client = new Client())
+			{
+				client.RegistryValues("LocalMachine/software/melsatiainstall", "<value name=\"TargetDir\" type=\"string\">" + Path.Combine(client.Root, "home/melsatia") + "</value>");
+				string answer = null;
+				Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
+				browse.Start();
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
+				Assert.Equal("selected", client.Ask("select Personal"));
+				Assert.Equal("clicked", client.Ask("click OK"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("MessageBoxForm: [OK]"), 10), client.Ask("forms"));
+				Assert.Equal("clicked", client.Ask("click OK"));
+				Assert.True(browse.Join(20000));
+				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "data/Melsatia") + "</FolderName>", answer);
 			}
 		}
 

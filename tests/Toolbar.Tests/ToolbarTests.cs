@@ -19,6 +19,7 @@ public class ToolbarTests : IDisposable
 {
     readonly List<string> boxes = new List<string>();
     readonly ManualResetEventSlim boxShown = new ManualResetEventSlim();
+    int answer = 2; // Cancel
     readonly WebBrowserClass browser = new WebBrowserClass();
     readonly Client client = new Client();
     readonly string url;
@@ -41,7 +42,7 @@ public class ToolbarTests : IDisposable
         {
             lock (boxes) boxes.Add(type + ":" + text);
             boxShown.Set();
-            return 2; // Cancel
+            return answer;
         });
         File.WriteAllText(Path.Combine(client.Root, "served/site/cn.html"), "<html><head><meta http-equiv=\"Content-Type\" content=\"text/html; charset=utf-8\">"
             + "<title>Harbour</title></head><body><p>Lighthouse notes: 灯塔，港口的守望者。</p><a href=\"b.html\">Beacon</a></body></html>");
@@ -53,6 +54,8 @@ public class ToolbarTests : IDisposable
     {
         client.Dispose();
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\MelsatiaInstall", false);
+        Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", null);
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", null);
     }
 
     // The capture choice stores the page as a site of My Sites, which the client then finds and opens;
@@ -78,16 +81,23 @@ public class ToolbarTests : IDisposable
         Assert.Contains("灯塔，港口的守望者。", page);
     }
 
+    // With the client stopped the button offers to start it; OK starts it through the startup shortcut
+    // Install.exe made in the install folder, with the client's data and machine registry.
     [Fact]
     public void WithoutTheClientTheButtonOffersToStartIt()
     {
         client.Get("/shutdown?token=" + Client.TOKEN);
         Assert.True(client.Exited);
+        answer = 1; // OK
+        Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", Path.Combine(client.Root, "data"));
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(client.Root, "registry"));
 
         Program.Click(browser);
 
         Assert.True(boxShown.Wait(TimeSpan.FromSeconds(10)));
         lock (boxes)
             Assert.Equal("1:Melsatia is presently not running on your machine, click OK to start melsatia.", Assert.Single(boxes));
+        Assert.True(Client.Until(() => client.Get("/jsping") != null, 60));
+        client.Get("/shutdown?token=" + Client.TOKEN);
     }
 }
