@@ -87,13 +87,14 @@ namespace DeviceCalroNix.Tests
 			Assert.Contains("Paris", File.ReadAllText(log));
 		}
 
-		// Error paths: a chunk the pack lacks, an unknown route, a file path leaving the web root.
+		// Error paths: a chunk the pack lacks, an unknown route, a file path leaving the web root, an empty search.
 		[Fact]
 		public void BadRequestsGetErrorPages()
 		{
 			Assert.Contains("could not be found", device.Get("/page?name=501&chunkid=999999&searcherid=news-77"));
 			Assert.Contains("Invalid request", device.Get("/nosuchroute"));
 			Assert.Contains("Cannot proceed", device.Get("/html?filePath=../Config.xml"));
+			Assert.Contains("Nothing to search in.", device.Get("/searchresult?main=1&txtSearch="));
 		}
 	}
 }

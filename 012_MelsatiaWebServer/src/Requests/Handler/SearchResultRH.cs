@@ -98,6 +98,7 @@ namespace Melsatia.WebServer.Requests.Handler
 					    MelsatiaErrorRH err = new MelsatiaErrorRH();
 						sr = new SearchResult();
 						sr.HtmlResult = new StringBuilder(err.GetErrorPage(1, rm.GetString("noSearch", Resource.Instance.CurrentCulture)));
+						sr.ContentType = Connection.HTMLCONTENTTYPE;
 						return true;
 					}
 					SubscriptionBUI subscriptionBUI = SubscriptionBUI.Instance;
