@@ -351,8 +351,9 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// Deleting a pack from a memory card answers with its kind and "deleted"; so does deleting a
-		// site added to the card, which gave the card its store, under the id the left menu now gives.
+		// Deleting a pack from a memory card answers with its kind and "deleted"; a crawled site added
+		// to the card gives the card its store and is copied onto it at once, and deleting it under the
+		// id the left menu now gives answers so too and takes it off the card.
 		[Fact]
 		public void DeletingFromACardNamesTheKind()
 		{
@@ -365,15 +366,19 @@ namespace MelsatiaClient.Tests
 				Assert.Contains("1 web pack deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><Response>"
 					+ "<Subscriptions><Subscription><Subscription-id>harbour-pack</Subscription-id><Name>Harbour</Name></Subscription></Subscriptions></Response></XmlData>"));
 
-				string url = "http://127.0.0.1:1/cove.html", site = "<Favorites><Favorite><ID>-1^" + new Uri(url).GetHashCode() + "^-1</ID><SiteName>Cove</SiteName><DisplayUrl>"
+				string url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html"), site = "<Favorites><Favorite><ID>-1^" + new Uri(url).GetHashCode() + "^-1</ID><SiteName>Cove</SiteName><DisplayUrl>"
 					+ Uri.EscapeDataString(url) + "</DisplayUrl></Favorite></Favorites>";
+				client.Get("/showstatus");
 				Assert.Contains("1 web site added", client.AddSite("Cove", url));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Cove is up to date.]"), 60), client.Ask("forms"));
 				Assert.DoesNotContain("No device", client.Post("/savemysubs?request=add", "XMLData=<XmlData><StoreID>" + card + "</StoreID><CardName>"
 					+ Uri.EscapeDataString(card) + "</CardName><Response>" + site + "</Response></XmlData>"));
-				Assert.True(File.Exists(Path.Combine(client.Root, "cards/slot/MelsatiaStore/Store.xml")));
+				Func<int> copied = () => Directory.GetFiles(Path.Combine(client.Root, "cards/slot/MelsatiaStore/Root"), "*", SearchOption.AllDirectories).Length;
+				Assert.True(Client.Until(() => copied() > 0, 30));
 				Assert.True(listed());
 				Assert.Contains("1 web site deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><CardName>"
 					+ Uri.EscapeDataString(card) + "</CardName><Response>" + site + "</Response></XmlData>"));
+				Assert.True(Client.Until(() => copied() == 0, 30));
 			}
 		}
 

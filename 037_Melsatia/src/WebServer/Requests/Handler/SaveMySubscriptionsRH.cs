@@ -445,10 +445,13 @@ namespace Melsatia.WebServer.Requests.Handler
                                         else if (device.isConnected)
                                         {
                                             // The subscription is queued for sync (flags
-                                            // true/false) only after the device store accepts it.
+                                            // true/false) only after the device store accepts it,
+                                            // under the id of a memory card's store, which the
+                                            // first add makes in place of the card's path.
                                             statusMessages[i] = device.addSubscriptionToMobileStore(sub.Id, _storeID);
                                             if (statusMessages[i])
                                             {
+                                                if (device is StorageCard) _storeID = ((StorageCard)device).StoreID;
                                                 SyncSpooler.Instance.Enqueue(sub.Id, _storeID, true, false, ref subscriptionBusy);
                                             }
                                         }
