@@ -1,8 +1,10 @@
 // Stand-in for the device file, folder, shortcut and process calls of OpenNETCF.Desktop.Communication.RAPI.
 // They act on the local folder tree that stands for the device (RAPI.DeviceRoot, see RAPI.cs); the
 // system folders are the usual Windows CE paths inside that tree. CreateProcess starts the program the
-// device path names (a .NET program runs under Mono when the stand-in runs there).
+// device path names (a .NET program runs under Mono when the stand-in runs there); as Windows CE,
+// DeleteDeviceFile refuses to delete the file of a program started so while it still runs.
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 
@@ -66,6 +68,8 @@ namespace OpenNETCF.Desktop.Communication
 		public event RAPIConnectedHandler RAPIDisconnected;
 
 		private ActiveSync activeSync;
+		// the programs CreateProcess started, which run on past this RAPI object as on a device
+		private static ArrayList started = new ArrayList();
 
 		public ActiveSync ActiveSync
 		{
@@ -136,6 +140,10 @@ namespace OpenNETCF.Desktop.Communication
 			CheckConnection();
 			try
 			{
+				lock (started)
+					foreach (Process program in started)
+						if (!program.HasExited && string.Compare(Path.GetFullPath(program.StartInfo.FileName), Path.GetFullPath(LocalPath(fileName)), true) == 0)
+							throw new IOException("The file is in use by a running program");
 				File.Delete(LocalPath(fileName));
 			}
 			catch (Exception e)
@@ -176,7 +184,8 @@ namespace OpenNETCF.Desktop.Communication
 			ProcessStartInfo info = new ProcessStartInfo(LocalPath(applicationName.Trim('"')), commandLine);
 			info.UseShellExecute = false;
 			info.WorkingDirectory = Path.GetDirectoryName(info.FileName);
-			Process.Start(info);
+			lock (started)
+				started.Add(Process.Start(info));
 		}
 	}
 }
