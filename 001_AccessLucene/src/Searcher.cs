@@ -842,8 +842,8 @@ namespace AccessLucene
                     msearcher = multisearcher;
                     analyzer = analyzer_manager.getAnalyzer(LanguageOptions.GetLanguage());
                 }
-                // The all-sites id ("-1") is searched with stemming off.
-                if (type != Melsatia.Utilities.Utils.SearcherIdType.All && type == Melsatia.Utilities.Utils.SearcherIdType.AllSites)
+                // The all-sites id ("-1") and one site's id are searched with stemming off.
+                if (type != Melsatia.Utilities.Utils.SearcherIdType.All && (type == Melsatia.Utilities.Utils.SearcherIdType.AllSites || type == Melsatia.Utilities.Utils.SearcherIdType.Site))
                 {
                     stemflag = false;
                 }
@@ -893,7 +893,7 @@ namespace AccessLucene
 
                 if (type != Melsatia.Utilities.Utils.SearcherIdType.All)
                 {
-                    if (type == Melsatia.Utilities.Utils.SearcherIdType.AllSites)
+                    if (type == Melsatia.Utilities.Utils.SearcherIdType.AllSites || type == Melsatia.Utilities.Utils.SearcherIdType.Site)
                     {
                         stemflag = false;
                     }

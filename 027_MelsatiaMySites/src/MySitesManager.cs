@@ -735,10 +735,6 @@ namespace Melsatia.MySites
                 {
                     return;
                 }
-                lock (m_downloadCompleteLock)
-                {
-                    m_htDownloadingUrls.Remove(fObj.Url);
-                }
                 if (ea.FetchData.DownloadInfo.Error == null)
                 {
                     if (ea.FetchData.DownloadInfo as HttpDownloadInfo != null)
@@ -754,8 +750,8 @@ namespace Melsatia.MySites
                 }
                 else
                 {
-                    // "USE_CHUNKED" re-queues the same request on the chunked manager. The URL is
-                    // added back to the in-flight set, and the method returns early so the fetch
+                    // "USE_CHUNKED" re-queues the same request on the chunked manager. The URL
+                    // stays in the in-flight set, and the method returns early so the fetch
                     // list is not marked empty.
                     if (ea.FetchData.DownloadInfo.Error.Message == "USE_CHUNKED")
                     {
@@ -769,10 +765,6 @@ namespace Melsatia.MySites
                         lock (m_dmLock)
                         {
                             m_httpChunkedManager.AddToFetchQueue(fi);
-                        }
-                        lock (m_downloadCompleteLock)
-                        {
-                            m_htDownloadingUrls.Add(fi.Url, null);
                         }
                         return;
                     }
@@ -844,9 +836,10 @@ namespace Melsatia.MySites
             }
 
             // Runs after both success and failure so the last completion can release the download
-            // wait.
+            // wait. The URL leaves the in-flight set only now, once its page has been handed on.
             lock (m_downloadCompleteLock) 
             {
+                m_htDownloadingUrls.Remove(ea.Url);
                 if (m_htDownloadingUrls.Count == 0)
                 {
                     m_fetchListEmpty = true;

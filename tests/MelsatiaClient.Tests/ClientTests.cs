@@ -191,7 +191,8 @@ namespace MelsatiaClient.Tests
 		// server it is downloaded and installed, with the same notices, found at once in all content and
 		// in its own search, and a second check finds nothing new; the news popup (UpdateTray) of a
 		// default pack's category shows the pick. A site of four pages with an image, a stylesheet and a
-		// broken link, crawled after that, is found at once too, its stylesheet is served offline, and
+		// broken link, crawled after that, is found at once too (in its own search also by a word
+		// that stemming changes), its stylesheet is served offline, and
 		// crawled again after an edit it still finds every page.
 		[Fact]
 		public void MySiteAndPackUpdates()
@@ -266,7 +267,7 @@ namespace MelsatiaClient.Tests
 
 				string cove = Path.Combine(served, "cove"), url = client.Server.ServiceUrl.Replace("/service", "/files/cove/");
 				Directory.CreateDirectory(cove);
-				File.WriteAllText(Path.Combine(cove, "index.html"), "<html><head><title>Cove</title><link rel=\"stylesheet\" href=\"style.css\"></head><body><p>Shingle beach.</p>"
+				File.WriteAllText(Path.Combine(cove, "index.html"), "<html><head><title>Cove</title><link rel=\"stylesheet\" href=\"style.css\"></head><body><p>Shingle beach, loaves.</p>"
 					+ "<img src=\"gull.png\"><a href=\"b.html\">B</a> <a href=\"c.html\">C</a> <a href=\"d.html\">D</a> <a href=\"gone.html\">Gone</a></body></html>");
 				foreach (string page in new string[] { "b", "c", "d" })
 					File.WriteAllText(Path.Combine(cove, page + ".html"), "<html><head><title>Cove " + page + "</title></head><body><p>Beach " + page + ".</p></body></html>");
@@ -279,6 +280,7 @@ namespace MelsatiaClient.Tests
 				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=beach")) == 4, 10));
 				own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
 				Assert.Equal(4, Results(own));
+				Assert.Equal(1, Results(client.Get("/searchresult?txtSearch=loaves&searcherid=" + site)));
 				HttpWebRequest css = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + client.Port + "/melsatia/e29f1fe6/rewrite?type=html&url=" + Uri.EscapeDataString(url + "style.css"));
 				css.AllowAutoRedirect = false;
 				using (HttpWebResponse answer = (HttpWebResponse)css.GetResponse())

@@ -160,21 +160,28 @@ namespace MySites.Tests
 		public readonly ArrayList Progress = ArrayList.Synchronized(new ArrayList());
 
 		/// <summary>
-		/// Listens to the crawler's progress messages as the status window does.
+		/// Listens to the crawler's progress messages as the status window does; for the site named
+		/// slowSite it takes half a second over each page after the first (listeners run on the
+		/// download thread).
 		/// </summary>
-		private class Listener : IMessageSubscriber
+		internal class Listener : IMessageSubscriber
 		{
 			private readonly ArrayList progress;
+			private readonly string slowSite;
 
-			public Listener(ArrayList progress)
+			public Listener(ArrayList progress, string slowSite = null)
 			{
 				this.progress = progress;
+				this.slowSite = slowSite;
 			}
 
 			public bool Receive(IMessage message)
 			{
-				if (message.State is MySiteMessageState)
-					progress.Add(message.State);
+				MySiteMessageState state = message.State as MySiteMessageState;
+				if (state != null)
+					progress.Add(state);
+				if (state != null && state.siteName == slowSite && state.pagesDone > 1)
+					Thread.Sleep(500);
 				return true;
 			}
 		}
@@ -320,6 +327,37 @@ namespace MySites.Tests
 					Assert.True(web.Requested.Count < 9);
 					Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "lighthouse"));
 					Assert.Empty(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "slow"));
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		// The two pages the home page links to are answered at the same moment and a progress
+		// listener takes a moment over each: the crawl waits for both, and both are indexed.
+		[Fact]
+		public void PagesFinishedTogetherAreAllIndexed()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				using (TestSite web = new TestSite())
+				{
+					web.Add("index.html", Env.Page("Bakery", "<p>Ovens.</p><a href=\"a.html\">a</a> <a href=\"b.html\">b</a>"));
+					web.Add("a.html", Env.Page("Loaf", "<p>Rye.</p>"));
+					web.Add("b.html", Env.Page("Bun", "<p>Currant.</p>"));
+					web.Together["a.html"] = web.Together["b.html"] = false;
+					Site site = Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+					site.Name = "Bakery";
+					Assert.True(MessageController.Instance.Subscribe(new MessageServiceImpl("MySites.Tests.SlowProgress", null, new CrawledSite.Listener(new ArrayList(), "Bakery")),
+						MessageController.Instance.GetMessageService("Melsatia.MySiteManager"), (int)PredefinedMessages.ActionProgress));
+
+					Crawl c = Env.Run(new MySitesManager(UpdateType.Manual), site, null);
+					Assert.Equal(3, c.Pages);
+					foreach (string word in new string[] { "ovens", "rye", "currant" })
+						Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, word));
 				}
 			}
 			finally
