@@ -418,21 +418,17 @@ namespace MelsatiaClient.Tests
 		}
 
 		// The preferences page's Browse (/showbrowsefolder) shows the folder window and
-		// answers with the folder chosen there (and Melsatia's folder in it); a content location with
+		// answers with the folder chosen there (and Melsatia's folder in it); the program's own folder
+		// chosen is refused with a notice and the folder kept (the data folder); a content location with
 		// capitals is kept as given, so the data in it stay found.
 		[Fact]
 		public void ContentLocationFromTheFolderWindow()
 		{
 			using (Client client = new Client())
 			{
-				string answer = null;
-				Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
-				browse.Start();
-				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
-				Assert.Equal("selected", client.Ask("select Personal"));
-				Assert.Equal("clicked", client.Ask("click OK"));
-				Assert.True(browse.Join(20000));
-				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "home/melsatia") + "</FolderName>", answer);
+				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "home/melsatia") + "</FolderName>", Browse(client, false));
+				client.RegistryValues("LocalMachine/software/melsatiainstall", "<value name=\"TargetDir\" type=\"string\">" + Path.Combine(client.Root, "home/melsatia") + "</value>");
+				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "data/Melsatia") + "</FolderName>", Browse(client, true));
 
 				string shelf = Path.Combine(client.Root, "Shelf/Melsatia");
 				Directory.CreateDirectory(Path.Combine(shelf, "Packages/pack"));
@@ -448,25 +444,23 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// With Melsatia installed in the user's home folder, the folder window's choice of that folder
-		// is refused with a notice, and the route answers with the folder kept (the data folder).
-		[Fact]
-		public void ProgramFolderIsRefused()
+		// Chooses the home folder in the folder window of /showbrowsefolder (answering the notice when
+		// it is refused) and gives the route's answer.
+		private static string Browse(Client client, bool refused)
 		{
-			using (Client client = new Client())
+			string answer = null;
+			Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
+			browse.Start();
+			Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
+			Assert.Equal("selected", client.Ask("select Personal"));
+			Assert.Equal("clicked", client.Ask("click OK"));
+			if (refused)
 			{
-				client.RegistryValues("LocalMachine/software/melsatiainstall", "<value name=\"TargetDir\" type=\"string\">" + Path.Combine(client.Root, "home/melsatia") + "</value>");
-				string answer = null;
-				Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
-				browse.Start();
-				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
-				Assert.Equal("selected", client.Ask("select Personal"));
-				Assert.Equal("clicked", client.Ask("click OK"));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("MessageBoxForm: [OK]"), 10), client.Ask("forms"));
 				Assert.Equal("clicked", client.Ask("click OK"));
-				Assert.True(browse.Join(20000));
-				Assert.Equal("<FolderName>" + Path.Combine(client.Root, "data/Melsatia") + "</FolderName>", answer);
 			}
+			Assert.True(browse.Join(20000));
+			return answer;
 		}
 
 		// A pack id the update server does not know gets the not-added reply.
