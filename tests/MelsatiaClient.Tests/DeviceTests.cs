@@ -51,6 +51,8 @@ namespace MelsatiaClient.Tests
 					Assert.True(File.Exists(Path.Combine(installed, "DeviceCalroNix.exe")));
 					Assert.True(File.Exists(Path.Combine(device, "Windows/Start Menu/Programs/Melsatia.lnk")));
 					Page(port, "/shutdown");
+					// the device keeps a program's file until the program has ended
+					Assert.True(Client.Until(() => !Running(installed), 30));
 
 					Assert.True(Client.Until(() => client.Ask("click Uninstall") == "clicked", 30), client.Ask("forms"));
 					Assert.True(Client.Until(() => client.Ask("click No") == "clicked", 10));
@@ -64,6 +66,13 @@ namespace MelsatiaClient.Tests
 				Environment.SetEnvironmentVariable("OPENNETCF_RAPI_ROOT", null);
 				try { Directory.Delete(device, true); } catch (IOException) { }
 			}
+		}
+
+		private static bool Running(string folder)
+		{
+			Process pgrep = Process.Start("pgrep", "-f \"" + folder + "\"");
+			pgrep.WaitForExit();
+			return pgrep.ExitCode == 0;
 		}
 
 		// A card of a linked device that has no store yet is listed under its name; a pack the
