@@ -215,9 +215,7 @@ namespace MelsatiaClient.Tests
 				byte[] pack = File.ReadAllBytes(Path.Combine(served, "packs/harbour_package.tar.gz"));
 				using (HttpListener slow = new HttpListener())
 				{
-					string root = "http://127.0.0.1:" + TestSetup.FreePort() + "/";
-					slow.Prefixes.Add(root);
-					slow.Start();
+					string root = Listen(slow);
 					ThreadPool.QueueUserWorkItem(delegate
 					{
 						try
@@ -317,6 +315,15 @@ namespace MelsatiaClient.Tests
 				+ "<pack id='harbour-1' created='" + DateTime.Now.AddDays(-1).Ticks + "' " + file + "/></subscription></catalog>");
 		}
 
+		// Starts a slow local host on a free port and gives its root address.
+		private static string Listen(HttpListener slow)
+		{
+			string root = "http://127.0.0.1:" + TestSetup.FreePort() + "/";
+			slow.Prefixes.Add(root);
+			slow.Start();
+			return root;
+		}
+
 		private static int Results(string page)
 		{
 			return Regex.Matches(page, "/melsatia/e29f1fe6/page\\?").Count;
@@ -330,9 +337,7 @@ namespace MelsatiaClient.Tests
 			using (Client client = new Client())
 			using (HttpListener slow = new HttpListener())
 			{
-				string root = "http://127.0.0.1:" + TestSetup.FreePort() + "/";
-				slow.Prefixes.Add(root);
-				slow.Start();
+				string root = Listen(slow);
 				ThreadPool.QueueUserWorkItem(delegate
 				{
 					try
