@@ -366,11 +366,11 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// Deleting a pack from a memory card answers with its kind and "deleted"; a crawled site added
-		// to the card gives the card its store and is copied onto it at once, and deleting it under the
-		// id the left menu now gives answers so too and takes it off the card.
+		// A crawled site added to a fresh memory card gives the card its store and is copied onto it at
+		// once; deleting it under the id the left menu now gives answers with its kind and "deleted"
+		// and takes it off the card, as deleting a pack from the card answers.
 		[Fact]
-		public void DeletingFromACardNamesTheKind()
+		public void FirstAddToAFreshCardIsCopiedAtOnce()
 		{
 			using (Client client = new Client())
 			{

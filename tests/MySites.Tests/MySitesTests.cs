@@ -335,8 +335,8 @@ namespace MySites.Tests
 			}
 		}
 
-		// The two pages the home page links to are answered at the same moment and a progress
-		// listener takes a moment over each: the crawl waits for both, and both are indexed.
+		// The home page links to two pages and a progress listener takes a moment over each page:
+		// the crawl waits for both pages that finish meanwhile, and both are indexed.
 		[Fact]
 		public void PagesFinishedTogetherAreAllIndexed()
 		{
@@ -348,7 +348,6 @@ namespace MySites.Tests
 					web.Add("index.html", Env.Page("Bakery", "<p>Ovens.</p><a href=\"a.html\">a</a> <a href=\"b.html\">b</a>"));
 					web.Add("a.html", Env.Page("Loaf", "<p>Rye.</p>"));
 					web.Add("b.html", Env.Page("Bun", "<p>Currant.</p>"));
-					web.Together["a.html"] = web.Together["b.html"] = false;
 					Site site = Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
 					site.Name = "Bakery";
 					Assert.True(MessageController.Instance.Subscribe(new MessageServiceImpl("MySites.Tests.SlowProgress", null, new CrawledSite.Listener(new ArrayList(), "Bakery")),

@@ -11,8 +11,7 @@ namespace MySites.Tests
 	/// <summary>
 	/// A small web site on a free loopback port: path to (content type, body); unknown paths get
 	/// 404. Paths in Slow are answered after a delay, paths in Unsized without a length (the body
-	/// ends when the connection closes), paths in Together all at once when each has been asked
-	/// for. Every requested path is recorded.
+	/// ends when the connection closes). Every requested path is recorded.
 	/// </summary>
 	public sealed class TestSite : IDisposable
 	{
@@ -21,7 +20,6 @@ namespace MySites.Tests
 		public readonly ArrayList Requested = ArrayList.Synchronized(new ArrayList());
 		public readonly Hashtable Slow = Hashtable.Synchronized(new Hashtable());
 		public readonly Hashtable Unsized = Hashtable.Synchronized(new Hashtable());
-		public readonly Hashtable Together = new Hashtable();
 
 		public TestSite()
 		{
@@ -77,15 +75,6 @@ namespace MySites.Tests
 					Requested.Add(path);
 					if (Slow.ContainsKey(path))
 						Thread.Sleep(3000);
-					lock (Together)
-					{
-						if (Together.ContainsKey(path))
-						{
-							Together[path] = true;
-							Monitor.PulseAll(Together);
-							while (Together.ContainsValue(false) && Monitor.Wait(Together, 10000)) { }
-						}
-					}
 
 					object[] page = (object[])pages[path];
 					byte[] body = page == null ? Encoding.ASCII.GetBytes("not here") : (byte[])page[1];

@@ -451,7 +451,10 @@ namespace Melsatia.WebServer.Requests.Handler
                                             statusMessages[i] = device.addSubscriptionToMobileStore(sub.Id, _storeID);
                                             if (statusMessages[i])
                                             {
-                                                if (device is StorageCard) _storeID = ((StorageCard)device).StoreID;
+                                                if (device is StorageCard)
+                                                {
+                                                    _storeID = ((StorageCard)device).StoreID;
+                                                }
                                                 SyncSpooler.Instance.Enqueue(sub.Id, _storeID, true, false, ref subscriptionBusy);
                                             }
                                         }
