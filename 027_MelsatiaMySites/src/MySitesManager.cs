@@ -884,9 +884,8 @@ namespace Melsatia.MySites
 					InitFrontier( s, maxPages );
 					LocalMySitesPackages tmpLocalPkg = new LocalMySitesPackages(s[0].Name, s[0].SiteURL, s[0].SiteLinkLevel, null);
 
-					// The directory name comes from Uri.GetHashCode plus the link level, so two
-					// URLs with the same hash and level share a directory.
-					string displayURL = (new Uri(tmpLocalPkg.url)).GetHashCode() + "_Level_" + tmpLocalPkg.level;
+					// The directory name comes from the site id's hash of the URL plus the link level.
+					string displayURL = (new Uri(tmpLocalPkg.url)).AbsoluteUri.ToLowerInvariant().GetHashCode() + "_Level_" + tmpLocalPkg.level;
 
                     string tempPackageDir = configurationManager.MySitesLocalPackagesDir + displayURL;
 					tempPackageDir += "_temp";

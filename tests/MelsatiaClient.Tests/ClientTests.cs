@@ -281,7 +281,7 @@ namespace MelsatiaClient.Tests
 				File.WriteAllBytes(Path.Combine(cove, "gull.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg=="));
 				Assert.Contains("1 web site added", client.AddSite("Cove", url + "index.html"));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The web site Cove has been updated.]"), 60), client.Ask("forms"));
-				string site = "-1^" + new Uri(url + "index.html").GetHashCode() + "^-1";
+				string site = Melsatia.Utilities.Utils.GenerateSiteId(url + "index.html");
 				// a site's notice shows while the searchers are rebuilt
 				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=beach")) == 4, 10));
 				string own = client.Get("/searchresult?txtSearch=beach&searcherid=" + site);
@@ -306,6 +306,33 @@ namespace MelsatiaClient.Tests
 					return Results(own) > 0 && !own.Contains("name=" + crawled);
 				}, 60), client.Ask("forms"));
 				Assert.Equal(4, Results(own));
+			}
+		}
+
+		// Two sites whose addresses Mono's Uri hashes alike (it has about 2,047 values) are both kept:
+		// listed and found.
+		[Fact]
+		public void SitesOfLikeUriHashesBothKept()
+		{
+			using (Client client = new Client())
+			{
+				client.Get("/eula?eulasigned=1&showalert=on");
+				string root = client.Server.ServiceUrl.Replace("/service", "/files/site/"), first = null, second = null;
+				System.Collections.Generic.Dictionary<int, string> seen = new System.Collections.Generic.Dictionary<int, string>();
+				for (int i = 0; first == null; i++)
+				{
+					second = root + "p" + i + ".html";
+					if (!seen.TryGetValue(new Uri(second).GetHashCode(), out first))
+						seen.Add(new Uri(second).GetHashCode(), second);
+				}
+				File.WriteAllText(Path.Combine(client.Server.Folder, "site/" + Path.GetFileName(first)), "<html><head><title>Kestrel</title></head><body><p>Kestrel.</p></body></html>");
+				File.WriteAllText(Path.Combine(client.Server.Folder, "site/" + Path.GetFileName(second)), "<html><head><title>Plover</title></head><body><p>Plover.</p></body></html>");
+				Assert.Contains("1 web site added", client.AddSite("Kestrel", first));
+				Assert.Contains("1 web site added", client.AddSite("Plover", second));
+				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=kestrel")) == 1 && Results(client.Get("/searchresult?txtSearch=plover")) == 1, 60));
+				string listed = client.Get("/nvstatus");
+				Assert.Contains("\"title\":\"Kestrel\"", listed);
+				Assert.Contains("\"title\":\"Plover\"", listed);
 			}
 		}
 
@@ -381,7 +408,7 @@ namespace MelsatiaClient.Tests
 				Assert.Contains("1 web pack deleted.", client.Post("/savemysubs?request=delete", "XMLData=<XmlData><StoreID>" + card + "</StoreID><Response>"
 					+ "<Subscriptions><Subscription><Subscription-id>harbour-pack</Subscription-id><Name>Harbour</Name></Subscription></Subscriptions></Response></XmlData>"));
 
-				string url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html"), site = "<Favorites><Favorite><ID>-1^" + new Uri(url).GetHashCode() + "^-1</ID><SiteName>Cove</SiteName><DisplayUrl>"
+				string url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html"), site = "<Favorites><Favorite><ID>" + Melsatia.Utilities.Utils.GenerateSiteId(url) + "</ID><SiteName>Cove</SiteName><DisplayUrl>"
 					+ Uri.EscapeDataString(url) + "</DisplayUrl></Favorite></Favorites>";
 				client.Get("/showstatus");
 				Assert.Contains("1 web site added", client.AddSite("Cove", url));

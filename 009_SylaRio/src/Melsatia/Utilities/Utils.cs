@@ -1453,9 +1453,9 @@ namespace Melsatia.Utilities {
 
 		public static string GenerateSiteId (string url)
 		{
-			// Builds "-1^<hash>^-1". Uri.GetHashCode depends on the runtime, so ids from different
-			// runtimes may not match.
-			return string.Join("^", new string[3]{ AllSitesId, new Uri(url).GetHashCode().ToString(), AllSitesId});
+			// Builds "-1^<hash>^-1" from the string hash of the address as Uri names it, lower-cased
+			// (Mono's Uri.GetHashCode takes only about 2,047 values).
+			return string.Join("^", new string[3]{ AllSitesId, new Uri(url).AbsoluteUri.ToLowerInvariant().GetHashCode().ToString(), AllSitesId});
 		}
 
 		#endregion CPABC functions
