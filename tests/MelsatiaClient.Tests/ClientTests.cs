@@ -422,10 +422,10 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// The preferences page's Browse (/showbrowsefolder) shows the folder window and
-		// answers with the folder chosen there (and Melsatia's folder in it); the program's own folder
-		// chosen is refused with a notice and the folder kept (the data folder); a content location with
-		// capitals is kept as given, so the data in it stay found.
+		// The preferences page's Browse (/showbrowsefolder) shows the folder window, whose folders
+		// expand, and answers with the folder chosen there (and Melsatia's folder in it); the program's
+		// own folder chosen is refused with a notice and the folder kept (the data folder); a content
+		// location with capitals is kept as given, so the data in it stay found.
 		[Fact]
 		public void ContentLocationFromTheFolderWindow()
 		{
@@ -449,15 +449,18 @@ namespace MelsatiaClient.Tests
 			}
 		}
 
-		// Chooses the home folder in the folder window of /showbrowsefolder (answering the notice when
-		// it is refused) and gives the route's answer.
+		// Chooses the home folder in the folder window of /showbrowsefolder, once it and a folder in it
+		// are expanded (answering the notice when it is refused), and gives the route's answer.
 		private static string Browse(Client client, bool refused)
 		{
 			string answer = null;
+			Directory.CreateDirectory(Path.Combine(client.Root, "home/Documents/Notes"));
 			Thread browse = new Thread(delegate() { answer = client.Get("/showbrowsefolder"); });
 			browse.Start();
 			Assert.True(Client.Until(() => client.Ask("forms").Contains("[Make New Folder]"), 20), client.Ask("forms"));
 			Assert.Equal("selected", client.Ask("select Personal"));
+			Assert.Equal("expanded", client.Ask("expand Personal"));
+			Assert.True(Client.Until(() => client.Ask("expand Documents") == "expanded", 10));
 			Assert.Equal("clicked", client.Ask("click OK"));
 			if (refused)
 			{

@@ -13,6 +13,7 @@ namespace MelsatiaClient.Tests
 	///   menu TEXT   clicks the tray menu item TEXT ("clicked", or "no item")
 	///   click TEXT  clicks the visible button or link TEXT of any window ("clicked", or "no control")
 	///   select TEXT selects the node TEXT of a visible tree view ("selected", or "no node")
+	///   expand TEXT expands the node TEXT of a visible tree view ("expanded", or "no node")
 	///   forms       the visible windows: "Type: texts of its controls" (a progress bar's as
 	///               "bar VALUE"), joined by " | "
 	/// Before the tray's window is up every answer is "starting".
@@ -71,7 +72,7 @@ namespace MelsatiaClient.Tests
 				tray.BeginInvoke(new MethodInvoker(delegate() { Click(control); }));
 				return "clicked";
 			}
-			if (line.StartsWith("select "))
+			if (line.StartsWith("select ") || line.StartsWith("expand "))
 			{
 				TreeNode node = null;
 				foreach (Form form in Application.OpenForms)
@@ -79,6 +80,11 @@ namespace MelsatiaClient.Tests
 						node = FindNode(form, line.Substring(7));
 				if (node == null)
 					return "no node";
+				if (line.StartsWith("expand "))
+				{
+					node.TreeView.BeginInvoke(new MethodInvoker(node.Expand));
+					return "expanded";
+				}
 				node.TreeView.BeginInvoke(new MethodInvoker(delegate() { node.TreeView.SelectedNode = node; }));
 				return "selected";
 			}

@@ -237,10 +237,9 @@ namespace Melsatia.WebServer.Requests.Handler
             {
                 case SHOW_BROWSE_FOLDER:
                     SafeThread folderDialog = new SafeThread("ShowFolderDialogThread", new ThreadStart(ShowFolderDialog));
-                    Thread folderDialogThread = new Thread(new ThreadStart(folderDialog.WrapThread));
-                    folderDialogThread.Name = "ShowFolderDialogThread";
-                    folderDialogThread.ApartmentState = ApartmentState.STA;
-                    folderDialogThread.Start();
+                    // Shown on the thread of the program's message loop, through the tray's window: Mono's X11
+                    // driver hangs a folder window on a second UI thread.
+                    Application.OpenForms["MelsatiaNotifyIcon"].BeginInvoke(new MethodInvoker(folderDialog.WrapThread));
                     m_folderDialogEvent.WaitOne();
                     if (m_folderName != string.Empty)
                     {
