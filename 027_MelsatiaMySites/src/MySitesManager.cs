@@ -884,8 +884,9 @@ namespace Melsatia.MySites
 					InitFrontier( s, maxPages );
 					LocalMySitesPackages tmpLocalPkg = new LocalMySitesPackages(s[0].Name, s[0].SiteURL, s[0].SiteLinkLevel, null);
 
-					// The directory name comes from the site id's hash of the URL plus the link level.
-					string displayURL = (new Uri(tmpLocalPkg.url)).AbsoluteUri.ToLowerInvariant().GetHashCode() + "_Level_" + tmpLocalPkg.level;
+					// The directory name comes from the site's URL, hashed as GenerateSiteId hashes an
+					// address, plus the link level.
+					string displayURL = (new Uri(tmpLocalPkg.url)).GetComponents(UriComponents.HttpRequestUrl, UriFormat.SafeUnescaped).ToLowerInvariant().GetHashCode() + "_Level_" + tmpLocalPkg.level;
 
                     string tempPackageDir = configurationManager.MySitesLocalPackagesDir + displayURL;
 					tempPackageDir += "_temp";

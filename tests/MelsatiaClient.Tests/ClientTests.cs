@@ -310,7 +310,7 @@ namespace MelsatiaClient.Tests
 		}
 
 		// Two sites whose addresses Mono's Uri hashes alike (it has about 2,047 values) are both kept:
-		// listed and found.
+		// listed and found; an address differing only in its fragment is the same site.
 		[Fact]
 		public void SitesOfLikeUriHashesBothKept()
 		{
@@ -330,9 +330,12 @@ namespace MelsatiaClient.Tests
 				Assert.Contains("1 web site added", client.AddSite("Kestrel", first));
 				Assert.Contains("1 web site added", client.AddSite("Plover", second));
 				Assert.True(Client.Until(() => Results(client.Get("/searchresult?txtSearch=kestrel")) == 1 && Results(client.Get("/searchresult?txtSearch=plover")) == 1, 60));
+				// the first address again with a fragment is the same site
+				Assert.Contains("1 web site added", client.AddSite("Kestrel", first + "#nest"));
 				string listed = client.Get("/nvstatus");
-				Assert.Contains("\"title\":\"Kestrel\"", listed);
+				Assert.Single(Regex.Matches(listed, "\"title\":\"Kestrel\""));
 				Assert.Contains("\"title\":\"Plover\"", listed);
+				Assert.Equal(1, Results(client.Get("/searchresult?txtSearch=kestrel")));
 			}
 		}
 

@@ -77,7 +77,7 @@ namespace MelsatiaClient.Tests
 
 		// A card of a linked device that has no store yet is listed under its name; a pack the
 		// client has, added to it from the client, makes the card's store on the card and is synced
-		// there, where the device's search finds its pages.
+		// there, where the device's search finds its pages; so is the crawled site the pack was made from.
 		[Fact]
 		public void APackAddedToAFreshCardOfALinkedDeviceGetsTheCardItsStoreAndIsSynced()
 		{
@@ -112,6 +112,12 @@ namespace MelsatiaClient.Tests
 					Assert.DoesNotContain("No device", reply);
 					Assert.True(File.Exists(Path.Combine(program.Card, "MelsatiaStore/Store.xml")), reply);
 					Assert.True(Client.Until(() => (Page(program.Port, "/searchresult?main=1&txtSearch=lighthouse") ?? "").Contains("page?name="), 60));
+
+					// the crawled site itself, added to the card, is synced whole and listed there
+					string url = client.Server.ServiceUrl.Replace("/service", "/files/site/index.html");
+					Assert.Contains("1 content added", client.Post("/savemysubs?request=add", "XMLData=<XmlData><StoreID>SD Card</StoreID><CardName>SD%20Card</CardName><DeviceType>DeviceCard</DeviceType>"
+						+ "<Response><Favorites><Favorite><ID>" + Melsatia.Utilities.Utils.GenerateSiteId(url) + "</ID><SiteName>Harbour</SiteName><DisplayUrl>" + Uri.EscapeDataString(url) + "</DisplayUrl></Favorite></Favorites></Response></XmlData>"));
+					Assert.True(Client.Until(() => (Page(program.Port, "/allwebsites") ?? "").Contains("Harbour"), 60), Page(program.Port, "/allwebsites"));
 				}
 			}
 		}

@@ -1453,9 +1453,10 @@ namespace Melsatia.Utilities {
 
 		public static string GenerateSiteId (string url)
 		{
-			// Builds "-1^<hash>^-1" from the string hash of the address as Uri names it, lower-cased
-			// (Mono's Uri.GetHashCode takes only about 2,047 values).
-			return string.Join("^", new string[3]{ AllSitesId, new Uri(url).AbsoluteUri.ToLowerInvariant().GetHashCode().ToString(), AllSitesId});
+			// Builds "-1^<hash>^-1" from the string hash of the address's scheme, host, port, path and
+			// query, lower-cased, without fragment or user info (Mono's Uri.GetHashCode takes only
+			// about 2,047 values).
+			return string.Join("^", new string[3]{ AllSitesId, new Uri(url).GetComponents(UriComponents.HttpRequestUrl, UriFormat.SafeUnescaped).ToLowerInvariant().GetHashCode().ToString(), AllSitesId});
 		}
 
 		#endregion CPABC functions

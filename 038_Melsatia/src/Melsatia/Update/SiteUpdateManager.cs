@@ -863,8 +863,8 @@ namespace Melsatia.Update
                 throw new Exception("could not copy");
             }
 
-            package.IndexPath = Path.Combine(packagesFolder, package.Number + "\\Index");
-            package.DataPath = Path.Combine(packagesFolder, package.Number + "\\PackageStore");
+            package.IndexPath = Path.Combine(Path.Combine(packagesFolder, package.Number), "Index");
+            package.DataPath = Path.Combine(Path.Combine(packagesFolder, package.Number), "PackageStore");
             package.DependenciesPath = package.DataPath;
             package.CreationTime = System.DateTime.Now.Ticks;
             subscription.Size = Utils.GetFolderSize(package.IndexPath) + Utils.GetFolderSize(package.DataPath);
