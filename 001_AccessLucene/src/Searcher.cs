@@ -138,7 +138,7 @@ namespace AccessLucene
             lock (searchLock)
             {
                 //waiting till the running queries finishes
-                if (runningQueries != 0)
+                while (runningQueries != 0)
                 {
                     Monitor.Wait(searchLock);
                 }
@@ -394,6 +394,8 @@ namespace AccessLucene
                     {
                         MultiSearcher multiSearcher = new MultiSearcher(isararray);
                         multiSearcher.SetSimilarity(m_MelsatiaSimilarity);
+                        recencyQuery = null;
+                        lastSearcherId = null;
 
                         if (idType == Melsatia.Utilities.Utils.SearcherIdType.All)
                         {
@@ -977,11 +979,11 @@ namespace AccessLucene
             {
                 runningQueries--;
 
-                // Pulses only when the last running query ends, waking one waiter blocked in
+                // Pulses only when the last running query ends, waking every waiter blocked in
                 // DelSearcherHash or a delete method.
                 if (runningQueries == 0)
                 {
-                    Monitor.Pulse(searchLock);
+                    Monitor.PulseAll(searchLock);
                 }
             }
         }
@@ -1145,7 +1147,7 @@ namespace AccessLucene
             lock (searchLock)
             {
                 // Waits until running searches finish before changing the index.
-                if (runningQueries != 0)
+                while (runningQueries != 0)
                 {
                     Monitor.Wait(searchLock);
                 }
@@ -1208,7 +1210,7 @@ namespace AccessLucene
             Hashtable ht = new Hashtable();
             lock (searchLock)
             {
-                if (runningQueries != 0)
+                while (runningQueries != 0)
                 {
                     Monitor.Wait(searchLock);
                 }
