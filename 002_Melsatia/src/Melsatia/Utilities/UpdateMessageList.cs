@@ -117,9 +117,10 @@ namespace Melsatia.Utilities
             {
                 try
                 {
-                    // The cursor is not reset here, so after a clear it may still point at a node
-                    // that is no longer in the list.
+                    // The cursor is reset here, so after a clear the next call starts at the first
+                    // message loaded.
                     this.messageList.Clear();
+                    this.Current = null;
                     value = true;
                 }
                 catch
