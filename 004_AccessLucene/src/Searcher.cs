@@ -42,11 +42,6 @@ namespace AccessLucene
         /// hold it only while they change the counter, not while the search runs.
         /// </summary>
         private object searchLock;
-        /// <summary>
-        /// Created signalled. DecrementRunningQueries sets it again each time the running-query
-        /// count drops back to zero.
-        /// </summary>
-        private AutoResetEvent searchLockEvent;
 
         private MultiSearcher multisearcher;
         private Sort sort;
@@ -102,10 +97,6 @@ namespace AccessLucene
             sortFields[0] = new SortField(LuceneFieldConstants.KEYWORD, SortField.SCORE);
             sortFields[1] = new SortField(LuceneFieldConstants.TEXT, SortField.SCORE);
       
-            // true means the event starts signalled, so the first wait passes when no query has
-            // run yet.
-            searchLockEvent = new AutoResetEvent(true);
-
             sort = new Sort(sortFields);
             lang = new AccessLucene.ReadLanguages.ReadLanguage();
             analyzer_manager = new ManageAnalyzers();
@@ -160,6 +151,16 @@ namespace AccessLucene
             return p.Number;
         }
 
+        private bool IsSharedSearcher(IndexSearcher isr, string pkg, object group)
+        {
+            foreach (DictionaryEntry entry in indexReaders)
+            {
+                if (entry.Value == (object)isr && !entry.Key.Equals(pkg) && !entry.Key.Equals(group))
+                    return true;
+            }
+            return false;
+        }
+
         /// <summary>
         /// Remove references to the searcher. Remove any combinations involving the removed searchers.
         /// Pass an empty array to clear all the packages.
@@ -178,10 +179,10 @@ namespace AccessLucene
             {
                 //This should not ideally happen .. but jus being safe to make sure that all the running queries have finished
                 //by the time searcher/searchers are refreshed
-                if (runningQueries != 0)
+                while (runningQueries != 0)
                 {
-                    // The event is set by DecrementRunningQueries when the count reaches zero.
-                    searchLockEvent.WaitOne();
+                    // DecrementRunningQueries pulses searchLock when the count reaches zero.
+                    Monitor.Wait(this.searchLock);
                 }
                
                 Utils.SearcherIdType sid = Utils.GetIdType(id);
@@ -367,11 +368,15 @@ namespace AccessLucene
                                     if (indexReaders.Contains(pkg))
                                     {
                                         IndexSearcher isr = indexReaders[pkg] as IndexSearcher;
-                                        if (null != isr)
+                                        object group = packages[i].HasMergedIndexes ? (object)packages[i].PackageSubscription : null;
+                                        bool shared = IsSharedSearcher(isr, pkg, group);
+                                        if (null != isr && !shared)
                                             isr.Close();
                                         lock (indexReaders)
                                         {
                                             indexReaders.Remove(pkg);
+                                            if (!shared && null != group && indexReaders[group] == (object)isr)
+                                                indexReaders.Remove(group);
                                         }
                                     }
                                 }
@@ -507,6 +512,8 @@ namespace AccessLucene
                     {
                         MultiSearcher ms = new MultiSearcher(s);
                         ms.SetSimilarity(m_MelsatiaSimilarity);
+                        this.recencyQuery = null;
+                        this.lastSearcherId = null;
 
                         if (sid == Utils.SearcherIdType.All)
                         {
@@ -1111,7 +1118,7 @@ namespace AccessLucene
                 runningQueries--;
                 if (runningQueries == 0)
                 {
-                    this.searchLockEvent.Set();
+                    Monitor.PulseAll(searchLock);
                 }
             }
         }
