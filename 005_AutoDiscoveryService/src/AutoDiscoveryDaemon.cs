@@ -78,9 +78,8 @@ public class AutoDiscoveryDaemon{
     
     public void StartDaemon(){
         serverSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        // Nothing at all is started when an interface address is set; binding always uses any
-        // address.
-        if(_interfaceAddress == null){
+        // Binding uses the interface address when one is set, otherwise any address.
+        {
 	    try{
     		IPHostEntry hostEntries;
             bool foundOne;
@@ -110,7 +109,7 @@ public class AutoDiscoveryDaemon{
             masterString = _MUSport + ProtocolConstants.EndOfLine + _DeviceInfoPort + ProtocolConstants.EndOfLine;
 			byte[] serverString = Encoding.ASCII.GetBytes(masterString);
 			EndPoint clientEndpoint;
-			clientEndpoint = new IPEndPoint(IPAddress.Any, _listenToPort);
+			clientEndpoint = new IPEndPoint(_interfaceAddress ?? IPAddress.Any, _listenToPort);
 			serverSock.Bind(clientEndpoint);
 			
 			while(!stopServer){
@@ -131,7 +130,7 @@ public class AutoDiscoveryDaemon{
 							Console.WriteLine("Address {0}", clientEndpoint.ToString());
 						}
 					}else{
-                                		break;
+                                		continue;
 					}
                    		}catch(SocketException e){
                        			// StopDaemon closes the socket, making the blocked receive throw;
