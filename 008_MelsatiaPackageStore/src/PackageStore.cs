@@ -332,13 +332,21 @@ namespace Melsatia.PackageStore
             PackageStore.COMPRESSIONTYPE compType = PackageStore.COMPRESSIONTYPE.None;
             PackageStore.PACKAGETYPE pkgType = PackageStore.PACKAGETYPE.Raw;
 
-            // Only read access takes the package and compression type from the header; other modes
-            // create a raw, uncompressed store.
+            // Read, append and read-write access take the package and compression type from an
+            // existing header; write access, or a missing header, creates a raw, uncompressed store.
             if (accessMode == PackageStore.ACCESS.READ)
             {
                 if (GetPackageHeader(packageName, contentType, out pkgType, out compType) == false)
                 {
                     throw new PackageStoreException("Corrupt package store header");
+                }
+            }
+            else if (accessMode == PackageStore.ACCESS.APPEND || accessMode == PackageStore.ACCESS.READWRITE)
+            {
+                if (GetPackageHeader(packageName, contentType, out pkgType, out compType) == false)
+                {
+                    compType = PackageStore.COMPRESSIONTYPE.None;
+                    pkgType = PackageStore.PACKAGETYPE.Raw;
                 }
             }
 
