@@ -61,9 +61,17 @@ namespace Melsatia.Utilities
 					if (line != string.Empty)
 					{
 						string[] linefields = line.Split();
-						if (linefields != null && linefields.Length > 1)
+						string newId = null;
+						for (int i = 1; linefields != null && i < linefields.Length && newId == null; i++)
 						{
-							packIdMap[linefields[0]] = linefields[1];
+							if (linefields[i] != string.Empty)
+							{
+								newId = linefields[i];
+							}
+						}
+						if (newId != null)
+						{
+							packIdMap[linefields[0]] = newId;
 						}
 					}
 					line = reader.ReadLine();
