@@ -52,8 +52,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			EditorPickMsg t = obj as EditorPickMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -64,7 +64,7 @@ namespace SylaRio
         /// The output holds only the kind, "Device" and subId, such as
         /// "EditorPick#Device#&lt;subId&gt;#".
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             char c = '#';            
             string msg = "Device";
