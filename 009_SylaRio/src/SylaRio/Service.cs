@@ -298,6 +298,7 @@ namespace SylaRio
 
 		private Hashtable _allServices = null;
 		private Hashtable _allMessages = null;
+		private Hashtable _parkedSubscriptions = new Hashtable();
 
 		/// <summary>
 		/// Lazily created process-wide singleton. The lock keeps two threads from building separate
@@ -339,6 +340,7 @@ namespace SylaRio
 					if(_allServices.Contains(service.ServiceId) == false)
 						_allServices.Add(service.ServiceId, service);
 				}
+				RestoreSubscriber(service);
 				return true;
 			}
 			catch(Exception ex)
@@ -359,6 +361,8 @@ namespace SylaRio
 					if(_allServices.Contains(serviceId) == true)
 						_allServices.Remove(serviceId);
 				}
+
+				RemoveSubscriber(serviceId);
 
 				return true;
 			}
@@ -381,12 +385,57 @@ namespace SylaRio
 						_allServices.Remove(service.ServiceId);
 				}
 
+				RemoveSubscriber(service.ServiceId);
+
 				return true;
 			}
 			catch(Exception ex)
 			{ }
 
 			return false;
+		}
+
+		private void RemoveSubscriber(string serviceId)
+		{
+			lock(obj_Mes)
+			{
+				ArrayList parked = new ArrayList();
+				ArrayList keys = new ArrayList(_allMessages.Keys);
+				foreach(object key in keys)
+				{
+					ArrayList slist = _allMessages[key] as ArrayList;
+					if(slist == null)
+						continue;
+					ArrayList kept = new ArrayList();
+					foreach(IMessageService s in slist)
+						if(s == null || s.ServiceId != serviceId)
+							kept.Add(s);
+					if(kept.Count < slist.Count)
+						parked.Add(key);
+					_allMessages[key] = kept;
+				}
+				// Registering the service again brings these subscriptions back.
+				if(parked.Count > 0)
+					_parkedSubscriptions[serviceId] = parked;
+			}
+		}
+
+		private void RestoreSubscriber(IMessageService service)
+		{
+			lock(obj_Mes)
+			{
+				ArrayList parked = _parkedSubscriptions[service.ServiceId] as ArrayList;
+				if(parked == null)
+					return;
+				_parkedSubscriptions.Remove(service.ServiceId);
+				foreach(object key in parked)
+				{
+					ArrayList slist = new ArrayList(_allMessages[key] as ArrayList);
+					if(slist.Contains(service) == false)
+						slist.Add(service);
+					_allMessages[key] = slist;
+				}
+			}
 		}
 
 		public IMessageService GetMessageService(string messageServiceId)
