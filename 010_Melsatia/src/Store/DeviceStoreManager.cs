@@ -426,7 +426,7 @@ namespace Melsatia.Store
 			}
 			if(store != null)
 			{
-				store.RemoveSubscription(subId);
+				return store.RemoveSubscription(subId);
 			}
 			return false;
 		}
