@@ -196,7 +196,8 @@ namespace Melsatia.WebServer
                 int n = (body == null) ? 0 : body.Length;
                 string headers = MakeResponseHeaders(statusCode, contentType, extraHeaders, n, keepAlive);
                 _incomingSocket.Send(Encoding.UTF8.GetBytes(headers));
-                _incomingSocket.Send(body);
+                if (body != null)
+                    _incomingSocket.Send(body);
             }
             finally
             {
@@ -414,9 +415,8 @@ namespace Melsatia.WebServer
                     if (referer != null && referer.Length > 0)
                     {
                         Uri refererUri = new Uri(referer);
-                        // Authority includes the port unless it is the scheme's default, so these
-                        // matches only succeed when the referer has no explicit port.
-                        if (refererUri.Authority.Equals("127.0.0.1") || refererUri.Authority.Equals("localhost"))
+                        // Host excludes the port, which is compared separately below.
+                        if (refererUri.Host.Equals("127.0.0.1") || refererUri.Host.Equals("localhost"))
                         {
                             if (refererUri.Port == MelsatiaSettings.Instance.Port)
                             {
