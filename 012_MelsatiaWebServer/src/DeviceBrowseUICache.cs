@@ -121,8 +121,11 @@ namespace Melsatia.WebServer
 
                 // Element names are matched case-insensitively; unknown names are skipped, and a
                 // repeated name keeps its last value.
-                foreach (XmlElement element in children)
+                foreach (XmlNode node in children)
                 {
+                    XmlElement element = node as XmlElement;
+                    if (element == null)
+                        continue;
                     switch (element.Name.ToLower())
                     {
                         case "sitename":
