@@ -24,6 +24,7 @@ namespace Melsatia.WebServer
 		{
 			this.e = e;
 			this.severity = severity; 
+			this.bShow = bShow; 
 		}
 		public ExceptionInfo(Exception e, bool bShow, ExceptionSeverity severity, string message)
 		{
