@@ -302,6 +302,11 @@ namespace Melsatia.WebServer
 
                         // A '>' inside a quoted attribute does not close the tag.
                         if (inString && inTag) continue;
+                        if (inTag == false)
+                        {
+                            termBuffer.Append(currentChar);
+                            continue;
+                        }
 
                     //not in a tag anymore
                         inTag = false;
@@ -495,7 +500,7 @@ namespace Melsatia.WebServer
                 if (termBuffer.Length > 0)
                     sb.Append(termBuffer.ToString());
                 else
-                    sb.Append(inHtml.Substring(inHL, inHtml.Length - inHL));
+                    sb.Append(inHtml.Substring(inHL + 1, inHtml.Length - inHL - 1));
             }
             return sb.ToString();
         }
