@@ -27,7 +27,7 @@ namespace Melsatia.WebServer
 		/// Instance field keyed like _packages by the plain package number only; the "_image" and
 		/// "_text" entries get no flag here.
 		/// </summary>
-		Hashtable _deletable = null;//Hashtable containing wether a package is delatable or not
+		Hashtable _deletable = new Hashtable();//Hashtable containing wether a package is delatable or not
 		static private object _mutexPackages = new Object();
 
 		private static readonly log4net.ILog LOG =
