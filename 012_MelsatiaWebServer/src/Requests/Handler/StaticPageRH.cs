@@ -727,15 +727,23 @@ namespace Melsatia.WebServer.Requests.Handler
 			//send deviceweb error page msg
             MelsatiaErrorRH errorRH = new MelsatiaErrorRH();
             string siteName = url;
-            siteName = Utils.TruncateString(url, 50);
+            siteName = HtmlEncode(Utils.TruncateString(url, 50));
             string errMsg = new StringBuilder(errorRH.GetErrorPage(200, 
                 rm.GetString("PageNotFound", Resource.Instance.CurrentCulture),
-                String.Format(rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture), " <a href=\"" + url + "\" >" + siteName + "</a>"))).ToString();
+                String.Format(rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture), " <a href=\"" + HtmlEncode(url) + "\" >" + siteName + "</a>"))).ToString();
             byte[] errBytes = Encoding.UTF8.GetBytes(errMsg);
             conn.WriteEntireResponseFromBytes(200, Connection.HTMLCONTENTTYPE, errBytes, false);
 
 			return true;
 		}
+
+        private static string HtmlEncode(string s)
+        {
+            if (s == null)
+                return s;
+            return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
+                .Replace("\"", "&quot;").Replace("'", "&#39;");
+        }
 
         private string CreateContentTypeHeader(string contentType)
         {
@@ -886,6 +894,7 @@ namespace Melsatia.WebServer.Requests.Handler
         //Inserts a tiny header for every html requested from the melsatia store
         private string CreateCopyrightHeader(string originalURL, Encoding encoding)
         {
+            originalURL = HtmlEncode(originalURL);
             string cr = string.Format(rm.GetString("CopyRight_DeviceHeader", 
                 Resource.Instance.CurrentCulture), originalURL);
             byte[] tempBuff = encoding.GetBytes(cr);
