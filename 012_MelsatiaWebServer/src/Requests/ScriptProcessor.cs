@@ -38,7 +38,7 @@ namespace Melsatia.WebServer.Requests
 		{
 			try
 			{
-				Encoding fromEncoding = Encoding.ASCII;
+				Encoding fromEncoding = Encoding.UTF8;
 				Encoding toEncoding = Encoding.UTF8;
 				page = Encoding.Convert(fromEncoding, toEncoding, page);
 
