@@ -253,11 +253,11 @@ namespace Melsatia.WebServer
 						}
 					}
 			
-					// An unknown sid becomes a new session under that id, so any client-supplied
-					// id is accepted.
+					// An unknown sid becomes a new session under a freshly generated id, so a
+					// client-supplied id is never adopted.
 					if(index == -1)  //session is not avalible, create a new one
 					{
-						Session temp = new Session(sid);
+						Session temp = new Session(NextSessionId());
 						_sessions.Add(temp);
 						return temp;
 					}
