@@ -527,18 +527,12 @@ namespace Melsatia.WebServer
             StringBuilder returnHTML = new StringBuilder();
 
             int startIndex = UIHelper.GetStartIndex(startTagNo, 0);
-            int number = UIHelper.GetNumber(noOfTags, allSiteIDList.Count);
-
-            if ((startIndex + number) > allSiteIDList.Count)
-            {
-                number = allSiteIDList.Count - startIndex;
-            }
 
             DeviceBrowseUIData deviceBWData = null;
             ArrayList tagsList = new ArrayList();
             string[] sitesList = (string[])allSiteIDList.ToArray(typeof(string));
 
-            for (int i = startIndex; i < startIndex + number; i++)
+            for (int i = 0; i < sitesList.Length; i++)
             {
 
                 deviceBWData = BrowseUICache.Instance.GetBrowseUIData(sitesList[i]);
@@ -569,7 +563,7 @@ namespace Melsatia.WebServer
 
                         if (((TagSiteStruct)tagSiteSummaryList[tagSummaryListIndex]).tag == tagArray[tagArrayIndex].Trim())
                         {
-                            tagSiteStruct.tag = tagArray[tagArrayIndex];
+                            tagSiteStruct.tag = tagArray[tagArrayIndex].Trim();
                             tagSiteStruct.refCount = ((TagSiteStruct)tagSiteSummaryList[tagSummaryListIndex]).refCount + 1;
                             tagSiteSummaryList[tagSummaryListIndex] = tagSiteStruct;
                             isPresent = true;
@@ -590,15 +584,26 @@ namespace Melsatia.WebServer
             IComparer myComparer = new TagSorter();
             tagSiteSummaryList.Sort(0, tagSiteSummaryList.Count, myComparer);
 
-            returnHTML = returnHTML.Append("<p><a class=\"place_list\" href=\"")
-                .Append("/melsatia/e29f1fe6/allwebsites")
-                .Append("\">")
-                .Append(rm.GetString("AllTag", Melsatia.Globalization.Resource.Instance.CurrentCulture))
-                .Append("</a> (")
-                .Append(allSiteIDList.Count.ToString())
-                .Append(") </p>");
+            int totalEntries = tagSiteSummaryList.Count + 1;
+            int number = UIHelper.GetNumber(noOfTags, totalEntries);
 
-            for (int allTagContentCount = 0; allTagContentCount < tagSiteSummaryList.Count; allTagContentCount++)
+            if ((startIndex + number) > totalEntries)
+            {
+                number = totalEntries - startIndex;
+            }
+
+            if (startIndex == 0)
+            {
+                returnHTML = returnHTML.Append("<p><a class=\"place_list\" href=\"")
+                    .Append("/melsatia/e29f1fe6/allwebsites")
+                    .Append("\">")
+                    .Append(rm.GetString("AllTag", Melsatia.Globalization.Resource.Instance.CurrentCulture))
+                    .Append("</a> (")
+                    .Append(allSiteIDList.Count.ToString())
+                    .Append(") </p>");
+            }
+
+            for (int allTagContentCount = Math.Max(startIndex - 1, 0); allTagContentCount < startIndex + number - 1 && allTagContentCount < tagSiteSummaryList.Count; allTagContentCount++)
             {
 
                 returnHTML = returnHTML.Append("<p><a class=\"place_list\" href=\"")
@@ -666,8 +671,9 @@ namespace Melsatia.WebServer
 
             DeviceBrowseUIData deviceBWData = null;
             string[] sitesList = (string[])allSiteIDList.ToArray(typeof(string));
+            int matchCount = 0;
 
-            for (int i = startIndex; i < startIndex + number; i++)
+            for (int i = 0; i < sitesList.Length; i++)
             {
                 deviceBWData = BrowseUICache.Instance.GetBrowseUIData(sitesList[i]);
 
@@ -702,12 +708,17 @@ namespace Melsatia.WebServer
 
                     if (filterByTag == "" || showSite == true)
                     {
-                        returnHTML.Append("<p>");
-                        returnHTML.Append("<A class=\"place_list\" href=\"").Append(siteLink).Append("\">").Append(Melsatia.Utilities.Utils.TruncateString(siteName.Trim(), 47)).Append("</A>");
-                        returnHTML.Append("</p>");
+                        if (matchCount >= startIndex && matchCount < startIndex + number)
+                        {
+                            returnHTML.Append("<p>");
+                            returnHTML.Append("<A class=\"place_list\" href=\"").Append(siteLink).Append("\">").Append(Melsatia.Utilities.Utils.TruncateString(siteName.Trim(), 47)).Append("</A>");
+                            returnHTML.Append("</p>");
+                        }
+                        matchCount++;
                     }
                 }
             }
+            totalNumSites = matchCount;
             return returnHTML.ToString();
         }
         #endregion
