@@ -130,6 +130,8 @@ namespace Melsatia.WebServer
         {
 			// Request line: verb, url and an optional protocol. With fewer than two or more than
 			// three parts nothing is set, _requestType stays null and a 400 follows.
+			if(_headerByteStrings.Count == 0)
+				return;
 			ByteString[] parts = ((ByteString)_headerByteStrings[0]).Split(' ');
 			if(parts == null || parts.Length < 2 || parts.Length > 3)
 				return;
@@ -271,7 +273,7 @@ namespace Melsatia.WebServer
         public void HandleRequest()
         {
             this.ReadEverything();
-            if (this._headerByteStrings == null)
+            if (this._headerByteStrings == null || this._headerBytes == null)
             {
                 this._conn.WriteErrorAndClose(400, HttpHeaderConstants.GetStatusDescription(400), null);
                 return;
