@@ -59,7 +59,7 @@ namespace WrapperServices
                 bytesRead = 0;
                 return null;
             }
-            musObj = (QueueObject)musQueue.Dequeue();
+            lock (musSync) { musObj = (QueueObject)musQueue.Dequeue(); }
             bytesRead = musObj.bytesRead;
             return musObj.buffer;
         }
@@ -75,7 +75,7 @@ namespace WrapperServices
                 bytesRead = 0;
                 return null;
             }
-            devInfoObj = (QueueObject)devInfoQueue.Dequeue();
+            lock (devInfoSync) { devInfoObj = (QueueObject)devInfoQueue.Dequeue(); }
             bytesRead = devInfoObj.bytesRead;
             return devInfoObj.buffer;
         }
@@ -89,7 +89,7 @@ namespace WrapperServices
             obj.buffer = buffer;
             obj.bytesRead = bytesRead;
 
-            musQueue.Enqueue(obj);
+            lock (musSync) { musQueue.Enqueue(obj); }
 
             // Example: a consumer waiting at -1 makes this 0, which is below 1, so the event is
             // set. With no waiter the count rises to 1 and no signal is needed.
@@ -105,7 +105,7 @@ namespace WrapperServices
             obj.buffer = buffer;
             obj.bytesRead = bytesRead;
 
-            devInfoQueue.Enqueue(obj);
+            lock (devInfoSync) { devInfoQueue.Enqueue(obj); }
 
             if (TestnIncrement(ref devInfoSync, ref devInfoCount))
             {
