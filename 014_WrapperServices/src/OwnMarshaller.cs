@@ -124,7 +124,7 @@ namespace WrapperServices
             if (smsg != null)
             {
                 StringBuilder strb = new StringBuilder();
-                strb.Append(smsg.details);
+                strb.Append(RemoveCarriageReturns(smsg.details));
                 strb.Append(DELIMITER);
                 strb.Append(smsg.excerpt);
                 strb.Append(DELIMITER);
@@ -134,7 +134,7 @@ namespace WrapperServices
                 strb.Append(DELIMITER);
                 strb.Append(smsg.@params);
                 strb.Append(DELIMITER);
-                strb.Append(smsg.title);
+                strb.Append(RemoveCarriageReturns(smsg.title));
                 strb.Append(DELIMITER);
                 strb.Append(smsg.url);
                 strb.Append(DELIMITER);
@@ -556,6 +556,12 @@ namespace WrapperServices
                 Console.WriteLine("Error in queryLogItemArrayMarshaller, stopping");
             }
             return null;
+        }
+
+        private static string RemoveCarriageReturns(string value)
+        {
+            // a field must not contain CRLF; keeping only '\n' preserves the line breaks
+            return value == null ? null : value.Replace("\r", "");
         }
 
         /// <summary>
