@@ -17,9 +17,11 @@ namespace Melsatia.Utilities
                     foreach (string s in args)
                     {
                         // Each argument is followed by a space, so "a" and "b" become "a b ".
-                        // Arguments are not quoted, so one containing spaces reaches the client
-                        // split.
-                        cl += s;
+                        // An argument containing spaces is quoted so that it reaches the client
+                        // whole.
+                        cl += s.IndexOfAny(new char[] { ' ', '\t' }) >= 0
+                            ? "\"" + s + new string('\\', s.Length - s.TrimEnd('\\').Length) + "\""
+                            : s;
                         cl += " ";
                     }
                 }
