@@ -76,7 +76,7 @@ namespace Melsatia.Utilities
                 if (!hasZero)
                     numEntries++;
                 hasZero = true;
-                return tmp;
+                return !tmp;
             }
             else if (key == -1L)
             {
@@ -84,7 +84,7 @@ namespace Melsatia.Utilities
                 if (!hasMinusOne)
                     numEntries++;
                 hasMinusOne = true;
-                return tmp;
+                return !tmp;
             }
 
             // getPosition returns -1 when the table is full of other keys, and the index below
@@ -165,9 +165,8 @@ namespace Melsatia.Utilities
             {
                 if (hasZero)
                     numEntries--;
-                // For 0 and -1, returns true when the key was absent, which is the opposite of
-                // what table deletes return.
-                bool tmp = !hasZero;
+                // For 0 and -1, returns true when the key was present, as table deletes do.
+                bool tmp = hasZero;
                 hasZero = false;
                 return tmp;
 
@@ -176,7 +175,7 @@ namespace Melsatia.Utilities
             {
                 if (hasMinusOne)
                     numEntries--;
-                bool tmp = !hasMinusOne;
+                bool tmp = hasMinusOne;
                 hasMinusOne = false;
                 return tmp;
 
