@@ -202,9 +202,8 @@ namespace Melsatia.Utilities
                                             Directory.CreateDirectory(destination);
                                         }
                                         // The target file or folder is named after <rename> when
-                                        // it is given. Because CopyFiles uses the same name for
-                                        // the source, the source must also carry that name.
-                                        CopyFiles(ResourcesDirectory, destination, rename.Equals(string.Empty) ? name : rename, directoryFlag);
+                                        // it is given. The source keeps its <name>.
+                                        CopyFiles(ResourcesDirectory, destination, name, rename.Equals(string.Empty) ? name : rename, directoryFlag);
                                     }
                                     else if ((pos = destination.IndexOf(ALL_FOLDER, pos)) != -1)
                                     {
@@ -223,7 +222,7 @@ namespace Melsatia.Utilities
                                                 // are copied to every subfolder.
                                                 if ((directoryFlag != null && directoryFlag.ToLower().Equals("true")) || Directory.Exists(finalString))
                                                 {
-                                                    CopyFiles(ResourcesDirectory, finalString, rename.Equals(string.Empty) ? name : rename, directoryFlag);
+                                                    CopyFiles(ResourcesDirectory, finalString, name, rename.Equals(string.Empty) ? name : rename, directoryFlag);
                                                 }
                                             }
                                         }
@@ -250,8 +249,13 @@ namespace Melsatia.Utilities
 
         public static void CopyFiles(string ResourcesDirectory, string Destination, string Name, string directoryFlag)
         {
+            CopyFiles(ResourcesDirectory, Destination, Name, Name, directoryFlag);
+        }
+
+        private static void CopyFiles(string ResourcesDirectory, string Destination, string Name, string TargetName, string directoryFlag)
+        {
             string sourcePath = CombineWithinFolder(ResourcesDirectory, Name);
-            string targetPath = CombineWithinFolder(Destination, Name);
+            string targetPath = CombineWithinFolder(Destination, TargetName);
             if (directoryFlag != null && directoryFlag.ToLower().Equals("true"))
             {
                 if (Directory.Exists(targetPath))
