@@ -75,14 +75,14 @@ namespace SylaRio
 
 
             MelsaTia.Services.IMessage messageobj = obj as MelsaTia.Services.IMessage;
-            if (messageobj.Key == this.Key && messageobj.Id == this.Id)
+            if (messageobj != null && messageobj.Key == this.Key && messageobj.Id == this.Id)
                 return true;
             else
                 return false;
 
         }
 
-        public string ToString()
+        public override string ToString()
         {
          char blobSepChar ='#';
             char timeSepchar ='*';
