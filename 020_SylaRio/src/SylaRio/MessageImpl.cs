@@ -102,6 +102,15 @@ namespace SylaRio {
       return false;
     }
 
+    public override int GetHashCode() {
+      unchecked {
+        int h = _messageId;
+        if (_originatorId != null)
+          h = h * 31 + _originatorId.GetHashCode();
+        return h;
+      }
+    }
+
     public override string ToString() {
       if (_state != null)
         return _state.ToString();
