@@ -62,14 +62,14 @@ namespace SylaRio
         }
 
         /// <summary>
-        /// Always false, even against itself, so a deletion never matches another message.
+        /// True only against itself, so a deletion never matches another message.
         /// </summary>
         public override bool Equals(object obj)
         {
-            return false;
+            return ReferenceEquals(this, obj);
         }
 
-        public string ToString()
+        public override string ToString()
         {
             char blobSepChar = '#';
             string msg = "";
