@@ -82,7 +82,7 @@ namespace SylaRio
 
 
             MelsaTia.Services.IMessage messageobj = obj as MelsaTia.Services.IMessage;
-            if (messageobj.Key == this.Key && messageobj.Id == this.Id)
+            if (messageobj != null && messageobj.Key == this.Key && messageobj.Id == this.Id)
                 return true;
             else
                 return false;
@@ -90,10 +90,10 @@ namespace SylaRio
         }
 
         /// <summary>
-        /// This hides object.ToString rather than overriding it, so a call through an object or
-        /// IMessage reference does not reach it.
+        /// This overrides object.ToString, so a call through an object or IMessage reference
+        /// reaches it.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
            
 
