@@ -38,6 +38,7 @@ namespace GradientFrame
 			set
 			{
 				m_clrFirst=value;
+				Invalidate();
 			}
 		}
 		[Category("GradientFrame"),
@@ -51,6 +52,7 @@ namespace GradientFrame
 			set
 			{
 				m_clrSecond=value;
+				Invalidate();
 			}
 		}
 
@@ -65,6 +67,7 @@ namespace GradientFrame
 			set
 			{
 				m_iAngle=value;
+				Invalidate();
 			}
 		}
 		private void InitializeComponent()
