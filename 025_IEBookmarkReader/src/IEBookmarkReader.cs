@@ -45,7 +45,7 @@ namespace IEBookmarkReader
             localDir = Path.GetFileName(FavoritesFolder());
             if (currentDir != localDir)
             {
-                writeToConsole("<DT></DT><H3>"+currentDir+"</H3>");
+                writeToConsole("<DT></DT><H3>"+SecurityElement.Escape(currentDir)+"</H3>");
                 writeToConsole("<DL><p>");
             }
 
@@ -111,7 +111,7 @@ namespace IEBookmarkReader
             // with no URL line still gets a link with an empty target.
             if (!url.ToLower().StartsWith("javascript"))
             {
-                writeToConsole("<DT><A HREF=\"" + url + "\">" + bookmarkName + "</A>");
+                writeToConsole("<DT><A HREF=\"" + SecurityElement.Escape(url) + "\">" + SecurityElement.Escape(bookmarkName) + "</A>");
             }
         }
 
