@@ -142,13 +142,13 @@ namespace Melsatia.Installer.CustomActions
                                 string tarableFileName = Path.Combine(packsrc, datafileName);
                                 string tarableFileNameDependency = Path.Combine(packsrc, depfileName);
 
-                                // An empty packNumber resolves to targetDir itself, which still
-                                // passes the check below.
+                                // An empty packNumber resolves to targetDir itself, which the
+                                // check below skips.
                                 string decompressedpacks = Path.Combine(targetDir, packNumber);
                                 // The pack number comes from the XML and is used as a folder name,
-                                // so values such as "..\x" that resolve outside the content folder
-                                // are skipped.
-                                if (!IsInsideFolder(targetDir, decompressedpacks))
+                                // so values such as "..\x" that resolve outside the content folder,
+                                // or to the content folder itself, are skipped.
+                                if (!IsInsideFolder(targetDir, decompressedpacks) || IsInsideFolder(decompressedpacks, targetDir))
                                 {
                                     Status.Instance.Log.ErrorLog("Invalid pack number: " + packNumber);
                                     continue;
@@ -199,6 +199,8 @@ namespace Melsatia.Installer.CustomActions
 
                                         //Untar
                                         Stream inStream = new FileStream(tarrablefile, FileMode.Open);
+                                        try
+                                        {
                                         // All entry names are checked before anything is written,
                                         // so an archive that would escape the pack folder writes
                                         // no files. The check rewinds the stream for the real
@@ -211,7 +213,11 @@ namespace Melsatia.Installer.CustomActions
                                         TarArchive tarArchive = TarArchive.CreateInputTarArchive(inStream);
                                         tarArchive.ExtractContents(decompressedpacks);
                                         tarArchive.CloseArchive();
-                                        inStream.Close();
+                                        }
+                                        finally
+                                        {
+                                            inStream.Close();
+                                        }
                                         Status.Instance.Log.InfoLog(tarableFileName + " UnTarred successfully...");
 
                                         // delete the extracted tar file
@@ -242,12 +248,20 @@ namespace Melsatia.Installer.CustomActions
                                          // Decompress
                                         // create a read-only file stream
                                         FileStream inFileDep = new FileStream(tarableFileNameDependency, FileMode.Open, FileAccess.Read);
-
-                                        // create a write file stream
-                                        FileStream outFileDep = new FileStream(tarrablefileDependency, FileMode.Create);
-                                        bool isUnzipped = Utilities.Utilities.Decompress(inFileDep, outFileDep);
-                                        inFileDep.Close();
-                                        outFileDep.Close();
+                                        FileStream outFileDep = null;
+                                        bool isUnzipped;
+                                        try
+                                        {
+                                            // create a write file stream
+                                            outFileDep = new FileStream(tarrablefileDependency, FileMode.Create);
+                                            isUnzipped = Utilities.Utilities.Decompress(inFileDep, outFileDep);
+                                        }
+                                        finally
+                                        {
+                                            inFileDep.Close();
+                                            if (outFileDep != null)
+                                                outFileDep.Close();
+                                        }
                                         if (isUnzipped)
                                         {
                                             Status.Instance.Log.InfoLog(tarableFileNameDependency + " UNGZipped successfully...");
@@ -258,6 +272,8 @@ namespace Melsatia.Installer.CustomActions
                                         }
 
                                         Stream inStream = new FileStream(tarrablefileDependency, FileMode.Open);
+                                        try
+                                        {
                                         if (!HasOnlyEntriesInside(inStream, decompressedpacks))
                                         {
                                             inStream.Close();
@@ -266,7 +282,11 @@ namespace Melsatia.Installer.CustomActions
                                         TarArchive tarArchive = TarArchive.CreateInputTarArchive(inStream);
                                         tarArchive.ExtractContents(decompressedpacks);
                                         tarArchive.CloseArchive();
-                                        inStream.Close();
+                                        }
+                                        finally
+                                        {
+                                            inStream.Close();
+                                        }
                                         Status.Instance.Log.InfoLog(tarableFileNameDependency + " UNTarred successfully...");
 
                                         // delete the extracted tar file
