@@ -61,13 +61,13 @@ namespace Melsatia.Installer
         private Status()
         {
             installDir = GetInstallDir();
+            logger = new Logger();
             // Free space is measured once, at construction, and the value is not refreshed later.
             isDriveFree = HasFreeSpaceOnDrive();
             // Fixed default. The OS language used for content selection is a separate property set
             // from outside.
             language = "en-GB";
             specialFolder = new SpecialFolderMappings();
-            logger = new Logger();
         }
         #endregion
 
@@ -103,7 +103,7 @@ namespace Melsatia.Installer
             }
             if (MelsatiaInstalled())
             {
-                if (installedVersion != string.Empty && currentVersion != string.Empty)
+                if (!string.IsNullOrEmpty(installedVersion) && currentVersion != string.Empty)
                 {
                     installedClient = new ClientVersion(installedVersion);
                     currentClient = new ClientVersion(currentVersion);
@@ -141,7 +141,7 @@ namespace Melsatia.Installer
             }
             catch (Exception ex)
             {
-                Status.Instance.Log.ErrorLog("HasFreeSpaceOnDrive: " + ex.ToString());
+                logger.ErrorLog("HasFreeSpaceOnDrive: " + ex.ToString());
             }
             return false;
         }
@@ -297,9 +297,8 @@ namespace Melsatia.Installer
             string uninstallString = string.Empty;
             try
             {
-                // This path has no "Windows" segment, unlike the uninstall path read in
-                // MelsatiaInstalled.
-                Microsoft.Win32.RegistryKey MelsatiaInstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\CurrentVersion\\Uninstall\\Melsatia\\");
+                // This path matches the uninstall path read in MelsatiaInstalled.
+                Microsoft.Win32.RegistryKey MelsatiaInstallKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Melsatia\\");
                 if (MelsatiaInstallKey != null)
                 {
                     uninstallString = MelsatiaInstallKey.GetValue("UninstallString") as string;
@@ -507,16 +506,16 @@ namespace Melsatia.Installer
                     return true;
             }
 
-            // This is reached only when the major parts are not decided upward. It checks minor
-            // equality, not major, before comparing builds.
-            if ((x.Length > 2) && (x.MinorVersion == y.MinorVersion))
+            // This is reached only when the major parts are not decided upward. It checks major
+            // and minor equality before comparing builds.
+            if ((x.Length > 2) && (x.MajorVersion == y.MajorVersion) && (x.MinorVersion == y.MinorVersion))
             {
                 // builds are represented as x.x.x
                 if (x.BuildNumber > y.BuildNumber)
                     return true;
             }
 
-            if ((x.Length > 3) && (x.BuildNumber == y.BuildNumber))
+            if ((x.Length > 3) && (x.MajorVersion == y.MajorVersion) && (x.MinorVersion == y.MinorVersion) && (x.BuildNumber == y.BuildNumber))
             {
                 if (x.Revision > y.Revision)
                     return true;
@@ -542,14 +541,14 @@ namespace Melsatia.Installer
                     return true;
             }
 
-            if ((y.Length > 2) && (y.MinorVersion == x.MinorVersion))
+            if ((y.Length > 2) && (y.MajorVersion == x.MajorVersion) && (y.MinorVersion == x.MinorVersion))
             {
                 // builds are represented as x.x.x
                 if (y.BuildNumber > x.BuildNumber)
                     return true;
             }
 
-            if ((y.Length > 3) && (y.BuildNumber == x.BuildNumber))
+            if ((y.Length > 3) && (y.MajorVersion == x.MajorVersion) && (y.MinorVersion == x.MinorVersion) && (y.BuildNumber == x.BuildNumber))
             {
                 if (y.Revision > x.Revision)
                     return true;
