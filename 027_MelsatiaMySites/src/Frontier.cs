@@ -145,8 +145,8 @@ namespace Melsatia.MySites
       {
         case FILTER_TYPE.TOP_LEVEL_DOMAIN:
         {
-          // Both the second-level and top-level labels must differ before the URL is rejected.
-          if (!parentDomains[parentDomains.Length - 2].Equals(childDomains[childDomains.Length - 2]) &&
+          // The URL is rejected when either the second-level or the top-level label differs.
+          if (!parentDomains[parentDomains.Length - 2].Equals(childDomains[childDomains.Length - 2]) ||
             !parentDomains[parentDomains.Length - 1].Equals(childDomains[childDomains.Length - 1]))
           {
             isWithinBounds = false;
