@@ -209,6 +209,10 @@ namespace Melsatia.MySites
 			bool OK = true;
 
 			BinaryWriter bw = null;
+			if (this.globalHBV == null)
+			{
+				return false;
+			}
 			try
 			{
 				// FileMode.Create truncates the existing index, so a failure partway through
