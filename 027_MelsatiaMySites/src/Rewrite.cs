@@ -288,7 +288,7 @@ namespace Melsatia.MySites
                         }
                         else
                         {
-                            chunkId = imagesPackageStore.addFile(fileName, dlObject.PageData);
+                            chunkId = imagesPackageStore.addFile(fileName, File.ReadAllBytes(dlObject.Location));
                         }
 
                         try
@@ -463,6 +463,17 @@ namespace Melsatia.MySites
                     {
                         fs.Close();
                     }
+                }
+            }
+            else
+            {
+                try
+                {
+                    File.Delete(configurationManager.RewriteState);
+                }
+                catch (Exception ex)
+                {
+                    LOG.Error("Couldnot delete file", ex);
                 }
             }
 
