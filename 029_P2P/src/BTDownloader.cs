@@ -307,7 +307,7 @@ namespace P2P
 			System.IO.FileStream torrentFileStream = null;
 			System.Net.WebResponse response = null;
 
-			string torrentFullFileName = System.IO.Path.Combine(destination, torrentUrl.Substring(torrentUrl.LastIndexOf('/') + 1));
+			string torrentFullFileName = System.IO.Path.Combine(destination, System.IO.Path.GetFileName(torrentUrl.Substring(torrentUrl.LastIndexOf('/') + 1)));
 
 			try
 			{
@@ -345,8 +345,9 @@ namespace P2P
 					bytesRead += currentBytesRead;
 				}
 			}
-			catch
+			catch (Exception e)
 			{
+				throw(new BTDownloaderException("SaveTorrent failed: " + e.Message));
 			}
 			finally
 			{
