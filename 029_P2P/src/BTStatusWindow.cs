@@ -656,11 +656,14 @@ namespace P2P
 		}
 
 		/// <summary>
-		/// Closing is cancelled and the form is only hidden, so the same instance can be shown
+		/// A close by the user is cancelled and the form is only hidden, so the same instance can be shown
 		/// again. The timer keeps running, but refreshes return early while the form is hidden.
 		/// </summary>
 		protected override void OnClosing(CancelEventArgs e)
 		{
+			FormClosingEventArgs fe = e as FormClosingEventArgs;
+			if(fe != null && fe.CloseReason != CloseReason.UserClosing)
+				return;
 			e.Cancel = true;
 			this.Hide();
 		}
