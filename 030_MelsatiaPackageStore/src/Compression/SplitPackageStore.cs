@@ -180,6 +180,7 @@ namespace Melsatia.PackageStore.Compression {
 			fs.Flush();
 			fs.Close();
 		_HTMLParser.HTMLParser hParser = new _HTMLParser.HTMLParser();
+		string id = "";
 
 		try {
 		    ArrayList excerpts;
@@ -198,23 +199,23 @@ namespace Melsatia.PackageStore.Compression {
 				    pfile, new Uri("http://wiki.apache.org/nutch/index.html"),
 				    false, "utf8", true) == _HTMLParser.TWErrorCode.success)
 				{
-					excerpts = null;
+					excerpts = new ArrayList();
 					byte[][] header = new byte[1][];
 					byte[][] extractedText = new byte[1][];
 					byte[][] htmlContent = new byte[1][];
 					getNewDataFormatSorted(psContentBytes,
 						excerpts, header, extractedText, htmlContent, Encoding.GetEncoding("utf8"));
-					addFile(contentTypeStr, header[0], extractedText[0],
+					id = addFile(contentTypeStr, header[0], extractedText[0],
 						htmlContent[0]);
 				}
 			} // end of fixed
 		      }
 		} catch(Exception e) {
 			Console.WriteLine(e.ToString());
-			addFile(contentTypeStr, new byte[0], new byte[0],
-				new byte[0]);		
+			id = addFile(contentTypeStr, new byte[0], new byte[0],
+				psContentBytes);		
 		}
-			return "";
+			return id;
 		}
 		public override string addFile(string contentTypeStr, byte[] psContentBytes, 
 			ArrayList excerpts, Encoding enc) 
@@ -227,6 +228,7 @@ namespace Melsatia.PackageStore.Compression {
 				}
 				return addRawFile(contentTypeStr, psContentBytes);
 			}
+			string id = "";
 			try {
 				byte[][] header = new byte[1][];
 				byte[][] extractedText = new byte[1][];
@@ -234,15 +236,15 @@ namespace Melsatia.PackageStore.Compression {
 				getNewDataFormatSorted(psContentBytes,
 					excerpts, header, extractedText, htmlContent, enc);
 
-				addFile(contentTypeStr, header[0], extractedText[0],
+				id = addFile(contentTypeStr, header[0], extractedText[0],
 					htmlContent[0]);
 			} catch(Exception e) {
 				Console.WriteLine(e.ToString());
-				addFile(contentTypeStr, new byte[0], new byte[0],
-					new byte[0]);		
+				id = addFile(contentTypeStr, new byte[0], new byte[0],
+					psContentBytes);		
 			}
 
-			return "";
+			return id;
 		}
 
 		/// <summary>
