@@ -409,6 +409,7 @@ namespace Melsatia.ClientUI
 			SafeThread progBarThread = new SafeThread ("ProgressBarThread", new ThreadStart (this.IncrProgressBarThread));
 			Thread objTh = new Thread (new ThreadStart (progBarThread.WrapThread));
 			objTh.Name = "ProgressBarThread";
+			objTh.IsBackground = true;
 			objTh.Start ();
 
 			// 50 is only the initial capacity; the queue grows as needed.
@@ -417,6 +418,7 @@ namespace Melsatia.ClientUI
 			SafeThread sqThread = new SafeThread ("StatusWindowQueueProcessor", new ThreadStart (this.ProcessMessageQueue));
 			Thread messageQueueThread = new Thread (new ThreadStart (sqThread.WrapThread));
 			messageQueueThread.Name = "StatusWindowQueueProcessor";
+			messageQueueThread.IsBackground = true;
 			messageQueueThread.Start ();
 		}
 
@@ -2211,10 +2213,13 @@ namespace Melsatia.ClientUI
 				device = this.device;
 			else if (this.device == null || device.isconnectedByRapi)
 				this.device = device;
-			// Returns before the try, so the mutex is not taken. DeviceInstallWait stays set in
+			// Returns before the try, so the mutex is not taken. DeviceInstallWait is cleared in
 			// this case.
 			if (device == null)
+			{
+				this.DeviceInstallWait = false;
 				return;
+			}
 
 			// The installer is reused only for the same device. Otherwise a new one is built for
 			// the current device.
