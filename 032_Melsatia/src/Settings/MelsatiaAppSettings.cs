@@ -275,7 +275,7 @@ namespace Melsatia.Settings
                                 // Create the proxy credentials.
                                 // Include the handling for Windows domain accounts
                                 System.Net.NetworkCredential credentials;
-                                int domainSeparator = data.ProxyUserName.IndexOf("\\");
+                                int domainSeparator = data.ProxyUserName == null ? -1 : data.ProxyUserName.IndexOf("\\");
                                 if (domainSeparator > 0)
                                 {
                                     credentials = new System.Net.NetworkCredential(data.ProxyUserName.Substring(domainSeparator + 1), data.ProxyPassword, data.ProxyUserName.Substring(0, domainSeparator));
@@ -293,18 +293,18 @@ namespace Melsatia.Settings
                                 }
                                 else
                                 {
-                                    // Entries may be split by commas or semicolons; empty entries
-                                    // are dropped, then the rest trimmed, so "a.com; ;b.com" gives
+                                    // Entries may be split by commas or semicolons; entries are
+                                    // trimmed, then empty ones dropped, so "a.com; ;b.com" gives
                                     // "a.com" and "b.com".
                                     bypassListConstructor = new ArrayList(data.NoProxyList.Split(new char[] { ',', ';' }));
                                     int intI;
-                                    while ((intI = bypassListConstructor.IndexOf("")) != -1)
-                                    {
-                                        bypassListConstructor.RemoveAt(intI);
-                                    }
                                     for (int i = 0; i < bypassListConstructor.Count; i++)
                                     {
                                         bypassListConstructor[i] = ((string)bypassListConstructor[i]).Trim();
+                                    }
+                                    while ((intI = bypassListConstructor.IndexOf("")) != -1)
+                                    {
+                                        bypassListConstructor.RemoveAt(intI);
                                     }
                                 }
 
@@ -313,10 +313,9 @@ namespace Melsatia.Settings
                                 bypassListConstructor.Add("localhost");
 
                                 string fullProxyString;
-                                // A port of 0 leaves the host alone, so the default -1 gives
-                                // "host:-1", which fails Uri parsing and falls through to the
-                                // host-and-port constructor.
-                                if (data.ProxyPort != 0)
+                                // A port that is not positive, such as the default -1, leaves
+                                // the host alone.
+                                if (data.ProxyPort > 0)
                                 {
                                     fullProxyString = data.ProxyHost + ":" + data.ProxyPort;
                                 }
@@ -341,7 +340,7 @@ namespace Melsatia.Settings
                                 catch (Exception)
                                 {
                                     //For some reason we failed to set it this way, lets try with host and port
-                                    proxy = new System.Net.WebProxy(data.ProxyHost, data.ProxyPort);
+                                    proxy = data.ProxyPort > 0 ? new System.Net.WebProxy(data.ProxyHost, data.ProxyPort) : new System.Net.WebProxy(data.ProxyHost);
                                     proxy.Credentials = credentials;
                                     proxy.BypassList = bypassListConstructor.ToArray(typeof(string)) as string[];
                                     LOG.Debug("[Proxy] Created with Host: " + data.ProxyHost + ":" + data.ProxyPort + " Username: " + data.ProxyUserName);
