@@ -111,6 +111,10 @@ namespace Melsatia.Settings
 
                 foreach (XmlNode node in xAppSettings)
                 {
+                    if (node.NodeType != XmlNodeType.Element)
+                    {
+                        continue;
+                    }
                     switch (node.Attributes["key"].Value)
                     {
                         case "serverport":
