@@ -599,15 +599,20 @@ namespace Melsatia.Database
 		/// </summary>
 		public void Commit()
 		{
+			bool saved = false;
 			try 
 			{
 				dataDocument.Save(m_strXmlFilePath);
+				saved = true;
 				CreateXmlBackup(m_strXmlFilePath);
 			}
 			catch(Exception ex)
 			{
 				LOG.Error(ex.Message);
 				LOG.Error(ex.StackTrace);
+				// A failed backup copy is only logged, as the database file itself was saved.
+				if (!saved)
+					throw;
 			}
 		}
 
