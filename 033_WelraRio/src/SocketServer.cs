@@ -115,8 +115,11 @@ namespace WelraRio
 		{
 			// Only one client is held at a time; the old connection is closed before the new one
 			// is stored.
-			CloseDeviceConnection();
-			m_workerSocket = workerSocket;
+			lock (this)
+			{
+				CloseDeviceConnection();
+				m_workerSocket = workerSocket;
+			}
 		}
 
 		public void ResetHandleRequest()
@@ -129,7 +132,13 @@ namespace WelraRio
 			if (m_workerSocket != null)
 			{
 				// Shut down communications on the client connection
-				m_workerSocket.Shutdown(SocketShutdown.Both);
+				try
+				{
+					m_workerSocket.Shutdown(SocketShutdown.Both);
+				}
+				catch (SocketException)
+				{
+				}
 
 				m_workerSocket.Close();
 			}
@@ -210,6 +219,11 @@ namespace WelraRio
 				// will return the number of characters written to the stream by the client
 				iRx = theSockId.m_currentSocket.EndReceive (asyn);
 
+				if (iRx == 0)
+				{
+					return;
+				}
+
 				char[] chars = new char[iRx];
 				
 				// Extract the characters as a buffer
@@ -248,6 +262,8 @@ namespace WelraRio
 				 
 				sendThis=System.Text.Encoding.UTF8.GetBytes(sendText);
 				
+				lock (this)
+				{
 				if (m_workerSocket !=null)
 				{
 					if (m_workerSocket.Connected)
@@ -256,6 +272,7 @@ namespace WelraRio
                         m_workerSocket.Send(sendThis);
 					}
 				}	
+				}
 			}
 			catch(SocketException) 
 			{
