@@ -45,7 +45,8 @@ namespace WelraRio
 
                 // Otherwise, if the object does not exist, create it
                 obj = new _WelraRioStore();
-                obj.initialize(card);
+                if (!obj.initialize(card))
+                    return null;
                 objectPool.Add(obj);
                 return obj;
             }
