@@ -72,7 +72,7 @@ namespace DeviceClientCommunicator
 			if (base.SendData(byteToStringConverter.GetBytes(headerStr),
 					0, byteToStringConverter.GetByteCount(headerStr)) > 0)
 			{
-				if((data == null) || (data.Length == 0) || (offset - length) == 0)
+				if((data == null) || (data.Length == 0) || length == 0)
 				{
 					return 0;
 				}
@@ -291,7 +291,10 @@ namespace DeviceClientCommunicator
 					break;
 				}
 			}
-			dataCopied = (currentIndex - startofHeader) + 4;
+			if (foundFullHeader)
+				dataCopied = (currentIndex - startofHeader) + 4;
+			else
+				dataCopied = length - startofHeader;
 			if ( partHeaderLength + dataCopied > MaxHeaderLength)
 			{
 				partHeaderLength = -1;				
@@ -369,7 +372,7 @@ namespace DeviceClientCommunicator
 				base.SendData(byteToStringConverter.GetBytes(headerStr), 0,							
 					byteToStringConverter.GetByteCount(headerStr));
 			}
-			if (length > offset)					
+			if (length > 0)					
 				return base.SendData(data, offset, length);		
 			return 0;
 		}			
