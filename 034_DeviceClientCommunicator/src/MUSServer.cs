@@ -292,12 +292,12 @@ namespace DeviceClientCommunicator
 
 		protected void GenerateKeys(byte[] ownSaltBytes)
 		{
-			byte[] keys = new byte[sharedSecret.Length + ownId.Length + remoteId.Length + ownSaltBytes.Length + remoteSalt.Length];
+			byte[] keys = new byte[System.Text.Encoding.UTF8.GetByteCount(sharedSecret) + System.Text.Encoding.UTF8.GetByteCount(ownId) + remoteId.Length + ownSaltBytes.Length + remoteSalt.Length];
 
 			System.Text.Encoding.UTF8.GetBytes(sharedSecret, 0, sharedSecret.Length, keys, 0);
-			int runlen = sharedSecret.Length;
+			int runlen = System.Text.Encoding.UTF8.GetByteCount(sharedSecret);
 			System.Text.Encoding.UTF8.GetBytes(ownId, 0, ownId.Length, keys,runlen);
-			runlen+=ownId.Length;
+			runlen+=System.Text.Encoding.UTF8.GetByteCount(ownId);
 			System.Buffer.BlockCopy(remoteId, 0, keys, runlen, remoteId.Length);
 			runlen+=remoteId.Length;
 			System.Buffer.BlockCopy(ownSaltBytes, 0, keys, runlen, ownSaltBytes.Length);
@@ -306,11 +306,11 @@ namespace DeviceClientCommunicator
 			runlen+=remoteSalt.Length;
 			ownKey = hasher.ComputeHash(keys);
 
-			runlen = sharedSecret.Length;
+			runlen = System.Text.Encoding.UTF8.GetByteCount(sharedSecret);
 			System.Buffer.BlockCopy(remoteId, 0, keys, runlen, remoteId.Length);
 			runlen += remoteId.Length;
 			System.Text.Encoding.UTF8.GetBytes(ownId, 0, ownId.Length, keys,runlen);
-			runlen+=ownId.Length;
+			runlen+=System.Text.Encoding.UTF8.GetByteCount(ownId);
 			System.Buffer.BlockCopy(remoteSalt, 0, keys, runlen, remoteSalt.Length);
 			runlen+=remoteSalt.Length;
 			System.Buffer.BlockCopy(ownSaltBytes, 0, keys, runlen, ownSaltBytes.Length);
