@@ -75,10 +75,13 @@ namespace DeviceClientCommunicator
 			try
 			{
 			serverSocket.Shutdown(SocketShutdown.Both);
-			serverSocket.Close();
 			}
 			catch
 			{
+			}
+			finally
+			{
+			serverSocket.Close();
 			}
 		}
 	}
