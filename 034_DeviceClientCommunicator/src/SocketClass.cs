@@ -85,7 +85,16 @@ namespace DeviceClientCommunicator
 					for ( ; tempVar < h.AddressList.Length; tempVar++)
 					{
 						remoteAddress = h.AddressList[tempVar];
-						clientSocket.Connect(new IPEndPoint(remoteAddress, port));
+						try
+						{
+							clientSocket.Connect(new IPEndPoint(remoteAddress, port));
+						}
+						catch (SocketException e)
+						{
+							LOG.Warn("Could not connect to " + remoteAddress, e);
+							clientSocket.Close();
+							clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+						}
 						if(clientSocket.Connected)
 							break;
 					}
