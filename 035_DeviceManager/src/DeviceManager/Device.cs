@@ -327,7 +327,7 @@ namespace DeviceManager
 
 		/// <summary>
 		/// Request 3. The boolean is appended as "True" or "False" text. If the connection is down
-		/// the request is not sent, but the method still waits for a reply.
+		/// the request is not sent and false is returned.
 		/// </summary>
 		public bool StopMelsatia(bool deleteContent)
 		{
@@ -343,6 +343,7 @@ namespace DeviceManager
 				string message = sb.ToString();
 				if(conn != null && conn.IsConnected)
 					conn.SendData(System.Text.Encoding.UTF8.GetBytes(message), 0, System.Text.Encoding.UTF8.GetByteCount(message));
+				else return false;
 				start = 0;
 				if(getData())
 				{
@@ -517,6 +518,7 @@ namespace DeviceManager
 				if(packages == null || packages.Length == 0)
 					UpdateManager.Instance.AddSubscription(SubscriptionId, UpdateType.Manual);
 				String IMessageConstant = this.marshalSubscription(sb, SubscriptionId, cardId);
+				if(IMessageConstant == null) return false;
 				if(conn != null && conn.IsConnected)
 					conn.SendData(System.Text.Encoding.UTF8.GetBytes(IMessageConstant),
 						0, System.Text.Encoding.UTF8.GetByteCount(IMessageConstant));
@@ -1663,7 +1665,7 @@ namespace DeviceManager
 		/// <summary>
 		/// Appends the subscription fields after the request code that the caller has already put
 		/// in sb. If the subscription is unknown it returns null. In that case
-		/// addSubscriptionToMobileStore passes null to the UTF8 calls, which throws under the lock.
+		/// addSubscriptionToMobileStore returns false without sending.
 		/// </summary>
 		string marshalSubscription(StringBuilder sb, string subId, string cardId)
 		{
