@@ -686,7 +686,10 @@ namespace DeviceManager
             
             try
             {
-                device.copyFileRecursively(Path.Combine(installerDirectory, "CalroNix"), this.installPath, delegateList);
+                if (!device.copyFileRecursively(Path.Combine(installerDirectory, "CalroNix"), this.installPath, delegateList))
+                {
+                    return false;
+                }
                 int filecount = 0;
                 // The result of the resource copy is ignored, so resource failures do not fail the
                 // install. Only an exception aborts it.
