@@ -26,10 +26,10 @@ namespace DeviceManager
 		private bool stopOperation;
 	
 		/// <summary>
-		/// Static, so all instances share it. serviceFileRequest sets it again on every path before
-		/// building fullPath.
+		/// Per instance, so each connection has its own. serviceFileRequest sets it again on every
+		/// path before building fullPath.
 		/// </summary>
-		private static string baseDir;
+		private string baseDir;
 
 		//to adapt the block size to the link condition
 		private int MAXBUFFERSIZE;
@@ -309,9 +309,9 @@ namespace DeviceManager
 
 		internal void serviceFile(string srcFile)
 		{
+			FileStream source=null;
 			try
 			{
-				FileStream source=null;
 				
 				if (File.Exists(srcFile))
 				{
@@ -396,6 +396,11 @@ namespace DeviceManager
 				LOG.Error("Error in servicing a file, ", ex);
 				Console.WriteLine(ex.Message);
 				conn.Close();
+			}
+			finally
+			{
+				if (source != null)
+					source.Close();
 			}
 			return;
 		}
