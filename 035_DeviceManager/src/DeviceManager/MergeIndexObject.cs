@@ -46,6 +46,7 @@ namespace DeviceManager
             Subscription subscription = null;
             Lucene.Net.Index.IndexWriter writer = null;
             Lucene.Net.Index.IndexReader[] readerArray;
+            ArrayList indexReaderList = new ArrayList();
             bool successfulMerge = false;
             try
             {
@@ -64,7 +65,6 @@ namespace DeviceManager
                     String language = readLanguage.GetAllLanguages();
                     Lucene.Net.Analysis.Languages.ManageAnalyzers analyzer = new Lucene.Net.Analysis.Languages.ManageAnalyzers();
                     writer = new Lucene.Net.Index.IndexWriter(this.indexPath, analyzer.getAnalyzer(language), true);
-                    ArrayList indexReaderList = new ArrayList();
                     Lucene.Net.Index.IndexReader inReader = null;
                     for (int i = 0; i < pkg.Length; i++)
                     {
@@ -128,6 +128,17 @@ namespace DeviceManager
                     }
                 }
                 log.Error("ERROR IN MERGING indices of " + this.subscriptionID, ex);
+            }
+            finally
+            {
+                foreach (Lucene.Net.Index.IndexReader openedReader in indexReaderList)
+                {
+                    try
+                    {
+                        openedReader.Close();
+                    }
+                    catch { }
+                }
             }
             // Reached on both success and failure, so waiters are always released unless the
             // thread is aborted.
