@@ -107,10 +107,11 @@ namespace DeviceManager
                     {
                         // SafeThread wraps the merge body; the thread is a background thread so it
                         // does not keep the process alive.
-                        SafeThread ST = new SafeThread("MergeIndexThread", new ThreadStart(index.mergedIndexes));
+                        SafeThread ST = new SafeThread("MergeIndexThread", new ThreadStart(delegate() { index.mergedIndexes(); }));
                         mergeIndexThread = new Thread(new ThreadStart(ST.WrapThread));
                         mergeIndexThread.Name = "MergeIndexThread";
                         mergeIndexThread.IsBackground = true;
+                        index = new MergeIndexObject(subscriptionId, indexPath, mergeIndexThread);
                         // Registered before Start so a concurrent startMerge sees the entry and
                         // does not start again.
                         this.mergedIndices[subscriptionId] = index;
