@@ -642,8 +642,8 @@ namespace DeviceManager {
                                 {
                                     // The return value is ignored; each subscription reports its
                                     // own result through the end callback. SendSyncDone clears
-                                    // syncEndCallback after the first subscription, so later ones
-                                    // in the same call get no end event.
+                                    // syncEndCallback, so it is set again before each copy.
+                                    syncEndCallback = endCallback;
                                     this.copySubscriptionToCard(subscriptionId[i], null);
                                 }
                             }
