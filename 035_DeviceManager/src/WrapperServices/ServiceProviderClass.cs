@@ -64,7 +64,7 @@ namespace WrapperServices
                         if (syncEndCallback != null) {
                             // A download cut off here is reported with an empty store and all
                             // three outcome flags false.
-                            syncEndCallback(true, string.Empty, nameOfSubscription, false, false, true, CardType.None);
+                            syncEndCallback(true, string.Empty, nameOfSubscription, false, false, false, CardType.None);
                         }
                         downloadInProgress = false;
                     } else if (deleteInProgress) {
@@ -129,8 +129,9 @@ namespace WrapperServices
                         default:
                             Console.WriteLine("Bad request @#$#@. stopping");
                             LOG.Error("Wrong request recvd from device "+action);
-                            // An unknown action returns without calling Close(), so the end
-                            // callback is not raised and the callbacks stay registered.
+                            // An unknown action stops the loop, and Close() then reports any
+                            // operation that was still open and drops the callbacks.
+                            Close();
                             return;
 
                     }
