@@ -17,7 +17,7 @@ namespace SelnoVel {
     public struct OLECMD
     {
         public uint cmdID;
-        public ulong cmdf;
+        public uint cmdf;
     }
 
     [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
