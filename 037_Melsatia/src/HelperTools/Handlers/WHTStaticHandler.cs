@@ -13,7 +13,7 @@ namespace Melsatia.HelperTools.Handlers
     public static bool handle (WHToolsRH tools_rh, Connection conn)
     {
       // With a limit of 4 parts, the fourth part keeps any further slashes, so words[3] can be a
-      // nested path under the static folder; the code assumes the path has at least four parts.
+      // nested path under the static folder; a path with fewer than four parts names no file.
       string[] words = tools_rh.path.Split (new char[] { '/' }, 4);
       MelsatiaHelperTool tool = WHTFactory.Instance.ToolByName (words[2]);
 
@@ -25,7 +25,7 @@ namespace Melsatia.HelperTools.Handlers
           tool.folder,
           "static"
           );
-        string uri = Path.Combine( staticFolder, words[3]);
+        string uri = Path.Combine( staticFolder, words.Length > 3 ? words[3] : "");
 
         string contentType = "";
         // The existence check is paired with a containment check so that ".." segments in words[3]
