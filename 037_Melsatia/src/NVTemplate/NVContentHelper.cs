@@ -191,9 +191,9 @@ namespace Melsatia.NVTemplate
                             bool isOffline = (sortedSubscriptions[i].LastUpdatedTime != DateTime.MinValue) &&
                                 (StoreManager.Instance.HasPackages(sortedSubscriptions[i].Id));
                             string[] packTags = site.GetTags();
-                            // A null tagName passed the test above but fails here unless packTags
-                            // holds null, so null and blank are not handled the same.
-                            if (tagName == string.Empty || Utils.ContainsElement(packTags, tagName))
+                            // A null or blank tagName passes here as it does in the test above,
+                            // so null and blank are handled the same.
+                            if (tagName == null || tagName.Trim() == string.Empty || Utils.ContainsElement(packTags, tagName))
                             {
                                 ArrayList tagListForSite = GetTagsForSite(packTags);
                                 string partTagUrl = string.Empty;
