@@ -265,7 +265,7 @@ namespace Melsatia.WebServer
 						}
 
 						//find out the comment tag
-						if(inHtml.Substring(i+1,3) == "!--")
+						if(i+3 < inHtml.Length && inHtml.Substring(i+1,3) == "!--")
 						{
 							int endComment = inHtml.IndexOf("-->",i+4);
 							if(endComment != -1)
@@ -307,6 +307,11 @@ namespace Melsatia.WebServer
 							if(tag)
 								continue;
 
+						}
+						if(!tag)
+						{
+							nonProc.Append(cri);
+							continue;
 						}
 						tag = false;
 						strOn = false;
@@ -403,8 +408,8 @@ namespace Melsatia.WebServer
 							continue;
 						// Entities such as "&amp;" or "&#38;" are flushed and copied as they are
 						// so a term is never marked inside one.
-						if((char.IsLetter(inHtml[i+1]))
-							|| (inHtml[i+1] == '#' && i+2 < inHtml.Length && char.IsDigit(inHtml[i+2])))
+						if(i+1 < inHtml.Length && ((char.IsLetter(inHtml[i+1]))
+							|| (inHtml[i+1] == '#' && i+2 < inHtml.Length && char.IsDigit(inHtml[i+2]))))
 						{
 							if(nonProc.Length > 0)
 							{
@@ -417,7 +422,7 @@ namespace Melsatia.WebServer
 								nonProc.Length = 0;
 							}
 							int j = i+2; 
-							while(char.IsLetterOrDigit(inHtml[j])) j++;
+							while(j < inHtml.Length && char.IsLetterOrDigit(inHtml[j])) j++;
 							ret.Append(inHtml.Substring(i, j-i));
 							i = j-1;
 							copiedTill = j-1;
@@ -478,7 +483,7 @@ namespace Melsatia.WebServer
 				}
 				else
 				{
-					ret.Append(inHtml.Substring(copiedTill, inHtml.Length-copiedTill));
+					ret.Append(inHtml.Substring(copiedTill+1, inHtml.Length-copiedTill-1));
 				}
 			}
 			return ret.ToString();
@@ -560,7 +565,7 @@ namespace Melsatia.WebServer
 						}
 
 						//find out the comment tag
-						if(inHtml.Substring(i+1,3) == "!--")
+						if(i+3 < inHtml.Length && inHtml.Substring(i+1,3) == "!--")
 						{
 							int endComment = inHtml.IndexOf("-->",i+4);
 							if(endComment != -1)
@@ -694,8 +699,8 @@ namespace Melsatia.WebServer
 							nonProc.Append(cri);
 							break;
 						}
-						if((char.IsLetter(inHtml[i+1]))
-							|| (inHtml[i+1] == '#' && i+2 < inHtml.Length && char.IsDigit(inHtml[i+2])))
+						if(i+1 < inHtml.Length && ((char.IsLetter(inHtml[i+1]))
+							|| (inHtml[i+1] == '#' && i+2 < inHtml.Length && char.IsDigit(inHtml[i+2]))))
 						{
 							if(nonProc.Length > 0)
 							{
@@ -708,7 +713,7 @@ namespace Melsatia.WebServer
 								nonProc.Length = 0;
 							}
 							int j = i+2; 
-							while(char.IsLetterOrDigit(inHtml[j])) j++;
+							while(j < inHtml.Length && char.IsLetterOrDigit(inHtml[j])) j++;
 							ret.Append(inHtml.Substring(i, j-i));
 							i = j-1;
 							copiedTill = j-1;
