@@ -20,7 +20,7 @@ namespace Melsatia.WebServer.Requests.Handler
   {
     const string ERROR_HTML_TEMPLATE = "melsatiaerr.html";
 
-    QueryString _qs;
+    Melsatia.Utilities.QueryString _qs;
     Resource rm = Resource.Instance.GetResource();
 
     // Our Top Menu XML Resource File
