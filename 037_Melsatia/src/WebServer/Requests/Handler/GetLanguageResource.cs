@@ -220,6 +220,15 @@ namespace Melsatia.WebServer.Requests.Handler
 				
                     LOG.Info(this.fetchLanguageCulture + " upating language resource");
                 }
+                else
+                {
+                    lock (this.objStatusChange)
+                    {
+                        this.done = true;
+                        this.failed = true;
+                        this.languageDownloadStatus = string.Format(Resource.Instance.GetString("DownloadFailed"), LanguageList.getNameFromCultureInfo(this.fetchLanguageCulture));
+                    }
+                }
             }
             catch (Exception)
             {
