@@ -209,8 +209,9 @@ namespace Melsatia.WebServer.Requests.Handler
 						break;
 				}
 			}
-			catch (Exception )
+			catch (Exception ex)
 			{
+				LOG.Error("Failed to process preferences request", ex);
 			}
 
 			return true;
