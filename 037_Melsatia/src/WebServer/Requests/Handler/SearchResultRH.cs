@@ -64,9 +64,10 @@ namespace Melsatia.WebServer.Requests.Handler
 			// The route is lower-cased, so path matching ignores case. requestType must not be
 			// null.
 			_requestType = requestType.ToLower();
-			// Each request gets a new result. A case that breaks without setting HtmlResult ends
-			// up as an empty body, because SendResponse turns null into an empty string.
+			// Each request gets a new result, marked as XML. A case that breaks without setting
+			// HtmlResult ends up as an empty body, because SendResponse turns null into an empty string.
 			sr = new SearchResult();
+			sr.ContentType = Connection.XMLCONTENTTYPE;
 
 			switch (_requestType)
 			{
@@ -81,6 +82,8 @@ namespace Melsatia.WebServer.Requests.Handler
 						packid = Melsatia.Utilities.UrlUtility.DoubleDecode(packid);
 						string updated = null;
 						Subscriptions.Subscription subs = Store.StoreManager.Instance.GetSubscription(packid);
+						if(subs == null)
+							break;
 						bool hasImage = false;
 						// MinValue means the pack was never updated. The package check is then
 						// skipped, hasImage stays false, and the browse URL stays empty.
@@ -186,7 +189,7 @@ namespace Melsatia.WebServer.Requests.Handler
 					// The result is null unless the handler is a RooPackUIHandler and both
 					// searcherid and flt are present.
 					string searchQuery = GetTopicString(uiHandler, qs);
-					if(searchQuery == null)
+					if(searchQuery != null)
 					{
                         SylaRio.IMessage msg = new SylaRio.MessageImpl("Melsatia.MiscTrackerEvent", System.Convert.ToInt32(SylaRio.MiscMessageType.TopicMsg));
 						msg.Description = "Topic message";
