@@ -85,8 +85,11 @@ namespace Melsatia.WebServer.Requests.Handler
 		/// </summary>
 		public void Add(string task_id)
 		{
-			taskList.Add(task_id);
-			Save();
+			lock(_syncRoot)
+			{
+				taskList.Add(task_id);
+				Save();
+			}
 		}
 
 		/// <summary>
