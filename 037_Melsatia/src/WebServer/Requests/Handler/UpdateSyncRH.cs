@@ -96,7 +96,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
             // This call also fills _storeID, _storeType, _storeName and _storeClass from the same
             // document.
-            String[] subscriptions = GetSubscriptionsFromXML(xmldoc);
+            String[] subscriptions = GetSubscriptionsFromXML(xmldoc) ?? new String[0];
             status = new bool[subscriptions.Length];
 
             switch (_requestType)
