@@ -508,6 +508,7 @@ namespace Melsatia.WebServer.Requests.Handler
             toServer.Close();
             Encoding encoding1252 = Encoding.GetEncoding(1252);
             StreamReader sr = new StreamReader(wr.GetResponse().GetResponseStream(), encoding1252);
+            sr.Close();
 
             MiscMessageType mmt = MiscMessageType.AddSubscriptionMsg;
             MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(mmt));
