@@ -55,12 +55,11 @@ namespace Melsatia.WebServer.Requests
 		{
 			try
 			{
-				Encoding ascii = Encoding.ASCII;
 				Encoding utf8 = Encoding.UTF8;
 
-				// The bytes are read as ASCII, so any byte above 127 turns into '?' before
+				// The bytes are read as UTF-8 and re-encoded as UTF-8 before
 				// parsing.
-				page = Encoding.Convert(ascii, utf8, page);
+				page = Encoding.Convert(utf8, utf8, page);
 
 				_xhtmlDocument = new XmlDocument();
 				
