@@ -175,6 +175,8 @@ namespace Melsatia.WebServer
             // foreach sub topic
             foreach (XmlNode subTopicNode in c) {
               XmlElement subTopic = subTopicNode as XmlElement;
+              if (subTopic == null)
+                continue;
               string subKey = subTopic.Attributes[MagicTxt.topicTitleAttr].Value;
               // Duplicate sub-topic titles within one main topic are skipped, keeping the first
               // one's search value.
@@ -380,7 +382,7 @@ namespace Melsatia.WebServer
     protected SearchResult GetSubTopicListXml (string subId, string flt)
     {
       Hashtable topics = m_Topics;
-      ArrayList topicSub = null;
+      ArrayList topicSub = new ArrayList ();
       string parent = null;
       // for each topic
       foreach (string key in topics.Keys)
