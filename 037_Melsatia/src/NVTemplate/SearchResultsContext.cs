@@ -71,6 +71,7 @@ namespace Melsatia.NVTemplate
 			// The session is always looked up again by id, so a parsed id and a new one are
 			// handled the same way.
 			session = SessionManager.Instance.GetSession(sessionId);
+			sessionId = session.ID;
 			// Offset is one-based and defaults to 1. The page size defaults to 10.
 			offset = UIHelper.GetNumber(strOffset,1);
 			this.noOfResults = UIHelper.GetNumber(noOfResults,10);

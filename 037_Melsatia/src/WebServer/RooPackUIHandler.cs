@@ -282,6 +282,7 @@ namespace Melsatia.WebServer
           }
 
           theSession = Melsatia.WebServer.SessionManager.Instance.GetSession(sessId);
+          sessId = theSession.ID;
           GenerateSearchResult gsr = theSession["GSR"] as GenerateSearchResult;
           result.sessionId = sessId;
           if (gsr == null)

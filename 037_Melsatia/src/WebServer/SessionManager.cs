@@ -218,12 +218,10 @@ namespace Melsatia.WebServer
 						}
 					}
 
-					// An unknown id is taken in as a new session rather than refused.
+					// An unknown id is refused; a new session with a server-chosen id is given instead.
 					if(sessionIndex == -1)
 					{
-						Session s = new Session(sid);
-						_sessions.Add(s);
-						return s;
+						return New();
 					}
 					else
 					{
