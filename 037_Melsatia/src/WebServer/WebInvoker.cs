@@ -29,6 +29,8 @@ namespace Melsatia.WebServer {
 
         private Thread WebServerThread = null;
         private WebServer webServer = null;
+        private readonly object commandLock = new object();
+        private volatile WebServerCommand lastCommand;
 
         private delegate void delHandleCommand(object o, System.EventArgs e);
 		public delegate void CalroNixStatus(object o, EventArgs e);
@@ -36,6 +38,7 @@ namespace Melsatia.WebServer {
 		public event WebInvoker.CalroNixStatus CalroNixErrorEvent;
 
         private void InvokeCommand(WebServerCommand wcmd) {
+			lastCommand = wcmd;
 			delHandleCommand hcmd = new delHandleCommand(HandleCommand);
 			// BeginInvoke returns at once; the command runs asynchronously and its end is never
 			// awaited.
@@ -43,7 +46,8 @@ namespace Melsatia.WebServer {
 		}
 
         private void HandleCommand(object o, EventArgs e) {
-			switch ((WebServerCommand) o) {
+			lock (commandLock)
+			switch (lastCommand) {
 				case WebServerCommand.WCMD_START: {
 					// A second start while a server exists does nothing.
 					if (webServer == null) {
