@@ -311,7 +311,7 @@ namespace Melsatia.Database
                     {
                         // REALSIZE is optional; if it is missing or unparsable it takes Size, so
                         // SIZE "300" gives RealSize 300.
-                        sub.RealSize = float.Parse(serverSubNode.Attributes["REALSIZE"].Value);
+                        sub.RealSize = float.Parse(serverSubNode.Attributes["REALSIZE"].Value, System.Globalization.CultureInfo.InvariantCulture);
                     }
                     catch(Exception)
                     {
