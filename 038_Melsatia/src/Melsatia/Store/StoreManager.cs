@@ -601,18 +601,20 @@ namespace Melsatia.Store
         /// <returns></returns>
         public bool UpdateSubscriptions(Subscription[] subs)
         {
+            bool allUpdated = true;
             try
             {
                 for (int i = 0; i < subs.Length; ++i)
                 {
-                    UpdateSubscription(subs[i]);
+                    if (!UpdateSubscription(subs[i]))
+                        allUpdated = false;
                 }
             }
             catch (Exception)
             {
                 return false;
             }
-            return true;
+            return allUpdated;
         }
 
         /// <summary>
