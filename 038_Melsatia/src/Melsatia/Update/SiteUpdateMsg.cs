@@ -66,15 +66,11 @@ namespace Melsatia.Update
 
         public override bool Equals(object obj)
         {
-            // Always false, even for the same instance, so Equals-based lookups never match a
-            // message.
-            return false;
+            // Reference equality, consistent with the inherited GetHashCode.
+            return ReferenceEquals(this, obj);
         }
 
-        /// <summary>
-        /// Hides object.ToString and is reached only through a SiteUpdateMsg-typed reference.
-        /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             char recSep = '#';
 
