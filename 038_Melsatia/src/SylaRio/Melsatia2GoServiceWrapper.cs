@@ -528,7 +528,7 @@ namespace SylaRio
 			try
 			{
 				hshParams.Add("cookie", authcookie);
-				hshParams = Send( YmlServiceWrapper.Function.GETSUPPORTEDLANGUAGES, null );
+				hshParams = Send( YmlServiceWrapper.Function.GETSUPPORTEDLANGUAGES, hshParams );
 				return (Language[]) hshParams[ "languages" ];
 			}
 			catch(WebException wex)
