@@ -55,9 +55,8 @@ namespace SylaRio
             // it further only if the saved setting is higher.
             LoadMessages();			// load existing messages (if any) and populate _hashtable
             SetLastMessageId(MetaDataStore.Instance.GetMelsatiaAppSettings().LastMessageId);
-            // An infinite due time creates the timer disabled, and the period applies only once
-            // Change starts it.
-            m_timer = new Timer(new TimerCallback(GetServerMessages), null, Timeout.Infinite, TIMER_PERIOD);
+            // The first timed fetch runs one period from now, then once every period.
+            m_timer = new Timer(new TimerCallback(GetServerMessages), null, TIMER_PERIOD, TIMER_PERIOD);
             // Runs synchronously inside the Instance lock, so the first Instance access waits for
             // the server call.
             GetServerMessages(null);
@@ -329,7 +328,7 @@ namespace SylaRio
             catch (Exception cs)
             {
                 LOG.Error("Could not create xml from hashtable :" + cs.Message);
-                return "<news/>";
+                throw;
             }
         }
         private void WriteMessageDetails(XmlTextWriter xmlWriter, ServerMsg msg)
