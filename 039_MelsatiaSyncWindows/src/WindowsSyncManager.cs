@@ -1007,6 +1007,8 @@ namespace Melsatia.Sync.Windows
         private void CopyIndexDeletionInfo(Package[] srcPackages, Package[] tarPackages, Cards card)
         {
             log.Info("Started deleting the extra index file on" + card.cardName);
+            if (tarPackages == null)
+                return;
             foreach (Package src in srcPackages)
             {
                 foreach (Package tar in tarPackages)
@@ -1181,11 +1183,13 @@ namespace Melsatia.Sync.Windows
                         IWelraRio.Instance(card.cardType).copyLog(data, data.Length);
                         
                         log.Info("Started copying index on the " + card.cardName + " for the package " + package.Number);
-                        copyIndex(package, card);
+                        if (!copyIndex(package, card) || ExitProcess)
+                            return false;
                         log.Info("Completed copying index on the " + card.cardName + " for the package " + package.Number);
                         
                         log.Info("Started copying data on the " + card.cardName + " for the package " + package.Number);
-                        copyData(package, card);                 
+                        if (!copyData(package, card) || ExitProcess)
+                            return false;
                         log.Info("Completed copying data on the " + card.cardName + " for the package " + package.Number);
 
                         targetStore.addPackage(package);
