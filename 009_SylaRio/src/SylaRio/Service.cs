@@ -147,6 +147,17 @@ namespace SylaRio
 			return true;
 		}
 
+		public override int GetHashCode()
+		{
+			unchecked
+			{
+				int h = _messageId;
+				if(_originatorId != null)
+					h = h * 31 + _originatorId.GetHashCode();
+				return h;
+			}
+		}
+
 		public override string ToString()
 		{
 			if(_state != null)
