@@ -48,8 +48,7 @@ namespace Melsatia.Utilities
 		}
 
 		/// <summary>
-		/// Returns true only when a table key is newly added. For 0 and -1 it returns whether the
-		/// key was already present, which is the opposite sense.
+		/// Returns true only when the key is newly added.
 		/// </summary>
 		public bool add(long key) {
 			if(key == 0) {
@@ -57,14 +56,14 @@ namespace Melsatia.Utilities
 					numEntries++;
 				bool tmp = hasZero;
 				hasZero = true;
-				return tmp;
+				return !tmp;
 			}
 			if(key == -1) {
 				if(!hasMinusOne)
 					numEntries++;
 				bool tmp = hasMinusOne;
 				hasMinusOne = true;
-				return tmp;
+				return !tmp;
 			}
 
 			int p = getPosition(key, true);
@@ -107,21 +106,20 @@ namespace Melsatia.Utilities
 		}
 
 		/// <summary>
-		/// Returns true when the key was removed. For 0 and -1 it returns true when the key was
-		/// absent.
+		/// Returns true when the key was removed.
 		/// </summary>
 		public bool delete(long key) {
 			if(key == 0) {
 				if(hasZero)
 					numEntries--;
-				bool tmp = !hasZero;
+				bool tmp = hasZero;
 				hasZero = false;
 				return tmp;
 			}
 			if(key == -1) {
 				if(hasMinusOne)
 					numEntries--;
-				bool tmp = !hasMinusOne;
+				bool tmp = hasMinusOne;
 				hasMinusOne = false;
 				return tmp;
 			}
