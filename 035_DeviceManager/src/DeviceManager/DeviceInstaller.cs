@@ -258,11 +258,9 @@ namespace DeviceManager
                                 {
                                     if (onlyFilecount)
                                     {
-                                        string toCheck = rename.Equals(string.Empty) ? name : rename;
-
                                         if ((directoryFlag != null) && (directoryFlag.ToLower().Equals("true")))
                                         {
-                                            filecount += getNumberOfFiles(Path.Combine(deviceResourcesDir, toCheck));
+                                            filecount += getNumberOfFiles(Path.Combine(deviceResourcesDir, name));
                                         }
                                         else
                                         {
@@ -275,7 +273,7 @@ namespace DeviceManager
                                         // The && short-circuits, so after the first failed copy
                                         // the remaining entries in this branch are skipped, though
                                         // counting and folder creation still go on.
-                                        copySuccess = copySuccess && CopyFiles(deviceResourcesDir, destination, rename.Equals(string.Empty) ? name : rename, directoryFlag, delegateList);
+                                        copySuccess = copySuccess && CopyFiles(deviceResourcesDir, destination, name, rename.Equals(string.Empty) ? name : rename, directoryFlag, delegateList);
                                     }
                                 }
                                 else if ((foldersIndex = destination.IndexOf(ALL_FOLDER, foldersIndex)) != -1)
@@ -301,7 +299,7 @@ namespace DeviceManager
                                             foreach (string commonFolder in Directory.GetDirectories(extendedPath))
                                             {
                                                 string actualCommonFolderPath = commonFolder + commonFolderPath;
-                                                copySuccess = copySuccess && CopyFiles(deviceResourcesDir, actualCommonFolderPath, rename.Equals(string.Empty) ? name : rename, directoryFlag, delegateList);
+                                                copySuccess = copySuccess && CopyFiles(deviceResourcesDir, actualCommonFolderPath, name, rename.Equals(string.Empty) ? name : rename, directoryFlag, delegateList);
                                             }
                                         }
                                     }
@@ -337,16 +335,16 @@ namespace DeviceManager
             return copySuccess;
         }
 
-        public bool CopyFiles(string ResourcesDirectory, string Destination, string Name, string directoryFlag, InstallProgressEvent[] delegateList)
+        public bool CopyFiles(string ResourcesDirectory, string Destination, string Name, string TargetName, string directoryFlag, InstallProgressEvent[] delegateList)
         {
             if ((directoryFlag != null) && (directoryFlag.ToLower().Equals("true")))
             {
                 return device.copyFileRecursively(Path.Combine(ResourcesDirectory, Name),
-                    Path.Combine(Destination, Name), delegateList);
+                    Path.Combine(Destination, TargetName), delegateList);
             }
             else
             {
-                return device.copyFile(Path.Combine(ResourcesDirectory, Name), Path.Combine(Destination, Name));
+                return device.copyFile(Path.Combine(ResourcesDirectory, Name), Path.Combine(Destination, TargetName));
             }
         }
 
