@@ -125,8 +125,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id && t.Info == this.Info)
+			PageMsg t = obj as PageMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id && t.Info == this.Info)
 			{
             return true;
 			}
@@ -138,7 +138,7 @@ namespace SylaRio
         /// Separators change by kind. Search and topic records use '@' between fields and '$'
         /// between times. Editor picks reverse the two. Every record ends with '*'.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string msg = "Device";
             char d = '*';
