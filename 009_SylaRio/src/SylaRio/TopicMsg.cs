@@ -106,8 +106,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			TopicMsg t = obj as TopicMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -120,7 +120,7 @@ namespace SylaRio
         /// topic and no parent it is a topic record. When parenttopic is set, only "Device" is
         /// returned.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string msg;
             char c = '#';
