@@ -76,8 +76,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			RewriteMsg t = obj as RewriteMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -94,7 +94,7 @@ namespace SylaRio
         /// The timestamps come before the url, and the found flag is written as "1" or "0" at the
         /// end.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string msg = "Device";
             char c = '#';
