@@ -55,8 +55,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			TabClickedMsg t = obj as TabClickedMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -67,7 +67,7 @@ namespace SylaRio
         /// Writes "Client" as the source instead of "Device", followed by the tab name and then the
         /// times joined by '*'.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             char c = '#';
             char t = '*';
