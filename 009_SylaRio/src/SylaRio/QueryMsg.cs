@@ -105,8 +105,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			QueryMsg t = obj as QueryMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -127,7 +127,7 @@ namespace SylaRio
         /// <summary>
         /// Fields are split by '#', and timestamps are joined by '*'.
         /// </summary>
-        public string ToString()
+        public override string ToString()
         {
             string msg = "Device";
             char c = '#';
