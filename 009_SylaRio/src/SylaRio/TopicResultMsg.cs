@@ -113,8 +113,8 @@ namespace SylaRio
 				return true;
 			if(obj==null)
 				return false;
-			IMessage t = obj as IMessage;
-            if (t.Key == this.Key && t.Id == this.Id)
+			TopicResultMsg t = obj as TopicResultMsg;
+            if (t != null && t.Key == this.Key && t.Id == this.Id)
 			{
             return true;
 			}
@@ -123,7 +123,7 @@ namespace SylaRio
 
 
 
-		public string ToString()
+		public override string ToString()
         {
             string msg;
             char c = '#';
