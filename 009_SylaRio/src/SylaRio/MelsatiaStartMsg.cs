@@ -4,7 +4,8 @@ using SylaRio;
 namespace SylaRio
 {
     /// <summary>
-    /// Start records are never merged, because Equals always returns false and Insert does nothing.
+    /// Start records are never merged, because Equals holds only for the same instance and Insert
+    /// does nothing.
     /// </summary>
     public class MelsatiaStartMsg : IMessage
     {
@@ -52,14 +53,14 @@ namespace SylaRio
 
         public override bool Equals(object obj)
         {
-            return false;
+            return ReferenceEquals(this, obj);
         }
         public void Insert(object obj)
         {
 
         }
 
-        public string ToString()
+        public override string ToString()
         {
             string msg;
             char c = '#';
