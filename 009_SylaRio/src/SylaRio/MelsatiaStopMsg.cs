@@ -4,8 +4,8 @@ using SylaRio;
 namespace SylaRio
 {
     /// <summary>
-    /// Like the start message, every stop is its own record: Equals always returns false and Insert
-    /// does nothing.
+    /// Like the start message, every stop is its own record: Equals holds only for the same
+    /// instance and Insert does nothing.
     /// </summary>
     public class MelsatiaStopMsg : IMessage
     {
@@ -37,10 +37,10 @@ namespace SylaRio
 
         public override bool Equals(object obj)
         {
-            return false;
+            return ReferenceEquals(this, obj);
         }
 
-        public string ToString()
+        public override string ToString()
         {
             string msg;
             char c = '#';
