@@ -59,17 +59,15 @@ namespace Melsatia.Update
 
 		public override bool Equals(object obj)
 		{
-			// Always false, even for the same instance, so Equals-based lookups never match a
-			// message.
-			return false;
+			// Reference equality, consistent with the inherited GetHashCode.
+			return ReferenceEquals(this, obj);
 		}
 
 		/// <summary>
-		/// Declared without override, so it hides object.ToString and is reached only through a
-		/// PackUpdateMsg-typed reference. Records use '#', packages '*', package fields '@';
+		/// Records use '#', packages '*', package fields '@';
 		/// success writes "1" then an empty field, failure writes "0" then the message.
 		/// </summary>
-		public string ToString()
+		public override string ToString()
 		{
 			char recSep ='#';
 			char packSep='*';
