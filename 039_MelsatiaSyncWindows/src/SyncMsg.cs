@@ -66,17 +66,13 @@ namespace Melsatia.Sync.Windows
 
         public override bool Equals(object obj)
         {
-            bool b = false;
+            bool b = ReferenceEquals(this, obj);
 
 
             return b;
         }
 
-        /// <summary>
-        /// This is declared with 'new', so it only runs when called through a SyncMsg-typed
-        /// reference. A call through object or IMessage gets the base ToString.
-        /// </summary>
-        public new string ToString()
+        public override string ToString()
         {
             char splitter = '#';
             String message = null;
