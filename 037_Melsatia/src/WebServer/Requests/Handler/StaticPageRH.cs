@@ -829,13 +829,13 @@ namespace Melsatia.WebServer.Requests.Handler
       
          MelsatiaErrorRH wr= new MelsatiaErrorRH();
          string shortenUrl = url;
-         shortenUrl = Utils.TruncateString(url, 50);
+         shortenUrl = HtmlEncode(Utils.TruncateString(url, 50));
 
          string returnError =wr.GetErrorPage(200, rm.GetString("noPage", Resource.Instance.CurrentCulture),
                      String.Format
                      (
                         rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture),
-                         " <a target=\"_blank\" href=\"" + url + "\" >" + shortenUrl + "</a>",
+                         " <a target=\"_blank\" href=\"" + HtmlEncode(url) + "\" >" + shortenUrl + "</a>",
                          UrlUtility.Encode(url)
                      )
                  );
@@ -854,6 +854,14 @@ namespace Melsatia.WebServer.Requests.Handler
         
        
      }
+
+      private static string HtmlEncode(string s)
+      {
+          if (s == null)
+              return s;
+          return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
+              .Replace("\"", "&quot;").Replace("'", "&#39;");
+      }
 
      	// utilities 
       private string CreateContentTypeHeader(String contentType){
@@ -1002,6 +1010,8 @@ namespace Melsatia.WebServer.Requests.Handler
           {
               truncated = originalURL.Substring(0, 67) + "...";
           }
+          truncated = HtmlEncode(truncated);
+          originalURL = HtmlEncode(originalURL);
           string copyRightHeader = string.Format(rm.GetString("CopyRight_Header", Resource.Instance.CurrentCulture), truncated, originalURL);
 
           byte[] ascii = encoding.GetBytes(copyRightHeader);
