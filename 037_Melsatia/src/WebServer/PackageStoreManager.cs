@@ -33,7 +33,7 @@ namespace Melsatia.WebServer
         private static readonly ILog LOG = LogManager.GetLogger(typeof(PackageStoreManager));
         private static object _mutexPackages = new object();
         private static object _syncRoot = new object();
-        private Hashtable _deletable;
+        private Hashtable _deletable = new Hashtable();
 
         #endregion
 
