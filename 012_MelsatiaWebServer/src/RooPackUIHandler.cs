@@ -142,6 +142,8 @@ namespace Melsatia.WebServer
                     foreach (XmlNode nodeChild in (XmlNode) topicOrLinkNode)
                     {
                         XmlElement subtopicOrLink = nodeChild as XmlElement;
+                        if (subtopicOrLink == null)
+                            continue;
                         string subtypename =
                             ((XmlNode) ((XmlNode) subtopicOrLink).Attributes[MagicTxt.topicTitleAttr]).Value;
                         if (nvc.Get(subtypename) != null)
