@@ -127,6 +127,8 @@ namespace Melsatia.Settings
 				m_nvlSettings = new NameValueCollection();
 				foreach(XmlNode node in nodes)
 				{
+					if(node.NodeType != XmlNodeType.Element)
+						continue;
 					String strKey = node.Attributes["key"].Value;
 					switch(strKey)
 					{
