@@ -124,6 +124,7 @@ namespace Melsatia.ClientUI
                 new ThreadStart(this.ProcessMessageQueue));
             Thread messageQueueThread = new System.Threading.Thread(new ThreadStart(safeMessageQueueThread.WrapThread));
             messageQueueThread.Name = "TrayStatusQueueProcessor";
+            messageQueueThread.IsBackground = true;
             messageQueueThread.Start();
             #endregion
         }
