@@ -18,8 +18,8 @@ namespace AutoDiscovery.Tests
             }
         }
 
-        // The daemon answers the client's request with its two ports; the client's setting
-        // points it at this machine instead of the broadcast address.
+        // The daemon answers the client's request with its two ports, also after an empty
+        // datagram; the client's setting points it at this machine instead of the broadcast address.
         [Fact]
         public void DaemonAnswersClientWithItsPorts()
         {
@@ -38,6 +38,12 @@ namespace AutoDiscovery.Tests
             // The daemon may still be starting when the first request goes out.
             for (int i = 0; i < 10 && (found == null || found.Count == 0); i++)
                 found = client.Discover();
+            Assert.Single(found);
+
+            // An empty datagram to the daemon's port must not stop it answering.
+            using (var empty = new UdpClient())
+                empty.Send(new byte[0], 0, new IPEndPoint(IPAddress.Loopback, daemon.ListenToPort));
+            found = client.Discover();
             daemon.StopDaemon();
             Assert.True(thread.Join(5000));
 
