@@ -122,7 +122,8 @@ namespace Installer.Tests
             Assert.True(File.Exists(Path.Combine(root, "cfg/Mozilla/Firefox/Profiles/p1/extensions/button@melsatia.com/install.rdf")));
         }
 
-        // A newer version.txt takes the upgrade path.
+        // A newer version.txt takes the upgrade path; an older one (lower major, higher build)
+        // leaves the newer install as it is.
         [Fact]
         public void NewerVersionUpgrades()
         {
@@ -133,6 +134,8 @@ namespace Installer.Tests
                 Assert.Equal("9.0.0.0", d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null));
                 Assert.Equal("1", d.Key(RegistryHive.LocalMachine, @"Software\MelsatiaInstall", "ShowNewFeatures", null));
             });
+            File.WriteAllText(Path.Combine(installDir, "version.txt"), "8.0.5.0");
+            Run(null, d => Assert.Equal("9.0.0.0", d.Key(RegistryHive.LocalMachine, Uninstall + @"\Melsatia", "DisplayVersion", null)));
         }
 
         // The client started from the install folder is stopped through /shutdown with the token
