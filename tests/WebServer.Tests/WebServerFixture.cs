@@ -65,7 +65,9 @@ namespace WebServer.Tests
 
 			Web.Add("index.html", "<html><head><title>Harbour Home</title></head><body><p>The lighthouse keeper writes here.</p>"
 				+ "<a href=\"b.html\">Beacon</a></body></html>");
-			Web.Add("b.html", "<html><head><title>Beacon Tower</title></head><body><p>Marmalade sandwiches by the quartz cove.</p></body></html>");
+			// the beacon page stops after an ordinary "&", as a page cut short can; served with a
+			// search term it is still highlighted
+			Web.Add("b.html", "<html><head><title>Beacon Tower</title></head><body><p>Marmalade sandwiches by the quartz cove.</p><p>Fish &");
 			string url = Web.Root + "index.html";
 			Site site = new Site();
 			site.Name = "Harbour";

@@ -42,6 +42,7 @@ namespace WebServer.Tests
 		{
 			string results = server.Get("/searchresult?txtSearch=marmalade");
 			string page = Regex.Match(results, "/melsatia/e29f1fe6(/page\\?[^\"']*)").Groups[1].Value.Replace("&amp;", "&");
+			// the beacon page ends in a bare "&"; it is highlighted all the same
 			Assert.Contains("<span class=\"term_0\">Marmalade</span> sandwiches", server.Get(page));
 			int status;
 			string site = server.Get("/rewrite?type=site&subid=" + server.SiteId, out status);
