@@ -42,7 +42,13 @@ namespace DeviceManager.Tests
 			Directory.CreateDirectory(CardRoot);
 			if (Environment.GetEnvironmentVariable("MELSATIA_DATA_PATH") == null)
 				Environment.SetEnvironmentVariable("MELSATIA_DATA_PATH", DataFolder);
-			TestSetup.Configure(Path.Combine(BinFolder, "Config.xml"), "memorycardroot", CardRoot, "devicedownloadport", TestSetup.FreePort().ToString());
+			string config = Path.Combine(BinFolder, "Config.xml");
+			TestSetup.Configure(config, "memorycardroot", CardRoot, "devicedownloadport", TestSetup.FreePort().ToString());
+			// An ordinary comment ahead of the settings, as one edited by hand may have; they still load.
+			const string note = "<!-- memory cards are folders under the test's data folder -->";
+			string text = File.ReadAllText(config);
+			if (!text.Contains(note))
+				File.WriteAllText(config, text.Replace("<appSettings>", "<appSettings>" + note));
 		}
 
 		private class StatusWindow : IMessageSubscriber
