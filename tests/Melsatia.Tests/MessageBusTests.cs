@@ -31,6 +31,7 @@ namespace Melsatia.Tests
 			MessageServiceImpl subscriber = new MessageServiceImpl("Tests.Subscriber", null, subscribed);
 			MessageServiceImpl bystander = new MessageServiceImpl("Tests.Bystander", null, notSubscribed);
 			bystander.RegisterService();
+			Assert.True(subscriber.RegisterService());
 			Assert.True(MessageController.Instance.Subscribe(subscriber, publisher, MessageCategory.Tracking));
 
 			MessageImpl message = new MessageImpl("anyone", (int)MiscMessageType.TabClickedMsg);
@@ -42,6 +43,14 @@ namespace Melsatia.Tests
 			Assert.Equal("Tests.Publisher", got.OriginatorId);
 			Assert.Equal(Tabtype.Help, ((TabClickedMsgState)got.State).Tab);
 			Assert.Empty(notSubscribed.Received);
+
+			// Unregistered, the subscriber hears nothing; registered again, it hears what it subscribed to.
+			Assert.True(subscriber.UnregisterService());
+			Assert.True(publisher.Send(message));
+			Assert.Single(subscribed.Received);
+			Assert.True(subscriber.RegisterService());
+			Assert.True(publisher.Send(message));
+			Assert.Equal(2, subscribed.Received.Count);
 		}
 
 		[Fact]
