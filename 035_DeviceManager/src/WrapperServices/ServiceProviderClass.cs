@@ -196,31 +196,31 @@ namespace WrapperServices
         }
 
         /// <summary>
-        /// Read order is message, subscription, store, then the download, expired and unborn flags;
+        /// Read order is message, subscription, store, then the success, out-of-space and exception flags;
         /// the flags stay false if the read throws, but then no callback is raised at all.
         /// </summary>
         public void doNotifyDownloadFinished()
         {
-            bool download = false;
-            bool expiredSelection = download;
-            bool unbornSelection = expiredSelection;
+            bool success = false;
+            bool outOfSpace = success;
+            bool someException = outOfSpace;
             string resMsg = "";
-            string differStore = string.Empty;
+            string storeName = string.Empty;
             try
             {
                 OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref resMsg);
                 OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref nameOfSubscription);
-                OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref differStore);
-                download = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
-                expiredSelection = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
-                unbornSelection = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
+                OwnMarshaller.getAction(buffer, bytesRead, ref start, ref length, ref storeName);
+                success = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
+                outOfSpace = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
+                someException = OwnMarshaller.getBoolean(buffer, bytesRead, ref start, ref length, ref temp);
                 
                 // Cleared before the lock so that a Close() arriving later does not raise a second
                 // end callback for this download.
                 downloadInProgress = false;
                 lock (lockObject) {
                     if (syncEndCallback != null) {
-                        syncEndCallback(true, differStore, nameOfSubscription, download, expiredSelection, unbornSelection, CardType.None);
+                        syncEndCallback(true, storeName, nameOfSubscription, success, outOfSpace, someException, CardType.None);
                     }
                     // The callbacks are single-use: after one end notification the caller must
                     // call replaceSyncCallbacks again to hear about the next operation.
