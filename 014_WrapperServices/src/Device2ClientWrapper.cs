@@ -168,7 +168,7 @@ namespace WrapperServices
         /// The three flags are written through StringBuilder as "True"/"False", which
         /// Convert.ToBoolean on the reading side accepts.
         /// </summary>
-        public void doNotifyDownloadFinished(string nameOfSubscription, string storeName, bool error, bool outOfSpace, bool someException)
+        public void doNotifyDownloadFinished(string nameOfSubscription, string storeName, bool success, bool outOfSpace, bool someException)
         {
             StringBuilder strb = new StringBuilder();
             strb.Append((int)ApiList.Action.doNotifyDownloadFinished);
@@ -179,7 +179,7 @@ namespace WrapperServices
             strb.Append(OwnMarshaller.DELIMITER);
             strb.Append(storeName);
             strb.Append(OwnMarshaller.DELIMITER);
-            strb.Append(error);
+            strb.Append(success);
             strb.Append(OwnMarshaller.DELIMITER);
             strb.Append(outOfSpace);
             strb.Append(OwnMarshaller.DELIMITER);
