@@ -251,27 +251,27 @@ namespace Melsatia.PackageStore.Compression
 
 			try
 			{
-				foreach (string eatmuh in excerpts)
+				foreach (string excerpt in excerpts)
 				{
-					byte[] bpeat = enc.GetBytes(eatmuh);
+					byte[] excerptBytes = enc.GetBytes(excerpt);
 					// Empty excerpts are skipped, since they would match anywhere.
-					if (! eatmuh.Equals(""))
+					if (! excerpt.Equals(""))
 					{
 						// Searches from the end of the previous match so repeated phrases map to
 						// successive occurrences in the page.
-						stopPos = indexOf(html, bpeat, prevStopPos);
+						stopPos = indexOf(html, excerptBytes, prevStopPos);
 				
 						if (stopPos == - 1)
 						{
 							//backtrack
-							stopPos = indexOf(html, bpeat, 0);
+							stopPos = indexOf(html, excerptBytes, 0);
 						}
 						if (stopPos != - 1)
 						{
 					
-							markerList.Add(new Marker(stopPos, bpeat.Length));
+							markerList.Add(new Marker(stopPos, excerptBytes.Length));
 	
-							prevStopPos = stopPos + bpeat.Length;
+							prevStopPos = stopPos + excerptBytes.Length;
 							// Stops once a match reaches the end of the page, because no later
 							// excerpt can be found after it.
 							if (prevStopPos == html.Length)
