@@ -123,16 +123,16 @@ namespace DeviceManager
 							}
 						}
 						
-						bool somebool = false;
+						bool subscriptionBusy = false;
 						try
 						{
-							string[] chillens = (string[]) autoSyncSubs.ToArray(typeof(string));
-							if (chillens != null)
+							string[] autoSyncSubIds = (string[]) autoSyncSubs.ToArray(typeof(string));
+							if (autoSyncSubIds != null)
 							{
-								for (int index = 0; index < chillens.Length; ++index)
+								for (int index = 0; index < autoSyncSubIds.Length; ++index)
 								{
-									SyncSpooler.Instance.Enqueue(chillens[index], card.storeid, true, true, 
-																 ref somebool);
+									SyncSpooler.Instance.Enqueue(autoSyncSubIds[index], card.storeid, true, true, 
+																 ref subscriptionBusy);
 								}
 							}
 						}
