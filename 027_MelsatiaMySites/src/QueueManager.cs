@@ -98,17 +98,17 @@ namespace Melsatia.MySites
 		{
 			Hashtable hbv = new Hashtable();
 
-			BinaryReader obw = null;
+			BinaryReader br = null;
 
 			try
 			{
-				obw = new BinaryReader(File.Open(configurationManager.HBVPath, FileMode.Open, FileAccess.Read, FileShare.Write));
+				br = new BinaryReader(File.Open(configurationManager.HBVPath, FileMode.Open, FileAccess.Read, FileShare.Write));
 
 				try
 				{
 					while (true)
 					{
-						int hashcode = obw.ReadInt32();
+						int hashcode = br.ReadInt32();
 						// A duplicate hash code makes Add throw, which ends reading at that point,
 						// so later entries are not loaded.
 						hbv.Add(hashcode, null);
@@ -116,16 +116,16 @@ namespace Melsatia.MySites
 				}
 				catch {}
 
-				obw.Close();
-				obw = null;
+				br.Close();
+				br = null;
 			}
 			catch
 			{
 			}
 			finally
 			{
-				if(obw != null)
-					obw.Close();
+				if(br != null)
+					br.Close();
 			}
 
 		return hbv;
