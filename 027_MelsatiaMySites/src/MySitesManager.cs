@@ -1019,17 +1019,17 @@ namespace Melsatia.MySites
             {
                 if (File.Exists(configurationManager.MySitesStatus))
                 {
-                    BinaryReader sw = null;
+                    BinaryReader statusReader = null;
                     try
                     {
-                        sw = new BinaryReader(File.OpenRead(configurationManager.MySitesStatus));
-				        prevUpdateStatus = (UpdateStatus)sw.ReadInt32();
+                        statusReader = new BinaryReader(File.OpenRead(configurationManager.MySitesStatus));
+				        prevUpdateStatus = (UpdateStatus)statusReader.ReadInt32();
                     }
                     finally
                     {
-				        if(sw!=null)
+				        if(statusReader!=null)
 				        {
-					        sw.Close();
+					        statusReader.Close();
 				        }
                     }
                 }
