@@ -408,15 +408,15 @@ namespace Melsatia.PackageStore
                     return false;
                 }
 
-                BinaryReader _tmpRLTRStream1 = new BinaryReader(file);
-                _tmpRLTRStream1.BaseStream.Position = file.Position;
+                BinaryReader headerReader = new BinaryReader(file);
+                headerReader.BaseStream.Position = file.Position;
                 // The first int is read in native order and compared with MAGIC; if it does not
                 // match, every later field is byte-reversed.
-                int lMagic = _tmpRLTRStream1.ReadInt32();
-                int lPackageVersion = ReadInt(lMagic, _tmpRLTRStream1);
-                long lPackageSize = ReadLong(lMagic, _tmpRLTRStream1);
-                int lNumFiles = ReadInt(lMagic, _tmpRLTRStream1);
-                int lFragCount = ReadInt(lMagic, _tmpRLTRStream1);
+                int lMagic = headerReader.ReadInt32();
+                int lPackageVersion = ReadInt(lMagic, headerReader);
+                long lPackageSize = ReadLong(lMagic, headerReader);
+                int lNumFiles = ReadInt(lMagic, headerReader);
+                int lFragCount = ReadInt(lMagic, headerReader);
 
                 pkgType = PackageStore.PACKAGETYPE.Raw;
 
@@ -424,12 +424,12 @@ namespace Melsatia.PackageStore
                 // that cutoff is taken from CONTENT_TYPE_LENGTH.
                 if (lPackageVersion >= CONTENT_TYPE_LENGTH)
                 {
-                    pkgType = (PackageStore.PACKAGETYPE)ReadShortInt(lMagic, _tmpRLTRStream1);
+                    pkgType = (PackageStore.PACKAGETYPE)ReadShortInt(lMagic, headerReader);
                 }
 
                 if (lPackageVersion >= 20)
                 {
-                    compressionType = (PackageStore.COMPRESSIONTYPE)ReadShortInt(lMagic, _tmpRLTRStream1);
+                    compressionType = (PackageStore.COMPRESSIONTYPE)ReadShortInt(lMagic, headerReader);
 
                     // set compressed type for older packages
                     if ((compressionType != PackageStore.COMPRESSIONTYPE.None) &&
@@ -731,21 +731,21 @@ namespace Melsatia.PackageStore
             string lFilename = _buffer.Append(Path.DirectorySeparatorChar).Append(PACKAGE_HEADER_FILE_NAME).Append(suffix).ToString();
             try
             {
-                BinaryWriter _tmpWriter = new BinaryWriter(new FileStream(lFilename, FileMode.Create, FileAccess.Write));
-                _tmpWriter.Write(MAGIC);
-                _tmpWriter.Write(PACKAGE_VERSION);
-                _tmpWriter.Write(packageSize);
-                _tmpWriter.Write(numFiles);
-                _tmpWriter.Write(fragCount);
+                BinaryWriter headerWriter = new BinaryWriter(new FileStream(lFilename, FileMode.Create, FileAccess.Write));
+                headerWriter.Write(MAGIC);
+                headerWriter.Write(PACKAGE_VERSION);
+                headerWriter.Write(packageSize);
+                headerWriter.Write(numFiles);
+                headerWriter.Write(fragCount);
                 if (PACKAGE_VERSION >= CONTENT_TYPE_LENGTH)
                 {
-                    _tmpWriter.Write((short)packageType);
+                    headerWriter.Write((short)packageType);
                 }
                 if (PACKAGE_VERSION >= 20)
                 {
-                    _tmpWriter.Write((short)compressionType);
+                    headerWriter.Write((short)compressionType);
                 }
-                _tmpWriter.Close();
+                headerWriter.Close();
             }
             catch (System.IO.IOException e)
             {
@@ -792,13 +792,13 @@ namespace Melsatia.PackageStore
                     return false;
                 }
 
-                BinaryReader _tmpRLTRStream1 = new BinaryReader(file);
-                _tmpRLTRStream1.BaseStream.Position = file.Position;
-                magic = _tmpRLTRStream1.ReadInt32();
-                PACKAGE_VERSION = ReadInt(magic, _tmpRLTRStream1);
-                packageSize = ReadLong(magic, _tmpRLTRStream1);
-                numFiles = ReadInt(magic, _tmpRLTRStream1);
-                fragCount = ReadInt(magic, _tmpRLTRStream1);
+                BinaryReader headerReader = new BinaryReader(file);
+                headerReader.BaseStream.Position = file.Position;
+                magic = headerReader.ReadInt32();
+                PACKAGE_VERSION = ReadInt(magic, headerReader);
+                packageSize = ReadLong(magic, headerReader);
+                numFiles = ReadInt(magic, headerReader);
+                fragCount = ReadInt(magic, headerReader);
 
                 packageType = PackageStore.PACKAGETYPE.Raw;
 
@@ -806,12 +806,12 @@ namespace Melsatia.PackageStore
                 // version 50 cutoff for the package type field in the header.
                 if (PACKAGE_VERSION >= CONTENT_TYPE_LENGTH)
                 {
-                    packageType = (PackageStore.PACKAGETYPE)ReadShortInt(magic, _tmpRLTRStream1);
+                    packageType = (PackageStore.PACKAGETYPE)ReadShortInt(magic, headerReader);
                 }
 
                 if (PACKAGE_VERSION >= 20)
                 {
-                    compressionType = (PackageStore.COMPRESSIONTYPE)ReadShortInt(magic, _tmpRLTRStream1);
+                    compressionType = (PackageStore.COMPRESSIONTYPE)ReadShortInt(magic, headerReader);
 
                     // set compressed type for older packages
                     if ((compressionType != PackageStore.COMPRESSIONTYPE.None) &&
