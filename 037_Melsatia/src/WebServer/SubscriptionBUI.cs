@@ -338,9 +338,9 @@ namespace Melsatia.WebServer
             }
         }
 
-        private void Updates_StatusChanged(UpdateStatusMsgState psea)
+        private void Updates_StatusChanged(UpdateStatusMsgState state)
         {
-            if(psea == null) {
+            if(state == null) {
                 LOG.Error("INVALID pack in PackUpdateDone event");
                 return;
             }
@@ -348,10 +348,10 @@ namespace Melsatia.WebServer
             try {
                 // Only successful DownloadAll or DownloadNew updates trigger a reload; failed
                 // updates leave the searchers as they are.
-                if(psea.Exception == null) {
+                if(state.Exception == null) {
                     // donwload all or download new packages
-                    if(psea.State == UpdateStatusMsgState.StateEnum.COMPLETED) {
-                        ReloadSearchers(psea.SubscriptionID, null);
+                    if(state.State == UpdateStatusMsgState.StateEnum.COMPLETED) {
+                        ReloadSearchers(state.SubscriptionID, null);
                     }
                 }
             } catch(Exception e) {
