@@ -233,17 +233,17 @@ namespace Melsatia.WebServer
             break;
           searcherId = UrlUtility.DoubleDecode(searcher);
 
-          string frt = null;
-          string srt = null;
+          string firstLevelTopic = null;
+          string secondLevelTopic = null;
           // Defaults are offset 1 and length 10 results.
           int offset = 1, length = 10;
           bool top = false;
 
           if (qs["flt"] != null)
-            frt = qs["flt"];
+            firstLevelTopic = qs["flt"];
 
           if (qs["slt"] != null)
-            srt = qs["slt"];
+            secondLevelTopic = qs["slt"];
 
           if (qs["offset"] != null)
             offset = Convert.ToInt32(qs["offset"]);
@@ -259,7 +259,7 @@ namespace Melsatia.WebServer
 
           // Both topic and sub-topic filters are required; without them an error page is returned
           // instead of results.
-          if (searcherId == string.Empty || frt == null || srt == null) {
+          if (searcherId == string.Empty || firstLevelTopic == null || secondLevelTopic == null) {
             MelsatiaErrorRH err = new MelsatiaErrorRH();
             result.HtmlResult = new StringBuilder(err.GetErrorPage (1, rm.GetString("noSearch", Resource.Instance.CurrentCulture)));
             break;
@@ -291,8 +291,8 @@ namespace Melsatia.WebServer
             theSession["GSR"] = gsr;
           }
 
-          string topic = GetTopicString (searcherId, frt,srt);
-          string displayText = GetDisplayString(searcherId, frt, srt);
+          string topic = GetTopicString (searcherId, firstLevelTopic,secondLevelTopic);
+          string displayText = GetDisplayString(searcherId, firstLevelTopic, secondLevelTopic);
 
           // Get Full Topic Parsing
           int numhits = 0;
@@ -300,7 +300,7 @@ namespace Melsatia.WebServer
           if (path == "/topicqr")
             result.luceneResults = gsr.GetTopicResults (searcherId, topic, offset , length, ref numhits);
           else
-            result.HtmlResult = new StringBuilder(gsr.GetTopicResultXml (searcherId, topic, displayText, offset, length, sessId, frt, srt, top, ref numhits));
+            result.HtmlResult = new StringBuilder(gsr.GetTopicResultXml (searcherId, topic, displayText, offset, length, sessId, firstLevelTopic, secondLevelTopic, top, ref numhits));
 
           result.TotalResults = numhits;
         break;
