@@ -56,15 +56,15 @@ namespace DeviceClientCommunicator
 		{
 			try 
 			{
-				KeyObject tko = GetObject(remoteId);
-				if (tko == null)
+				KeyObject keyObject = GetObject(remoteId);
+				if (keyObject == null)
 				{
-					tko = new KeyObject();
-					tko.remoteId = remoteId;
-					tko.sharedKey = sharedKey;
-					tko.temporaryKey = temporaryKey;
-					tko.dontStore = dontStore;
-					keyObjectList.Add(tko);
+					keyObject = new KeyObject();
+					keyObject.remoteId = remoteId;
+					keyObject.sharedKey = sharedKey;
+					keyObject.temporaryKey = temporaryKey;
+					keyObject.dontStore = dontStore;
+					keyObjectList.Add(keyObject);
 					return true;
 				}
 			}
