@@ -496,15 +496,15 @@ namespace DeviceManager
 			OwnMarshaller.getAction(this.buffer, this.bytesRead, ref this.start, ref length, ref subscriptionId);
 			StringBuilder toSend = new StringBuilder();
 
-			MergeIndexObject mange = MergedIndexManager.Instance.getIndex(subscriptionId);
-			if (mange != null)
+			MergeIndexObject mergeIndex = MergedIndexManager.Instance.getIndex(subscriptionId);
+			if (mergeIndex != null)
 			{
 				// Blocks this connection's request loop until the merge signals completion. There
 				// is no timeout.
-				mange.mergeDone.WaitOne();
-				if (mange.SuccessfullyCompleted)
+				mergeIndex.mergeDone.WaitOne();
+				if (mergeIndex.SuccessfullyCompleted)
 				{
-					toSend.Append(this.marshalListOfFiles(Directory.GetFiles(mange.IndexPath)));
+					toSend.Append(this.marshalListOfFiles(Directory.GetFiles(mergeIndex.IndexPath)));
 				}
 				else
 				{
