@@ -336,9 +336,9 @@ namespace QuaraNix
                         started = true;
                         // Incomplete packages are gathered along with finished ones, so
                         // half-downloaded data is removed too.
-                        ArrayList taker = myStore.getIncompletePackages(subId);
-                        taker.AddRange(myStore.getPackagesBySubscription(subId));
-                        Package[] packArray = taker.ToArray(typeof(Package)) as Package[];
+                        ArrayList packages = myStore.getIncompletePackages(subId);
+                        packages.AddRange(myStore.getPackagesBySubscription(subId));
+                        Package[] packArray = packages.ToArray(typeof(Package)) as Package[];
                         if (packArray != null)
                         {
                             foreach (Package singlePackage in packArray)
