@@ -155,8 +155,8 @@ namespace Melsatia.MySites
 									string chunkid = br.ReadString();
 									int pctype = br.ReadInt16();
 									long expiryTick = br.ReadInt64();
-									GlobalHBVObject bvo = new GlobalHBVObject(ResponseUrl, chunkid, (PackageStore.PackageStore.TYPE)pctype, expiryTick);
-									this.globalHBV.Add(url, bvo);
+									GlobalHBVObject hbvObject = new GlobalHBVObject(ResponseUrl, chunkid, (PackageStore.PackageStore.TYPE)pctype, expiryTick);
+									this.globalHBV.Add(url, hbvObject);
 								}
 							}
 						}
@@ -226,16 +226,16 @@ namespace Melsatia.MySites
 
 				while (e.MoveNext())
 				{
-					GlobalHBVObject bvo = (GlobalHBVObject)e.Value;
+					GlobalHBVObject hbvObject = (GlobalHBVObject)e.Value;
 
 					// write Object for HTTP Header First, then the chunkid
 					bw.Write((string)e.Key);
-					bw.Write(bvo.responseUrl);
-					bw.Write(bvo.chunkId);
+					bw.Write(hbvObject.responseUrl);
+					bw.Write(hbvObject.chunkId);
 					// packageContentType is read back with ReadInt16, so it must be written here
 					// as a 16-bit value for the record layout to line up.
-					bw.Write(bvo.packageContentType);
-					bw.Write(bvo.expiryTick);
+					bw.Write(hbvObject.packageContentType);
+					bw.Write(hbvObject.expiryTick);
 				}
 
 			}
@@ -309,15 +309,15 @@ namespace Melsatia.MySites
 				{
 					return false;
 				}
-				GlobalHBVObject bvo = (GlobalHBVObject)this.globalHBV[key];
-				if (bvo.expiryTick > DateTime.Now.Ticks)
+				GlobalHBVObject hbvObject = (GlobalHBVObject)this.globalHBV[key];
+				if (hbvObject.expiryTick > DateTime.Now.Ticks)
 				{
 					return true;
 				}
 				else
 				{
 					// move entry to expired list
-					this.globalExpiredHBV.Add(key + ":" + bvo.chunkId, bvo);
+					this.globalExpiredHBV.Add(key + ":" + hbvObject.chunkId, hbvObject);
 					this.globalHBV.Remove(key);
 					return false;
 				}
@@ -337,18 +337,18 @@ namespace Melsatia.MySites
 				{
 					if (this.containsValidGlobalHBV(strUrl))
 					{
-						GlobalHBVObject bvo = (GlobalHBVObject)this.getGlobalHBV(strUrl);
-						responseUrl = bvo.responseUrl;
-						psContent = this.GetImageData(m_strMySitesCachePackagesDir, bvo.chunkId);
+						GlobalHBVObject hbvObject = (GlobalHBVObject)this.getGlobalHBV(strUrl);
+						responseUrl = hbvObject.responseUrl;
+						psContent = this.GetImageData(m_strMySitesCachePackagesDir, hbvObject.chunkId);
 					}
 				}
 				else
 				{
 					if (this.containsValidGlobalHBV(strUrl))
 					{
-						GlobalHBVObject bvo = (GlobalHBVObject)this.getGlobalHBV(strUrl);
-						responseUrl = bvo.responseUrl;
-						psContent = this.GetFileData(m_strMySitesCachePackagesDir, bvo.chunkId);
+						GlobalHBVObject hbvObject = (GlobalHBVObject)this.getGlobalHBV(strUrl);
+						responseUrl = hbvObject.responseUrl;
+						psContent = this.GetFileData(m_strMySitesCachePackagesDir, hbvObject.chunkId);
 					}
 				}
 				return psContent;
@@ -477,8 +477,8 @@ namespace Melsatia.MySites
 					// A chunk matched in the expired table is skipped, so its data is not copied
 					// into the new store and it is removed from the table. Entries left over at
 					// the end are reported by cleanGHBV.
-					GlobalHBVObject bvo = (GlobalHBVObject)globalExpiredHBV[strUrl + ":" + content.getId()];
-					if(bvo != null)
+					GlobalHBVObject hbvObject = (GlobalHBVObject)globalExpiredHBV[strUrl + ":" + content.getId()];
+					if(hbvObject != null)
 					{
 						//Found so remove only the Hashtable entry and continue
 						globalExpiredHBV.Remove(strUrl + ":" + content.getId());
@@ -486,20 +486,20 @@ namespace Melsatia.MySites
 					else
 					{
 						//Not found in globalExpiredHBV so check the value in globalHBV 
-						bvo = (GlobalHBVObject)this.getGlobalHBV(strUrl);
+						hbvObject = (GlobalHBVObject)this.getGlobalHBV(strUrl);
 					
 						// Object Exists
-						if (bvo != null)
+						if (hbvObject != null)
 						{
 							// Copying gives the chunk a new id in the destination store, so the
 							// index entry must be updated to point at it. Entries past expiry are
 							// dropped from the index and their data is not copied.
-							if (bvo.expiryTick > currentTick)
+							if (hbvObject.expiryTick > currentTick)
 							{
 								// Actually copy into new packageStore
 								String chunkId = destPackageStore.addFile(content.getHeader(), content.getContent());
-								bvo.chunkId = chunkId;
-								updateGlobalHBV(strUrl, bvo);
+								hbvObject.chunkId = chunkId;
+								updateGlobalHBV(strUrl, hbvObject);
 							}
 							else //Delete from globalHBV
 								globalHBV.Remove(strUrl);
@@ -578,7 +578,7 @@ namespace Melsatia.MySites
 
 					string[] headerArray = dObj.Headers.GetValues("Expires");
 					long expiryTick = 0;
-					GlobalHBVObject bvo = null;
+					GlobalHBVObject hbvObject = null;
 					if (headerArray != null)
 					{
 						// Only the first Expires header is used. A result of 0 means no usable
@@ -587,13 +587,13 @@ namespace Melsatia.MySites
 					}
 					if (expiryTick != 0)
 					{
-						bvo = new GlobalHBVObject(dObj.ResponseUri.AbsoluteUri, chunkid, packageType, expiryTick);
+						hbvObject = new GlobalHBVObject(dObj.ResponseUri.AbsoluteUri, chunkid, packageType, expiryTick);
 					}
 					else
 					{
-						bvo = new GlobalHBVObject(dObj.ResponseUri.AbsoluteUri, chunkid, packageType);
+						hbvObject = new GlobalHBVObject(dObj.ResponseUri.AbsoluteUri, chunkid, packageType);
 					}
-					this.addGlobalHBV(strUrl, bvo);
+					this.addGlobalHBV(strUrl, hbvObject);
 				}
 			}
 		}
