@@ -386,13 +386,13 @@ namespace AccessLucene
 
                     ReadLanguage ReadLanguages = new ReadLanguage(packages);
                     string languageStr = ReadLanguages.GetAllLanguages();
-                    IndexSearcher[] isararray = (IndexSearcher[])indexereaders.ToArray(typeof(IndexSearcher));
+                    IndexSearcher[] searchers = (IndexSearcher[])indexereaders.ToArray(typeof(IndexSearcher));
 
                     // If no index could be opened, nothing is stored for this Id, so a later call
                     // with the same Id tries again.
-                    if (isararray.Length > 0)
+                    if (searchers.Length > 0)
                     {
-                        MultiSearcher multiSearcher = new MultiSearcher(isararray);
+                        MultiSearcher multiSearcher = new MultiSearcher(searchers);
                         multiSearcher.SetSimilarity(m_MelsatiaSimilarity);
                         recencyQuery = null;
                         lastSearcherId = null;
