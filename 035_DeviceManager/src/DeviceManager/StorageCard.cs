@@ -40,7 +40,7 @@ namespace DeviceManager {
         private string storeId;
         private DisconnectedDelegate g;
         private string driveName;
-        private CardInfo[] cinf;
+        private CardInfo[] cardInfos;
         private static readonly string KEEP = ".keep";
         private bool downloadInProgress;
         private bool deleteInProgress;
@@ -255,11 +255,11 @@ namespace DeviceManager {
         {
             get
             {
-                if (cinf == null)
+                if (cardInfos == null)
                 {
                     getStorageCardsInfo();
                 }
-                return cinf;
+                return cardInfos;
             }
         }
 
@@ -593,17 +593,17 @@ namespace DeviceManager {
 		/// <returns></returns>
         public CardInfo[] getStorageCardsInfo()
         {
-            if (cinf == null)
+            if (cardInfos == null)
             {
-                cinf = new CardInfo[1];
-                cinf[0] = GetCardInfo(null);
+                cardInfos = new CardInfo[1];
+                cardInfos[0] = GetCardInfo(null);
             }
             // Sizes and the store id (the card's path until its first content makes its store) are
             // refreshed on every call; the rest of the cached CardInfo is kept from the first call.
-            cinf[0].storeid = storeId;
-            cinf[0].librarysize = Melsatia.Utilities.Utils.GetFolderSize(Path.Combine(driveName, DeviceConstants.MELSATIA_ROOT_FOLDER));
-            cinf[0].freeSpace = Melsatia.Utilities.Utils.GetFreeStorage(driveName);    
-            return cinf;
+            cardInfos[0].storeid = storeId;
+            cardInfos[0].librarysize = Melsatia.Utilities.Utils.GetFolderSize(Path.Combine(driveName, DeviceConstants.MELSATIA_ROOT_FOLDER));
+            cardInfos[0].freeSpace = Melsatia.Utilities.Utils.GetFreeStorage(driveName);    
+            return cardInfos;
             }
 
         private syncStart syncStartCallback;
@@ -707,20 +707,20 @@ namespace DeviceManager {
 
         public Subscription[] populateSubscriptions(string storeId) {
             Subscription[] s = getSubscriptions();
-            if (cinf == null) {
+            if (cardInfos == null) {
                 getStorageCardsInfo();
             }
-            cinf[0].subs = s;
+            cardInfos[0].subs = s;
             return s;
         }
 
         public long getSubscriptionSize(string subId, string storeId) {
             long len = 0;
             Subscription[] s = null;
-            if (cinf == null) {
+            if (cardInfos == null) {
                 getStorageCardsInfo();
             }
-            if (cinf == null)
+            if (cardInfos == null)
             {
                 return 0;
             }
