@@ -163,8 +163,8 @@ namespace SelnoVel
                     IHTMLScriptElement melsatia_cancelCallback_script_tag = (IHTMLScriptElement)document.createElement("script");
                     melsatia_cancelCallback_script_tag.text = "melsatia_cancelCallback();";
                     //Append the script tags to head
-                    IHTMLDOMNode ihdno = (IHTMLDOMNode)head;
-                    ihdno.appendChild((IHTMLDOMNode)melsatia_cancelCallback_script_tag);
+                    IHTMLDOMNode headNode = (IHTMLDOMNode)head;
+                    headNode.appendChild((IHTMLDOMNode)melsatia_cancelCallback_script_tag);
 
                     return false;
                 }
@@ -183,14 +183,14 @@ namespace SelnoVel
 
             string time_stamp = Guid.NewGuid().ToString();
             IHTMLBodyElement body = (IHTMLBodyElement)document.getElementsByTagName("body").item(null, 0);
-            IHTMLDOMNode ihdn = (IHTMLDOMNode)body;
+            IHTMLDOMNode bodyNode = (IHTMLDOMNode)body;
 
             ///Create melsatia_popup_div div
             IHTMLElement newElement = document.createElement("div");
             newElement.id = "melsatia_popup_div";
             newElement.style.display = "none";
             newElement.innerHTML = "true";
-            ihdn.appendChild((IHTMLDOMNode)newElement);
+            bodyNode.appendChild((IHTMLDOMNode)newElement);
 
             if ((IHTMLElement)document.getElementById("melsatia_id") == null)
             {
@@ -203,7 +203,7 @@ namespace SelnoVel
                                             "<input id='melsatia_url'/>" +
                                             "<input id='melsatia_user_choice'/>";
                 IHTMLDivElement melsatiaDivElement = (IHTMLDivElement)melsatia_element;
-                ihdn.appendChild((IHTMLDOMNode)melsatiaDivElement);
+                bodyNode.appendChild((IHTMLDOMNode)melsatiaDivElement);
             }
 
             //Dynamically include all the scripts required
@@ -236,13 +236,13 @@ namespace SelnoVel
             new_link_tag.href = "http://127.0.0.1:" + port + "/melsatia/e29f1fe6/css/litbox.css?" + time_stamp;
 
             //Append the script tags to head
-            IHTMLDOMNode ihdno = (IHTMLDOMNode)head;
-            ihdno.appendChild((IHTMLDOMNode)new_script_tag);
-            ihdno.appendChild((IHTMLDOMNode)effect_script_tag);
-            ihdno.appendChild((IHTMLDOMNode)dragdrop_script_tag);
-            ihdno.appendChild((IHTMLDOMNode)litbox_script_tag);
-            ihdno.appendChild((IHTMLDOMNode)capture_script_tag);
-            ihdno.appendChild((IHTMLDOMNode)new_link_tag);
+            IHTMLDOMNode headNode = (IHTMLDOMNode)head;
+            headNode.appendChild((IHTMLDOMNode)new_script_tag);
+            headNode.appendChild((IHTMLDOMNode)effect_script_tag);
+            headNode.appendChild((IHTMLDOMNode)dragdrop_script_tag);
+            headNode.appendChild((IHTMLDOMNode)litbox_script_tag);
+            headNode.appendChild((IHTMLDOMNode)capture_script_tag);
+            headNode.appendChild((IHTMLDOMNode)new_link_tag);
 
         }
 
