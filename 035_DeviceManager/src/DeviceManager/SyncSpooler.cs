@@ -189,9 +189,9 @@ namespace DeviceManager
 				 	currentSyncJob = null;
 				}
 			}
-			catch (System.Exception absolutelyScrewed)
+			catch (System.Exception ex)
 			{
-				LOG.Error("Fatal exception in SyncSpooler.Start, are we exiting now?", absolutelyScrewed);
+				LOG.Error("Fatal exception in SyncSpooler.Start, are we exiting now?", ex);
 			}
 		}
 
