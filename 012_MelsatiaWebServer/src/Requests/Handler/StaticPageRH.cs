@@ -134,7 +134,7 @@ namespace Melsatia.WebServer.Requests.Handler
 			        break;
                 case "/nomelsatiastore":
                 case "/search":
-					string existenceOfNP = ((NameValueCollection)_qs)["searcherID"];
+					string existenceOfNP = _qs["searcherID"];
 
 					//Displays NoMelsatiaStore Page
                     existenceOfNP = (existenceOfNP == null) ? string.Empty : existenceOfNP;
@@ -205,7 +205,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve js file
                 case "/js":
-				string jsPath = ((NameValueCollection)_qs)["filePath"];
+				string jsPath = _qs["filePath"];
 				if(null == jsPath)
 				{
 					conn.WriteBlankPage();
@@ -217,7 +217,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve resource file
                 case "/resources":
-				string resourcePath = ((NameValueCollection)_qs)["filePath"];
+				string resourcePath = _qs["filePath"];
 				if(null == resourcePath)
 				{
 					conn.WriteBlankPage();
@@ -236,7 +236,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve css file
                 case "/css":
-				string cssPath = ((NameValueCollection)_qs)["filePath"];
+				string cssPath = _qs["filePath"];
 				if(null == cssPath)
 				{
 					conn.WriteBlankPage();
@@ -249,7 +249,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 // serve flash files .. different file type but Melsatia directory
                 case "/flash":
              
-				string flashPath = ((NameValueCollection)_qs)["filePath"];
+				string flashPath = _qs["filePath"];
 				if(null == flashPath)
 				{
 					conn.WriteBlankPage();
@@ -269,7 +269,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 bool sentPacknotDownloaded = true;
                 try
                 {
-                    string packId = ((NameValueCollection)_qs)["packid"];
+                    string packId = _qs["packid"];
                     if (packId != null)
                     {
                         packId = UrlUtility.DoubleDecode(packId);
@@ -317,7 +317,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve images
                 case "/images":
-				string imagePath = ((NameValueCollection)_qs)["filePath"];
+				string imagePath = _qs["filePath"];
 				if(null == imagePath)
 				{
 					conn.WriteBlankPage();
@@ -329,7 +329,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve html.
                 case "/html":
-				string htmlPath = ((NameValueCollection)_qs)["filePath"];
+				string htmlPath = _qs["filePath"];
 				if(null == htmlPath)
 				{
 					conn.WriteBlankPage();
@@ -340,7 +340,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve ActiveX
                 case "/activex":
-				string activeXPath = ((NameValueCollection)_qs)["filePath"];
+				string activeXPath = _qs["filePath"];
 				if(null == activeXPath)
 				{
 					conn.WriteBlankPage();
@@ -351,10 +351,10 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // serve non - html web page
                 case "/page":
-				string name = ((NameValueCollection)_qs)["name"];
-				string searcherid = ((NameValueCollection)_qs)["searcherid"];
-				string chunkid = ((NameValueCollection)_qs)["chunkid"];
-                string url = ((NameValueCollection)_qs)["url"];
+				string name = _qs["name"];
+				string searcherid = _qs["searcherid"];
+				string chunkid = _qs["chunkid"];
+                string url = _qs["url"];
                 url = UrlUtility.DoubleDecode(url);
                 searcherid = UrlUtility.DoubleDecode(searcherid);
 
@@ -365,7 +365,7 @@ namespace Melsatia.WebServer.Requests.Handler
 				}
                 Subscription subInfo = DeviceStoreManager.Instance.GetSubscriptionById(searcherid);
                 
-                string allStr = ((NameValueCollection)_qs)["all"];
+                string allStr = _qs["all"];
                 if (searcherid == "0" && allStr == "true")
                     searcherid = null;
 
@@ -398,17 +398,17 @@ namespace Melsatia.WebServer.Requests.Handler
 
                 // rewritten html.
                 case "/rewrite":
-                if (((NameValueCollection)_qs)["type"] == null)
+                if (_qs["type"] == null)
 				{
 					conn.WriteBlankPage();
 					return true;
 				}
-				switch (((NameValueCollection)_qs)["type"])
+				switch (_qs["type"])
 				{
                     // image from package store
 					case "img":
-					string nm = ((NameValueCollection)_qs)["name"];
-					string chunk_id = ((NameValueCollection)_qs)["chunkid"];
+					string nm = _qs["name"];
+					string chunk_id = _qs["chunkid"];
 					if(!SendData(nm + "_image", chunk_id, conn, Connection.IMGCONTENTTYPE, null, null, null))
 					{
 						conn.WriteErrorAndClose(404, rm.GetString("noPage", Resource.Instance.CurrentCulture), _headers);
@@ -420,9 +420,9 @@ namespace Melsatia.WebServer.Requests.Handler
 
                     string messageWillNotBePosted = string.Empty;              
 
-					nm = ((NameValueCollection)_qs)["name"];
-					chunk_id = ((NameValueCollection)_qs)["chunkid"];
-					url = ((NameValueCollection)_qs)["url"];
+					nm = _qs["name"];
+					chunk_id = _qs["chunkid"];
+					url = _qs["url"];
 					byte[] b = null;
 
 					// decode the url
@@ -493,7 +493,7 @@ namespace Melsatia.WebServer.Requests.Handler
 
                     //browse in application links
                     case "site":
-                        string subId = ((NameValueCollection)_qs)["subid"];
+                        string subId = _qs["subid"];
                         if (null == subId)
                             throw (new Exception("invalid request"));
 
@@ -534,7 +534,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 tr.Close();
 
                 bool ops = false;
-                if (((NameValueCollection)_qs)["ops"] != null)
+                if (_qs["ops"] != null)
                     ops = true;
 
                 conn.WriteEntireResponseFromString(200, Connection.HTMLCONTENTTYPE, temp, false); // will shutdown browser
@@ -545,8 +545,8 @@ namespace Melsatia.WebServer.Requests.Handler
 
             //All Tags Listing Page
             case "/alltags":
-                string tagSelection = ((NameValueCollection)_qs)["tsi"];
-                string tagPageDirection = ((NameValueCollection)_qs)["ttd"];
+                string tagSelection = _qs["tsi"];
+                string tagPageDirection = _qs["ttd"];
 
                 //initialise the category
                 SubscriptionBUI.Instance.FillCategoryInfo();
@@ -571,15 +571,15 @@ namespace Melsatia.WebServer.Requests.Handler
             //All Websites Listing Page
             case "/allwebsites":
                 string tag = "";
-                if (((NameValueCollection)_qs)["tagText"] != null)
+                if (_qs["tagText"] != null)
                 {
-                    tag = ((NameValueCollection)_qs)["tagText"];
+                    tag = _qs["tagText"];
                     tag = UrlUtility.DoubleDecode(tag);
                 }
 
-                linkSelection = ((NameValueCollection)_qs)["ssi"];
-                perpageLK = ((NameValueCollection)_qs)["std"];
-                pageEnd = ((NameValueCollection)_qs)["ssrt"];
+                linkSelection = _qs["ssi"];
+                perpageLK = _qs["std"];
+                pageEnd = _qs["ssrt"];
 
                 //initialise the category
                 SubscriptionBUI.Instance.FillCategoryInfo();
@@ -616,7 +616,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 return true;
                 //serve static full pages
             case "/license":
-                string filePath = ((NameValueCollection)_qs)["filePath"];
+                string filePath = _qs["filePath"];
                 if (null == filePath)
                 {
                     conn.WriteBlankPage();
@@ -629,10 +629,10 @@ namespace Melsatia.WebServer.Requests.Handler
                 // do any initializations here needed for html
                 html = AllWebPacksHtml.strHtml;
 
-                selection = ((NameValueCollection)_qs)["psi"];
-                perpage = ((NameValueCollection)_qs)["ptd"];
-                string categoryId = ((NameValueCollection)_qs)["cat"];
-                pageEnd = ((NameValueCollection)_qs)["psrt"];
+                selection = _qs["psi"];
+                perpage = _qs["ptd"];
+                string categoryId = _qs["cat"];
+                pageEnd = _qs["psrt"];
 
                 //initialise the category
                 SubscriptionBUI.Instance.FillCategoryInfo();
@@ -928,11 +928,11 @@ namespace Melsatia.WebServer.Requests.Handler
                     html = doctypetag + CreateCopyrightHeader(url, encoding) + html;
                 }
 
-                if (((NameValueCollection)_qs)["txtSearch"] != null)
+                if (_qs["txtSearch"] != null)
                 {
                     try
                     {
-                        string strSearch = UrlUtility.DoubleDecode(((NameValueCollection)_qs)["txtSearch"]);
+                        string strSearch = UrlUtility.DoubleDecode(_qs["txtSearch"]);
                         string[] searchWords = AccessLucene.Searcher.Instance.GetParsedQuery(Utils.ReplaceNonAlphaNum(strSearch), string.Empty);
                         Highlighter h = new Highlighter();
                         html = h.pageProcess2(html, searchWords, packagename);
@@ -941,7 +941,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     catch (Exception e)
                     {
                         LOG.Error(string.Format("Could not highlight: {0}, Pkg: {1}, ChunkId: {2}, Url: {3}",
-                            ((NameValueCollection)_qs)["txtSearch"], packagename, chunkid, url), e);
+                            _qs["txtSearch"], packagename, chunkid, url), e);
                     }
                 }
 

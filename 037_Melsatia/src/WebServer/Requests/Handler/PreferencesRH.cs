@@ -137,7 +137,7 @@ namespace Melsatia.WebServer.Requests.Handler
 						}
 
 						//if login details have been given data stored in MemoryStream
-						string prefxmldata = ((NameValueCollection)qs)["XMLData"];
+						string prefxmldata = qs["XMLData"];
 						prefxmldata = HttpUtility.UrlDecode(prefxmldata);
 						XmlDataDocument xmldata = new XmlDataDocument();
 						xmldata.XmlResolver = null;
