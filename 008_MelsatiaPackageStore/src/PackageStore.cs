@@ -1488,8 +1488,8 @@ namespace Melsatia.PackageStore
             // The id is parsed by fixed positions: 2 hex digits for the fragment, 8 for the
             // offset, and the rest for the length. Example: "01000000020000000a" is fragment 1,
             // offset 2, length 10.
-            string fBuffer = id.Substring(0, (FRAG_ID_LENGTH) - (0));
-			int fragId = (int) System.Convert.ToInt32(fBuffer, 16);
+            string fBuffer = id.Substring(0, FRAG_ID_LENGTH);
+			int fragId = System.Convert.ToInt32(fBuffer, 16);
 			return fragId;
 		}
 		
@@ -1501,8 +1501,8 @@ namespace Melsatia.PackageStore
 		/// <returns>offset.</returns>
 		public static long getOffset(string id)
 		{
-			string sBuffer = id.Substring(FRAG_ID_LENGTH, (FRAG_ID_LENGTH + OFFSET_LENGTH) - (FRAG_ID_LENGTH));
-			long offset = (long) System.Convert.ToInt64(sBuffer, 16);
+			string sBuffer = id.Substring(FRAG_ID_LENGTH, OFFSET_LENGTH);
+			long offset = System.Convert.ToInt64(sBuffer, 16);
 			return offset;
 		}
 		
@@ -1514,7 +1514,7 @@ namespace Melsatia.PackageStore
 		public static int getLength(string id)
 		{
             string fBuffer = id.Substring(FRAG_ID_LENGTH + OFFSET_LENGTH);
-			int length = (int) System.Convert.ToInt32(fBuffer, 16);
+			int length = System.Convert.ToInt32(fBuffer, 16);
 			return length;
 		}
 
