@@ -209,8 +209,7 @@ namespace Melsatia.WebServer.Requests.Handler
                     StoreManager.Instance.AddSubscription(s);
                 }
                 
-                MiscMessageType mmt = MiscMessageType.AddSubscriptionMsg;
-                MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(mmt));
+                MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.AddSubscriptionMsg));
                 msg.Description = "Capture page add message";
                 msg.State = new TrayMsgState(rm.GetString("WebSiteAdded", Resource.Instance.CurrentCulture), title, "SubAddedTitle");
                 MiscTrackerEventService.Instance.Send(msg);
@@ -510,8 +509,7 @@ namespace Melsatia.WebServer.Requests.Handler
             StreamReader sr = new StreamReader(wr.GetResponse().GetResponseStream(), encoding1252);
             sr.Close();
 
-            MiscMessageType mmt = MiscMessageType.AddSubscriptionMsg;
-            MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(mmt));
+            MessageImpl msg = new MessageImpl("Melsatia.MiscTrackerEvent", Convert.ToInt32(MiscMessageType.AddSubscriptionMsg));
             msg.Description = "Get subscription message";
             st = st.Substring(st.IndexOf('=') + 1).Trim();
             XmlDocument xdoc = new XmlDocument();
