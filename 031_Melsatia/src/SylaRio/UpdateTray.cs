@@ -583,7 +583,7 @@ namespace SylaRio
 			{
 				// The home page is built from the local host and a fixed port, unlike the About
 				// form links, which pass only a token path.
-				string url = "http://" + Utils.GetLocalhost() + ":" + 9766 + Utils.MELSATIA_TOKEN + "/home" ;
+				string url = "http://" + Utils.GetLocalhost() + ":" + Utils.MelsatiaPort + Utils.MELSATIA_TOKEN + "/home" ;
 				MelsatiaNotifyIcon.OpenPage(url);
 			} 
 			catch (Exception exc) 

@@ -76,7 +76,7 @@ namespace SylaRio
             // Both links point to the local web server on port 9766. The searcher id is
             // double-encoded because it is placed inside the fragment query.
             message.PackUrl = "http://"
-                   + Melsatia.Utilities.Utils.GetLocalhost() + ":" +  9766 +
+                   + Melsatia.Utilities.Utils.GetLocalhost() + ":" +  Melsatia.Utilities.Utils.MelsatiaPort +
                    Melsatia.Utilities.Utils.MELSATIA_TOKEN + "/search#" + Melsatia.WebServer.WebServer.MELSATIA_TOKEN +
                    "/topics?searcherid=" + UrlUtility.DoubleEncode(searcherid) +
                    "&channelid=" + channelid;
@@ -87,7 +87,7 @@ namespace SylaRio
 
             message.LinkUrls = "http://"
                    + Melsatia.Utilities.Utils.GetLocalhost()
-                   + ":" +  9766
+                   + ":" +  Melsatia.Utilities.Utils.MelsatiaPort
                    + Melsatia.Utilities.Utils.MELSATIA_TOKEN
                    + "/page?name=" + result.SummaryName
                    + "&searcherid=" + searcherid
