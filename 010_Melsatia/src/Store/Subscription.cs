@@ -201,7 +201,7 @@ namespace  Melsatia.Store
 				{
 					// The fallback has the "id:name" form, for example "999999999:Unknown" in the
 					// current culture.
-					return 999999999.ToString() + ":" + Resource.Instance.GetResource().GetString("Unknown",Resource.Instance.CurrentCulture);
+					return Utils.DefaultCategoryId.ToString() + ":" + Resource.Instance.GetResource().GetString("Unknown",Resource.Instance.CurrentCulture);
 				}
 				return _categories;
 			}

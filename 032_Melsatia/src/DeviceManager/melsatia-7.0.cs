@@ -327,7 +327,7 @@ namespace Melsatia.Subscriptions
 					// Format is "id:name" pairs separated by commas. An empty value reads as the
 					// placeholder category 999999999 named Unknown.
 					if(_categories == null || _categories.Trim() == string.Empty)
-						return "999999999:Unknown" ;
+						return Utils.DefaultCategory ;
 					else
 						return _categories;
 				}

@@ -1721,7 +1721,7 @@ namespace DeviceManager
 				// Only the text after the colon is localised, so the numeric key before it stays
 				// intact. For example, "999999999:Unknown" becomes "999999999:" followed by the
 				// resource string for "Unknown".
-				string unknownCategory = "999999999:Unknown";
+				string unknownCategory = Utils.DefaultCategory;
 				sb.Append(sub.Categories.Replace(unknownCategory,
 					unknownCategory.Substring(0, unknownCategory.IndexOf(":") + 1) +
 					Melsatia.Globalization.Resource.Instance.GetResource().GetString("Unknown", Melsatia.Globalization.Resource.Instance.CurrentCulture)));

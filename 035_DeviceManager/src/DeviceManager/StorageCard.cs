@@ -1262,8 +1262,8 @@ namespace DeviceManager {
 						newChild = document.CreateNode(XmlNodeType.Element, "Categories", "");
 						// The placeholder "Unknown" category label is replaced with its localized
 						// text, keeping the "999999999:" prefix.
-						newChild.InnerText = subscription.Categories.Replace("999999999:Unknown",
-						    ("999999999:Unknown".Substring(0,"999999999:Unknown".IndexOf(":")+1)
+						newChild.InnerText = subscription.Categories.Replace(Utils.DefaultCategory,
+						    (Utils.DefaultCategory.Substring(0,Utils.DefaultCategory.IndexOf(":")+1)
 						    + (Resource.Instance.GetResource()).
 						    GetString("Unknown", Resource.Instance.CurrentCulture)));
 						node2.AppendChild(newChild);

@@ -143,7 +143,7 @@ namespace Melsatia.Store
         public string GetCategory(int id)
         {
             // This id maps straight to the localized "Unknown" text without consulting any table.
-            if (id == 999999999)
+            if (id == Utils.DefaultCategoryId)
                 return rm.GetString("Unknown", Resource.Instance.CurrentCulture);
             string catName = null;
 
