@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Web;
 using System.Text;
 using System.Runtime.CompilerServices;
 using Melsatia.PackageStore;
@@ -727,23 +728,15 @@ namespace Melsatia.WebServer.Requests.Handler
 			//send deviceweb error page msg
             MelsatiaErrorRH errorRH = new MelsatiaErrorRH();
             string siteName = url;
-            siteName = HtmlEncode(Utils.TruncateString(url, 50));
+            siteName = HttpUtility.HtmlEncode(Utils.TruncateString(url, 50));
             string errMsg = new StringBuilder(errorRH.GetErrorPage(200, 
                 rm.GetString("PageNotFound", Resource.Instance.CurrentCulture),
-                String.Format(rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture), " <a href=\"" + HtmlEncode(url) + "\" >" + siteName + "</a>"))).ToString();
+                String.Format(rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture), " <a href=\"" + HttpUtility.HtmlEncode(url) + "\" >" + siteName + "</a>"))).ToString();
             byte[] errBytes = Encoding.UTF8.GetBytes(errMsg);
             conn.WriteEntireResponseFromBytes(200, Connection.HTMLCONTENTTYPE, errBytes, false);
 
 			return true;
 		}
-
-        private static string HtmlEncode(string s)
-        {
-            if (s == null)
-                return s;
-            return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
-                .Replace("\"", "&quot;").Replace("'", "&#39;");
-        }
 
         private string CreateContentTypeHeader(string contentType)
         {
@@ -894,7 +887,7 @@ namespace Melsatia.WebServer.Requests.Handler
         //Inserts a tiny header for every html requested from the melsatia store
         private string CreateCopyrightHeader(string originalURL, Encoding encoding)
         {
-            originalURL = HtmlEncode(originalURL);
+            originalURL = HttpUtility.HtmlEncode(originalURL);
             string cr = string.Format(rm.GetString("CopyRight_DeviceHeader", 
                 Resource.Instance.CurrentCulture), originalURL);
             byte[] tempBuff = encoding.GetBytes(cr);

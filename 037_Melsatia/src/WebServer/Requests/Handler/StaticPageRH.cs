@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Web;
 using System.Text;
 using System.IO.Compression;
 using System.Net;
@@ -829,13 +830,13 @@ namespace Melsatia.WebServer.Requests.Handler
       
          MelsatiaErrorRH wr= new MelsatiaErrorRH();
          string shortenUrl = url;
-         shortenUrl = HtmlEncode(Utils.TruncateString(url, 50));
+         shortenUrl = HttpUtility.HtmlEncode(Utils.TruncateString(url, 50));
 
          string returnError =wr.GetErrorPage(200, rm.GetString("noPage", Resource.Instance.CurrentCulture),
                      String.Format
                      (
                         rm.GetString("NotAvailableOffline", Resource.Instance.CurrentCulture),
-                         " <a target=\"_blank\" href=\"" + HtmlEncode(url) + "\" >" + shortenUrl + "</a>",
+                         " <a target=\"_blank\" href=\"" + HttpUtility.HtmlEncode(url) + "\" >" + shortenUrl + "</a>",
                          UrlUtility.Encode(url)
                      )
                  );
@@ -854,14 +855,6 @@ namespace Melsatia.WebServer.Requests.Handler
         
        
      }
-
-      private static string HtmlEncode(string s)
-      {
-          if (s == null)
-              return s;
-          return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;")
-              .Replace("\"", "&quot;").Replace("'", "&#39;");
-      }
 
      	// utilities 
       private string CreateContentTypeHeader(String contentType){
@@ -1010,8 +1003,8 @@ namespace Melsatia.WebServer.Requests.Handler
           {
               truncated = originalURL.Substring(0, 67) + "...";
           }
-          truncated = HtmlEncode(truncated);
-          originalURL = HtmlEncode(originalURL);
+          truncated = HttpUtility.HtmlEncode(truncated);
+          originalURL = HttpUtility.HtmlEncode(originalURL);
           string copyRightHeader = string.Format(rm.GetString("CopyRight_Header", Resource.Instance.CurrentCulture), truncated, originalURL);
 
           byte[] ascii = encoding.GetBytes(copyRightHeader);
