@@ -101,6 +101,8 @@ public class AutoDiscoveryClient{
 	    MUSList = new ArrayList(0);
 	    try{
                 clientSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                // Without this the system refuses to send to the broadcast address.
+                clientSock.EnableBroadcast = true;
                 // Port 0 lets the system pick a local port; replies come back to whatever port is
                 // bound here.
                 clientSock.Bind(new IPEndPoint(IPAddress.Any, _listenPort));
@@ -123,6 +125,9 @@ public class AutoDiscoveryClient{
 				
 	    }catch(Exception ec){
                 Console.WriteLine("Exception occurs in Discover " + ec.Message);
+                // Closing the socket also ends the receive thread.
+                if(clientSock != null)
+                    Stop();
 	    }
 	    // On any exception the list holds whatever replies were collected so far, possibly none.
 	    return MUSList;

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -52,6 +53,19 @@ namespace AutoDiscovery.Tests
             Assert.Equal(20611, mus.MUSport);
             Assert.Equal(20322, mus.DeviceInfoPort);
             Assert.Equal("127.0.0.1", mus.ipAddress);
+        }
+
+        // A request that cannot be sent (an IPv6 address for the IPv4 socket) ends the discovery
+        // with nothing found, and its socket is closed: the system lists no socket on its port.
+        [Fact]
+        public void FailedRequestClosesTheClientSocket()
+        {
+            var client = new AutoDiscoveryClient();
+            client.ListenToPort = FreeUdpPort();
+            client.BroadcastAddress = IPAddress.IPv6Loopback;
+            client.WaitTime = 100;
+            Assert.Empty(client.Discover());
+            Assert.DoesNotContain(":" + client.ListenToPort.ToString("X4") + " ", File.ReadAllText("/proc/net/udp"));
         }
     }
 }
