@@ -52,7 +52,7 @@ namespace Melsatia {
 			}
 		}
 		
-		private CryptoService() {
+		public CryptoService() {
 			encryptor = new RC4();
 			decryptor = new RC4();
 		}

@@ -17,7 +17,8 @@ namespace DeviceClientCommunicator
 				_isEncrypted = value;
 				if (_isEncrypted && cryptoService == null)
 				{
-					cryptoService = CryptoService.Instance;
+					// Each link keeps its own keys and cipher state.
+					cryptoService = new CryptoService();
 				}
 			}
 			get
