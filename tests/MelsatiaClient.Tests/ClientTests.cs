@@ -354,6 +354,35 @@ namespace MelsatiaClient.Tests
 			return root;
 		}
 
+		/// <summary>
+		/// Serves one page at a time on a new loopback listener, each after the delay: the n-th
+		/// request gets page(n).
+		/// </summary>
+		private static string ServeSlowly(HttpListener slow, int delay, Func<int, string> page)
+		{
+			string root = Listen(slow);
+			ThreadPool.QueueUserWorkItem(delegate
+			{
+				try
+				{
+					for (int n = 0; ; n++)
+					{
+						HttpListenerContext context = slow.GetContext();
+						Thread.Sleep(delay);
+						byte[] body = Encoding.UTF8.GetBytes(page(n));
+						context.Response.ContentType = "text/html";
+						context.Response.OutputStream.Write(body, 0, body.Length);
+						context.Response.Close();
+					}
+				}
+				catch (Exception)
+				{
+					// the listener is closed when the test ends
+				}
+			});
+			return root;
+		}
+
 		private static int Results(string page)
 		{
 			return Regex.Matches(page, "/melsatia/e29f1fe6/page\\?").Count;
@@ -367,32 +396,36 @@ namespace MelsatiaClient.Tests
 			using (Client client = new Client())
 			using (HttpListener slow = new HttpListener())
 			{
-				string root = Listen(slow);
-				ThreadPool.QueueUserWorkItem(delegate
-				{
-					try
-					{
-						for (int page = 0; ; page++)
-						{
-							HttpListenerContext context = slow.GetContext();
-							Thread.Sleep(1000);
-							byte[] body = Encoding.UTF8.GetBytes("<html><body><a href=\"a" + page + ".html\">a</a><a href=\"b" + page + ".html\">b</a></body></html>");
-							context.Response.ContentType = "text/html";
-							context.Response.OutputStream.Write(body, 0, body.Length);
-							context.Response.Close();
-						}
-					}
-					catch (Exception)
-					{
-						// the listener is closed when the test ends
-					}
-				});
+				string root = ServeSlowly(slow, 1000, page => "<html><body><a href=\"a" + page + ".html\">a</a><a href=\"b" + page + ".html\">b</a></body></html>");
 				client.Get("/showstatus");
 				client.AddSite("Slow", root + "index.html");
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Updating Slow...]"), 30));
 				Assert.Equal("clicked", client.Ask("click Cancel"));
 				Assert.True(Client.Until(() => client.Ask("click No") == "clicked", 10));
 				Assert.True(Client.Until(() => client.Ask("forms").Contains("[The update of Slow was cancelled.]"), 30));
+			}
+		}
+
+		// The user answers the save question of a site's cancel only after the site is done: the
+		// sites added afterwards are all still crawled.
+		[Fact]
+		public void SaveCancelAnsweredAfterTheSiteFinishedKeepsLaterSites()
+		{
+			using (Client client = new Client())
+			using (HttpListener slow = new HttpListener())
+			{
+				string root = ServeSlowly(slow, 1500, page => "<html><body><p>Sandbar</p></body></html>");
+				client.Get("/showstatus");
+				client.AddSite("Dune", root + "dune.html");
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Updating Dune...]"), 30));
+				Assert.Equal("clicked", client.Ask("click Cancel"));
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Dune is up to date.]"), 30), client.Ask("forms"));
+				Assert.True(Client.Until(() => client.Ask("click Yes") == "clicked", 10));
+				// the sites come a moment later, as a user adds them
+				Thread.Sleep(2000);
+				client.AddSite("Reef", root + "reef.html");
+				client.AddSite("Shoal", root + "shoal.html");
+				Assert.True(Client.Until(() => client.Ask("forms").Contains("[Shoal is up to date.]"), 60), client.Ask("forms"));
 			}
 		}
 

@@ -914,13 +914,13 @@ namespace Melsatia.Update
         /// <param name="state">Timer object.</param>
         private void SaveAndCancelUpdates(object state)
         {
-            // The flag is set before the manager is told, so the finally block clears the whole
-            // queue when the worker finishes this site.
-            this.saveCancelRequested = true;
+            // The flag is set, only while a site is being updated, before the manager is told, so
+            // the finally block clears the whole queue when the worker finishes this site.
             lock (this)
             {
                 if (this.mySitesManager != null)
                 {
+                    this.saveCancelRequested = true;
                     this.mySitesManager.CancelUpdateAndSave();
                 }
             }
