@@ -627,8 +627,11 @@ namespace Melsatia.Database
 				sr = new StreamReader(schema);
 				dataDocument.DataSet.ReadXmlSchema(sr);
 			}
-			catch(Exception)
+			catch(Exception ex)
 			{
+				// Without the schema no table is defined, so the database cannot be used.
+				LOG.Error("Could not read schema " + schema, ex);
+				throw;
 			}
 			finally
 			{
