@@ -44,7 +44,7 @@ namespace Melsatia.Database
         /// Channel ID to an ArrayList of ServerSubscription, one entry per "sub" child of the
         /// document root.
         /// </summary>
-        private Hashtable m_subscriptionListByChannelID = null;
+        private Hashtable m_subscriptionListByChannelID = new Hashtable(10);
 
 		private static object _syncRoot = new object();
 		private static ChannelDB _self = null;
@@ -53,9 +53,9 @@ namespace Melsatia.Database
 		/// Caches keyed by ID so subscriptions naming the same channel, subchannel or topic share
 		/// one object. Refresh clears them, and rebuilding refills the same instances.
 		/// </summary>
-		private Hashtable m_channels = null;
-		private Hashtable m_subchannels = null;
-		private Hashtable m_topics = null;		
+		private Hashtable m_channels = new Hashtable(10);
+		private Hashtable m_subchannels = new Hashtable(10);
+		private Hashtable m_topics = new Hashtable(10);		
 
 		public static ChannelDB Instance
 		{
@@ -146,10 +146,10 @@ namespace Melsatia.Database
 				fs.Close();
 				CreateDataStructure();
 			}
-			catch
+			catch (Exception ex)
 			{
-				// Any failure to open or parse is not reported, so the tables keep their previous
-				// state, which may still be null.
+				// A missing or unreadable file leaves the tables as they were, empty at first.
+				LOG.Error(ex.Message, ex);
 				if (fs != null)
 					fs.Close();
 			}
