@@ -365,6 +365,74 @@ namespace MySites.Tests
 			}
 		}
 
+		// A crawled site's language comes from its first page: Hangul syllables are Korean, Han
+		// ideographs (one of them from Extension A) Chinese, and so is a page declared in Big5.
+		[Fact]
+		public void PageLanguageComesFromItsScriptOrCharset()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				foreach (string[] page in new string[][] { new string[] { "kr", "utf-8", "\uD56D\uAD6C\uC758 \uB4F1\uB300" },
+					new string[] { "zh", "utf-8", "\u6E2F\u53E3\u7684\u706F\u5854\u35CE" }, new string[] { "zh", "big5", "Harbour lights" } })
+				{
+					using (TestSite web = new TestSite())
+					{
+						web.Add("index.html", "text/html; charset=" + page[1], Encoding.GetEncoding(page[1]).GetBytes(Env.Page(page[2], "<p>" + page[2] + "</p>")));
+						Crawl c = Env.Run(new MySitesManager(UpdateType.Manual), Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN), null);
+						Assert.Equal(1, c.Pages);
+						Assert.Contains("<language>" + page[0] + "</language>", File.ReadAllText(Path.Combine(c.PackagePath, "PackageStore/language.xml")));
+					}
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		// Two sites in one update: the first one's download is cancelled (its pages kept), and the
+		// second is downloaded all the same.
+		[Fact]
+		public void ACancelledSiteDoesNotStopTheNextSite()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				using (TestSite slow = new TestSite())
+				using (TestSite small = new TestSite())
+				{
+					StringBuilder links = new StringBuilder("<p>Dockyard.</p>");
+					for (int i = 0; i < 8; i++)
+					{
+						slow.Add("s" + i + ".html", Env.Page("Crate " + i, "<p>slow</p>"));
+						slow.Slow["s" + i + ".html"] = true;
+						links.Append("<a href=\"s" + i + ".html\">s</a>");
+					}
+					slow.Add("index.html", Env.Page("Dock", links.ToString()));
+					small.Add("index.html", Env.Page("Pelican", "<p>Pelicans nest here.</p>"));
+					Site second = Env.NewSite(small.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+
+					MySitesManager manager = new MySitesManager(UpdateType.Manual);
+					Crawl c = new Crawl();
+					Thread t = new Thread(delegate () { manager.InitFrontierAndStartUpdate(new Site[] { Env.NewSite(slow.Root + "index.html", FILTER_TYPE.SUB_DOMAIN), second }, 4000, out c.ChunkId, out c.Pages, out c.Bytes); });
+					t.Start();
+					for (int wait = 0; wait < 300 && slow.Requested.Count < 2; wait++)
+						Thread.Sleep(100);
+					manager.CancelUpdateAndSave();
+					Assert.True(t.Join(TimeSpan.FromSeconds(120)), "the update did not end");
+					string package = manager.PackagePath;
+					manager.Close();
+					Assert.Equal(1, c.Pages);
+					Assert.Single(Env.Find(Path.Combine(package, "Index"), LuceneFieldConstants.TEXT, "pelicans"));
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
 		[Fact]
 		public void FilterKeepsOrDropsOffDomainLinksAsTheSiteSays()
 		{

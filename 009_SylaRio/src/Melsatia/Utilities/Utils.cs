@@ -463,7 +463,7 @@ namespace Melsatia.Utilities {
             if (strEncodingName.Equals(SHIFT_JIS_ENCODING) || strEncodingName.Equals(EUC_JP_ENCODING)) {
                 return JAPANESE;
             }
-            else if (strEncodingName.Equals(BIG_5_HKSCS_ENCODING) || 
+            else if (strEncodingName.Equals(BIG_5_HKSCS_ENCODING) || strEncodingName.Equals(BIG_5_ENCODING) ||
                 strEncodingName.Equals(GB2312_ENCODING) || strEncodingName.Equals(GB18030_ENCODING)) {
                 return CHINESE;
             }
@@ -793,9 +793,8 @@ namespace Melsatia.Utilities {
             string encoding = String.Empty;
             try {
                 string regexEnc = @"charset[ ]*=[ ]*([a-z0-9][-_0-9a-z]*)";
-                // This pattern is case-sensitive and only lower-case, so "Charset=" or upper-case
-                // names in the content type do not match.
-                Match matchEnc = Regex.Match(strContentType,regexEnc);
+                // Case is ignored, so "Charset=UTF-8" matches too.
+                Match matchEnc = Regex.Match(strContentType,regexEnc,RegexOptions.IgnoreCase);
                 if(matchEnc.Success){
                     Group groupEnc = (Group) matchEnc.Groups[1];
                     encoding = groupEnc.Value;
@@ -1048,9 +1047,12 @@ namespace Melsatia.Utilities {
 			int chCount = 0;
 			int krCount = 0;
 			for(int i = 0; i < chArray.Length ; i++){
-				// CJKSupportClass maps each char to a Unicode block. Only kana, Bopomofo and
-				// Hangul Jamo blocks are counted below. Han ideographs are not counted.
+				// CJKSupportClass maps each char to a Unicode block. Kana count as Japanese, Han
+				// ideographs and Bopomofo as Chinese, Hangul as Korean.
 				CJKSupportClass.UnicodeSetSupport ub = CJKSupportClass.UnicodeSetSupport.BlockOf(chArray[i]);
+				// A char outside the known blocks, such as CJK Extension A, has no block.
+				if(ub == null)
+					continue;
 				if(isJapanese(ub))
 					jpCount++;
 				if(isChinese(ub))
@@ -1087,6 +1089,8 @@ namespace Melsatia.Utilities {
 		public static bool isChinese(CJKSupportClass.UnicodeSetSupport ub){
 			if(ub.ToString().Equals(CJKSupportClass.UnicodeSetSupport.Bopomofo.ToString()))
 				return true;
+			if(ub.ToString().Equals(CJKSupportClass.UnicodeSetSupport.CjkUnifiedIdeographs.ToString()))
+				return true;
 
 			return false;
 		}
@@ -1095,6 +1099,8 @@ namespace Melsatia.Utilities {
 			if(ub.ToString().Equals(CJKSupportClass.UnicodeSetSupport.HangulJamo.ToString()))
 				return true;
 			if(ub.ToString().Equals(CJKSupportClass.UnicodeSetSupport.HangulCompatibilityJamo.ToString()))
+				return true;
+			if(ub.ToString().Equals(CJKSupportClass.UnicodeSetSupport.HangulSyllables.ToString()))
 				return true;
 			return false;
 		}
