@@ -859,6 +859,9 @@ namespace Melsatia.MySites
 			m_extractor.Done				= false;
 			m_htDownloadingUrls	= new Hashtable();
 			m_pause = false;
+			// A cancel of the previous site's download does not carry over to this site.
+			m_purgeDownloadQueue = false;
+			m_DMsStopped = false;
 			
 			m_currentSite   = sites[0].Name;
 			m_copyImages    = sites[0].ImageCopyFlag;
@@ -1074,7 +1077,10 @@ namespace Melsatia.MySites
                         // empty, and that flag is what lets the wait below be released.
                         // Hashtable.Add throws on a duplicate key, so the frontier must not return
                         // the same URL twice while it is still in flight.
-                        m_htDownloadingUrls.Add(fObj.Url, null);
+                        lock (m_downloadCompleteLock)
+                        {
+                            m_htDownloadingUrls.Add(fObj.Url, null);
+                        }
 
                         if (fObj.Url.AbsoluteUri.StartsWith("file://"))
                         {
