@@ -492,6 +492,12 @@ namespace SylaRio
 		{
 			try 
 			{
+				// Timer threads page the messages; the controls are changed on the form's thread.
+				if (InvokeRequired)
+				{
+					Invoke(new MethodInvoker(delegate { ShowMessage(m); }));
+					return;
+				}
 				labelCaption.Text = m.Title;
 				textSnippet.Text = Utils.TruncateString(m.TextSnippet,TEXT_SNIPPET_MAXLENGTH);
 				// The format arguments are the current position, then the total.
