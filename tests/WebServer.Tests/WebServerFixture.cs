@@ -41,6 +41,7 @@ namespace WebServer.Tests
 		public readonly ManualResetEvent Stopped = new ManualResetEvent(false);
 		public readonly int Port;
 		public string SiteId;
+		public string LedgerChunk;
 
 		public WebServerFixture()
 		{
@@ -100,6 +101,22 @@ namespace WebServer.Tests
 				+ "<SUBTOPIC DISPLAY='Shore' SEARCH='cove'><TITLE DISPLAY='Pebbles' SEARCH='quartz'/></SUBTOPIC></TOPICS></BROWSEUI>");
 			// the editor pick: the beacon page marked with the pick keyword
 			EditorPicks.Add(Path.Combine(packData, "Index"), "beacon", "Beacon Pick");
+
+			// a pack whose uncompressed store holds a page larger than the piece the server sends
+			// at a time
+			string ledger = Path.Combine(TempFolder(), "ledger/PackageStore");
+			Directory.CreateDirectory(ledger);
+			Directory.CreateDirectory(Path.Combine(ledger, "../Index"));
+			Melsatia.PackageStore.PackageStore raw = Melsatia.PackageStore.PackageStore.CreatePackageStore(ledger, Melsatia.PackageStore.PackageStore.TYPE.HTML,
+				Melsatia.PackageStore.PackageStore.PACKAGETYPE.Raw, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.None, Melsatia.PackageStore.PackageStore.ACCESS.APPEND);
+			LedgerChunk = raw.addFile("text/html<url>" + Web.Root + "ledger.html</url><frames>no</frames>", Encoding.UTF8.GetBytes("<html><head><title>Ledger</title></head><body><p>"
+				+ new StringBuilder().Insert(0, "tide ", 150000) + "</p><p>The ledger closes at dusk.</p></body></html>"));
+			raw.close();
+			Subscription ledgerPack = new Subscription();
+			ledgerPack.Id = "pack-ledger";
+			ledgerPack.Name = "Ledger Pack";
+			ledgerPack.Type = Subscription.SubscriptionType.Subscription;
+			Install(Path.GetDirectoryName(ledger), ledgerPack);
 
 			Port = FreePort();
 			MelsatiaSettings.Instance.Port = Port;
@@ -172,6 +189,10 @@ namespace WebServer.Tests
 				string text = Encoding.UTF8.GetString(reply.ToArray());
 				int split = text.IndexOf("\r\n\r\n");
 				string headers = split < 0 ? text : text.Substring(0, split);
+				// a reply that names its length holds just that many bytes
+				Match length = Regex.Match(headers, "Content-Length: (\\d+)");
+				if (length.Success)
+					Assert.Equal(long.Parse(length.Groups[1].Value), reply.Length - headers.Length - 4);
 				status = int.Parse(headers.Split(' ')[1]);
 				if (status == 302)
 					return Regex.Match(headers, "Location: (.*)").Groups[1].Value.Trim();

@@ -44,6 +44,8 @@ namespace WebServer.Tests
 			string page = Regex.Match(results, "/melsatia/e29f1fe6(/page\\?[^\"']*)").Groups[1].Value.Replace("&amp;", "&");
 			// the beacon page ends in a bare "&"; it is highlighted all the same
 			Assert.Contains("<span class=\"term_0\">Marmalade</span> sandwiches", server.Get(page));
+			// a page larger than one piece arrives whole
+			Assert.EndsWith("closes at dusk.</p></body></html>", server.Get("/page?name=pack-ledger-1&chunkid=" + server.LedgerChunk + "&searcherid=pack-ledger&url=x"));
 			int status;
 			string site = server.Get("/rewrite?type=site&subid=" + server.SiteId, out status);
 			Assert.Contains("lighthouse keeper", status == 302 ? server.Get("!" + site) : site);
@@ -75,7 +77,8 @@ namespace WebServer.Tests
 			Assert.Contains("Harbour", server.Get("/allwebsites"));
 			Assert.Contains("id=\"places\"", server.Get("/content"));
 			Assert.Contains("sea", server.Get("/gettags"));
-			Assert.Contains("<Menu>", server.Get("/xml?request=leftmenu"));
+			// the local store's block holds its id, and the type that card blocks hold
+			Assert.Contains("<ID>" + StoreManager.Instance.GetLocalStore().Id + "</ID><Type>melsatia</Type>", server.Get("/xml?request=leftmenu"));
 			string library = server.Get("/myplaces?resourceType=storeSubFavJSON&storeID=&cardName=");
 			Assert.Contains("Harbour Pack", library);
 			Assert.Contains(server.SiteId, library);

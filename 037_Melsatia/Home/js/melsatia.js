@@ -96,7 +96,7 @@ function loadPlaces() {
             var menus = xmlOf(t).getElementsByTagName("Menu"), list = "";
             for (var i = 0; i < menus.length; i++) {
                 var id = textOf(menus[i], "ID");
-                list += "<li><a href=\"#\" data-id=\"" + esc(id == "melsatia" ? "" : id) + "\" data-card=\"" + esc(textOf(menus[i], "Name")) +
+                list += "<li><a href=\"#\" data-id=\"" + esc(textOf(menus[i], "CardType") == "Local" ? "" : id) + "\" data-card=\"" + esc(textOf(menus[i], "Name")) +
                     "\" onclick=\"return pickStore(this)\">" + esc(textOf(menus[i], "Name")) + "</a> " + esc(textOf(menus[i], "LibrarySize")) +
                     " / " + esc(textOf(menus[i], "AvailableSpace")) + " / " + esc(textOf(menus[i], "TotalStorage")) + "</li>";
             }

@@ -1061,6 +1061,11 @@ namespace Melsatia.WebServer.Requests.Handler
                 {
                     NEED_CONTENT_LENGTH = data.Length;
                 }
+                else if (FirstCall && process != null)
+                {
+                    // Processed pieces change length: no Content-Length, the close ends the reply.
+                    NEED_CONTENT_LENGTH = -1;
+                }
 
                 conn.WriteResponsePieceFromBytes(200, content_type, null, data, false,
                     FirstCall, MoreData, NEED_CONTENT_LENGTH);

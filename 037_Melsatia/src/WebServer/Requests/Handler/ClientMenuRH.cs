@@ -112,8 +112,8 @@ namespace Melsatia.WebServer.Requests.Handler
       WriteStoreXMLBlock (
         xmlwriter, 
         "My Library", 
-        "melsatia", 
         localStore.Id.ToString(), 
+        "melsatia", 
         localStore.getStoreType().ToString(), 
         LibraryUtilities.AdjustStorageSize(((ulong)localStore.TotalStorage*LibraryUtilities.MB)), 
         LibraryUtilities.AdjustStorageSize(((ulong)localStore.AvailableStorage*LibraryUtilities.MB)), 
@@ -139,8 +139,7 @@ namespace Melsatia.WebServer.Requests.Handler
                 // gets a non-empty ID as long as it has a name.
                 string cardid = info.storeid == null || info.storeid == string.Empty ? info.cardname : info.storeid; // set the card id
 
-                // For cards, the id and type arguments are swapped compared with the local store:
-                // ID carries the card id and Type is the fixed "melsatia".
+                // As for the local store, ID carries the card's id and Type is the fixed "melsatia".
                 WriteStoreXMLBlock (xmlwriter, info.cardname, 
                   cardid, "melsatia", 
                   "DeviceCard", 
@@ -189,8 +188,8 @@ namespace Melsatia.WebServer.Requests.Handler
       WriteStoreXMLBlock (
         xmlwriter, 
         "My Library", 
-        "melsatia", 
         localStore.Id.ToString(), 
+        "melsatia", 
         localStore.getStoreType().ToString(), 
         LibraryUtilities.AdjustStorageSize(((ulong)localStore.TotalStorage*LibraryUtilities.MB)), 
         LibraryUtilities.AdjustStorageSize(((ulong)localStore.AvailableStorage*LibraryUtilities.MB)), 

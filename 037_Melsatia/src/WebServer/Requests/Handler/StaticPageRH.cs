@@ -1199,6 +1199,11 @@ namespace Melsatia.WebServer.Requests.Handler
                     {
                         chunk_size = data.Length;
                     }
+                    else if (firstpacket && process != null)
+                    {
+                        // Processed pieces change length: no Content-Length, the close ends the reply.
+                        chunk_size = -1;
+                    }
                     conn.WriteResponsePieceFromBytes(200, content_type, null, data, false, firstpacket, orig_more, chunk_size);
 
                     firstpacket = false;
