@@ -88,6 +88,31 @@ namespace MySites.Tests
 		}
 
 		/// <summary>
+		/// A site whose home page ("Lighthouse log.") links to eight pages that are each answered
+		/// slowly.
+		/// </summary>
+		public static Site SlowSite(TestSite web)
+		{
+			StringBuilder links = new StringBuilder("<p>Lighthouse log.</p>");
+			for (int i = 0; i < 8; i++)
+			{
+				web.Add("s" + i + ".html", Page("Slow " + i, "<p>slow</p>"));
+				web.Slow["s" + i + ".html"] = true;
+				links.Append("<a href=\"s" + i + ".html\">s</a>");
+			}
+			web.Add("index.html", Page("Log", links.ToString()));
+			return NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+		}
+
+		/// <summary>Cancels the crawl, keeping its pages, once its second page is being fetched.</summary>
+		public static void CancelOnceFetching(MySitesManager manager, TestSite web)
+		{
+			for (int wait = 0; wait < 300 && web.Requested.Count < 2; wait++)
+				Thread.Sleep(100);
+			manager.CancelUpdateAndSave();
+		}
+
+		/// <summary>
 		/// A crawl as SiteUpdateManager runs it, on its own thread, bounded; during() runs meanwhile.
 		/// </summary>
 		public static Crawl Run(MySitesManager manager, Site site, ThreadStart during)
@@ -302,22 +327,11 @@ namespace MySites.Tests
 			{
 				using (TestSite web = new TestSite())
 				{
-					StringBuilder links = new StringBuilder("<p>Lighthouse log.</p>");
-					for (int i = 0; i < 8; i++)
-					{
-						web.Add("s" + i + ".html", Env.Page("Slow " + i, "<p>slow</p>"));
-						web.Slow["s" + i + ".html"] = true;
-						links.Append("<a href=\"s" + i + ".html\">s</a>");
-					}
-					web.Add("index.html", Env.Page("Log", links.ToString()));
-
 					MySitesManager manager = new MySitesManager(UpdateType.Manual);
 					DateTime cancelled = DateTime.MaxValue;
-					Crawl c = Env.Run(manager, Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN), delegate ()
+					Crawl c = Env.Run(manager, Env.SlowSite(web), delegate ()
 					{
-						for (int wait = 0; wait < 300 && web.Requested.Count < 2; wait++)
-							Thread.Sleep(100);
-						manager.CancelUpdateAndSave();
+						Env.CancelOnceFetching(manager, web);
 						cancelled = DateTime.Now;
 					});
 
@@ -402,24 +416,15 @@ namespace MySites.Tests
 				using (TestSite slow = new TestSite())
 				using (TestSite small = new TestSite())
 				{
-					StringBuilder links = new StringBuilder("<p>Dockyard.</p>");
-					for (int i = 0; i < 8; i++)
-					{
-						slow.Add("s" + i + ".html", Env.Page("Crate " + i, "<p>slow</p>"));
-						slow.Slow["s" + i + ".html"] = true;
-						links.Append("<a href=\"s" + i + ".html\">s</a>");
-					}
-					slow.Add("index.html", Env.Page("Dock", links.ToString()));
+					Site first = Env.SlowSite(slow);
 					small.Add("index.html", Env.Page("Pelican", "<p>Pelicans nest here.</p>"));
 					Site second = Env.NewSite(small.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
 
 					MySitesManager manager = new MySitesManager(UpdateType.Manual);
 					Crawl c = new Crawl();
-					Thread t = new Thread(delegate () { manager.InitFrontierAndStartUpdate(new Site[] { Env.NewSite(slow.Root + "index.html", FILTER_TYPE.SUB_DOMAIN), second }, 4000, out c.ChunkId, out c.Pages, out c.Bytes); });
+					Thread t = new Thread(delegate () { manager.InitFrontierAndStartUpdate(new Site[] { first, second }, 4000, out c.ChunkId, out c.Pages, out c.Bytes); });
 					t.Start();
-					for (int wait = 0; wait < 300 && slow.Requested.Count < 2; wait++)
-						Thread.Sleep(100);
-					manager.CancelUpdateAndSave();
+					Env.CancelOnceFetching(manager, slow);
 					Assert.True(t.Join(TimeSpan.FromSeconds(120)), "the update did not end");
 					string package = manager.PackagePath;
 					manager.Close();
