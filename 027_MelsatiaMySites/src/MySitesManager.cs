@@ -926,13 +926,16 @@ namespace Melsatia.MySites
 
 					tmpLocalPkg.path = configurationManager.MySitesLocalPackagesDir + displayURL;
 
-					if (Directory.Exists(tmpLocalPkg.path))
+					// Only a finished update replaces the site's previous package; a paused or
+					// failed one is moved into place only when there is none.
+					if (Directory.Exists(tmpLocalPkg.path) && status.status == UpdateStatus.DONE)
 					{
 						Directory.Delete(tmpLocalPkg.path, true);
 					}
-					// The temp directory is moved into place even when the status is not DONE, so
-					// a partial package replaces the previous one.
-					Directory.Move(tempPackageDir, tmpLocalPkg.path);
+					if (!Directory.Exists(tmpLocalPkg.path))
+					{
+						Directory.Move(tempPackageDir, tmpLocalPkg.path);
+					}
                     m_latestPackage = tmpLocalPkg;
 				}
 			}
@@ -1005,6 +1008,7 @@ namespace Melsatia.MySites
 			m_PagesDone		= 0;
 			m_DepsDone		= 0;
 			m_PagesTotal	= 0;
+			m_droppedPages	= 0;
 			m_DepsTotal     = 0;
 			m_bytesDone		= 0;
 			m_bytesCommited = 0;
@@ -1216,7 +1220,7 @@ namespace Melsatia.MySites
                     nValues.Add(HTML_CONTENT_TYPE_TAG, PredictContentTypeFromFileExtension(fo.Url.AbsolutePath));
 
                     dObj.Headers = nValues;
-                    dObj.ResponseUri = new Uri(fo.DisplayUrl);
+                    dObj.ResponseUri = new Uri(fo.DisplayUrl != null ? fo.DisplayUrl : fo.Url.AbsoluteUri);
 
                     if (!hbv.Contains(dObj.ResponseUri))
                     {
@@ -1267,9 +1271,8 @@ namespace Melsatia.MySites
 				return returnVal;
 			}
 
-			// Substring keeps the leading dot, for example ".html". None of the case labels
-			// include a dot, so every file gets "text/html".
-			string fileExt = fileName.Substring(startExt).ToLower();
+			// The extension without its dot, for example "html".
+			string fileExt = fileName.Substring(startExt + 1).ToLower();
 
 			switch (fileExt)
 			{

@@ -117,10 +117,16 @@ namespace MySites.Tests
 		/// </summary>
 		public static Crawl Run(MySitesManager manager, Site site, ThreadStart during)
 		{
+			return Run(manager, new Site[] { site }, during);
+		}
+
+		/// <summary>An update of several sites in one call, run as Run runs one.</summary>
+		public static Crawl Run(MySitesManager manager, Site[] sites, ThreadStart during)
+		{
 			Crawl c = new Crawl();
 			Thread t = new Thread(delegate ()
 			{
-				c.Status = manager.InitFrontierAndStartUpdate(new Site[] { site }, 4000, out c.ChunkId, out c.Pages, out c.Bytes);
+				c.Status = manager.InitFrontierAndStartUpdate(sites, 4000, out c.ChunkId, out c.Pages, out c.Bytes);
 			});
 			t.IsBackground = true;
 			t.Start();
@@ -405,6 +411,34 @@ namespace MySites.Tests
 			}
 		}
 
+		// A site on the local disk: its page is stored as a page and the image it shows as an image.
+		[Fact]
+		public void ALocalSitesImageIsStoredAsAnImage()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				string dir = Env.Temp();
+				File.WriteAllText(Path.Combine(dir, "index.html"), Env.Page("Moor", "<p>Curlews call.</p><img src=\"pic.gif\">"));
+				File.WriteAllBytes(Path.Combine(dir, "pic.gif"), CrawledSite.PNG);
+				Crawl c = Env.Run(new MySitesManager(UpdateType.Manual), Env.NewSite(new Uri(Path.Combine(dir, "index.html")).AbsoluteUri, FILTER_TYPE.SUB_DOMAIN), null);
+				Document page = Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "curlews"));
+				string stores = Path.Combine(c.PackagePath, "PackageStore");
+				Store pages = Store.CreatePackageStore(stores, Store.TYPE.HTML, Store.ACCESS.READ);
+				string html = Encoding.UTF8.GetString(pages.getContent(page.Get(LuceneFieldConstants.STORE_ID)).getContent());
+				pages.close();
+				int img = html.IndexOf("/melsatia/e29f1fe6/rewrite?type=img&id=");
+				Assert.True(img > 0, html);
+				Store images = Store.CreatePackageStore(stores, Store.TYPE.IMAGES, Store.ACCESS.READ);
+				Assert.Equal(CrawledSite.PNG, images.getContent(html.Substring(img + 39).Split('"')[0]).getContent());
+				images.close();
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
 		// Two sites in one update: the first one's download is cancelled (its pages kept), and the
 		// second is downloaded all the same.
 		[Fact]
@@ -421,15 +455,67 @@ namespace MySites.Tests
 					Site second = Env.NewSite(small.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
 
 					MySitesManager manager = new MySitesManager(UpdateType.Manual);
-					Crawl c = new Crawl();
-					Thread t = new Thread(delegate () { manager.InitFrontierAndStartUpdate(new Site[] { first, second }, 4000, out c.ChunkId, out c.Pages, out c.Bytes); });
-					t.Start();
-					Env.CancelOnceFetching(manager, slow);
-					Assert.True(t.Join(TimeSpan.FromSeconds(120)), "the update did not end");
-					string package = manager.PackagePath;
-					manager.Close();
+					Crawl c = Env.Run(manager, new Site[] { first, second }, delegate () { Env.CancelOnceFetching(manager, slow); });
 					Assert.Equal(1, c.Pages);
-					Assert.Single(Env.Find(Path.Combine(package, "Index"), LuceneFieldConstants.TEXT, "pelicans"));
+					Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "pelicans"));
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		// The first of two sites drops its three big pages at its size limit; the second site's
+		// own pages all come, so the update is done.
+		[Fact]
+		public void PagesDroppedByOneSitesLimitDoNotCountForTheNext()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				using (TestSite big = new TestSite())
+				using (TestSite small = new TestSite())
+				{
+					big.Add("index.html", Env.Page("Dunes", "<a href=\"d0.html\">0</a><a href=\"d1.html\">1</a><a href=\"d2.html\">2</a>"));
+					for (int i = 0; i < 3; i++)
+						big.Add("d" + i + ".html", Env.Page("Dune", "<p>" + new string('x', 30000) + "</p>"));
+					Site first = Env.NewSite(big.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+					first.SiteSizeLimit = 2000;
+					small.Add("index.html", Env.Page("Pelican", "<p>Pelicans nest here.</p>"));
+					Crawl c = Env.Run(new MySitesManager(UpdateType.Manual), new Site[] { first, Env.NewSite(small.Root + "index.html", FILTER_TYPE.SUB_DOMAIN) }, null);
+					Assert.Equal(UpdateStatus.DONE, c.Status.status);
+				}
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(saved);
+			}
+		}
+
+		// An update paused while it downloads leaves the site's previous package as it was. The
+		// home page, kept from the first update, links to a page that is missing then and slow
+		// the second time.
+		[Fact]
+		public void APausedUpdateKeepsTheSitesPreviousPackage()
+		{
+			string saved = Env.Enter();
+			try
+			{
+				using (TestSite web = new TestSite())
+				{
+					web.Add("index.html", Env.Page("Log", "<p>Gannets dive.</p><a href=\"s0.html\">s</a>"));
+					Site site = Env.NewSite(web.Root + "index.html", FILTER_TYPE.SUB_DOMAIN);
+					Env.Run(new MySitesManager(UpdateType.Manual), site, null);
+					Env.SlowSite(web);
+					MySitesManager manager = new MySitesManager(UpdateType.Manual);
+					Crawl c = Env.Run(manager, site, delegate ()
+					{
+						for (int wait = 0; wait < 300 && web.Requested.Count < 3; wait++)
+							Thread.Sleep(100);
+						manager.Pause();
+					});
+					Assert.Single(Env.Find(Path.Combine(c.PackagePath, "Index"), LuceneFieldConstants.TEXT, "gannets"));
 				}
 			}
 			finally
