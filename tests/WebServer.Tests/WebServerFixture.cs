@@ -42,6 +42,7 @@ namespace WebServer.Tests
 		public readonly int Port;
 		public string SiteId;
 		public string LedgerChunk;
+		public string GullsChunk;
 
 		public WebServerFixture()
 		{
@@ -103,7 +104,7 @@ namespace WebServer.Tests
 			EditorPicks.Add(Path.Combine(packData, "Index"), "beacon", "Beacon Pick");
 
 			// a pack whose uncompressed store holds a page larger than the piece the server sends
-			// at a time
+			// at a time, and a page whose type names its charset in quotes
 			string ledger = Path.Combine(TempFolder(), "ledger/PackageStore");
 			Directory.CreateDirectory(ledger);
 			Directory.CreateDirectory(Path.Combine(ledger, "../Index"));
@@ -111,6 +112,8 @@ namespace WebServer.Tests
 				Melsatia.PackageStore.PackageStore.PACKAGETYPE.Raw, Melsatia.PackageStore.PackageStore.COMPRESSIONTYPE.None, Melsatia.PackageStore.PackageStore.ACCESS.APPEND);
 			LedgerChunk = raw.addFile("text/html<url>" + Web.Root + "ledger.html</url><frames>no</frames>", Encoding.UTF8.GetBytes("<html><head><title>Ledger</title></head><body><p>"
 				+ new StringBuilder().Insert(0, "tide ", 150000) + "</p><p>The ledger closes at dusk.</p></body></html>"));
+			GullsChunk = raw.addFile("text/html; charset=\"utf-8\"<url>" + Web.Root + "gulls.html</url><frames>no</frames>",
+				Encoding.UTF8.GetBytes("<html><head><title>Gulls</title></head><body><p>Gulls \u03B3\u03BB\u03AC\u03C1\u03BF\u03C2 wheel.</p></body></html>"));
 			raw.close();
 			Subscription ledgerPack = new Subscription();
 			ledgerPack.Id = "pack-ledger";

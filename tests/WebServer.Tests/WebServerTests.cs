@@ -46,6 +46,8 @@ namespace WebServer.Tests
 			Assert.Contains("<span class=\"term_0\">Marmalade</span> sandwiches", server.Get(page));
 			// a page larger than one piece arrives whole
 			Assert.EndsWith("closes at dusk.</p></body></html>", server.Get("/page?name=pack-ledger-1&chunkid=" + server.LedgerChunk + "&searcherid=pack-ledger&url=x"));
+			// a page whose type names its charset in quotes is read in that charset: its Greek word is highlighted
+			Assert.Contains("\u03B3\u03BB\u03AC\u03C1\u03BF\u03C2</span>", server.Get("/page?name=pack-ledger-1&chunkid=" + server.GullsChunk + "&searcherid=pack-ledger&url=x&txtSearch=" + UrlUtility.DoubleEncode("\u03B3\u03BB\u03AC\u03C1\u03BF\u03C2")));
 			int status;
 			string site = server.Get("/rewrite?type=site&subid=" + server.SiteId, out status);
 			Assert.Contains("lighthouse keeper", status == 302 ? server.Get("!" + site) : site);
@@ -163,6 +165,19 @@ namespace WebServer.Tests
 			Assert.Contains("Harbour Pack", server.Get("/searchhome"));
 			Assert.Contains("<html", server.Get("/welcome"));
 			Assert.Contains("<html", server.Get("/licensehtml"));
+		}
+
+		// Two captured addresses that differ only in their Chinese characters are cached apart.
+		[Fact]
+		public void CapturedAddressesKeepTheirOwnPageCache()
+		{
+			string cache = Path.Combine(MelsatiaAppSettings.Instance.AbsDataPath, "MySites/PageCache");
+			foreach (string word in new string[] { "\u6E2F", "\u706F" })
+				server.Get("/capture_page?save_only=true&url=" + Uri.EscapeDataString("http://harbour.example/" + word + ".html")
+					+ "&content=" + Uri.EscapeDataString("<html><body><p>" + word + "</p></body></html>"));
+			for (int wait = 0; wait < 100 && (!Directory.Exists(cache) || Directory.GetFiles(cache).Length < 2); wait++)
+				System.Threading.Thread.Sleep(100);
+			Assert.Equal(2, Directory.GetFiles(cache).Length);
 		}
 
 		[Fact]

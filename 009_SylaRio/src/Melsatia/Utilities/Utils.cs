@@ -705,13 +705,11 @@ namespace Melsatia.Utilities {
             // having no charset.
             if (charsetPos > 0) {
                 charsetPos += "charset=".Length;
-                // The value ends at the next space. A trailing ';' or quote stays part of the name
-                // and usually makes GetEncoding throw.
-                int endPos = strContentType.IndexOf(' ', charsetPos + 1);
+                // The value may be quoted, and ends at the next space, ';' or quote.
+                strEncoding = strContentType.Substring(charsetPos).TrimStart('"', '\'');
+                int endPos = strEncoding.IndexOfAny(new char[] { ' ', ';', '"', '\'' });
                 if (endPos != -1) {
-                    strEncoding = strContentType.Substring(charsetPos, endPos - charsetPos);
-                } else {
-                    strEncoding = strContentType.Substring(charsetPos);
+                    strEncoding = strEncoding.Substring(0, endPos);
                 }
                 try {
                     strEncoding = ReplaceAliases(strEncoding);

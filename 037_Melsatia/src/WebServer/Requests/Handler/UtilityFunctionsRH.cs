@@ -150,7 +150,9 @@ namespace Melsatia.WebServer.Requests.Handler
                     LOG.Debug("/capture_page: SomeParameterEmpty, url=" + url + " content=" + content);
                     return;
                 }
-                String hashIt = Utils.MD5Hash(url);
+                // MD5Hash reads its text as ASCII, so the address is escaped first: addresses that
+                // differ only in other characters get their own cache files.
+                String hashIt = Utils.MD5Hash(UrlUtility.UrlEncode(url));
 		        String melsatiaDir = MelsatiaAppSettings.Instance.AbsDataPath;
                 String cachePath = Path.Combine(melsatiaDir, "MySites\\PageCache\\");
                 Directory.CreateDirectory(cachePath);
