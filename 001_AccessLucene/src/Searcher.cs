@@ -1186,9 +1186,9 @@ namespace AccessLucene
                 }
                 catch (Exception e)
                 {
-                    // Failures are only logged, so the caller is never told the deletion did not
-                    // happen.
+                    // An index that cannot be opened is logged and raised to the caller.
                     log.Error("DocDeleteRequest NOT done for index: " + package.Number, e);
+                    throw;
                 }
                 finally
                 {

@@ -307,13 +307,21 @@ namespace WelraRio
 						Byte[] buffer = new Byte[4096];
 
 
-						// Only one Receive of at most 4096 bytes is made, so a reply that does not
-						// arrive whole in it will not parse and yields an empty string.
-						int bytes = m_workerSocket.Receive(buffer, SocketFlags.None);
+						// A reply may be larger than the buffer or arrive in several segments, so
+						// receiving goes on until the bytes so far form a whole XML document or the
+						// socket closes.
+						System.IO.MemoryStream received = new System.IO.MemoryStream();
+						int bytes;
+						do
+						{
+							bytes = m_workerSocket.Receive(buffer, SocketFlags.None);
+							received.Write(buffer, 0, Math.Max(bytes, 0));
+							response = Encoding.UTF8.GetString(received.ToArray());
+						}
+						while (bytes > 0 && !IsWholeXml(response));
 
-                        if (bytes > 0)
+                        if (response.Length > 0)
                         {
-                            response = Encoding.UTF8.GetString(buffer, 0, bytes);
                             log.Info("Received response: " + response);
                         } else log.Error("Received zero or less bytes: " + bytes.ToString()); 
                             
@@ -369,6 +377,19 @@ namespace WelraRio
 		
 
 
+
+		private static bool IsWholeXml(string text)
+		{
+			try
+			{
+				new System.Xml.XmlDocument().LoadXml(text);
+				return true;
+			}
+			catch (System.Xml.XmlException)
+			{
+				return false;
+			}
+		}
 
 		private void StopListen()
 		{

@@ -203,8 +203,9 @@ namespace Melsatia.PackageStore.Compression {
 					byte[][] header = new byte[1][];
 					byte[][] extractedText = new byte[1][];
 					byte[][] htmlContent = new byte[1][];
-					getNewDataFormatSorted(psContentBytes,
-						excerpts, header, extractedText, htmlContent, Encoding.GetEncoding("utf8"));
+					if (getNewDataFormatSorted(psContentBytes,
+						excerpts, header, extractedText, htmlContent, Encoding.GetEncoding("utf8")) == 0)
+						throw new PackageStoreException("The page could not be split");
 					id = addFile(contentTypeStr, header[0], extractedText[0],
 						htmlContent[0]);
 				}
@@ -233,8 +234,9 @@ namespace Melsatia.PackageStore.Compression {
 				byte[][] header = new byte[1][];
 				byte[][] extractedText = new byte[1][];
 				byte[][] htmlContent = new byte[1][];
-				getNewDataFormatSorted(psContentBytes,
-					excerpts, header, extractedText, htmlContent, enc);
+				if (getNewDataFormatSorted(psContentBytes,
+					excerpts, header, extractedText, htmlContent, enc) == 0)
+					throw new PackageStoreException("The page could not be split");
 
 				id = addFile(contentTypeStr, header[0], extractedText[0],
 					htmlContent[0]);
